@@ -1,0 +1,23 @@
+using System;
+using SqlSugar;
+
+namespace JalleDex.Model.BD.BD_Good
+{
+    [SugarTable("BD_Goods_Graph")]
+    public class GoodsGraphModel
+    {
+        /// <summary>
+        /// Nullable identity key. A new instance holds null, and the database assigns the value on
+        /// insert.
+        /// </summary>
+        [SugarColumn(IsPrimaryKey = true, IsIdentity = true)]
+        public Int64? GraphID { get; set; }
+
+        public string GraphName { get; set; }
+
+        public Byte[] Graph { get; set; }
+
+        [SugarColumn(IsIgnore = true)]
+        public string GraphOrder { get; set; }
+    }
+}
