@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.Data.EntityClient;
 using System.Xml.Serialization;
 using System.Runtime.Serialization.Json;
-using CUBEDog;
 
 namespace DogUtils
 {

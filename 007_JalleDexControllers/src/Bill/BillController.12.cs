@@ -16,8 +16,7 @@ namespace JalleDex.Controllers.Bill
     /// <summary>
     /// 单据通用类
     /// </summary>
-    [RoutePrefix("api/Bill")]
-    public class BillController : MasterController
+    public partial class BillController : MasterController
     {
 
         /// <summary>

@@ -19,7 +19,6 @@ using System.Web.Http;
 
 namespace JalleDex.Controllers.Bill
 {
-    [RoutePrefix("api/Bill")]
     public partial class BillController : MasterController
     {
         /// <summary>

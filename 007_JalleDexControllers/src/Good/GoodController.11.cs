@@ -23,8 +23,7 @@ using SqlSugar;
 
 namespace JalleDex.Controllers.Good
 {
-    [RoutePrefix("api/Good")]
-    public class GoodController : MasterController
+    public partial class GoodController : MasterController
     {
         #region 保存商品数据
         /// <summary>

@@ -17,8 +17,7 @@ namespace JalleDex.Controllers.Good
     /// <summary>
     ///  商品档案
     /// </summary>
-    [RoutePrefix("api/Good")]
-    public class GoodController : MasterController
+    public partial class GoodController : MasterController
     {
         /// <summary>
         /// 删除商品

@@ -13,7 +13,7 @@ using Newtonsoft.Json;
 namespace JalleDex.Controllers.Good
 {
     [RoutePrefix("api/Good")]
-    public class GoodController : MasterController
+    public partial class GoodController : MasterController
     {
         /// <summary>
         /// 商品类别插入

@@ -20,8 +20,7 @@ using System.Web.Http;
 
 namespace JalleDex.Controllers.Pay
 {
-    [RoutePrefix("api/Pay")]
-    public class PayController : MasterController
+    public partial class PayController : MasterController
     {
 
         /// <summary>

@@ -17,7 +17,6 @@ namespace JalleDex.Controllers.Pay
     /// <summary>
     /// 付款单控制器
     /// </summary>
-    [RoutePrefix("api/Pay")]     //路由标识
     public partial class PayController : MasterController
     {
         #region 插入单据

@@ -20,8 +20,7 @@ namespace JalleDex.Controllers.Pay
     /// <summary>
     /// 业务控制制器：应收应付
     /// </summary>
-    [RoutePrefix("api/Pay")]
-    public class PayController : MasterController
+    public partial class PayController : MasterController
     {
         #region 一般费用单
         /// <summary>

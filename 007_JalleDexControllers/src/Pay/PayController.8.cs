@@ -20,8 +20,7 @@ using JalleDex.Model.PD.PD_Bill;
 
 namespace JalleDex.Controllers.Pay
 {
-    [RoutePrefix("api/Pay")]
-    public class PayController : MasterController
+    public partial class PayController : MasterController
     {
 
         #region 其他收入单

@@ -18,7 +18,6 @@ using static JalleDex.Controllers.PD.PchBillController;
 
 namespace JalleDex.Controllers.PurChase
 {
-    [RoutePrefix("api/PurChase")]
     public partial class PurChaseController : MasterController
     {
 

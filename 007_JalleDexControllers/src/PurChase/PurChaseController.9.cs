@@ -23,7 +23,6 @@ using JalleDex.Model.BD.BD_Pub;
 
 namespace JalleDex.Controllers.PurChase
 {
-    [RoutePrefix("api/PurChase")]
     public partial class PurChaseController : MasterController
     {
         #region 审核

@@ -17,8 +17,7 @@ namespace JalleDex.Controllers.Whs
     /// <summary>
     /// 仓储管理
     /// </summary>
-    [RoutePrefix("api/Whs")]
-    public class WhsController : MasterController
+    public partial class WhsController : MasterController
     {
         /// <summary>
         /// 按报损单号查询报损单

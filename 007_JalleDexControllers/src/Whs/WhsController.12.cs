@@ -23,8 +23,7 @@ namespace JalleDex.Controllers.Whs
     /// <summary>
     /// Returns details as a bare list, while the serial lookup wraps its rows in a ResultMsg.
     /// </summary>
-    [RoutePrefix("api/Whs")]
-    public class WhsController : MasterController
+    public partial class WhsController : MasterController
     {
         /// <summary>
         /// 获取报溢单据明细

@@ -20,8 +20,7 @@ using System.Linq;
 using Newtonsoft.Json;
 namespace JalleDex.Controllers.Whs
 {
-    [RoutePrefix("api/Whs")]
-    public class WhsController : MasterController
+    public partial class WhsController : MasterController
     {
         /// <summary>
         /// 报溢单插入

@@ -17,8 +17,7 @@ using System;
 
 namespace JalleDex.Controllers.Whs
 {
-    [RoutePrefix("api/Whs")]
-    public class WhsController : MasterController
+    public partial class WhsController : MasterController
     {
         /// <summary>
         /// 库存详细查询

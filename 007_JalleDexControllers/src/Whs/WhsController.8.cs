@@ -20,8 +20,7 @@ namespace JalleDex.Controllers.Whs
     /// <summary>
     /// 仓库库存类
     /// </summary>
-    [RoutePrefix("api/Whs")]
-    public class WhsController : MasterController
+    public partial class WhsController : MasterController
     {
         #region 其他出库单
         /// <summary>

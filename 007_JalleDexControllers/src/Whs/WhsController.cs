@@ -20,7 +20,7 @@ namespace JalleDex.Controllers.Whs
     /// 仓库及仓库货位查询
     /// </summary>
     [RoutePrefix("api/Whs")]
-    public class WhsController : MasterController
+    public partial class WhsController : MasterController
     {
         #region 获取仓库信息列表
 

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="D9App.MvcApplication" Language="C#" %>
