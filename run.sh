@@ -16,7 +16,7 @@ PIDS=()
 stop() { trap - INT TERM EXIT; for p in "${PIDS[@]}"; do kill "$p" 2>/dev/null || true; done; wait 2>/dev/null || true; }
 trap stop INT TERM EXIT
 
-STANDIN=stubs/SqlServerStandIn/bin/SqlServerStandIn.dll
+STANDIN=stubs/SqlServerStandIn/bin/Debug/SqlServerStandIn.dll
 if [ -f "$STANDIN" ]; then
   dotnet "$STANDIN" --port "$SQL_PORT" --data "$RUN_DIR/sqldata" --sql "$ROOT/sql" > "$RUN_DIR/sqlserver.log" 2>&1 &
   PIDS+=($!)
@@ -58,6 +58,7 @@ http {
   fastcgi_read_timeout 300;
 $(site "$API_PORT" "$API_FCGI" "$ROOT/007_JalleDexControllers/src/JalleDex")
 $(site "$D9_PORT" "$D9_FCGI" "$ROOT/006_D9App/src")
+  include $ROOT/stubs/*/nginx-site.conf;
 }
 CONF
 nginx -c "$RUN_DIR/nginx/nginx.conf" -p "$RUN_DIR/nginx" &
