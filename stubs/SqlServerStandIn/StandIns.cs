@@ -1,0 +1,95 @@
+// Stand-ins for the host database's own stored procedures and functions, written in C# inside the SQL Server
+// stand-in (see Program.cs). The real host database (the ERP the apps plug into) has its procedures and functions in
+// T-SQL; the stand-in cannot run T-SQL bodies, so each one the project calls gets a plain C# stand-in here that does,
+// on the stand-in's tables, the plainest thing its callers read back. Register them in the static constructor, or in
+// a static method named Register<Area>() of this partial class in a file of its own (StandIns.<Area>.cs):
+//
+//   Procedure("UP_X", "@A, @B, @Out", call => { ...; call.Output("@Out", 1); call.Send(resultSet); return 0; });
+//       A stored procedure, called by RPC (CommandType.StoredProcedure) or by EXEC in T-SQL. The parameter list
+//       names the parameters in order, for positional calls. The return value is the RETURN status.
+//   Scalar("UF_X", (engine, args) => value);        a scalar function that SQL text can call: SELECT dbo.UF_X(1, 'a')
+//   Table("UF_X", (engine, args) => resultSet);     a table-valued function: SELECT * FROM dbo.UF_X(@ids, ',') t
+//       (its arguments are evaluated before the statement runs, so they cannot name the statement's columns)
+//
+// Argument values arrive as SQLite keeps them: long, double, string (dates as 'yyyy-MM-dd HH:mm:ss.fff'), byte[] or
+// null; ProcCall's helpers convert them. Handlers can run T-SQL on the same connection and transaction:
+// call.Query(...) returns a ResultSet, call.Execute(...) returns rows changed, call.Run(...) sends its results on.
+namespace SqlServerStandIn;
+
+delegate int ProcHandler(ProcCall call);
+delegate object ScalarHandler(Engine engine, object[] args);
+delegate ResultSet TableHandler(Engine engine, object[] args);
+
+static partial class StandIns
+{
+    public static readonly Dictionary<string, (string[] Params, ProcHandler Run)> Procedures = new(StringComparer.OrdinalIgnoreCase);
+    public static readonly Dictionary<string, ScalarHandler> Scalars = new(StringComparer.OrdinalIgnoreCase);
+    public static readonly Dictionary<string, TableHandler> Tables = new(StringComparer.OrdinalIgnoreCase);
+
+    public static void Procedure(string name, string parameters, ProcHandler run) =>
+        Procedures[name] = (parameters.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), run);
+    public static void Scalar(string name, ScalarHandler f) => Scalars[name] = f;
+    public static void Table(string name, TableHandler f) => Tables[name] = f;
+
+    static StandIns()
+    {
+        foreach (var m in typeof(StandIns).GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+            if (m.Name.StartsWith("Register") && m.GetParameters().Length == 0) m.Invoke(null, null);
+        // A trivial procedure that proves the mechanism: a result set, an output parameter and a return status.
+        Procedure("UP_StandIn_Echo", "@Value, @Text, @Doubled", call =>
+        {
+            long v = call.Long("@Value");
+            call.Output("@Doubled", v * 2);
+            call.Send(new ResultSet("Value int", "Text nvarchar(100)").Add(v, call.Str("@Text")));
+            return (int)v + 1;
+        });
+        // A trivial scalar function and table-valued function.
+        Scalar("UF_StandIn_Twice", (e, a) => a[0] == null ? null : Values.ToLong(a[0]) * 2);
+        Table("UF_StandIn_Split_Int", (e, a) =>
+        {
+            var rs = new ResultSet("Value int");
+            foreach (var s in (Values.ToText(a[0]) ?? "").Split(a.Length > 1 && a[1] != null ? Values.ToText(a[1]) : ",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                if (long.TryParse(s, out var l)) rs.Add(l);
+            return rs;
+        });
+    }
+}
+
+/// <summary>One call of a procedure stand-in: its arguments, its output values, and access to the connection.</summary>
+sealed class ProcCall
+{
+    public readonly Engine Engine;
+    /// <summary>Arguments by parameter name ("@X", any case), as SQLite keeps values.</summary>
+    public readonly Dictionary<string, object> Args = new(StringComparer.OrdinalIgnoreCase);
+    public readonly Dictionary<string, object> Outputs = new(StringComparer.OrdinalIgnoreCase);
+    public ProcCall(Engine engine) => Engine = engine;
+
+    public object this[string name] => Args.TryGetValue(name, out var v) ? v : null;
+    public bool Has(string name) => Args.ContainsKey(name);
+    public long Long(string name, long dflt = 0) => this[name] is { } v ? Values.ToLong(v) : dflt;
+    public decimal Dec(string name, decimal dflt = 0) => this[name] is { } v ? Values.ToDecimal(v) : dflt;
+    public string Str(string name) => Values.ToText(this[name]);
+    public bool Bool(string name) => this[name] is { } v && Values.ToLong(v) != 0;
+    public DateTime? Date(string name) => this[name] is { } v ? Values.ToDateTime(v) : null;
+
+    public void Output(string name, object value) => Outputs[name] = value;
+    /// <summary>Sends a result set to the client.</summary>
+    public void Send(ResultSet rs) => Engine.SendResult(rs);
+
+    static Scope ScopeOf((string Name, object Value)[] args)
+    {
+        var sc = new Scope();
+        foreach (var (n, v) in args) sc.Vars[n.StartsWith('@') ? n : "@" + n] = new Var { Value = Values.ToDb(v) };
+        return sc;
+    }
+    /// <summary>Runs T-SQL and returns its last result set (or an empty one).</summary>
+    public ResultSet Query(string tsql, params (string Name, object Value)[] args) => Engine.RunCaptured(tsql, ScopeOf(args)).LastOrDefault() ?? new ResultSet();
+    /// <summary>Runs T-SQL statements without sending anything; returns @@ROWCOUNT of the last.</summary>
+    public long Execute(string tsql, params (string Name, object Value)[] args)
+    {
+        Engine.RunCaptured(tsql, ScopeOf(args));
+        return Engine.RowCount;
+    }
+    /// <summary>Runs T-SQL whose results go to the client.</summary>
+    public void Run(string tsql, params (string Name, object Value)[] args) => Engine.RunBatch(tsql, ScopeOf(args));
+}
