@@ -70,7 +70,7 @@ public sealed class AppHost : IDisposable
 
     public void Dispose()
     {
-        try { Process.Start("kill", "-TERM -" + run.Id)?.WaitForExit(); run.WaitForExit(20000); } catch { }
+        try { Process.Start("kill", "-TERM -- -" + run.Id)?.WaitForExit(); run.WaitForExit(20000); } catch { }
         try { Directory.Delete(RunDir, true); } catch { }
     }
 }

@@ -1,21 +1,16 @@
 using Dapper;
 using D9App.DBManager;
-using D9Cloud;
 using Newtonsoft.Json;
 using System;
 using System.Net.Http;
 using System.Web.Http;
 using System.Web.Mvc;
-using D9App.BLL;
 using System.Web;
 using System.Web.UI;
 using System.Data;
 using System.IO;
 using System.Data.SqlClient;
 using System.Drawing.Imaging;
-using System.Data.SQLite;
-using D9App.BLL.Bank;
-using BarCodeLib;
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace D9App.Controllers
@@ -67,10 +62,10 @@ namespace D9App.Controllers
             {
                 using (StreamReader reader = new StreamReader(Request.InputStream))
                 { jsonData = JsonConvert.DeserializeObject<dynamic>(reader.ReadToEnd()); }
-                string ztName = jsonData.ZtName.Trim().ToString();
-                string loginName = jsonData.LoginName.Trim().ToString();
-                string passWord = jsonData.PassWord.Trim().ToString();
-                string MD5Encrypt32PassWord = WebBaseController.MD5Encrypt32(jsonData.PassWord.Trim().ToString());
+                string ztName = jsonData.ZtName.ToString().Trim();
+                string loginName = jsonData.LoginName.ToString().Trim();
+                string passWord = jsonData.PassWord.ToString().Trim();
+                string MD5Encrypt32PassWord = WebBaseController.MD5Encrypt32(jsonData.PassWord.ToString().Trim());
 
                 dynamic selectparam = new
                 {

@@ -1,6 +1,4 @@
-using D9App.CCTContext;
 using D9App.DBManager;
-using D9App.MyModel;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;

@@ -1,10 +1,4 @@
 using D9App.DBManager;
-using D9App.Model;
-using D9App.Model.D9;
-using D9App.Util;
-using D9App.Util.APIHelper;
-using D9App.Util.APIHelper.Authorization;
-using D9App.Util.Filter;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;

@@ -7,13 +7,8 @@ using System.Web;
 using System.Web.Mvc;
 using System.Net.Http;
 using D9App.DBManager;
-using D9App.HttpService;
-using D9App.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using D9App.JsonNetResult;
-using D9TransAPI;
-using D9App.D9Bsns;
 
 namespace D9App.Controllers
 {

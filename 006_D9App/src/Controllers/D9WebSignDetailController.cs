@@ -6,7 +6,6 @@ using System.Web.Mvc;
 
 using D9App;
 using D9App.DBManager;
-using D9.Services;
 using Newtonsoft.Json;
 
 namespace D9App.Controllers

@@ -10,11 +10,6 @@ using log4net;
 using System.Web.Mvc;
 using Newtonsoft.Json;
 using D9App.DBManager;
-using D9Lib;
-using D9Lib.D9BillSql;
-using D9Lib.D9RedisServer;
-using D9Lib.D9UserDbLocalCache;
-using D9Web.Common;
 
 namespace D9App.Controllers
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Web.Mvc;
-using D9App.Models;
 using System.Data;
 using D9App.DBManager;
-using D9App.BLL.Common;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -13,9 +11,8 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using Com.D9_Mis.Wms.UI.Model;
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using System.Drawing;
 
 
@@ -98,7 +95,7 @@ namespace D9App.Controllers
                     {
                         if (pic.Rows[j]["TYPENAME"].ToString() == fristTYPENAME)
                         {
-                            if (File.Exists(HttpContext.Current.Server.MapPath("~/" + pic.Rows[j]["IMGIN"].ToString())))
+                            if (System.IO.File.Exists(HttpContext.Current.Server.MapPath("~/" + pic.Rows[j]["IMGIN"].ToString())))
                             {
                                 typeimgs.Add(pic.Rows[j]["IMGIN"].ToString());
                                 list.Rows[i][fristTYPENAME] = string.Join("|", typeimgs.ToArray());
@@ -114,7 +111,7 @@ namespace D9App.Controllers
                                 list.Columns.Add(column2);
                                 list.Columns[fristTYPENAME].SetOrdinal(6);
                             }
-                            if (File.Exists(HttpContext.Current.Server.MapPath("~/" + pic.Rows[j]["IMGIN"].ToString())))
+                            if (System.IO.File.Exists(HttpContext.Current.Server.MapPath("~/" + pic.Rows[j]["IMGIN"].ToString())))
                             {
                                 typeimgs.Add(pic.Rows[j]["IMGIN"].ToString());
                                 list.Rows[i][fristTYPENAME] = string.Join("|", typeimgs.ToArray());
@@ -252,7 +249,7 @@ namespace D9App.Controllers
                 }
                 string ZipName = DateTime.Now.ToString("yyyyMMddHHmmss");
                 string filePath = HttpContext.Current.Server.MapPath("~/UserData/" + ZipName + ".Zip");
-                ZipOutputStream s = new ZipOutputStream(File.Create(filePath));
+                ZipOutputStream s = new ZipOutputStream(System.IO.File.Create(filePath));
                 s.SetLevel(6);
                 ZipFileDictory(existingFiles, s);
                 s.Finish();
@@ -294,7 +291,7 @@ namespace D9App.Controllers
                 foreach (string file in files)
                 {
                     // 打开压缩文件
-                    fs = File.OpenRead(HttpContext.Current.Server.MapPath(file));
+                    fs = System.IO.File.OpenRead(HttpContext.Current.Server.MapPath(file));
                     byte[] buffer = new byte[fs.Length];
                     fs.Read(buffer, 0, buffer.Length);
                     entry = new ZipEntry(Path.GetFileName(HttpContext.Current.Server.MapPath(file)));
@@ -338,7 +335,7 @@ namespace D9App.Controllers
                 jsonData = JsonConvert.DeserializeObject<dynamic>(reader.ReadToEnd());
             }
             string Path = jsonData.Path.ToString().Trim();
-            if (!String.IsNullOrEmpty(Path) && IsUserDataFile(HttpContext.Current.Server.MapPath("~" + Path)) && File.Exists(HttpContext.Current.Server.MapPath("~" + Path)))
+            if (!String.IsNullOrEmpty(Path) && IsUserDataFile(HttpContext.Current.Server.MapPath("~" + Path)) && System.IO.File.Exists(HttpContext.Current.Server.MapPath("~" + Path)))
             {
                 System.IO.File.Delete(HttpContext.Current.Server.MapPath("~" + Path));
                 return WebBackResult("1", "删除成功。", "");

@@ -6,7 +6,6 @@ using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using D9App.DBManager;
-using System.Data.SQLite;
 
 namespace D9App.Controllers
 {

@@ -7,11 +7,7 @@ using System.IO;
 using System.Web.Mvc;
 using Newtonsoft.Json.Linq;
 using System.Data.SqlClient;
-using D9App.Models;
-using D9App.Public;
 using Newtonsoft.Json;
-using D9App.BizObject;
-using D9App.BizObject.Files;
 
 namespace D9App.Controllers
 {

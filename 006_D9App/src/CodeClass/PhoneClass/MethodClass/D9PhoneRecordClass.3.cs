@@ -1,7 +1,4 @@
 using D9App.DBManager;
-using D9App.Model;
-using D9App.Tools;
-using MobileDataAPI.BaseInfo;
 using System;
 using System.Data;
 using System.Data.SqlClient;

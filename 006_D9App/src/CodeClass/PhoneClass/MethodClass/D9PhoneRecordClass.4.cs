@@ -1,6 +1,6 @@
 namespace D9App.CodeClass.PhoneClass.MethodClass
 {
-    public partial class D9PhoneRecordClass : D9App.CodeClass.PhoneClass.MethodClass.PhoneBaseClass
+    public partial class D9PhoneRecordClass : D9App.CodeClass.PhoneClass.PhoneBaseClass
     {
         public System.Net.Http.HttpResponseMessage UpLoadD9BillServer(dynamic jsonData)
         {

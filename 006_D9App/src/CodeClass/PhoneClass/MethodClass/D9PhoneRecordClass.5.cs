@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using D9App.DBManager;
-using D9App.DB;
 using D9App.CodeHelper;
 using Newtonsoft.Json;
 using w = System.Drawing;

@@ -6,16 +6,9 @@ using System.Net.Http;
 using Newtonsoft.Json;
 using System.Data;
 using System.Data.SqlClient;
-using D9App.CodeClass.CloudClass.MethodClass.BaseMethodClass;
 using Dapper;
 using System.Web.Http;
 using D9App.DBManager;
-using D9App.CodeClass.PhoneClass.SubMethodClass;
-using D9APP.BaseClass.Bill.Class;
-using D9App.CodeClass.PhoneClass.SubMethodClass.Bill;
-using D9App.CodeClass.PhoneClass.SubMethodClass.BillSub;
-using D9App.CodeClass.PhoneClass.MethodClass.BillSub;
-using D9App.CodeClass.PhoneClass.MethodClass.UploadDownloadBill;
 
 namespace D9App.CodeClass.PhoneClass.MethodClass
 {

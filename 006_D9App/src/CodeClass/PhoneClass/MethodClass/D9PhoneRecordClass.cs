@@ -1,7 +1,6 @@
-using D9App.Common;
+using D9App.CodeClass.PublicClass;
 using D9App.Controllers;
 using D9App.DBManager;
-using D9Model;
 using Dapper;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;
@@ -145,37 +144,37 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
 
                         // Each table is filled into the working SQLite file. The procedure above
                         // has already run, so the unit and price lists read its results.
-                        D9SQLiteFill.SQLiteDataFill(GetFeiYongCYList(modelParm.DbName), "FeiYong", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetATypeCYList(modelParm.DbName), "AType", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetIncomeCYList(modelParm.DbName), "Income", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetPTypeCYList(modelParm.DbName), "PType", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetAreaTypeCYList(modelParm.DbName), "AreaType", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetPTypeUnitCYList(modelParm.DbName), "PTypeUnit", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetPTypeBarCodeCYList(modelParm.DbName), "PTypeBarCode", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetBTypeCYList(modelParm.DbName), "BType", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetEmployeeCYList(modelParm.DbName), "Employee", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetStockCYList(modelParm.DbName), "Stock", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetDepartmentCYList(modelParm.DbName), "Department", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetGoodsStocksCYList(modelParm.DbName), "GoodsStocks", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetMdD9_PricePriorityCYList(modelParm.DbName), "MdD9_PricePriority", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetMdD9_UserRightCYList(modelParm.DbName), "MdD9_UserRight", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetFeiYongCYList(modelParm.DbName, null), "FeiYong", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetATypeCYList(modelParm.DbName, null), "AType", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetIncomeCYList(modelParm.DbName, null), "Income", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetPTypeCYList(modelParm.DbName, null), "PType", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetAreaTypeCYList(modelParm.DbName, null), "AreaType", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetPTypeUnitCYList(modelParm.DbName, null), "PTypeUnit", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetPTypeBarCodeCYList(modelParm.DbName, null), "PTypeBarCode", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetBTypeCYList(modelParm.DbName, null), "BType", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetEmployeeCYList(modelParm.DbName, null), "Employee", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetStockCYList(modelParm.DbName, null), "Stock", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetDepartmentCYList(modelParm.DbName, null), "Department", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetGoodsStocksCYList(modelParm.DbName, null), "GoodsStocks", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetMdD9_PricePriorityCYList(modelParm.DbName, null), "MdD9_PricePriority", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetMdD9_UserRightCYList(modelParm.DbName, null), "MdD9_UserRight", cnnstring2);
                         // The extra pair maps the TypeImage column to the SQLite type image for
                         // this table only.
-                        D9SQLiteFill.SQLiteDataFill(GetMdD9_SysdataCYList(modelParm.DbName), "MdD9_Sysdata", cnnstring2, new string[,] { { "TypeImage", "image" } });
-                        D9SQLiteFill.SQLiteDataFill(GetMdD9_UserCYList(modelParm.DbName), "MdD9_User", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetMdD9_UserLimitCYList(modelParm.DbName), "MdD9_UserLimit", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetMdD9_BillNameCYList(modelParm.DbName), "MdD9_BillName", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetUnitsCYList(modelParm.DbName), "Units", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetPriceTypeCYList(modelParm.DbName), "PriceType", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetMdD9_UserPriceLimitCYList(modelParm.DbName), "MdD9_UserPriceLimit", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetMdD9_LatitudeCYList(modelParm.DbName), "MdD9_Latitude", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetMdD9_ImageTypeCYList(modelParm.DbName), "MdD9_ImageType", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetCargoInfoCYList(modelParm.DbName), "CargoInfo", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetPTypeDefaultStockCargoCYList(modelParm.DbName), "PTypeDefaultStockCargo", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetMdD9_KTypeRightCYList(modelParm.DbName), "MdD9_KTypeRight", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetMdD9_ATypeRightCYList(modelParm.DbName), "MdD9_ATypeRight", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetMdD9_BTypeRightCYList(modelParm.DbName), "MdD9_BTypeRight", cnnstring2);
-                        D9SQLiteFill.SQLiteDataFill(GetMdD9_BillDefinedConfigList(modelParm.DbName), "BillDefinedConfig", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetMdD9_SysdataCYList(modelParm.DbName, null), "MdD9_Sysdata", cnnstring2, new string[,] { { "TypeImage", "image" } });
+                        D9SQLiteFill.SQLiteDataFill(GetMdD9_UserCYList(modelParm.DbName, null), "MdD9_User", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetMdD9_UserLimitCYList(modelParm.DbName, null), "MdD9_UserLimit", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetMdD9_BillNameCYList(modelParm.DbName, null), "MdD9_BillName", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetUnitsCYList(modelParm.DbName, null), "Units", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetPriceTypeCYList(modelParm.DbName, null), "PriceType", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetMdD9_UserPriceLimitCYList(modelParm.DbName, null), "MdD9_UserPriceLimit", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetMdD9_LatitudeCYList(modelParm.DbName, null), "MdD9_Latitude", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetMdD9_ImageTypeCYList(modelParm.DbName, null), "MdD9_ImageType", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetCargoInfoCYList(modelParm.DbName, null), "CargoInfo", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetPTypeDefaultStockCargoCYList(modelParm.DbName, null), "PTypeDefaultStockCargo", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetMdD9_KTypeRightCYList(modelParm.DbName, null), "MdD9_KTypeRight", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetMdD9_ATypeRightCYList(modelParm.DbName, null), "MdD9_ATypeRight", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetMdD9_BTypeRightCYList(modelParm.DbName, null), "MdD9_BTypeRight", cnnstring2);
+                        D9SQLiteFill.SQLiteDataFill(GetMdD9_BillDefinedConfigList(modelParm.DbName, null), "BillDefinedConfig", cnnstring2);
 
 
                         #endregion

@@ -1,5 +1,4 @@
 using D9App.DBManager;
-using D9App.Log;
 using System;
 using System.Linq;
 using System.Linq.Expressions;

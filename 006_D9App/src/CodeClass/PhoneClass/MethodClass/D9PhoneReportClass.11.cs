@@ -1,8 +1,4 @@
-using D9App.CodeClass.ApiClass.MethodClass;
-using D9App.CSV;
 using D9App.DBManager;
-using D9App.util;
-using D9App.Utility;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

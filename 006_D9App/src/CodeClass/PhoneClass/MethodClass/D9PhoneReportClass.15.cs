@@ -6,9 +6,7 @@ using System.Text;
 using D9App.DBManager;
 using Newtonsoft.Json;
 using System.Net.Http;
-using D9App.CodeClass.Common;
 using System.Data.SqlClient;
-using d9.model;
 
 namespace D9App.CodeClass.PhoneClass.MethodClass
 {

@@ -8,10 +8,7 @@ using System.Text;
 using System.Web;
 using System.Web.Http.Results;
 using D9App.CodeClass;
-using D9App.CodeClass.PhoneClass.HttpResponse;
 using D9App.DBManager;
-using D9App.InterfaceClass;
-using D9App.Models;
 using log4net;
 using Newtonsoft.Json;
 

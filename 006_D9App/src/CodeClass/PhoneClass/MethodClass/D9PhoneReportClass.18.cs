@@ -1,5 +1,4 @@
 using D9App.DBManager;
-using D9App.Model;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;

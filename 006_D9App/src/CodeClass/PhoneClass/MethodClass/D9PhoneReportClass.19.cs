@@ -1,5 +1,4 @@
 using D9App.DBManager;
-using D9App.DBModelClass;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

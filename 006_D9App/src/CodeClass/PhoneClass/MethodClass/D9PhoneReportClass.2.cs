@@ -1,4 +1,3 @@
-using D9App.CodeClass.Component;
 using D9App.DBManager;
 using Newtonsoft.Json;
 using System;

@@ -2,7 +2,6 @@ using System;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.IO;
-using D9App.CodeClass.PhoneClass.SystemClass;
 using System.Collections.Generic;
 using D9App.DBManager;
 using System.Data;

@@ -1,9 +1,5 @@
 namespace D9App.CodeClass.PhoneClass.MethodClass
 {
-    using D9App.AccessClass.AccessClass;
-    using D9App.CodeClass.PublicClass.ModelClass;
-    using D9App.codeClass.PublicClass.ModelClass;
-    using D9App.PublicClass;
     using log4net;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;

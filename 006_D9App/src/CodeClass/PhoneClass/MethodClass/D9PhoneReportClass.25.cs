@@ -7,9 +7,6 @@ using System.Net.Http;
 using Dapper;
 using Newtonsoft.Json;
 using System.Text.RegularExpressions;
-using D9App.Phone.Data;
-using D9BReport.Common.Log;
-using D9.Common.Printers;
 namespace D9App.CodeClass.PhoneClass.MethodClass
 {
     /** 
@@ -42,33 +39,6 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
         #endregion
 
         #region 销售商品历史销售
-        [Serializable]
-
-        public class GetPTypeHistorySaleReportObject
-        {
-            public string DbName { get; set; }
-            /// <summary>
-            /// 开始日期
-            /// </summary>
-            public string BeginDate { get; set; }
-            /// <summary>
-            /// 结束日期
-            /// </summary>
-            public string EndDate { get; set; }
-            /// <summary>
-            /// 往来单位ID
-            /// </summary>
-            public string BTypeID { get; set; }
-            /// <summary>
-            /// 排序字段
-            /// </summary>
-            public string SortParam { get; set; }
-            /// <summary>
-            /// 排序类型
-            /// </summary>
-            public string SortType { get; set; }
-            public string CountNub { get; set; }
-        }
 
 
         /// <summary>
@@ -195,12 +165,6 @@ GROUP BY bill.GoodsID,p.GoodsNo ,p.GoodsName,p.Spec,p.Model ,p.Place,wu.BarCode,
         #endregion
 
         #region 获取多个仓库的商品成本价格及出售价格
-        [Serializable]
-        public class GetGetPTypeStockCostPriceObject
-        {
-            public string DbName { get; set; }
-            public List<PTypeStockList> PTypeList { get; set; }
-        }
 
         [Serializable]
         public class PTypeStockList

@@ -1,13 +1,5 @@
-using D9AppCore;
-using D9AppCore.CodeHelp;
-using D9AppCore.CodeHelp.EncryptionClass;
-using D9AppCore.SynchClass;
-using D9App.CodeClass.AccessBaseClass;
-using D9App.CodeClass.HostClass.AccessClass;
 using D9App.CodeClass.PhoneClass.MethodClass;
-using D9App.CodeClass.PublicClass;
 using D9App.Controllers;
-using D9App.Skins;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

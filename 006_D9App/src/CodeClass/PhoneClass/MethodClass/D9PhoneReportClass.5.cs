@@ -1,5 +1,4 @@
 using D9App.CodeClass;
-using D9App.Common;
 using D9App.DBManager;
 using Microsoft.SqlServer.Server;
 using Newtonsoft.Json;

@@ -1,5 +1,3 @@
-using D9App.BussinesModel;
-using D9App.CodeClass.PhoneClass.PublicMethodClass;
 using D9App.DBManager;
 using Newtonsoft.Json;
 using System;

@@ -1,5 +1,3 @@
-using D9App.Common;
-using D9App.DBDapper;
 using D9App.DBManager;
 using Newtonsoft.Json;
 using System;
