@@ -1,6 +1,5 @@
 using System;
 using System.Management;
-using Carpa.Web;
 using System.Data;
 using System.IO;
 using System.Text;
@@ -322,7 +321,7 @@ namespace GarveVio
             try
             {
                 System.Net.NetworkInformation.Ping myping = new System.Net.NetworkInformation.Ping();
-                System.Net.NetworkInformation.PingReply reply = myping.Send("dog.license-server.example");
+                System.Net.NetworkInformation.PingReply reply = myping.Send(System.Configuration.ConfigurationManager.AppSettings["DogServiceHost"]);
                 if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                 {
                     return true;

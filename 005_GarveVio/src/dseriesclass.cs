@@ -697,7 +697,7 @@ namespace GarveVio
         /// <returns></returns>
         private static string doExecServieceMenthed(string menthed, string Jsparams, string defaultIp)
         {
-            string serviceUrl = "http://dog.license-service.example/Api/GWSApi";
+            string serviceUrl = System.Configuration.ConfigurationManager.AppSettings["DogServiceUrl"];
             //确认环境是否是内网环境
             if (!string.IsNullOrEmpty(defaultIp))
             {
