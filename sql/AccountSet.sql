@@ -3,7 +3,15 @@
 -- its models (SugarTable) and its SQL name, in their plainest form. Ships empty.
 CREATE TABLE [BD_ARAP] (
     [BTypeID] INT NOT NULL PRIMARY KEY,
-    [QmAR] DECIMAL(18,4) NOT NULL DEFAULT 0
+    [QmAR] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [QmAP] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [QmBR] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [QmBP] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [QcAR] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [QcAP] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [ARAPID] INT IDENTITY(1,1) NOT NULL,
+    [ARPaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [APPaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0
 )
 GO
 CREATE TABLE [BD_Area] (
@@ -81,7 +89,8 @@ CREATE TABLE [BD_Dept] (
     [ParID] INT NULL,
     [Stt] INT NOT NULL DEFAULT 0,
     [Remark] NVARCHAR(MAX) NULL,
-    [SonNum] INT NOT NULL DEFAULT 0
+    [SonNum] INT NOT NULL DEFAULT 0,
+    [Lvl] INT NOT NULL DEFAULT 0
 )
 GO
 CREATE TABLE [BD_Employee] (
@@ -108,7 +117,8 @@ CREATE TABLE [BD_Finance] (
     [Stt] INT NOT NULL DEFAULT 0,
     [SysRow] NVARCHAR(500) NULL,
     [Lvl] NVARCHAR(500) NULL,
-    [ParID] INT NULL
+    [ParID] INT NULL,
+    [SonNum] INT NOT NULL DEFAULT 0
 )
 GO
 CREATE TABLE [BD_Goods] (
@@ -147,7 +157,8 @@ CREATE TABLE [BD_Goods] (
     [Spec] NVARCHAR(500) NULL,
     [Model] NVARCHAR(500) NULL,
     [Place] NVARCHAR(500) NULL,
-    [Remark] NVARCHAR(MAX) NULL
+    [Remark] NVARCHAR(MAX) NULL,
+    [IsService] BIT NOT NULL DEFAULT 0
 )
 GO
 CREATE TABLE [BD_Goods_CustomVal] (
@@ -263,7 +274,9 @@ GO
 CREATE TABLE [BD_PriceName] (
     [PriceID] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [ColName] NVARCHAR(500) NULL,
-    [PriceName] NVARCHAR(500) NULL
+    [PriceName] NVARCHAR(500) NULL,
+    [IsDisplay] INT NOT NULL DEFAULT 0,
+    [DisplayName] NVARCHAR(500) NULL
 )
 GO
 CREATE TABLE [BD_PriceTrail] (
@@ -541,7 +554,8 @@ CREATE TABLE [PD_GoodsStock_Detail] (
     [CostPrice] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [BatchNumber] NVARCHAR(500) NULL,
     [ProductDate] NVARCHAR(500) NULL,
-    [EndDate] NVARCHAR(500) NULL
+    [EndDate] NVARCHAR(500) NULL,
+    [DeputyUnitQty] DECIMAL(18,4) NULL
 )
 GO
 CREATE TABLE [PD_InOutWhsBill] (
@@ -1277,7 +1291,8 @@ CREATE TABLE [BD_Whs_Type] (
     [ParID] INT NULL,
     [Lvl] INT NOT NULL DEFAULT 0,
     [Path] NVARCHAR(500) NULL,
-    [SonNum] INT NOT NULL DEFAULT 0
+    [SonNum] INT NOT NULL DEFAULT 0,
+    [Stt] INT NOT NULL DEFAULT 0
 )
 GO
 CREATE TABLE [BD_Goods_NO] (
@@ -1290,7 +1305,8 @@ GO
 CREATE TABLE [BD_Goods_DftWhs] (
     [ID] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [GoodsID] BIGINT NULL,
-    [WhsID] INT NULL
+    [WhsID] INT NULL,
+    [WhsPtID] INT NOT NULL DEFAULT 0
 )
 GO
 CREATE TABLE [BD_Goods_BType] (
@@ -1434,5 +1450,683 @@ CREATE TABLE [SS_Finance_Jur] (
     [RoleID] INT NOT NULL DEFAULT 0,
     [FinanceID] INT NOT NULL DEFAULT 0,
     [Flag] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [MdD9_UserLimit] (
+    [NUM] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Sort] NVARCHAR(50) NULL,
+    [SortNum] NVARCHAR(50) NULL,
+    [SortName] NVARCHAR(100) NULL,
+    [TypeID_] NVARCHAR(50) NULL,
+    [LimitType] NVARCHAR(100) NULL,
+    [LimitName] NVARCHAR(100) NULL,
+    [LimitValue] INT NOT NULL DEFAULT 0,
+    [xiwamaxtime] NVARCHAR(50) NULL,
+    [Deleted] INT NOT NULL DEFAULT 0,
+    [Comment] NVARCHAR(500) NULL
+)
+GO
+CREATE TABLE [MdD9_BillName] (
+    [SysID] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillTypeID] NVARCHAR(10) NULL,
+    [BillType] NVARCHAR(50) NULL,
+    [BillName] NVARCHAR(100) NULL,
+    [Type] NVARCHAR(50) NULL,
+    [TypeName] NVARCHAR(100) NULL,
+    [InOutType] NVARCHAR(50) NULL,
+    [Say] NVARCHAR(500) NULL,
+    [Comment] NVARCHAR(500) NULL
+)
+GO
+CREATE TABLE [MdD9_Units] (
+    [D9Unit_ID] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [UnitID_] NVARCHAR(50) NULL,
+    [UserCode] NVARCHAR(50) NULL,
+    [FullName] NVARCHAR(100) NULL,
+    [Comment] NVARCHAR(500) NULL,
+    [xiwamaxtime] NVARCHAR(50) NULL
+)
+GO
+CREATE TABLE [BD_OpeningStock] (
+    [ID] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [WhsID] INT NOT NULL DEFAULT 0,
+    [GoodsID] BIGINT NOT NULL DEFAULT 0,
+    [Qty] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Price] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Total] DECIMAL(18,4) NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [PD_AdjPriceBill] (
+    [BillNo] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillCode] NVARCHAR(500) NULL,
+    [BillDate] DATETIME NULL,
+    [DeptID] INT NOT NULL DEFAULT 0,
+    [ElyID] INT NOT NULL DEFAULT 0,
+    [WhsID] INT NOT NULL DEFAULT 0,
+    [Total] DECIMAL(18,4) NULL,
+    [Creator] INT NOT NULL DEFAULT 0,
+    [CreateTime] DATETIME NULL,
+    [PosElyID] INT NOT NULL DEFAULT 0,
+    [PosTime] DATETIME NULL,
+    [Summary] NVARCHAR(MAX) NULL,
+    [Description] NVARCHAR(MAX) NULL,
+    [Red] INT NOT NULL DEFAULT 0,
+    [IsDraft] BIT NOT NULL DEFAULT 0,
+    [AuditStatus] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [PD_AdjPriceDetail] (
+    [DID] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillNo] BIGINT NOT NULL DEFAULT 0,
+    [BillDate] DATETIME NULL,
+    [GoodsID] BIGINT NULL,
+    [WhsID] INT NOT NULL DEFAULT 0,
+    [WhsPtID] INT NOT NULL DEFAULT 0,
+    [UnitID] INT NULL,
+    [Qty] DECIMAL(18,4) NULL,
+    [BSQty] DECIMAL(18,4) NULL,
+    [DeputyUnitQty] DECIMAL(18,4) NULL,
+    [CostPrice] DECIMAL(18,4) NULL,
+    [GoodsCostTotal] DECIMAL(18,4) NULL,
+    [Remark] NVARCHAR(MAX) NULL
+)
+GO
+CREATE TABLE [PD_AssemblyBill] (
+    [BillNo] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillCode] NVARCHAR(500) NULL,
+    [BillDate] DATETIME NULL,
+    [DeptID] INT NOT NULL DEFAULT 0,
+    [ElyID] INT NOT NULL DEFAULT 0,
+    [Total] DECIMAL(18,4) NULL,
+    [Creator] INT NOT NULL DEFAULT 0,
+    [CreateTime] DATETIME NULL,
+    [PosElyID] INT NOT NULL DEFAULT 0,
+    [PosTime] DATETIME NULL,
+    [Summary] NVARCHAR(MAX) NULL,
+    [Description] NVARCHAR(MAX) NULL,
+    [Red] INT NOT NULL DEFAULT 0,
+    [IsDraft] BIT NOT NULL DEFAULT 0,
+    [AuditStatus] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [PD_AssemblyDetail] (
+    [DID] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillNo] BIGINT NOT NULL DEFAULT 0,
+    [BillDate] DATETIME NULL,
+    [DetailType] INT NOT NULL DEFAULT 0,
+    [GoodsID] BIGINT NULL,
+    [WhsID] INT NOT NULL DEFAULT 0,
+    [WhsPtID] INT NOT NULL DEFAULT 0,
+    [UnitID] INT NULL,
+    [Qty] DECIMAL(18,4) NULL,
+    [BSQty] DECIMAL(18,4) NULL,
+    [DeputyUnitQty] DECIMAL(18,4) NULL,
+    [CostPrice] DECIMAL(18,4) NULL,
+    [GoodsCostTotal] DECIMAL(18,4) NULL,
+    [Remark] NVARCHAR(MAX) NULL
+)
+GO
+CREATE TABLE [MF_ARAPBill] (
+    [BillNo] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillTypeID] INT NOT NULL DEFAULT 0,
+    [BillCode] NVARCHAR(500) NULL,
+    [BillDate] DATETIME NULL,
+    [BTypeID] INT NULL,
+    [DeptID] INT NOT NULL DEFAULT 0,
+    [ElyID] INT NOT NULL DEFAULT 0,
+    [FinanceID] INT NULL,
+    [Total] DECIMAL(18,4) NULL,
+    [PaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Creator] INT NOT NULL DEFAULT 0,
+    [CreateTime] DATETIME NULL,
+    [PosElyID] INT NOT NULL DEFAULT 0,
+    [PosTime] DATETIME NULL,
+    [Summary] NVARCHAR(MAX) NULL,
+    [Description] NVARCHAR(MAX) NULL,
+    [Red] INT NOT NULL DEFAULT 0,
+    [StlTag] INT NOT NULL DEFAULT 0,
+    [IsDraft] BIT NOT NULL DEFAULT 0,
+    [AuditStatus] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [BD_Funds] (
+    [FinanceID] INT NOT NULL PRIMARY KEY,
+    [QcBalances] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [QmBalances] DECIMAL(18,4) NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [PD_ListTable] (
+    [ID] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillNo] BIGINT NOT NULL DEFAULT 0,
+    [BillTypeID] INT NOT NULL DEFAULT 0,
+    [BillDate] DATETIME NULL,
+    [FinanceID] INT NOT NULL DEFAULT 0,
+    [JTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [DTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Red] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE VIEW [UV_WLT_SellInOut] AS
+SELECT 201 AS BillType, b.BillNo, b.BillCode, b.BillDate, b.BTypeID AS BtypeID, b.ElyID, d.WhsID, b.Creator,
+    d.GoodsID, d.Qty, d.BSQty, d.DiscTotal, d.GoodsCostTotal
+FROM PD_SellBill b INNER JOIN PD_SellDetail d ON d.BillNo = b.BillNo
+WHERE b.IsDraft = 0 AND b.Red = 0
+UNION ALL
+SELECT 202 AS BillType, b.BillNo, b.BillCode, b.BillDate, b.BTypeID AS BtypeID, b.ElyID, d.WhsID, b.Creator,
+    d.GoodsID, d.Qty, d.BSQty, d.DiscTotal, d.GoodsCostTotal
+FROM PD_SellRetBill b INNER JOIN PD_SellRetDetail d ON d.BillNo = b.BillNo
+WHERE b.IsDraft = 0 AND b.Red = 0
+GO
+-- ==== D9App web tables ====
+-- The web side of D9App (its D9Web* controllers): user limit types, price limits and user rights (MdD9_UserLimitType,
+-- MdD9_UserRight, MdD9_PriceType, MdD9_UserPriceLimit), image types and uploaded images
+-- (MdD9_ImageType, MdD9_UpLoadImage, MdD9_UpLoadImage_list), sign-in records (MdD9_UserSignData), mini-program
+-- users (MdD9_UserSmallPro), Bluetooth print styles (MdD9_Print_*) and the devices the
+-- registration service lists (MdD9_RegisterUser). Times are text 'yyyy-MM-dd HH:mm:ss', as the app writes them.
+CREATE TABLE [MdD9_UserLimitType] (
+    [Sort] NVARCHAR(20) NULL,
+    [SortNum] NVARCHAR(20) NULL,
+    [SortName] NVARCHAR(100) NULL,
+    [LimitType] NVARCHAR(100) NULL,
+    [LimitName] NVARCHAR(100) NULL,
+    [Comment] NVARCHAR(500) NULL
+)
+GO
+CREATE TABLE [MdD9_UserRight] (
+    [Num] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [LoginID] NVARCHAR(50) NULL,
+    [RightID] NVARCHAR(50) NULL,
+    [XiwaMaxTime] NVARCHAR(30) NULL
+)
+GO
+CREATE TABLE [MdD9_PriceType] (
+    [SortNum] INT NULL,
+    [PriceTypeID] NVARCHAR(50) NULL,
+    [PriceType] NVARCHAR(50) NULL,
+    [PriceName] NVARCHAR(100) NULL,
+    [Type] NVARCHAR(50) NULL,
+    [SaleOrBuy] NVARCHAR(20) NULL,
+    [FullName] NVARCHAR(100) NULL,
+    [Comment] NVARCHAR(500) NULL
+)
+GO
+CREATE TABLE [MdD9_UserPriceLimit] (
+    [LoginID] NVARCHAR(50) NULL,
+    [PriceType] NVARCHAR(50) NULL,
+    [FullName] NVARCHAR(100) NULL,
+    [XiwaMaxTime] NVARCHAR(30) NULL
+)
+GO
+CREATE TABLE [MdD9_ImageType] (
+    [Num] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [SysType] INT NOT NULL DEFAULT 0,
+    [TypelID] NVARCHAR(50) NULL,
+    [TypeUserCode] NVARCHAR(100) NULL,
+    [TypeName] NVARCHAR(100) NULL,
+    [Comment] NVARCHAR(500) NULL,
+    [Deleted] INT NOT NULL DEFAULT 0,
+    [IsStop] INT NOT NULL DEFAULT 0,
+    [SortNum] INT NULL
+)
+GO
+CREATE TABLE [MdD9_UpLoadImage] (
+    [Num] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillID] NVARCHAR(50) NULL,
+    [BillDate] NVARCHAR(30) NULL,
+    [Address] NVARCHAR(500) NULL,
+    [Comment] NVARCHAR(500) NULL,
+    [GPS] NVARCHAR(100) NULL,
+    [ETypeID] NVARCHAR(50) NULL,
+    [BTypeID] NVARCHAR(50) NULL,
+    [Deleted] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [MdD9_UpLoadImage_list] (
+    [BillID] NVARCHAR(50) NULL,
+    [DetailRowID] INT NULL,
+    [ImageTypeID] NVARCHAR(50) NULL,
+    [ImgIn] NVARCHAR(500) NULL,
+    [Comment] NVARCHAR(500) NULL,
+    [Deleted] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [MdD9_UserSignData] (
+    [LoginID] NVARCHAR(50) NULL,
+    [SignTime] NVARCHAR(30) NULL,
+    [Longitude] NVARCHAR(50) NULL,
+    [Latitude] NVARCHAR(50) NULL,
+    [Address] NVARCHAR(500) NULL,
+    [SignOutTime] NVARCHAR(30) NULL,
+    [SignOutAddress] NVARCHAR(500) NULL,
+    [Comment] NVARCHAR(500) NULL,
+    [BTypeID] NVARCHAR(50) NULL,
+    [DeviceID] NVARCHAR(100) NULL,
+    [SignType] NVARCHAR(10) NULL
+)
+GO
+CREATE TABLE [MdD9_UserSmallPro] (
+    [SysID] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [LoginID] NVARCHAR(50) NULL,
+    [PassWord] NVARCHAR(100) NULL,
+    [Person] NVARCHAR(50) NULL,
+    [Mobile] NVARCHAR(50) NULL,
+    [State] NVARCHAR(10) NULL,
+    [CreateTime] NVARCHAR(50) NULL,
+    [Comment] NVARCHAR(500) NULL
+)
+GO
+CREATE TABLE [MdD9_Print_BillTypeTeam] (
+    [SysID] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [ClassID] NVARCHAR(50) NULL,
+    [ClassName] NVARCHAR(100) NULL,
+    [BillTypes] NVARCHAR(500) NULL
+)
+GO
+CREATE TABLE [MdD9_Print_Paper] (
+    [SysID] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [PaperID] NVARCHAR(50) NULL,
+    [PaperName] NVARCHAR(100) NULL,
+    [WidthLength] INT NOT NULL DEFAULT 0,
+    [Deleted] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [MdD9_Print_FieldStyle] (
+    [FieldStyleID] NVARCHAR(50) NULL,
+    [Font] NVARCHAR(50) NULL,
+    [Bold] INT NOT NULL DEFAULT 0,
+    [Underline] INT NOT NULL DEFAULT 0,
+    [Layout] NVARCHAR(50) NULL
+)
+GO
+CREATE TABLE [MdD9_Print_BillField] (
+    [BillType] NVARCHAR(50) NULL,
+    [FieldTeam] NVARCHAR(20) NULL,
+    [FieldID] NVARCHAR(50) NULL,
+    [FieldName] NVARCHAR(100) NULL,
+    [FieldStyleID] NVARCHAR(50) NULL,
+    [SupportMultiple] INT NOT NULL DEFAULT 0,
+    [BarCodeTag] INT NOT NULL DEFAULT 0,
+    [MoneyTag] INT NOT NULL DEFAULT 0,
+    [SupportPrintType] NVARCHAR(50) NULL,
+    [PrintType] NVARCHAR(50) NULL,
+    [SmallFontDefaultLength] INT NULL,
+    [SmallFontMinLength] INT NULL,
+    [LargeFontDefaultLength] INT NULL,
+    [LargeFontMinLength] INT NULL
+)
+GO
+CREATE TABLE [MdD9_Print_Style] (
+    [SysID] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [StyleID] NVARCHAR(50) NULL,
+    [StyleName] NVARCHAR(100) NULL,
+    [BillType] NVARCHAR(50) NULL,
+    [PaperID] NVARCHAR(50) NULL,
+    [LineSpacing] NVARCHAR(20) NULL,
+    [Padding] NVARCHAR(20) NULL,
+    [TopMargin] NVARCHAR(20) NULL,
+    [BottomMargin] NVARCHAR(20) NULL,
+    [PrintTable] NVARCHAR(20) NULL,
+    [PrintCombination] NVARCHAR(20) NULL,
+    [BodyFixedRows] NVARCHAR(20) NULL,
+    [StyleJson] NVARCHAR(MAX) NULL,
+    [UserModify] NVARCHAR(10) NULL,
+    [CreateLoginID] NVARCHAR(50) NULL,
+    [CreateTime] NVARCHAR(30) NULL,
+    [XiWaMaxTime] NVARCHAR(30) NULL
+)
+GO
+CREATE TABLE [MdD9_Print_StyleModel] (
+    [BillType] NVARCHAR(50) NULL,
+    [PaperID] NVARCHAR(50) NULL,
+    [LineSpacing] NVARCHAR(20) NULL,
+    [Padding] NVARCHAR(20) NULL,
+    [TopMargin] NVARCHAR(20) NULL,
+    [BottomMargin] NVARCHAR(20) NULL,
+    [PrintTable] NVARCHAR(20) NULL,
+    [PrintCombination] NVARCHAR(20) NULL,
+    [StyleJson] NVARCHAR(MAX) NULL
+)
+GO
+CREATE TABLE [MdD9_RegisterUser] (
+    [Num] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Guid] NVARCHAR(50) NULL,
+    [UserName] NVARCHAR(100) NULL,
+    [Imie] NVARCHAR(100) NULL,
+    [PhoneTel] NVARCHAR(50) NULL,
+    [LoginDate] NVARCHAR(30) NULL,
+    [IsStop] INT NOT NULL DEFAULT 0,
+    [Deleted] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [SS_MonthProc] (
+    [Period] INT NOT NULL PRIMARY KEY,
+    [StartDate] DATETIME NULL,
+    [EndDate] DATETIME NULL
+)
+GO
+CREATE TABLE [PD_PchBill_His] (
+    [BillNo] BIGINT NOT NULL PRIMARY KEY,
+    [BillCode] NVARCHAR(500) NULL,
+    [BillDate] DATETIME NULL,
+    [BTypeID] INT NULL,
+    [ElyID] INT NOT NULL DEFAULT 0,
+    [BillQty] DECIMAL(18,4) NULL,
+    [Total] DECIMAL(18,4) NULL,
+    [Privilege] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PayRecTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Summary] NVARCHAR(MAX) NULL,
+    [Description] NVARCHAR(MAX) NULL,
+    [Red] INT NOT NULL DEFAULT 0,
+    [IsDraft] BIT NOT NULL DEFAULT 0,
+    [AuditStatus] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [PD_PchRetBill_His] (
+    [BillNo] BIGINT NOT NULL PRIMARY KEY,
+    [BillCode] NVARCHAR(500) NULL,
+    [BillDate] DATETIME NULL,
+    [BTypeID] INT NULL,
+    [ElyID] INT NOT NULL DEFAULT 0,
+    [BillQty] DECIMAL(18,4) NULL,
+    [Total] DECIMAL(18,4) NULL,
+    [Privilege] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PayRecTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Summary] NVARCHAR(MAX) NULL,
+    [Description] NVARCHAR(MAX) NULL,
+    [Red] INT NOT NULL DEFAULT 0,
+    [IsDraft] BIT NOT NULL DEFAULT 0,
+    [AuditStatus] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [PD_SellBill_His] (
+    [BillNo] BIGINT NOT NULL PRIMARY KEY,
+    [BillCode] NVARCHAR(500) NULL,
+    [BillDate] DATETIME NULL,
+    [BTypeID] INT NULL,
+    [ElyID] INT NOT NULL DEFAULT 0,
+    [BillQty] DECIMAL(18,4) NULL,
+    [Total] DECIMAL(18,4) NULL,
+    [Privilege] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PayRecTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Summary] NVARCHAR(MAX) NULL,
+    [Description] NVARCHAR(MAX) NULL,
+    [Red] INT NOT NULL DEFAULT 0,
+    [IsDraft] BIT NOT NULL DEFAULT 0,
+    [AuditStatus] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [PD_SellRetBill_His] (
+    [BillNo] BIGINT NOT NULL PRIMARY KEY,
+    [BillCode] NVARCHAR(500) NULL,
+    [BillDate] DATETIME NULL,
+    [BTypeID] INT NULL,
+    [ElyID] INT NOT NULL DEFAULT 0,
+    [BillQty] DECIMAL(18,4) NULL,
+    [Total] DECIMAL(18,4) NULL,
+    [Privilege] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PayRecTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Summary] NVARCHAR(MAX) NULL,
+    [Description] NVARCHAR(MAX) NULL,
+    [Red] INT NOT NULL DEFAULT 0,
+    [IsDraft] BIT NOT NULL DEFAULT 0,
+    [AuditStatus] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [MF_FeeRecBill_His] (
+    [BillNo] BIGINT NOT NULL PRIMARY KEY,
+    [BillTypeID] INT NOT NULL DEFAULT 0,
+    [BillCode] NVARCHAR(500) NULL,
+    [BillDate] DATETIME NULL,
+    [BTypeID] INT NULL,
+    [ElyID] INT NOT NULL DEFAULT 0,
+    [Total] DECIMAL(18,4) NULL,
+    [PayRecTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Summary] NVARCHAR(MAX) NULL,
+    [Description] NVARCHAR(MAX) NULL,
+    [Red] INT NOT NULL DEFAULT 0,
+    [IsDraft] BIT NOT NULL DEFAULT 0,
+    [AuditStatus] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [MF_ARAPBill_His] (
+    [BillNo] BIGINT NOT NULL PRIMARY KEY,
+    [BillTypeID] INT NOT NULL DEFAULT 0,
+    [BillCode] NVARCHAR(500) NULL,
+    [BillDate] DATETIME NULL,
+    [BTypeID] INT NULL,
+    [ElyID] INT NOT NULL DEFAULT 0,
+    [Total] DECIMAL(18,4) NULL,
+    [PaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Summary] NVARCHAR(MAX) NULL,
+    [Description] NVARCHAR(MAX) NULL,
+    [Red] INT NOT NULL DEFAULT 0,
+    [IsDraft] BIT NOT NULL DEFAULT 0,
+    [AuditStatus] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [MF_PayRecBill_His] (
+    [BillNo] BIGINT NOT NULL PRIMARY KEY,
+    [BillTypeID] INT NOT NULL DEFAULT 0,
+    [BillCode] NVARCHAR(500) NULL,
+    [BillDate] DATETIME NULL,
+    [BTypeID] INT NULL,
+    [Total] DECIMAL(18,4) NULL
+)
+GO
+CREATE TABLE [MF_PayRecList_His] (
+    [LID] BIGINT NOT NULL PRIMARY KEY,
+    [PayRecBillNo] BIGINT NOT NULL DEFAULT 0,
+    [BillTypeID] INT NOT NULL DEFAULT 0,
+    [BillNo] BIGINT NOT NULL DEFAULT 0,
+    [PaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Tag] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [MF_ARAPDetail] (
+    [DID] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillNo] BIGINT NOT NULL DEFAULT 0,
+    [FinanceID] INT NOT NULL DEFAULT 0,
+    [Total] DECIMAL(18,4) NULL
+)
+GO
+CREATE TABLE [SS_BillPrintLog] (
+    [ID] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillNo] BIGINT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [PD_GoodsSerial] (
+    [ID] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Serial] NVARCHAR(500) NULL,
+    [GoodsID] BIGINT NOT NULL DEFAULT 0,
+    [WhsID] INT NOT NULL DEFAULT 0,
+    [WhsPtID] INT NOT NULL DEFAULT 0,
+    [Ppt1ID] INT NOT NULL DEFAULT 0,
+    [Ppt2ID] INT NOT NULL DEFAULT 0,
+    [BatchNumber] NVARCHAR(500) NULL,
+    [ProductDate] NVARCHAR(500) NULL,
+    [EndDate] NVARCHAR(500) NULL,
+    [InBTypeID] INT NOT NULL DEFAULT 0,
+    [InTime] DATETIME NULL,
+    [Flag] INT NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [PD_AdjPriceSerial] (
+    [ID] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Serial] NVARCHAR(500) NULL,
+    [BillDID] BIGINT NOT NULL DEFAULT 0,
+    [CostPrice] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Remark] NVARCHAR(MAX) NULL
+)
+GO
+CREATE TABLE [PD_AssemblySerial] (
+    [ID] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Serial] NVARCHAR(500) NULL,
+    [BillDID] BIGINT NOT NULL DEFAULT 0,
+    [CostPrice] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Remark] NVARCHAR(MAX) NULL
+)
+GO
+CREATE TABLE [PD_PriceTrail] (
+    [ID] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BtypeID] INT NULL,
+    [GoodsID] BIGINT NULL,
+    [UnitID] INT NULL,
+    [PchPrice] DECIMAL(18,4) NULL,
+    [SellPrice] DECIMAL(18,4) NULL,
+    [PchDis] NVARCHAR(500) NULL,
+    [SellDis] NVARCHAR(500) NULL,
+    [PchDate] DATETIME NULL,
+    [SellDate] DATETIME NULL
+)
+GO
+CREATE TABLE [BD_Goods_UnitCommon] (
+    [ID] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [UnitCode] VARCHAR(200) NOT NULL UNIQUE,
+    [UnitName] VARCHAR(200) NULL,
+    [Remark] VARCHAR(256) NULL
+)
+GO
+CREATE TABLE [MdD9_Latitude] (
+    [BTypeID] NVARCHAR(50) NULL,
+    [Longitude] NVARCHAR(50) NULL,
+    [Latitude] NVARCHAR(50) NULL,
+    [XiWaMaxTime] NVARCHAR(30) NULL
+)
+GO
+CREATE TABLE [MdD9_PTypeUnits] (
+    [PTypeID_] NVARCHAR(50) NULL,
+    [UnitID_] NVARCHAR(50) NULL,
+    [UnitNum] INT NOT NULL DEFAULT 0,
+    [UnitName] NVARCHAR(100) NULL,
+    [UnitRate] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [IsDefault] INT NOT NULL DEFAULT 0,
+    [Comment] NVARCHAR(500) NULL,
+    [UnitPrice] DECIMAL(18,4) NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE [MdD9_PricePriority] (
+    [Num] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [PriceKey] NVARCHAR(50) NULL,
+    [PriceName] NVARCHAR(100) NULL,
+    [Sort] INT NOT NULL DEFAULT 0,
+    [Comment] NVARCHAR(500) NULL
+)
+GO
+CREATE TABLE [SS_BillDefinedSet] (
+    [ID] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillType] INT NOT NULL DEFAULT 0,
+    [DefinedType] INT NOT NULL DEFAULT 0,
+    [DataType] INT NOT NULL DEFAULT 0,
+    [DefinedName] NVARCHAR(100) NULL,
+    [DefinedDataField] NVARCHAR(100) NULL,
+    [DisplayName] NVARCHAR(100) NULL,
+    [IsShow] BIT NOT NULL DEFAULT 0,
+    [IsRequired] BIT NOT NULL DEFAULT 0,
+    [DropDownItems] NVARCHAR(MAX) NULL
+)
+GO
+CREATE TABLE [MdD9_BillIndex] (
+    [ID] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillNumberID] VARCHAR(100) NOT NULL UNIQUE,
+    [LoginID] VARCHAR(50) NULL,
+    [LoginName] VARCHAR(100) NULL,
+    [UserTypeID] VARCHAR(50) NULL,
+    [UserFullName] VARCHAR(100) NULL,
+    [ArriveDate] VARCHAR(30) NULL,
+    [BillDate] VARCHAR(30) NULL,
+    [DeviceName] VARCHAR(100) NULL,
+    [BillType] VARCHAR(50) NULL,
+    [BillName] VARCHAR(100) NULL,
+    [Vchcode] INT NOT NULL DEFAULT 0,
+    [BillCode] VARCHAR(100) NULL,
+    [BTypeID_] VARCHAR(50) NULL,
+    [BTypeName] VARCHAR(200) NULL,
+    [KTypeID_] VARCHAR(50) NULL,
+    [KTypeName] VARCHAR(200) NULL,
+    [KTypeID2_] VARCHAR(50) NULL,
+    [KTypeName2] VARCHAR(200) NULL,
+    [ETypeID_] VARCHAR(50) NULL,
+    [ETypeName] VARCHAR(200) NULL,
+    [DTypeID_] VARCHAR(50) NULL,
+    [DTypeName] VARCHAR(200) NULL,
+    [PreferenceMoney] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PayATypeID_] VARCHAR(50) NULL,
+    [PayATypeName] VARCHAR(200) NULL,
+    [PayMoney] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PriceTrack] VARCHAR(50) NULL,
+    [Comment] VARCHAR(500) NULL,
+    [State] INT NOT NULL DEFAULT 0,
+    [IfEditBill] VARCHAR(10) NULL
+)
+GO
+CREATE TABLE [MdD9_Billindex_List] (
+    [ID] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillNumberID] VARCHAR(100) NOT NULL,
+    [DetailRowID] VARCHAR(50) NULL,
+    [IsPayAType] INT NOT NULL DEFAULT 0,
+    [PTypeID_] VARCHAR(50) NULL,
+    [PTypeUserCode] VARCHAR(100) NULL,
+    [PTypeName] VARCHAR(200) NULL,
+    [KTypeID_] VARCHAR(50) NULL,
+    [KTypeID2_] VARCHAR(50) NULL,
+    [UnitID_] VARCHAR(50) NULL,
+    [UnitNum] VARCHAR(50) NULL,
+    [UnitName] VARCHAR(100) NULL,
+    [UnitRate] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PDAQty] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PDAPrice] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PDADiscount] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PDADistPrice] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [UnitPrice] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [GoodsNumber] VARCHAR(100) NULL,
+    [ProduceDate] VARCHAR(30) NULL,
+    [ValidDate] VARCHAR(30) NULL,
+    [Serial] VARCHAR(MAX) NULL,
+    [OrderCode] VARCHAR(100) NULL,
+    [OrderDlyID] VARCHAR(50) NULL,
+    [OrderBakID] VARCHAR(50) NULL,
+    [CostPrice] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [StockQty] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [RetailPrice] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [TaxRate] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Tax] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [TaxTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [PriceTrack] VARCHAR(50) NULL,
+    [DlyOrder] VARCHAR(50) NULL,
+    [GoodSorder] VARCHAR(100) NULL,
+    [OrderID] VARCHAR(50) NULL,
+    [DetailType] VARCHAR(10) NULL,
+    [UsedType] VARCHAR(10) NULL,
+    [ParBarcode] VARCHAR(100) NULL,
+    [StockUniqueID] VARCHAR(100) NULL,
+    [Feld3] VARCHAR(100) NULL,
+    [PackQty] VARCHAR(50) NULL,
+    [Comment] VARCHAR(500) NULL,
+    [Unit2Rate] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [DistTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Feld1] VARCHAR(100) NULL,
+    [Feld2] VARCHAR(100) NULL
+)
+GO
+CREATE TABLE [MdD9_BillPayData] (
+    [ID] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillID] VARCHAR(100) NULL,
+    [PayID] VARCHAR(50) NULL,
+    [PayTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
+    [Comment] VARCHAR(500) NULL
+)
+GO
+CREATE TABLE [MF_TransferBill] (
+    [BillNo] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [BillCode] NVARCHAR(500) NULL,
+    [BillDate] DATETIME NULL,
+    [FinanceID] INT NOT NULL DEFAULT 0,
+    [Total] DECIMAL(18,4) NULL,
+    [Creator] INT NOT NULL DEFAULT 0
 )
 GO

@@ -83,7 +83,7 @@ sealed class Engine : IRewriteContext, IDisposable
         Conn?.Dispose();
         Conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
         Conn.Open();
-        Raw("PRAGMA journal_mode=WAL"); Raw("PRAGMA busy_timeout=20000"); Raw("PRAGMA foreign_keys=OFF");
+        Raw("PRAGMA busy_timeout=20000"); Raw("PRAGMA journal_mode=WAL"); Raw("PRAGMA foreign_keys=OFF");
         Builtins.Register(this);
         attached.Clear(); savepoints.Clear(); tempTables.Clear();
         Catalog = catalog; TranCount = 0;
@@ -143,8 +143,10 @@ sealed class Engine : IRewriteContext, IDisposable
                 }
                 return Flow.Next;
             case DeclareStmt d:
-                foreach (var (name, type, init, tableDef) in d.Vars)
+                foreach (var (name, type, init, declared) in d.Vars)
                 {
+                    // DECLARE @t <table type>: a table variable of a table type registered in StandIns (TableType).
+                    var tableDef = declared ?? (StandIns.TableTypes.TryGetValue(type?.Split('.')[^1] ?? "", out var tt) ? TSql.Tokenize("(" + tt + ")")[0] : null);
                     if (tableDef != null)
                     {
                         Raw($"DROP TABLE IF EXISTS temp.\"#{name}\"");
@@ -405,6 +407,16 @@ sealed class Engine : IRewriteContext, IDisposable
 
     public bool IsTableVar(string name) => scope.Vars.TryGetValue(name, out var v) && v.IsTable;
 
+    public List<string> InsertColumns(string table)
+    {
+        var ddl = Query("SELECT sql FROM sqlite_master WHERE type IN ('table','trigger') AND name COLLATE NOCASE IN (@__t, @__t || '_identity')", out _, new() { ["@__t"] = table });
+        var m = ddl == null ? null : System.Text.RegularExpressions.Regex.Match(string.Join("\n", ddl.Rows.Select(x => x[0])), "\"([^\"]+)\" INTEGER PRIMARY KEY AUTOINCREMENT|SET \"([^\"]+)\" = NEW\\.rowid");
+        if (m == null || !m.Success) return null;
+        string identity = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
+        var cols = Query($"SELECT name FROM pragma_table_info('{table.Replace("'", "''")}')", out _);
+        return cols.Rows.Select(x => (string)x[0]).Where(c => !c.Equals(identity, StringComparison.OrdinalIgnoreCase)).ToList();
+    }
+
     public string GlobalVar(string name) => name switch
     {
         "@@ROWCOUNT" => rowCount.ToString(),
@@ -546,7 +558,7 @@ sealed class Engine : IRewriteContext, IDisposable
         var args = e.Args.Select(a => new ProcArg
         {
             Name = a.Name,
-            Value = a.Value.Count == 1 && a.Value[0].Is("DEFAULT") ? null : a.Value.Count == 1 && a.Value[0].Kind == K.Word && !a.Value[0].Is("NULL") ? a.Value[0].Text : Eval(a.Value),
+            Value = a.Value.Count == 1 && a.Value[0].Is("DEFAULT") ? null : a.Value.Count == 1 && a.Value[0].Kind == K.Var && IsTableVar(a.Value[0].Text) ? "#" + a.Value[0].Text : a.Value.Count == 1 && a.Value[0].Kind == K.Word && !a.Value[0].Is("NULL") ? a.Value[0].Text : Eval(a.Value),
             Output = a.Output,
         }).ToList();
         var outs = Call(proc, args);

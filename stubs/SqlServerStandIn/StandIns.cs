@@ -10,6 +10,8 @@
 //   Scalar("UF_X", (engine, args) => value);        a scalar function that SQL text can call: SELECT dbo.UF_X(1, 'a')
 //   Table("UF_X", (engine, args) => resultSet);     a table-valued function: SELECT * FROM dbo.UF_X(@ids, ',') t
 //       (its arguments are evaluated before the statement runs, so they cannot name the statement's columns)
+//   TableType("TVP_X", "A int, B nvarchar(50)");    a user table type: DECLARE @t TVP_X makes a table variable; passed to a
+//       procedure stand-in (EXEC p @T = @t) it arrives as the name of its temp table: call.Rows("@T") reads its rows
 //
 // Argument values arrive as SQLite keeps them: long, double, string (dates as 'yyyy-MM-dd HH:mm:ss.fff'), byte[] or
 // null; ProcCall's helpers convert them. Handlers can run T-SQL on the same connection and transaction:
@@ -25,11 +27,13 @@ static partial class StandIns
     public static readonly Dictionary<string, (string[] Params, ProcHandler Run)> Procedures = new(StringComparer.OrdinalIgnoreCase);
     public static readonly Dictionary<string, ScalarHandler> Scalars = new(StringComparer.OrdinalIgnoreCase);
     public static readonly Dictionary<string, TableHandler> Tables = new(StringComparer.OrdinalIgnoreCase);
+    public static readonly Dictionary<string, string> TableTypes = new(StringComparer.OrdinalIgnoreCase);
 
     public static void Procedure(string name, string parameters, ProcHandler run) =>
         Procedures[name] = (parameters.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), run);
     public static void Scalar(string name, ScalarHandler f) => Scalars[name] = f;
     public static void Table(string name, TableHandler f) => Tables[name] = f;
+    public static void TableType(string name, string columns) => TableTypes[name] = columns;
 
     static StandIns()
     {
@@ -90,6 +94,8 @@ sealed class ProcCall
         Engine.RunCaptured(tsql, ScopeOf(args));
         return Engine.RowCount;
     }
+    /// <summary>The rows of a table-valued argument (a table variable passed by name), in the order they went in.</summary>
+    public ResultSet Rows(string name) => Query($"SELECT * FROM \"{Str(name)?.Replace("\"", "")}\" ORDER BY rowid");
     /// <summary>Runs T-SQL whose results go to the client.</summary>
     public void Run(string tsql, params (string Name, object Value)[] args) => Engine.RunBatch(tsql, ScopeOf(args));
 }

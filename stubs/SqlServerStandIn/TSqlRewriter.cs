@@ -50,6 +50,8 @@ interface IRewriteContext
     string TableFunction(string name, List<List<Tok>> args);
     /// <summary>The value of @@ROWCOUNT, @@TRANCOUNT and such, as SQL literal text.</summary>
     string GlobalVar(string name);
+    /// <summary>The columns of a table other than its IDENTITY column, or null if it has none (INSERT without a column list skips it).</summary>
+    List<string> InsertColumns(string table) => null;
 }
 
 static class TSql
@@ -468,10 +470,33 @@ static class TSql
         Functions(r, ctx);
         ForXmlPath(r);
         TopToLimit(r);
+        SelectAliasEquals(r);
         OffsetFetch(r);
-        if (top) StatementForms(r);
+        if (top) StatementForms(r, ctx);
         r = Plus(r);
+        NumericLiterals(r);
         return r;
+    }
+
+    static readonly System.Text.RegularExpressions.Regex NumericText = new(@"^\s*[+-]?(\d+\.?\d*|\.\d+)\s*$");
+
+    /// <summary>x = '0' (and &lt;&gt;, !=, &lt;, &gt;, &lt;=, &gt;=) where x is an expression: T-SQL compares as numbers when x is a number,
+    /// SQLite never finds a number equal to a text, so the literal becomes TSQL_LIT(x, '0'), the literal in x's kind.</summary>
+    static void NumericLiterals(List<Tok> r)
+    {
+        for (int i = 0; i < r.Count; i++)
+        {
+            if (i > 0 && (r[i - 1].Kind == K.Dot || r[i - 1].Kind == K.Op && r[i - 1].Text is "+" or "-" or "*" or "/" or "%" or "~")) continue;
+            int e = Term(r, i);
+            while (e > 0 && e + 1 < r.Count && r[e].Kind == K.Op && r[e].Text is "+" or "-" && Term(r, e + 1) is var e2 && e2 > 0) e = e2;
+            if (e < 0 || e + 1 >= r.Count || r[e].Kind != K.Op || !(r[e].Text is "=" or "<>" or "!=" or "<" or ">" or "<=" or ">=")) continue;
+            if (r[e + 1].Kind != K.Str || !NumericText.IsMatch(r[e + 1].Text)) continue;
+            if (e + 2 < r.Count && r[e + 2].Kind == K.Op && r[e + 2].Text is "+" or "-" or "*" or "/" or "%") continue;
+            if (e - i == 1 && r[i].Kind == K.Var) continue; // SELECT @v = '0' assigns
+            var literal = r[e + 1];
+            r[e + 1] = new Tok(K.Word, "TSQL_LIT");
+            r.Insert(e + 2, Tok.Group(r.GetRange(i, e - i).Append(new Tok(K.Comma, ",")).Append(literal).ToList()));
+        }
     }
 
     static bool IsHintGroup(Tok g) => g.Kind == K.Group && g.Kids.Count > 0
@@ -615,6 +640,35 @@ static class TSql
         }
     }
 
+    /// <summary>SELECT alias = expr, ... -> SELECT expr AS alias, ... (T-SQL's other way of naming a select-list column).</summary>
+    static void SelectAliasEquals(List<Tok> r)
+    {
+        for (int i = 0; i < r.Count; i++)
+        {
+            if (!r[i].Is("SELECT")) continue;
+            int s = i + 1 < r.Count && r[i + 1].IsAny("DISTINCT", "ALL") ? i + 2 : i + 1, e = s, caseDepth = 0;
+            for (; e < r.Count; e++)
+            {
+                if (r[e].Is("CASE")) caseDepth++;
+                else if (r[e].Is("END") && caseDepth > 0) caseDepth--;
+                else if (caseDepth == 0 && r[e].IsAny("FROM", "INTO", "WHERE", "GROUP", "ORDER", "HAVING", "UNION", "EXCEPT", "INTERSECT", "LIMIT", "SELECT")) break;
+            }
+            bool IsAlias(List<Tok> it) => it.Count > 2 && it[0].IsName && !(it[0].Kind == K.Word && NotTerm.Contains(it[0].Text)) && it[1].IsOp("=");
+            var items = SplitCommas(r.GetRange(s, e - s));
+            if (!items.Any(IsAlias)) { i = e - 1; continue; }
+            var list = new List<Tok>();
+            foreach (var it in items)
+            {
+                if (list.Count > 0) list.Add(new Tok(K.Comma, ","));
+                if (IsAlias(it)) { list.AddRange(it.GetRange(2, it.Count - 2)); list.Add(new Tok(K.Word, "AS")); list.Add(it[0]); }
+                else list.AddRange(it);
+            }
+            r.RemoveRange(s, e - s);
+            r.InsertRange(s, list);
+            i = s + list.Count - 1;
+        }
+    }
+
     /// <summary>OFFSET x ROWS FETCH NEXT y ROWS ONLY -> LIMIT y OFFSET x.</summary>
     static void OffsetFetch(List<Tok> r)
     {
@@ -639,11 +693,12 @@ static class TSql
     }
 
     /// <summary>Statement-level forms: SELECT ... INTO t FROM, INSERT t (no INTO), DELETE t WHERE (no FROM), UPDATE SET a.col =.</summary>
-    static void StatementForms(List<Tok> r)
+    static void StatementForms(List<Tok> r, IRewriteContext ctx)
     {
         if (r.Count == 0) return;
         if (r[0].Is("SELECT"))
         {
+            ColumnNames(r);
             int into = r.FindIndex(x => x.Is("INTO"));
             int from = r.FindIndex(x => x.Is("FROM"));
             if (into > 0 && into + 1 < r.Count && (from < 0 || into < from))
@@ -654,7 +709,13 @@ static class TSql
                 r.InsertRange(0, new[] { new Tok(K.Word, "CREATE"), new Tok(K.Word, temp ? "TEMP TABLE" : "TABLE"), target, new Tok(K.Word, "AS") });
             }
         }
-        else if (r[0].Is("INSERT") && r.Count > 1 && !r[1].Is("INTO")) r.Insert(1, new Tok(K.Word, "INTO"));
+        else if (r[0].Is("INSERT") && r.Count > 1)
+        {
+            if (!r[1].Is("INTO")) r.Insert(1, new Tok(K.Word, "INTO"));
+            // INSERT INTO t SELECT/VALUES ... without a column list: T-SQL leaves out t's IDENTITY column
+            if (r.Count > 3 && r[2].IsName && r[3].IsAny("SELECT", "VALUES") && ctx.InsertColumns(r[2].Text) is { } cols)
+                r.Insert(3, Tok.Group(cols.SelectMany((c, i) => i == 0 ? new[] { new Tok(K.QIdent, c) } : new[] { new Tok(K.Comma, ","), new Tok(K.QIdent, c) }).ToList()));
+        }
         else if (r[0].Is("DELETE") && r.Count > 1 && !r[1].Is("FROM") && !r[1].Is("TOP"))
         {
             // DELETE a FROM T a JOIN ... WHERE ... -> DELETE FROM T WHERE rowid IN (SELECT a.rowid FROM T a JOIN ... WHERE ...)
@@ -680,6 +741,25 @@ static class TSql
                 if ((r[i - 1].Is("SET") || r[i - 1].Kind == K.Comma) && r[i].IsName && r[i + 1].Kind == K.Dot && r[i + 2].IsName && r[i + 3].IsOp("="))
                     r.RemoveRange(i, 2);
             }
+        }
+    }
+
+    /// <summary>SELECT t.Col, Col FROM ...: SQL Server names such a result column as the query spells it, SQLite as the table
+    /// does, so each plain column of the top-level select list gets AS "Col" (spelled as in the query).</summary>
+    static void ColumnNames(List<Tok> r)
+    {
+        int start = r.Count > 1 && r[1].IsAny("DISTINCT", "ALL") ? 2 : 1, depth = 0;
+        for (int i = start; i <= r.Count; i++)
+        {
+            if (i < r.Count && r[i].Is("CASE")) depth++; else if (i < r.Count && r[i].Is("END") && depth > 0) depth--;
+            if (i < r.Count && !(depth == 0 && (r[i].Kind == K.Comma || r[i].IsAny("FROM", "INTO", "WHERE", "UNION", "EXCEPT", "INTERSECT", "ORDER", "GROUP", "HAVING", "LIMIT")))) continue;
+            int n = i - start;
+            if (n % 2 == 1 && Enumerable.Range(0, n).All(k => k % 2 == 0 ? r[start + k].IsName && !r[start + k].Is("NULL") : r[start + k].Kind == K.Dot))
+            {
+                r.Insert(i, new Tok(K.Word, "AS")); r.Insert(i + 1, new Tok(K.QIdent, r[i - 1].Text)); i += 2;
+            }
+            if (i >= r.Count || r[i].Kind != K.Comma) break;
+            start = i + 1;
         }
     }
 

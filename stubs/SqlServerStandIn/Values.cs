@@ -237,7 +237,8 @@ static class Values
         if (b == "date" && (dates || !any)) return TdsType.Date();
         if (b == "uniqueidentifier" && (guids || !any)) return TdsType.GuidT();
         if (IsTextType(b) && !(any && blobs)) return TdsType.NVar(longText || a == -1 && b != "char");
-        if (b is "binary" or "varbinary" or "image" or "timestamp" or "rowversion" && (blobs || !any)) return TdsType.VarBin(longText || a == -1);
+        // (text stored in a binary column, e.g. SET col = '', goes out as its bytes, as T-SQL converts it on assignment)
+        if (b is "binary" or "varbinary" or "image" or "timestamp" or "rowversion" && rows.All(r => r[col] is null or DBNull or byte[] or string)) return TdsType.VarBin(longText || a == -1);
         // No usable declared type (an expression): go by the values.
         if (!any) return TdsType.Int(4);
         if (bools) return TdsType.Bits();

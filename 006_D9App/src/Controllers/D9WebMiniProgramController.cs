@@ -149,7 +149,7 @@ namespace D9App.Controllers
         /// <param name="SysID"></param>
         public void UploadAddressServer(string type, string SysID)
         {
-            string WXSerUrl = "miniapp-sync.example";
+            string WXSerUrl = System.Configuration.ConfigurationManager.AppSettings["MiniProgramServerUrl"];
 
             string PCID = WebBaseController.D9PhoneCode;
 
@@ -161,7 +161,7 @@ namespace D9App.Controllers
 
                 var strData = JsonConvert.SerializeObject(pcInfoModel);
 
-                POSTPage("https://" + WXSerUrl + "/manage/WebService.asmx/ComparyBaseInfoVersion", "jsonvalue=" + strData);
+                POSTPage(WXSerUrl + "/manage/WebService.asmx/ComparyBaseInfoVersion", "jsonvalue=" + strData);
             }
             else
             {
@@ -195,7 +195,7 @@ namespace D9App.Controllers
 
                 var strData = JsonConvert.SerializeObject(model, new DataTableConverter());
 
-                POSTPage("https://" + WXSerUrl + "/manage/WebService.asmx/ComparyBaseInfoVersion", "jsonvalue=" + strData);
+                POSTPage(WXSerUrl + "/manage/WebService.asmx/ComparyBaseInfoVersion", "jsonvalue=" + strData);
 
                 GetZT(WXSerUrl);
             }
@@ -277,7 +277,7 @@ namespace D9App.Controllers
 
             var strData = JsonConvert.SerializeObject(list, new DataTableConverter());
 
-            string result = POSTPage("https://" + WXSerUrl + "/manage/WebService.asmx/UserPCZTyBaseInfo", "jsonvalue=" + strData);
+            string result = POSTPage(WXSerUrl + "/manage/WebService.asmx/UserPCZTyBaseInfo", "jsonvalue=" + strData);
 
             return result;
         }
@@ -685,7 +685,7 @@ namespace D9App.Controllers
             {
                 string reValue = "";
 
-                string WXSerUrl = "miniapp-sync.example";
+                string WXSerUrl = System.Configuration.ConfigurationManager.AppSettings["MiniProgramServerUrl"];
 
                 var zt = GetZT();
 
@@ -709,12 +709,12 @@ namespace D9App.Controllers
 
                 if (operation == "new")
                 {
-                    string value = GETPage("https://" + WXSerUrl + "/manage/WebService.asmx/CheckSmallProMobile?mobile="
+                    string value = GETPage(WXSerUrl + "/manage/WebService.asmx/CheckSmallProMobile?mobile="
                          + HttpUtility.UrlEncode(dt.Rows[0]["Mobile"].ToString()) + "&pcid=" + HttpUtility.UrlEncode(PCID));
 
                     if (value == "true")
                     {
-                        value = GETPage("https://" + WXSerUrl + "/manage/WebService.asmx/CheckSmallProPass?mobile="
+                        value = GETPage(WXSerUrl + "/manage/WebService.asmx/CheckSmallProPass?mobile="
                          + HttpUtility.UrlEncode(dt.Rows[0]["Mobile"].ToString()) + "&pcid="
                          + HttpUtility.UrlEncode(PCID) + "&pass=" + HttpUtility.UrlEncode(dt.Rows[0]["PassWord"].ToString()));
 
@@ -722,7 +722,7 @@ namespace D9App.Controllers
                         {
                             var json = JsonConvert.SerializeObject(wxData);
 
-                            value = GETPage("https://" + WXSerUrl + "/manage/WebService.asmx/WxProUserBaseInfo?jsonvalue=" + HttpUtility.UrlEncode(json)).ToLower();
+                            value = GETPage(WXSerUrl + "/manage/WebService.asmx/WxProUserBaseInfo?jsonvalue=" + HttpUtility.UrlEncode(json)).ToLower();
 
                             if (value.ToLower() == "true")
                             {
@@ -745,14 +745,14 @@ namespace D9App.Controllers
                 }
                 else if (operation == "update")
                 {
-                    string value = GETPage("https://" + WXSerUrl + "/manage/WebService.asmx/CheckSmallProMobile?mobile="
+                    string value = GETPage(WXSerUrl + "/manage/WebService.asmx/CheckSmallProMobile?mobile="
                          + HttpUtility.UrlEncode(dt.Rows[0]["Mobile"].ToString()) + "&pcid=" + HttpUtility.UrlEncode(PCID));
 
                     if (value == "true")
                     {
                         var json = JsonConvert.SerializeObject(wxData);
 
-                        value = GETPage("https://" + WXSerUrl + "/manage/WebService.asmx/WxProUserEditBaseInfo?jsonvalue=" + HttpUtility.UrlEncode(json));
+                        value = GETPage(WXSerUrl + "/manage/WebService.asmx/WxProUserEditBaseInfo?jsonvalue=" + HttpUtility.UrlEncode(json));
 
                         if (value == "1")
                         {
@@ -777,7 +777,7 @@ namespace D9App.Controllers
                 }
                 else
                 {
-                    string value = GETPage("https://" + WXSerUrl + "/manage/WebService.asmx/DeleteSmallProUser?jsonvalue=" + HttpUtility.UrlEncode(JsonConvert.SerializeObject(wxData))).ToLower();
+                    string value = GETPage(WXSerUrl + "/manage/WebService.asmx/DeleteSmallProUser?jsonvalue=" + HttpUtility.UrlEncode(JsonConvert.SerializeObject(wxData))).ToLower();
 
                     if (value.ToLower() == "true")
                     {

@@ -123,11 +123,11 @@ namespace D9App.Controllers
         }
 
         /// <summary>
-        /// 解密账套表中加密保存的到期日（厂商注册数据）。此处没有厂商的密钥与算法，始终拒绝。
+        /// 解密账套表中加密保存的注册数据（到期日等）：与 GarveVio 的 POSDES 解密相同，成功返回解密后的字符串，失败返回 "0"。
         /// </summary>
         protected string posOmDecrypt(string cipherText, string key)
         {
-            throw new NotSupportedException("加密的注册到期日无法在此解密。");
+            return GarveVio.AppUtils.posOmDecrypt(cipherText, key);
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
 using Mono.Data.Sqlite;
 
@@ -46,6 +47,29 @@ namespace D9App.CodeClass.PublicClass
                     trans.Commit();
                 }
             }
+        }
+
+        /// <summary>
+        /// 手机端数据库模板（SQLite 文件）不存在时，按同名的建表脚本（扩展名 .sql）生成它；脚本也不存在时什么也不做。
+        /// </summary>
+        public static void MakeTemplate(string templateFile)
+        {
+            string script = Path.ChangeExtension(templateFile, ".sql");
+            if (File.Exists(templateFile) || !File.Exists(script))
+            {
+                return;
+            }
+            string temp = templateFile + ".tmp";
+            File.Delete(temp);
+            using (var conn = new SqliteConnection("Data Source=" + temp))
+            {
+                conn.Open();
+                using (var cmd = new SqliteCommand(File.ReadAllText(script), conn))
+                {
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            File.Move(temp, templateFile);
         }
 
         /// <summary>

@@ -95,6 +95,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                         {
                             return PublicParmBackClass.PhoneBackResult("0", "数据库名称或手机编码无效", "数据库名称或手机编码无效");
                         }
+                        D9SQLiteFill.MakeTemplate(DbFileName);
                         if (!File.Exists(DbFileName))
                         {
                             return PublicParmBackClass.PhoneBackResult("0", "原始数据包丢失,请重新安装软件", "原始数据包丢失,请重新安装软件");

@@ -84,7 +84,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             //接收参数
             GetPriceTrackOnLineRootObject Para = JsonConvert.DeserializeObject<GetPriceTrackOnLineRootObject>(jsonData.ToString().Trim());
             //定义动态查询参数
-            var parms = new { PTypeID = Para.PTypeID.Trim(), BTypeID = Para.BTypeID.Trim() };
+            var parms = new { PTypeID_ = Para.PTypeID.Trim(), BTypeID_ = Para.BTypeID.Trim() };
 
             if (Para.PTypeID.Trim().ToString() != "")
             {

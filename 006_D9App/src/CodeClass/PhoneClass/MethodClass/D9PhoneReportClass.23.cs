@@ -240,10 +240,10 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                 BillType = "200";
                 Xh = 2;
                 TableName = "PD_SellOrdBill";
-                strWhere += "AND StopTag=0 --未终止";
+                strWhere += " AND StopTag=0 --未终止\n";
                 if (!string.IsNullOrEmpty(objParameters.PTypeID))
                 {
-                    strWhere += " AND BillNo IN ( SELECT BillNo FROM PD_SellOrdDetail WHERE GoodsID='" + SqlText(objParameters.PTypeID) + "')";
+                    strWhere += " AND bill.BillNo IN ( SELECT BillNo FROM PD_SellOrdDetail WHERE GoodsID='" + SqlText(objParameters.PTypeID) + "')";
                 }
             }
             else if (objParameters.BillType == "Sale")
@@ -253,7 +253,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                 TableName = "PD_SellBill";
                 if (!string.IsNullOrEmpty(objParameters.PTypeID))
                 {
-                    strWhere += " AND BillNo IN ( SELECT BillNo FROM PD_SellDetail WHERE GoodsID='" + SqlText(objParameters.PTypeID) + "')";
+                    strWhere += " AND bill.BillNo IN ( SELECT BillNo FROM PD_SellDetail WHERE GoodsID='" + SqlText(objParameters.PTypeID) + "')";
                 }
             }
             else if (objParameters.BillType == "BuyOrder")
@@ -261,10 +261,10 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                 BillType = "100";
                 Xh = 1;
                 TableName = "PD_PchOrdBill";
-                strWhere += "AND StopTag=0 --未终止";
+                strWhere += " AND StopTag=0 --未终止\n";
                 if (!string.IsNullOrEmpty(objParameters.PTypeID))
                 {
-                    strWhere += " AND BillNo IN ( SELECT BillNo FROM PD_SellOrdDetail WHERE GoodsID='" + SqlText(objParameters.PTypeID) + "')";
+                    strWhere += " AND bill.BillNo IN ( SELECT BillNo FROM PD_PchOrdDetail WHERE GoodsID='" + SqlText(objParameters.PTypeID) + "')";
                 }
             }
             else if (objParameters.BillType == "Buy")
@@ -274,7 +274,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                 TableName = "PD_PchBill";
                 if (!string.IsNullOrEmpty(objParameters.PTypeID))
                 {
-                    strWhere += " AND BillNo IN ( SELECT BillNo FROM PD_SellDetail WHERE GoodsID='" + SqlText(objParameters.PTypeID) + "')";
+                    strWhere += " AND bill.BillNo IN ( SELECT BillNo FROM PD_PchDetail WHERE GoodsID='" + SqlText(objParameters.PTypeID) + "')";
                 }
             }
             try

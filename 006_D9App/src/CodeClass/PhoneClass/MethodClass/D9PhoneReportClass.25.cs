@@ -66,8 +66,8 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             // same partner.
             if (!string.IsNullOrEmpty(parseData.BTypeID))
             {
-                conditions += "AND PDSB.BTypeID=@BTypeID";
-                condition += "AND PDSR.BTypeID=@BTypeID";
+                conditions += " AND PDSB.BTypeID=@BTypeID";
+                condition += " AND PDSR.BTypeID=@BTypeID";
             }
 
             // SortParam is concatenated into the SQL inside sum(), so it is used only when it
