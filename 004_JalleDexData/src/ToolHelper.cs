@@ -149,6 +149,30 @@ namespace JalleDex.Data
         }
 
         /// <summary>
+        /// 返回失败结果，提示 title
+        /// </summary>
+        /// <param name="title"></param>
+        public static ResultMsg GetResultMsg(string title)
+        {
+            return GetResultMsg(title, (int)MessageEnum.无);
+        }
+
+        /// <summary>
+        /// 返回结果：title 不为空时失败并提示 title，否则成功并提示 msg
+        /// </summary>
+        /// <param name="title"></param>
+        /// <param name="msg"></param>
+        public static ResultMsg GetResultMsg(string title, string msg)
+        {
+            ResultMsg resultMsg = GetResultMsg(title, (int)MessageEnum.无);
+            if (resultMsg.Success)
+            {
+                resultMsg.Message = msg;
+            }
+            return resultMsg;
+        }
+
+        /// <summary>
         /// 返回结果
         /// </summary>
         /// <param name="actionContext"></param>

@@ -1,4 +1,3 @@
-using SqlSugar;
 using System;
 using System.Linq;
 

@@ -1,9 +1,6 @@
-using Carpa.Web;
-using JalleDex.Helper.WebApi;
 using JalleDex.Log;
 using JalleDex.Model.BD.BD_BasicData;
 using JalleDex.Model.Token;
-using SqlSugar;
 using System;
 using System.Linq;
 using System.Web.Http;

@@ -1,7 +1,6 @@
 using JalleDex.Data;
 using JalleDex.Log;
 using JalleDex.Model.Token;
-using JalleDex.Tool;
 using Newtonsoft.Json;
 using SqlSugar;
 using System;

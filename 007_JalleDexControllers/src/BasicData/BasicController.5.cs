@@ -10,16 +10,8 @@ using JalleDex.Data;
 using JalleDex.Log;
 using System.Transactions;
 using JalleDex.Model.BD.BD_BasicData;
-using JalleDex.Model.JsonModel;
-using JalleDex.Model.BD.BD_CompanyData;
-using JalleDex.Model.Token.UserInfo;
 using System.Data;
-using JalleDex.Model.Result;
-using JalleDex.Model.BD.BD_CenterManage;
-using JalleDex.Model.System.SysCenterManage;
 using Newtonsoft.Json.Linq;
-using JalleDex.Model.JsonModel.BD.BasicData;
-using JalleDex.Model.JsonModel.BD.CenterManage;
 
 namespace JalleDex.Controllers.BasicData
 {

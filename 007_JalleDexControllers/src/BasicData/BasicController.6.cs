@@ -2,7 +2,6 @@ using JalleDex.Data;
 using JalleDex.Log;
 using JalleDex.Model.BD.BD_BasicData;
 using JalleDex.Model.Token;
-using JalleDex.Validation.Oper;
 using Newtonsoft.Json;
 using SqlSugar;
 using System;

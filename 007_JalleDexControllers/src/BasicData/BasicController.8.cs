@@ -3,7 +3,6 @@ using JalleDex.Log;
 using JalleDex.Model;
 using JalleDex.Model.BD.BD_BasicData;
 using JalleDex.Model.Token;
-using SqlSugar;
 using System;
 using System.Data;
 using System.Linq;

@@ -1,6 +1,3 @@
-using JalleDex.Data.BD;
-using JalleDex.Data.BD.BasicData;
-using JalleDex.Helper;
 using JalleDex.Log;
 using JalleDex.Model.BD.BD_BasicData;
 using JalleDex.Model.BD.BD_Whs;

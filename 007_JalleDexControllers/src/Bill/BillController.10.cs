@@ -1,8 +1,5 @@
 using JalleDex.Data;
-using JalleDex.Model.EntityModel;
-using JalleDex.Model.Params;
 using JalleDex.Model.Token;
-using SqlSugar;
 using System;
 using System.Web.Http;
 using System.Web.Http.Description;

@@ -9,9 +9,7 @@ using JalleDex.Model.Token;
 using System.Web.Http.Filters;
 using JWT;
 using System.Security.Claims;
-using JalleDex.Data.Cryptography;
 using SqlSugar;
-using JalleDex.Model.Public;
 namespace JalleDex.Controllers.Bill
 {
     public partial class BillController : MasterController

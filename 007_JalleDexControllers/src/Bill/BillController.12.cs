@@ -3,7 +3,6 @@ using JalleDex.Log;
 using JalleDex.Model.SS;
 using JalleDex.Model.Token;
 using Newtonsoft.Json;
-using SqlSugar;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -134,7 +133,7 @@ namespace JalleDex.Controllers.Bill
                         // method returns before building an UPDATE with an empty SET list.
                         if (setClauses.Count == 0)
                         {
-                            return ToolHelper.GetResultMsg("未获取到更新字段", Msg.none);
+                            return ToolHelper.GetResultMsg("未获取到更新字段", none);
                         }
                         // Values go in as parameters, and the keys come from the payload, so only
                         // the row matching both BillNo and BillType is updated.
@@ -147,16 +146,16 @@ namespace JalleDex.Controllers.Bill
                         // inserted as null.
                         sqlContext.db.Insertable<BillIndexDefinedModel>(billIndexDefined).ExecuteCommand();
                     }
-                    result = ToolHelper.GetResultMsg("", Msg.saveSuccess);
+                    result = ToolHelper.GetResultMsg("", saveSuccess);
                 }
                 else
                 {
-                    result = ToolHelper.GetResultMsg(stringBuilder.ToString(), Msg.none);
+                    result = ToolHelper.GetResultMsg(stringBuilder.ToString(), none);
                 }
             }
             catch (Exception ex)
             {
-                result = ToolHelper.GetResultMsg(ex.Message, Msg.none);
+                result = ToolHelper.GetResultMsg(ex.Message, none);
             }
             return result;
         }

@@ -1,9 +1,7 @@
 using JalleDex.Data;
 using JalleDex.Log;
-using JalleDex.Model.Login;
 using JalleDex.Model.PD;
 using JalleDex.Model.Token;
-using JalleDex.Model.View;
 using SqlSugar;
 using System;
 using System.Collections.Generic;

@@ -7,23 +7,7 @@ using System.Web.Http;
 using JalleDex.Common;
 using SqlSugar;
 using JalleDex.Log;
-using JalleDex.Model.BD.BD_GoodUnit;
-using JalleDex.Model.PD.ApiParameter;
-using JalleDex.Model.PD.ApiResult;
 using JalleDex.Model.Token;
-using JalleDex.Services.BD;
-using JalleDex.Services.BD.BD_Good;
-using JalleDex.Services.BD.BD_GoodUnit;
-using JalleDex.Services.BD.BD_Stock;
-using JalleDex.Services.PD.PD_Bill;
-using JalleDex.Model.BD.BD_Unit;
-using JalleDex.Model.PD.PD_WMSTaskObj;
-using JalleDex.Model.PD.PD_StockSplit;
-using JalleDex.Model.BD.BD_Delivery;
-using JalleDex.Model.BD.BD_ExpressCompany;
-using JalleDex.Model.PD.PD_Batch;
-using JalleDex.Model.BD.BD_Client;
-using JalleDex.Model.BD.BD_Warehouse;
 using JalleDex.Model.BD.BD_Good;
 
 namespace JalleDex.Controllers.Bill

@@ -1,14 +1,9 @@
-using JalleDex.Controllers.BD;
 using JalleDex.Log;
 using JalleDex.Model;
 using JalleDex.Model.BD.BD_BasicData;
-using JalleDex.Model.BD.BD_Item;
 using JalleDex.Model.BD.BD_Whs;
-using JalleDex.Model.Carpa;
 using JalleDex.Model.PD.PD_Bill;
 using JalleDex.Model.Token;
-using JalleDex.Service.Carpa;
-using JalleDex.Token;
 using SqlSugar;
 using System;
 using System.Collections.Generic;
@@ -139,6 +134,63 @@ namespace JalleDex.Controllers.Bill
             }
             return resultMsg;
 
+        }
+    
+
+        /// <summary>
+        /// 查询销售订单明细
+        /// </summary>
+        public List<object> GetSellOrdDetails(long billNo)
+        {
+            return sqlContext.db.Queryable<SellOrdDetailModel, WhsModel, Model.BD.BD_Good.GoodsModel, Model.BD.BD_Good.GoodsPriceModel, Model.BD.BD_Good.GoodsPriceModel, WhsPositionModel, Model.BD.BD_Good.GoodsPpt1Model, Model.BD.BD_Good.GoodsPpt2Model>((sd, wm, gm, gp, gpm, wp, gp1, gp2) => new JoinQueryInfos(
+                      JoinType.Inner, sd.WhsID == wm.WhsID,
+                      JoinType.Inner, sd.GoodsID == gm.GoodsID,
+                      JoinType.Inner, sd.GoodsID == gp.GoodsID && sd.UnitID == gp.UnitID,
+                      JoinType.Left, sd.GoodsID == gpm.GoodsID && gpm.UnitID == 1,
+                      JoinType.Inner, sd.WhsPtID == wp.WhsPtID,
+                      JoinType.Left, sd.Ppt1ID == gp1.Ppt1ID,
+                      JoinType.Left, sd.Ppt2ID == gp2.Ppt2ID))
+                .With(SqlWith.NoLock)
+                .Where(sd => sd.BillNo == billNo)
+                .Select<object>((sd, wm, gm, gp, gpm, wp, gp1, gp2) => new
+                {
+                    sd.DID,
+                    sd.BarCode,
+                    gm.GoodsID,
+                    gm.GoodsNo,
+                    gm.GoodsName,
+                    wm.WhsID,
+                    wm.WhsNO,
+                    wm.WhsName,
+                    wp.WhsPtID,
+                    wp.WhsPtNO,
+                    wp.WhsPtName,
+                    sd.UnitID,
+                    Unit1 = gp.Unit,
+                    sd.Convfactor,
+                    Unit2 = gpm.Unit,
+                    sd.Qty,
+                    sd.BSQty,
+                    sd.Price,
+                    sd.Total,
+                    sd.DiscPrice,
+                    sd.Discount,
+                    sd.DiscTotal,
+                    sd.TaxPrice,
+                    sd.Tax,
+                    sd.TaxTotal,
+                    sd.ComQty,
+                    sd.ComTotal,
+                    sd.StopTag,
+                    sd.Gift,
+                    sd.Remark,
+                    gp1.Ppt1ID,
+                    PptNO1 = gp1.PptNO,
+                    Value1 = gp1.Value,
+                    gp2.Ppt2ID,
+                    PptNO2 = gp2.PptNO,
+                    Value2 = gp2.Value
+                }).ToList();
         }
     }
 }

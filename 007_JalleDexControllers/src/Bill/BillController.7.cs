@@ -5,17 +5,10 @@ using System.Linq;
 using SqlSugar;
 using JalleDex.Model.PD.PD_Bill;
 using JalleDex.Model.PD;
-using JalleDex.LogDAO;
 using System.Web.Http;
-using JalleDex.Attributes;
 using System.Security.Cryptography;
 using JalleDex.Model.BD.BD_Good;
 using JalleDex.Log;
-using WebInterface;
-using JalleDex.Model.Sys.Sys_User;
-using JalleDex.Model.Sys;
-using Carpa.Web.Security;
-using JalleDex.Bal;
 using System.Web.Http.Controllers;
 
 namespace JalleDex.Controllers.Bill

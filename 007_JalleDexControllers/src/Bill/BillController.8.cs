@@ -1,4 +1,3 @@
-using JalleDex.BLL.PD.Bill;
 using JalleDex.Model;
 using JalleDex.Model.PD.PD_Bill;
 using JalleDex.Model.Token;

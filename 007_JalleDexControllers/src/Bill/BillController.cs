@@ -1,6 +1,5 @@
 using JalleDex.Data;
 using JalleDex.Log;
-using JalleDex.Model.DTO_Entity.ViewDoman;
 using JalleDex.Model.PD.PD_Bill;
 using JalleDex.Model.Token;
 using log4net;

@@ -1,13 +1,7 @@
 using JalleDex.Data;
-using JalleDex.DIModule;
-using JalleDex.Filter;
-using JalleDex.Imp.BD_Good;
 using JalleDex.Log;
-using JalleDex.Model.Base;
 using JalleDex.Model.BD.BD_Good;
-using JalleDex.Model.Filter;
 using JalleDex.Model.Token;
-using JalleDex.Utility;
 using Newtonsoft.Json;
 using System;
 using System.Linq;

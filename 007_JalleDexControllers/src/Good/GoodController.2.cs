@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Web.Http;
 using System.Web.Management;
 using JalleDex.Model.BD;
-using JalleDex.Model.QueryCondition.BD;
 using JalleDex.Model.BD.BD_Good;
 using System.Linq.Expressions;
 

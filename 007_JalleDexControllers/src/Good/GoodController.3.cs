@@ -1,8 +1,6 @@
 using JalleDex.Model;
 using JalleDex.Model.BD.BD_Good;
-using JalleDex.Model.BD.BD_Photo;
 using JalleDex.Model.Token;
-using JalleDex.Model.Ware;
 using System;
 using System.Data;
 using System.Linq;

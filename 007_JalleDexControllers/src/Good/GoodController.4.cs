@@ -10,7 +10,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SqlSugar;
 
 using JalleDex.Data;
 using JalleDex.Model;
@@ -215,7 +214,7 @@ namespace JalleDex.Controllers.Good
                                         // With a single picture, the id is written only when the
                                         // insert returned a positive identity. With two or more
                                         // pictures, the returned id is written unconditionally.
-                                        var graphId = sqlContext.db.Insertable<GraphModel>(goods.GoodGraph[i]).ExecuteReturnIdentity();
+                                        var graphId = sqlContext.db.Insertable<GoodsGraphModel>(goods.GoodGraph[i]).ExecuteReturnIdentity();
                                         if (graphId > 0)
                                         {
                                             goods.Graph1 = graphId;
@@ -224,7 +223,7 @@ namespace JalleDex.Controllers.Good
                                     }
                                     if (goods.GoodGraph.Count == 2)
                                     {
-                                        var graphId = sqlContext.db.Insertable<GraphModel>(goods.GoodGraph[i]).ExecuteReturnIdentity();
+                                        var graphId = sqlContext.db.Insertable<GoodsGraphModel>(goods.GoodGraph[i]).ExecuteReturnIdentity();
                                         if (i==0)
                                         {
                                             goods.Graph1 = graphId;
@@ -236,7 +235,7 @@ namespace JalleDex.Controllers.Good
                                     }
                                     if (goods.GoodGraph.Count == 3)
                                     {
-                                        var graphId = sqlContext.db.Insertable<GraphModel>(goods.GoodGraph[i]).ExecuteReturnIdentity();
+                                        var graphId = sqlContext.db.Insertable<GoodsGraphModel>(goods.GoodGraph[i]).ExecuteReturnIdentity();
                                         if (i == 0)
                                         {
                                             goods.Graph1 = graphId;
@@ -252,7 +251,7 @@ namespace JalleDex.Controllers.Good
                                     }
                                     if (goods.GoodGraph.Count == 4)
                                     {
-                                        var graphId = sqlContext.db.Insertable<GraphModel>(goods.GoodGraph[i]).ExecuteReturnIdentity();
+                                        var graphId = sqlContext.db.Insertable<GoodsGraphModel>(goods.GoodGraph[i]).ExecuteReturnIdentity();
                                         if (i == 0)
                                         {
                                             goods.Graph1 = graphId;
@@ -272,7 +271,7 @@ namespace JalleDex.Controllers.Good
                                     }
                                     if (goods.GoodGraph.Count == 5)
                                     {
-                                        var graphId = sqlContext.db.Insertable<GraphModel>(goods.GoodGraph[i]).ExecuteReturnIdentity();
+                                        var graphId = sqlContext.db.Insertable<GoodsGraphModel>(goods.GoodGraph[i]).ExecuteReturnIdentity();
                                         if (i == 0)
                                         {
                                             goods.Graph1 = graphId;

@@ -151,7 +151,7 @@ namespace JalleDex.Controllers.Good
                         }
                     }
                     //商品图片
-                    List<GraphModel> graphDetailList = goods.GoodGraph;
+                    List<GoodsGraphModel> graphDetailList = goods.GoodGraph;
                     if (graphDetailList != null)
                     {
                         if (graphDetailList.Exists(a => a.GraphID == 0))

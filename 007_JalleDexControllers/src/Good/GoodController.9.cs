@@ -1,12 +1,8 @@
 using JalleDex.Data;
 using JalleDex.Log;
 using JalleDex.Model.BD.BD_Good;
-using JalleDex.Model.Result;
-using JalleDex.Model.Table;
 using JalleDex.Model.Token;
-using JalleDex.Permisson;
 using Newtonsoft.Json;
-using SqlSugar;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -235,7 +231,7 @@ namespace JalleDex.Controllers.Good
                     // The product's UpdateDate is stamped on every successful save, whether the
                     // unit was inserted or updated.
                     sqlContext.db.Updateable<GoodsModel>().SetColumns(it => it.UpdateDate == DateTime.Now).Where(it => it.GoodsID == GoodsID).ExecuteCommand();
-                    result = ToolHelper.GetResultMsg("", ResultMessage.saveSuccess);
+                    result = ToolHelper.GetResultMsg("", saveSuccess);
                     LogHelper.Default.WriteInfo("更新完成");
                 }
                 else
@@ -248,7 +244,7 @@ namespace JalleDex.Controllers.Good
             {
                 // Every exception ends here and comes back as an ordinary result carrying its
                 // message. Writes made before the failure are not rolled back in this method.
-                result = ToolHelper.GetResultMsg(e.Message, ResultMessage.none);
+                result = ToolHelper.GetResultMsg(e.Message, none);
                 LogHelper.Default.WriteInfo("更新异常:" + e.Message);
             }
             return result;

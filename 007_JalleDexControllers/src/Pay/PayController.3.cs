@@ -1,25 +1,13 @@
-using JalleDex.Data.Context;
-using JalleDex.Filter;
 using JalleDex.Log;
 using JalleDex.Model.BD.BD_BasicData;
-using JalleDex.Model.CM;
-using JalleDex.Model.PD.CO_BillFile;
 using JalleDex.Model.PD.PD_Bill;
-using JalleDex.Model.PD.PL_Container;
-using JalleDex.Model.PD.Quote;
-using JalleDex.Model.PD.ST_BillState;
-using JalleDex.Model.PD.VT_Voyage;
-using JalleDex.Model.PD.WebService;
 using JalleDex.Model.Token;
-using JalleDex.Model.Urge;
-using JalleDex.Model.SE_System;
 using Newtonsoft.Json;
 using SqlSugar;
 using System;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
-using static JalleDex.Model.CM.ConstantValue;
 using JalleDex.Model.PD.PayBill;
 
 namespace JalleDex.Controllers.Pay

@@ -1,4 +1,3 @@
-using JalleDex.Controllers.Mall;
 using JalleDex.Data;
 using JalleDex.Log;
 using JalleDex.Model.BD.BD_BasicData;
@@ -6,9 +5,6 @@ using JalleDex.Model.PD;
 using JalleDex.Model.PD.PayBill;
 using JalleDex.Model.SS;
 using JalleDex.Model.Token;
-using JalleDex.Model.WP.WP_Bill;
-using JalleDex.Service;
-using JalleDex.Utility;
 using Newtonsoft.Json;
 using SqlSugar;
 using System;

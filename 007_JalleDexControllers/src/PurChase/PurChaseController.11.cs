@@ -1,6 +1,4 @@
 using JalleDex.Data;
-using JalleDex.Data.PD;
-using JalleDex.Log;
 using JalleDex.Model;
 using JalleDex.Model.PD;
 using JalleDex.Model.PD.PchBill;

@@ -12,7 +12,6 @@ using System.Linq.Expressions;
 using System.Web.Http;
 using JalleDex.Common;
 using System.Net.Http;
-using JalleDex.weChat;
 using JWT;
 using System.Net.Http.Headers;
 using SqlSugar;

@@ -1,10 +1,7 @@
 using JalleDex.Log;
 using JalleDex.Model.BD.BD_Good;
-using JalleDex.Model.Bill_ViewModel;
 using JalleDex.Model.PD.PchBill;
-using JalleDex.Model.SysUser;
 using JalleDex.Model.Token;
-using ModelLibrary.ViewModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using SqlSugar;

@@ -3,9 +3,6 @@ using JalleDex.Model.BD.BD_BasicData;
 using JalleDex.Model.BD.BD_Whs;
 using JalleDex.Model.PD.PchBill;
 using JalleDex.Model.Token;
-using JalleDex.Model.YX.YXDraft;
-using JalleDex.Tools.YX;
-using Infrastructure;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Serialization;
@@ -14,6 +11,7 @@ using System;
 using System.Linq;
 using System.Web;
 using System.Web.Http;
+using System.Collections.Generic;
 
 namespace JalleDex.Controllers.PurChase
 {
@@ -155,5 +153,62 @@ namespace JalleDex.Controllers.PurChase
         }
 
         #endregion
+    
+
+        /// <summary>
+        /// 查询采购订单明细
+        /// </summary>
+        public List<object> GetPurOrdDetails(long billNo)
+        {
+            return sqlContext.db.Queryable<PchOrdDetailModel, WhsModel, Model.BD.BD_Good.GoodsModel, Model.BD.BD_Good.GoodsPriceModel, Model.BD.BD_Good.GoodsPriceModel, WhsPositionModel, Model.BD.BD_Good.GoodsPpt1Model, Model.BD.BD_Good.GoodsPpt2Model>((sd, wm, gm, gp, gpm, wp, gp1, gp2) => new JoinQueryInfos(
+                      JoinType.Inner, sd.WhsID == wm.WhsID,
+                      JoinType.Inner, sd.GoodsID == gm.GoodsID,
+                      JoinType.Inner, sd.GoodsID == gp.GoodsID && sd.UnitID == gp.UnitID,
+                      JoinType.Left, sd.GoodsID == gpm.GoodsID && gpm.UnitID == 1,
+                      JoinType.Inner, sd.WhsPtID == wp.WhsPtID,
+                      JoinType.Left, sd.Ppt1ID == gp1.Ppt1ID,
+                      JoinType.Left, sd.Ppt2ID == gp2.Ppt2ID))
+                .With(SqlWith.NoLock)
+                .Where(sd => sd.BillNo == billNo)
+                .Select<object>((sd, wm, gm, gp, gpm, wp, gp1, gp2) => new
+                {
+                    sd.DID,
+                    sd.BarCode,
+                    gm.GoodsID,
+                    gm.GoodsNo,
+                    gm.GoodsName,
+                    wm.WhsID,
+                    wm.WhsNO,
+                    wm.WhsName,
+                    wp.WhsPtID,
+                    wp.WhsPtNO,
+                    wp.WhsPtName,
+                    sd.UnitID,
+                    Unit1 = gp.Unit,
+                    sd.Convfactor,
+                    Unit2 = gpm.Unit,
+                    sd.Qty,
+                    sd.BSQty,
+                    sd.Price,
+                    sd.Total,
+                    sd.DiscPrice,
+                    sd.Discount,
+                    sd.DiscTotal,
+                    sd.TaxPrice,
+                    sd.Tax,
+                    sd.TaxTotal,
+                    sd.ComQty,
+                    sd.ComTotal,
+                    sd.StopTag,
+                    sd.Gift,
+                    sd.Remark,
+                    gp1.Ppt1ID,
+                    PptNO1 = gp1.PptNO,
+                    Value1 = gp1.Value,
+                    gp2.Ppt2ID,
+                    PptNO2 = gp2.PptNO,
+                    Value2 = gp2.Value
+                }).ToList();
+        }
     }
 }

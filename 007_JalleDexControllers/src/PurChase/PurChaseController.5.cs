@@ -3,18 +3,12 @@ using System.Linq;
 using System.Timers;
 using System.Linq.Expressions;
 using System.Web.Http;
-using Carpa.Web.Http;
-using JalleDex.Util;
-using JalleDex.JWT;
-using JalleDex.Attributes;
-using JalleDex.Model.Models;
 using JalleDex.Log;
 using JalleDex.Model.Token;
 using JalleDex.Model.PD.PchBill;
 using JalleDex.Model.BD.BD_BasicData;
 using JalleDex.Model.BD.BD_Whs;
 using SqlSugar;
-using static JalleDex.Controllers.PD.PchBillController;
 
 namespace JalleDex.Controllers.PurChase
 {

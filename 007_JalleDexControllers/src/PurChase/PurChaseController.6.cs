@@ -1,10 +1,5 @@
-using JalleDex.DBExtension;
 using JalleDex.Log;
-using JalleDex.Model.BD.BD_Employee;
 using JalleDex.Model.BD.BD_BasicData;
-using JalleDex.Model.BD.BD_Customer;
-using JalleDex.Model.BD.BD_System;
-using JalleDex.Model.BD.BD_Unit;
 using JalleDex.Model.BD.BD_Whs;
 using JalleDex.Model.PD.PchBill;
 using JalleDex.Model.Token;

@@ -2,7 +2,6 @@ using JalleDex.Log;
 using JalleDex.Model;
 using JalleDex.Model.PD.PchBill;
 using JalleDex.Model.Token;
-using JalleDex.Service.PD.PchBill;
 using System;
 using System.Linq;
 using System.Net.Http;

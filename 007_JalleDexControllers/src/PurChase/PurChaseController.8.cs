@@ -1,7 +1,4 @@
-using SqlSugar;
-using JalleDex.BLL.PCH;
 using JalleDex.Common;
-using JalleDex.Constant;
 using JalleDex.Model.Token;
 using System;
 using System.Data;
@@ -9,14 +6,7 @@ using System.Linq;
 using System.Web.Http;
 using System.Web.Http.Description;
 using JalleDex.Model.PD.PchBill;
-using JalleDex.Model.PD.PchConst;
-using JalleDex.Model.PD.InOut;
-using JalleDex.Model.PD.InOutConst;
-using JalleDex.PrintHelper;
 using JalleDex.Model;
-using JalleDex.Model.PD.FinDataConst;
-using JalleDex.Model.PD.InOutStockStatRpt.InStockRpt;
-using JalleDex.Controllers.InOutStockCost.InStockStat;
 
 namespace JalleDex.Controllers.PurChase
 {

@@ -13,13 +13,11 @@ using JalleDex.Log;
 using JalleDex.Model.PD.PchBill;
 using JalleDex.Model.BD.BD_BasicData;
 using JalleDex.Model.PD.PD_Bill;
-using JalleDex.Model.BD.BD_Financial;
 using JalleDex.Model.PD;
 using System.Diagnostics.CodeAnalysis;
 using JalleDex.Model.BD.BD_Good;
 using JalleDex.Model.BD.BD_Whs;
 using JalleDex.Model.SS;
-using JalleDex.Model.BD.BD_Pub;
 
 namespace JalleDex.Controllers.PurChase
 {

@@ -1,43 +1,16 @@
-using Carpa.Logging.Common.Logging;
-using JalleDex.BLL.Global;
 using JalleDex.Common;
-using JalleDex.Framework;
-using JalleDex.Model.BD.BD_Batch;
-using JalleDex.Model.BD.BD_BasicMessage;
-using JalleDex.Model.BD.BD_Product;
-using JalleDex.Model.BD.BD_PS;
-using JalleDex.Model.BD.BD_Qlty;
 using JalleDex.Model.BD.BD_Whs;
 using JalleDex.Model.BD.BD_BasicData;
 using JalleDex.Model.PD.PchBill;
-using JalleDex.Model.PD.RetPch;
-using JalleDex.Model.PD.SorBill;
-using JalleDex.Model.PD.RetSor;
-using JalleDex.Model.PD.Serial;
-using JalleDex.Model.PD.SIO;
-using JalleDex.Model.PD.Batch;
-using JalleDex.Model.PD.SIOStockBln;
-using JalleDex.Model.PD.SIOBln;
-using JalleDex.Model.PD.PrdBomBill;
-using JalleDex.Model.PD.PrdPlan;
-using JalleDex.Model.PD.PrdMaterialRequisition;
-using JalleDex.Model.PD.TransferPackage;
 using SqlSugar;
 using System;
 using System.Data;
 using System.Linq;
 using System.Web.Http;
-using JalleDex.Model.PD.COMMON;
 using System.Transactions;
 using System.Data.SqlClient;
 using JalleDex.Model.Token;
-using JalleDex.Model.Pos.CostMgmt;
 using DataTable = System.Data.DataTable;
-using JalleDex.Model.Dto.PD.HostingMgmt;
-using JalleDex.Model.Dto.PD.MaterialReq;
-using JalleDex.Model.Exchange;
-using Method=Carpa.Soa.Common.Method;
-using Element=Carpa.Soa.Common.Element;
 namespace JalleDex.Controllers.PurChase
 {
     [RoutePrefix("api/PurChase")]

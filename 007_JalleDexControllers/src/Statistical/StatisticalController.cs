@@ -6,9 +6,9 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Web.Http;
-using static JalleDex.Model.BD.BD_BasicData;
-using static JalleDex.Model.BD.BD_Good;
-using static JalleDex.Model.BD.BD_Whs;
+using JalleDex.Model.BD.BD_BasicData;
+using JalleDex.Model.BD.BD_Good;
+using JalleDex.Model.BD.BD_Whs;
 
 namespace JalleDex.Controllers.Statistical
 {

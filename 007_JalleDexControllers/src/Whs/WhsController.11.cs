@@ -7,20 +7,10 @@ using System.Net.Http;
 using JalleDex.Log;
 using JalleDex.Model.Token;
 using SqlSugar;
-using JalleDex.Model.BD.Other;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
-using JalleDex.Model.Whs.MouldAccount;
 using JalleDex.Model.BD.BD_Whs;
-using JalleDex.Model.BD.BD_Purchase;
-using JalleDex.Model.BD.BD_Sales;
-using JalleDex.Model.WhsInterface;
 using JalleDex.Model.BD.BD_BasicData;
-using JalleDex.Data.Whs.MouldAccountData;
-using JalleDex.Data.Whs.StoreData;
-using JalleDex.Model.BD.BD_BD;
-using JalleDex.Model.BD.BD_Basic;
-using JalleDex.Data.BD.BD_Basic.GoodsData;
 
 namespace JalleDex.Controllers.Whs
 {

@@ -8,15 +8,9 @@ using System.Data;
 using JalleDex.Log;
 using JalleDex.Model.Token;
 
-using JalleDex.Model.BD.BD_Org;
 using JalleDex.Model.BD.BD_Whs;
 using JalleDex.Model.BD.BD_Good;
-using JalleDex.Model.BD.BD_Vendor;
-using JalleDex.Model.BD.BD_Customer;
 
-using JalleDex.Data.BD.BD_Whs;
-using JalleDex.Model.BD.BD_Stock;
-using JalleDex.Model.BD.BD_Sale;
 
 namespace JalleDex.Controllers.Whs
 {
@@ -45,7 +39,7 @@ namespace JalleDex.Controllers.Whs
                                           JoinType.Left, lsdm.Ppt2ID == gp2.Ppt2ID))
                                           .With("WITH(NOLOCK) ")
                                           .Where(lsdm => lsdm.BillNo == billNo)
-                                          .Select((lsdm, wm, gm, gp, gpm, wp, gp1, gp2) => new
+                                          .Select<Object>((lsdm, wm, gm, gp, gpm, wp, gp1, gp2) => new
                                           {
                                               DID = lsdm.DID,
                                               BarCode=lsdm.BarCode,

@@ -14,12 +14,8 @@ using JalleDex.Data;
 using JalleDex.Model.BD.BD_Whs;
 using JalleDex.Model.Token;
 using JalleDex.Model.SS;
-using JalleDex.Model.BD.BD_Entity;
-using JalleDex.Model.AR;
 using JalleDex.Model.PD;
-using JalleDex.Model.BD.BD_BD.BD_Account;
 using JalleDex.Common;
-using JalleDex.Model.SE;
 
 namespace JalleDex.Controllers.Whs
 {
@@ -667,7 +663,7 @@ namespace JalleDex.Controllers.Whs
                                 sqlContext.db.Insertable(LossSpillBill.IndexDefined).ExecuteCommand();
                             }
                             
-                            toolPublic.SaveDeteilAndSerial(LossSpillBill.LossSpillDetail,getid, 305, "LossSpillSerial");
+                            toolPublic.SaveDeteilAndSerial<LossSpillSerialModel>(LossSpillBill.LossSpillDetail,getid, 305, "LossSpillSerial");
 
                         }
                         sqlContext.db.CommitTran();

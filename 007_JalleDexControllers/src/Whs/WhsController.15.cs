@@ -14,7 +14,6 @@ using System.Data;
 using JalleDex.Log;
 using JalleDex.Model.BD.BD_Whs;
 using JalleDex.Model.AllotBill;
-using JalleDex.Controllers.Sys;
 
 namespace JalleDex.Controllers.Whs
 {
@@ -191,5 +190,59 @@ namespace JalleDex.Controllers.Whs
             return res; 
         }
 
+    
+
+        /// <summary>
+        /// 查询调拨单明细
+        /// </summary>
+        public List<object> GetAllotBillDetails(long billNo)
+        {
+            return sqlContext.db.Queryable<AllotDetailModel, WhsModel, WhsModel, Model.BD.BD_Good.GoodsModel, Model.BD.BD_Good.GoodsPriceModel, Model.BD.BD_Good.GoodsPriceModel, Model.BD.BD_Good.GoodsPpt1Model, Model.BD.BD_Good.GoodsPpt2Model>((ad, owm, iwm, gm, gp, gpm, gp1, gp2) => new JoinQueryInfos(
+                      JoinType.Inner, ad.OutWhsID == owm.WhsID,
+                      JoinType.Inner, ad.InWhsID == iwm.WhsID,
+                      JoinType.Inner, ad.GoodsID == gm.GoodsID,
+                      JoinType.Inner, ad.GoodsID == gp.GoodsID && ad.UnitID == gp.UnitID,
+                      JoinType.Left, ad.GoodsID == gpm.GoodsID && gpm.UnitID == 1,
+                      JoinType.Left, ad.Ppt1ID == gp1.Ppt1ID,
+                      JoinType.Left, ad.Ppt2ID == gp2.Ppt2ID))
+                .With(SqlWith.NoLock)
+                .Where(ad => ad.BillNo == billNo)
+                .Select<object>((ad, owm, iwm, gm, gp, gpm, gp1, gp2) => new
+                {
+                    ad.DID,
+                    ad.BarCode,
+                    gm.GoodsID,
+                    gm.GoodsNo,
+                    gm.GoodsName,
+                    OutWhsID = owm.WhsID,
+                    OutWhsNO = owm.WhsNO,
+                    OutWhsName = owm.WhsName,
+                    ad.OutWhsPtID,
+                    InWhsID = iwm.WhsID,
+                    InWhsNO = iwm.WhsNO,
+                    InWhsName = iwm.WhsName,
+                    ad.InWhsPtID,
+                    ad.UnitID,
+                    Unit1 = gp.Unit,
+                    ad.Convfactor,
+                    Unit2 = gpm.Unit,
+                    ad.Qty,
+                    ad.BSQty,
+                    ad.CostPrice,
+                    ad.GoodsCostTotal,
+                    ad.AllotPrice,
+                    ad.AllotTotal,
+                    ad.BatchNumber,
+                    ad.ProductDate,
+                    ad.EndDate,
+                    ad.Remark,
+                    gp1.Ppt1ID,
+                    PptNO1 = gp1.PptNO,
+                    Value1 = gp1.Value,
+                    gp2.Ppt2ID,
+                    PptNO2 = gp2.PptNO,
+                    Value2 = gp2.Value
+                }).ToList();
+        }
     }
 }

@@ -3,18 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
-using JalleDex.Filters;
 using JalleDex.Log;
 using JalleDex.Model.BD.BD_Whs;
 using JalleDex.Model.BD.BD_BasicData;
 using JWT;
 using SqlSugar;
 using Data = JalleDex.Data;
-using JalleDex.Model.PT.PT_Bill;
 using JalleDex.Model.Token;
 using JalleDex.Model.BD.BD_Good;
-using JalleDex.Controllers.Bd;
-using Carpa.Web;
 
 namespace JalleDex.Controllers.Whs
 {

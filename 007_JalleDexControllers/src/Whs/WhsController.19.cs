@@ -1,21 +1,7 @@
-using JalleDex.IService.Whs;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Web.Http;
-using JalleDex.Utility;
-using JalleDex.Log;
-using JalleDex.Model.Base_SetUp;
-using JalleDex.Code;
-using JalleDex.Code.Commone;
-using JalleDex.Code.Extensions;
-using JalleDex.DbModel;
-using JalleDex.IService.BD;
 using JalleDex.Model.BD.BD_Whs;
-using JalleDex.Web.Controller;
-using JalleDex.Model.AllotBill;
-using CarpaDAL;
-using JalleDex.Model.QRBIll;
-using JalleDex.Model.StatisticalReport;
 
 namespace JalleDex.Controllers.Whs
 {

@@ -1,9 +1,6 @@
 using JalleDex.Model.BD.BD_Good;
 using JalleDex.Model.BD.BD_Whs;
 using JalleDex.Model.Token;
-using JalleDex.Model.View.Auth;
-using JalleDex.Model.View.BD_Good;
-using JalleDex.Model.View.BD_Whs;
 
 using SqlSugar;
 

@@ -2,7 +2,6 @@ using JalleDex.Log;
 using JalleDex.Model.BD.BD_BasicData;
 using JalleDex.Model.BD.BD_Whs;
 using JalleDex.Model.Token;
-using JalleDex.Model.VoucherData;
 using SqlSugar;
 using System;
 using System.Linq;

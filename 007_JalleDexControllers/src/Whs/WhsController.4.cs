@@ -2,20 +2,12 @@ using JalleDex.Log;
 using JalleDex.Model;
 using JalleDex.Model.BD.BD_Good;
 using JalleDex.Model.BD.BD_Whs;
-using JalleDex.Model.FT;
-using JalleDex.Model.Me;
-using JalleDex.Model.PB.PB_Pack;
-using JalleDex.Model.STO;
 using JalleDex.Model.Token;
-using JalleDex.Utility;
 using SqlSugar;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http;
-using static JalleDex.Model.FT.FtEnum;
-using static JalleDex.Model.Token.TokenEnum;
-using static JalleDex.Model.Token.PublicEnum;
 
 namespace JalleDex.Controllers.Whs
 {

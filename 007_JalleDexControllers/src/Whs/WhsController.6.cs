@@ -5,6 +5,7 @@ using System.Web;
 using System.Web.Http;
 using JalleDex.Log;
 using JalleDex.Model;
+using BD = JalleDex.Model.BD;
 using JalleDex.Model.Token;
 using SqlSugar;
 

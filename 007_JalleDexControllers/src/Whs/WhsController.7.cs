@@ -1,5 +1,4 @@
 using Autofac.Integration.WebApi;
-using Carpa.SqlSugar.Tools;
 using JalleDex.Common;
 using JalleDex.Data;
 using JalleDex.Log;
@@ -7,12 +6,8 @@ using JalleDex.Model.BD;
 using JalleDex.Model.BD.BD_BasicData;
 using JalleDex.Model.BD.BD_Good;
 using JalleDex.Model.BD.BD_Whs;
-using JalleDex.Model.Carpa.BasicData;
 using JalleDex.Model.Common;
-using JalleDex.Model.Linq;
-using JalleDex.Model.POS;
 using JalleDex.Model.SS;
-using JalleDex.Model.SS.RBAC;
 using JalleDex.Model.Token;
 using JWT;
 using JWT.Algorithms;

@@ -1,7 +1,5 @@
-using Carpa.Web;
 using JalleDex.Common;
 using JalleDex.Data;
-using JalleDex.Extensions;
 using JalleDex.Log;
 using JalleDex.Model.BD.BD_BasicData;
 using JalleDex.Model.BD.BD_Good;

@@ -1,9 +1,7 @@
 using JalleDex.Data;
 using JalleDex.Model.BD;
 using JalleDex.Model.BD.BD_Whs;
-using JalleDex.Model.QueryModel;
 using JalleDex.Model.Token;
-using JalleDex.Model.WhsInStock;
 using System;
 using System.Data;
 using System.Linq;

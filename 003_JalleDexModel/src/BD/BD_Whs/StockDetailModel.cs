@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using JalleDex.Model.AllotBill;
 using SqlSugar;
 
 namespace JalleDex.Model.BD.BD_Whs

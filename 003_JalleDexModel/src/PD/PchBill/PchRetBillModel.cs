@@ -1,4 +1,3 @@
-using JalleDex.Model.SM;
 using JalleDex.Model.SS;
 using System;
 using System.Collections.Generic;

@@ -26,9 +26,9 @@ namespace JalleDex.App_Start
         {
             base.OnActionExecuting(actionContext);
             ResultMsg result = new ResultMsg();
-            var userToken = actionContext.Request.Headers.Where(t => t.Key == "auth").Select(t => t.Value.FirstOrDefault()).FirstOrDefault();
+            var userToken = actionContext.Request.Headers.Where(t => string.Equals(t.Key, "auth", System.StringComparison.OrdinalIgnoreCase)).Select(t => t.Value.FirstOrDefault()).FirstOrDefault();
 
-            var userName = actionContext.Request.Headers.Where(t => t.Key == "companyIdent").Select(t => t.Value.FirstOrDefault()).FirstOrDefault();
+            var userName = actionContext.Request.Headers.Where(t => string.Equals(t.Key, "companyIdent", System.StringComparison.OrdinalIgnoreCase)).Select(t => t.Value.FirstOrDefault()).FirstOrDefault();
 
           
             if (userToken != null)

@@ -33,9 +33,9 @@ namespace JalleDex.AuthAttributes
             LogHelper.Default.WriteInfo("开始进入验证");
             ResultMsg result = new ResultMsg();
             //如果此请求里在Header头没有发现auth标志，直接弹出 401未授权
-            var userToken = actionContext.Request.Headers.Where(t => t.Key == "auth").Select(t => t.Value.FirstOrDefault());
+            var userToken = actionContext.Request.Headers.Where(t => string.Equals(t.Key, "auth", System.StringComparison.OrdinalIgnoreCase)).Select(t => t.Value.FirstOrDefault());
 
-            var userName = actionContext.Request.Headers.Where(t => t.Key == "companyIdent").Select(t => t.Value.FirstOrDefault());
+            var userName = actionContext.Request.Headers.Where(t => string.Equals(t.Key, "companyIdent", System.StringComparison.OrdinalIgnoreCase)).Select(t => t.Value.FirstOrDefault());
 
 
             if (userToken != null)

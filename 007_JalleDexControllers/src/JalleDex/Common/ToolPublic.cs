@@ -12,7 +12,6 @@ using System.Data;
 using System.Linq;
 using System.Web;
 using System.Web.Http;
-using static JalleDex.Model.Enum.EnumHelper;
 
 namespace JalleDex.Common
 {
