@@ -18,7 +18,7 @@ trap stop INT TERM EXIT
 
 STANDIN=stubs/SqlServerStandIn/bin/Debug/SqlServerStandIn.dll
 if [ -f "$STANDIN" ]; then
-  dotnet "$STANDIN" --port "$SQL_PORT" --data "$RUN_DIR/sqldata" --sql "$ROOT/sql" > "$RUN_DIR/sqlserver.log" 2>&1 &
+  dotnet "$STANDIN" --port "$SQL_PORT" --data "$RUN_DIR/sqldata" --sql "$ROOT/sql" --erp-port "${ERP_PORT:-8082}" > "$RUN_DIR/sqlserver.log" 2>&1 &
   PIDS+=($!)
 fi
 

@@ -158,7 +158,10 @@ CREATE TABLE [BD_Goods] (
     [Model] NVARCHAR(500) NULL,
     [Place] NVARCHAR(500) NULL,
     [Remark] NVARCHAR(MAX) NULL,
-    [IsService] BIT NOT NULL DEFAULT 0
+    [IsService] BIT NOT NULL DEFAULT 0,
+    [Bakd1] NVARCHAR(500) NULL,
+    [IsCalculateCube] BIT NULL,
+    [AllowChangePrice] BIT NULL
 )
 GO
 CREATE TABLE [BD_Goods_CustomVal] (
@@ -1347,6 +1350,28 @@ CREATE TABLE [SS_AuditStepReason] (
     [SetDID] INT NOT NULL DEFAULT 0,
     [ItemsID] INT NOT NULL DEFAULT 0,
     [Value] NVARCHAR(500) NULL
+)
+GO
+CREATE TABLE [BD_Goods_BarCode] (
+    [BarCodeID] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [GoodsID] BIGINT NULL,
+    [CompanyID] NVARCHAR(100) NULL,
+    [BaseUnitID] INT NULL,
+    [GoodsBarCode] NVARCHAR(500) NULL,
+    [UnitLength] DECIMAL(18,4) NULL,
+    [UnitWidth] DECIMAL(18,4) NULL,
+    [UnitHeight] DECIMAL(18,4) NULL,
+    [IsDefault] BIT NULL,
+    [Wldh] NVARCHAR(500) NULL,
+    [Point] DECIMAL(18,4) NULL,
+    [Point2] DECIMAL(18,4) NULL,
+    [Point3] DECIMAL(18,4) NULL,
+    [Point4] DECIMAL(18,4) NULL,
+    [Point5] DECIMAL(18,4) NULL,
+    [Point6] DECIMAL(18,4) NULL,
+    [Volume] DECIMAL(18,4) NULL,
+    [Weight] DECIMAL(18,4) NULL,
+    [GoodsWeight] DECIMAL(18,4) NULL
 )
 GO
 -- ==== end of JalleDex Web API tables ====

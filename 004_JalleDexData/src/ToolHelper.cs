@@ -208,7 +208,7 @@ namespace JalleDex.Data
             billModel.MainTable = MainTable;
             billModel.DetailTable = DetailTable;
             billModel.Total = item.Total;
-            billModel.BTypeID = item.GetType().GetProperty("BtypeID") != null ? item.BTypeID : 0;
+            billModel.BTypeID = item.GetType().GetProperty("BTypeID") != null ? item.BTypeID : 0;
             billModel.PayRecTotal = PayRecTotal;
             return billModel;
         }

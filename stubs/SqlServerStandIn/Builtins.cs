@@ -24,6 +24,8 @@ static class Builtins
         F("TSQL_CONVERT", a => Values.Convert(Values.ToText(a[0]), a[1], a.Length > 2 && a[2] != null ? Values.ToLong(a[2]) : null));
         F("TSQL_TRY_CONVERT", a => { try { return Values.Convert(Values.ToText(a[0]), a[1], a.Length > 2 && a[2] != null ? Values.ToLong(a[2]) : null); } catch (SqlError) { return null; } });
         F("TSQL_ADD", a => Add(a[0], a[1]));
+        // The rows of a table-valued stand-in called with columns of the statement as arguments, as a JSON array of rows.
+        F("TSQL_TVF", a => System.Text.Json.JsonSerializer.Serialize(StandIns.Tables[Str(a[0])](e, a[1..]).Rows), false);
         F("TSQL_LIT", a => a[0] is long or double && Values.ToText(a[1]) is { } t ? (t.Contains('.') ? double.Parse(t, Inv) : long.Parse(t, Inv)) : a[1]);
         F("TSQL_LEFT", a => a[0] == null || a[1] == null ? null : Str(a[0]) is var s && Values.ToLong(a[1]) is var n && n < s.Length ? s[..(int)Math.Max(0, n)] : Str(a[0]));
         F("TSQL_RIGHT", a => a[0] == null || a[1] == null ? null : Str(a[0]) is var s && Values.ToLong(a[1]) is var n && n < s.Length ? s[(s.Length - (int)Math.Max(0, n))..] : Str(a[0]));

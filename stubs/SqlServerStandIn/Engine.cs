@@ -436,7 +436,16 @@ sealed class Engine : IRewriteContext, IDisposable
     public string TableFunction(string name, List<List<Tok>> args)
     {
         if (!StandIns.Tables.TryGetValue(name, out var f)) return null;
-        var values = args.Select(a => Eval(a)).ToArray();
+        object[] values;
+        try { values = args.Select(a => Eval(a)).ToArray(); }
+        catch (SqlError err) when (err.Message.Contains("no such column"))
+        {
+            // An argument names a column of the statement (a correlated call, as with CROSS APPLY): the function runs
+            // once an outer row through TSQL_TVF, which hands its rows over as JSON; the columns are those of a call with nulls.
+            var outCols = f(this, new object[args.Count]).Columns;
+            return "(SELECT " + string.Join(", ", outCols.Select((c, i) => $"json_extract(value, '$[{i}]') AS \"{c.Name.Replace("\"", "")}\""))
+                + $" FROM json_each(TSQL_TVF('{name.Replace("'", "''")}', {string.Join(", ", args.Select(TSql.Render))})))";
+        }
         var rs = f(this, values);
         var table = $"#tvf{++tvfCounter}";
         var cols = rs.Columns.Select((c, i) =>

@@ -19,6 +19,8 @@
 //   (Builtins.cs); T-SQL control flow (IF/ELSE, BEGIN/END, WHILE, DECLARE/SET/SELECT @x =, EXEC, TRY/CATCH,
 //   RETURN, THROW/RAISERROR, BEGIN TRAN/COMMIT/ROLLBACK/SAVE TRAN, USE) is run by Engine.cs statement by statement.
 // - The host database's own procedures and functions are C# stand-ins registered in StandIns.cs.
+// - With --erp-port N it also answers as the ERP's web service over HTTP (ErpWebService.cs), from the catalog
+//   --erp-catalog (default ErpAccountSet).
 //
 // The T-SQL it understands (anything else goes to SQLite as it is, and fails there if SQLite disagrees)
 //   dbo./[dbo]. dropped; WITH(NOLOCK) and other table hints, OPTION(...), COLLATE x dropped; [name] -> "name";
@@ -54,7 +56,7 @@
 // - Concurrency: each connection has its own SQLite connection (WAL, busy timeout 20 s); a transaction takes the
 //   write lock at BEGIN (BEGIN IMMEDIATE), so two connections cannot both hold a transaction on one catalog at once.
 //
-// Start: dotnet run --project stubs/SqlServerStandIn -- --port 1433 --data /tmp/sqldata --sql sql
+// Start: dotnet run --project stubs/SqlServerStandIn -- --port 1433 --data /tmp/sqldata --sql sql [--erp-port 8082]
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -66,17 +68,20 @@ static class Program
     static int Main(string[] args)
     {
         if (args.Length == 1 && args[0] == "--rewrite") return DryRun.Main(Console.In.ReadToEnd());
-        int port = 1433; string data = "data", sql = "sql";
+        int port = 1433, erpPort = 0; string data = "data", sql = "sql", erpCatalog = "ErpAccountSet";
         for (int i = 0; i + 1 < args.Length; i += 2)
             switch (args[i])
             {
                 case "--port": port = int.Parse(args[i + 1]); break;
                 case "--data": data = args[i + 1]; break;
                 case "--sql": sql = args[i + 1]; break;
-                default: Console.Error.WriteLine($"unknown argument {args[i]}; use --port N --data DIR --sql DIR"); return 2;
+                case "--erp-port": erpPort = int.Parse(args[i + 1]); break;
+                case "--erp-catalog": erpCatalog = args[i + 1]; break;
+                default: Console.Error.WriteLine($"unknown argument {args[i]}; use --port N --data DIR --sql DIR [--erp-port N --erp-catalog NAME]"); return 2;
             }
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var cats = new Catalogs(data, sql);
+        if (erpPort > 0) ErpWebService.Start(cats, erpPort, erpCatalog);
         var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
         Console.WriteLine($"[standin] SQL Server stand-in listening on 127.0.0.1:{port}, data {cats.DataDir}, scripts {cats.SqlDir}");

@@ -9,7 +9,8 @@
 //       names the parameters in order, for positional calls. The return value is the RETURN status.
 //   Scalar("UF_X", (engine, args) => value);        a scalar function that SQL text can call: SELECT dbo.UF_X(1, 'a')
 //   Table("UF_X", (engine, args) => resultSet);     a table-valued function: SELECT * FROM dbo.UF_X(@ids, ',') t
-//       (its arguments are evaluated before the statement runs, so they cannot name the statement's columns)
+//       (its arguments are evaluated before the statement runs; where one names a column of the statement, the function
+//       runs once a row instead, through the TSQL_TVF built-in)
 //   TableType("TVP_X", "A int, B nvarchar(50)");    a user table type: DECLARE @t TVP_X makes a table variable; passed to a
 //       procedure stand-in (EXEC p @T = @t) it arrives as the name of its temp table: call.Rows("@T") reads its rows
 //

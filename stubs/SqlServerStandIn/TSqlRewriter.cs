@@ -597,7 +597,7 @@ static class TSql
                     else if (i > 0 && r[i - 1].IsAny("FROM", "JOIN", "APPLY") || i > 0 && r[i - 1].Kind == K.Comma)
                     {
                         var tmp = ctx.TableFunction(f.Text, SplitCommas(g.Kids));
-                        if (tmp != null) { r[i] = new Tok(K.QIdent, tmp); r.RemoveAt(i + 1); }
+                        if (tmp != null) { r[i] = tmp.StartsWith('(') ? Tokenize(tmp)[0] : new Tok(K.QIdent, tmp); r.RemoveAt(i + 1); }
                     }
                     break;
             }

@@ -55,7 +55,7 @@ namespace SqlSugar
     }
 
     /// <summary>
-    /// UPDATE [T] SET [A] = @p0, ... WHERE [Key] = @pn for entities (all columns but the key,
+    /// UPDATE [T] SET [A] = @p0, ... WHERE [Key] = @pn (AND [Key2] = ...) for entities (all columns but the key,
     /// identity and ignored ones; narrowed by UpdateColumns/IgnoreColumns, or to the changed
     /// columns of a tracked entity), or UPDATE [T] SET ... WHERE (...) with SetColumns and Where.
     /// </summary>
@@ -122,8 +122,8 @@ namespace SqlSugar
         private int Update(T entity)
         {
             var info = client.EntityMaintenance.GetEntityInfo(entity.GetType());
-            var key = info.PrimaryKey;
-            if (key == null)
+            var keys = info.PrimaryKeys;
+            if (keys.Count == 0)
             {
                 throw new SqlSugarException("Updateable: " + info.DbTableName + " has no primary key");
             }
@@ -139,12 +139,12 @@ namespace SqlSugar
             var parameters = new ParameterBag();
             string sql = "UPDATE " + UtilMethods.Quote(info.DbTableName) + " SET "
                 + string.Join(", ", columns.Select(c => UtilMethods.Quote(c.DbColumnName) + " = " + parameters.AddTyped(c.PropertyInfo.GetValue(entity), c.PropertyInfo.PropertyType)))
-                + " WHERE " + UtilMethods.Quote(key.DbColumnName) + " = " + parameters.AddTyped(key.PropertyInfo.GetValue(entity), key.PropertyInfo.PropertyType);
+                + " WHERE " + string.Join(" AND ", keys.Select(key => UtilMethods.Quote(key.DbColumnName) + " = " + parameters.AddTyped(key.PropertyInfo.GetValue(entity), key.PropertyInfo.PropertyType)));
             return client.Ado.Run(sql, parameters.List, c => c.ExecuteNonQuery());
         }
     }
 
-    /// <summary>DELETE FROM [T] WHERE [Key] = @p0 for each entity.</summary>
+    /// <summary>DELETE FROM [T] WHERE [Key] = @p0 (AND [Key2] = ...) for each entity.</summary>
     public class DeleteableProvider<T>
     {
         private readonly SqlSugarClient client;
@@ -159,15 +159,15 @@ namespace SqlSugar
         public int ExecuteCommand()
         {
             var info = client.EntityMaintenance.GetEntityInfo(typeof(T));
-            var key = info.PrimaryKey;
-            if (key == null)
+            var keys = info.PrimaryKeys;
+            if (keys.Count == 0)
             {
                 throw new SqlSugarException("Deleteable: " + info.DbTableName + " has no primary key");
             }
             return entities.Sum(e =>
             {
                 var bag = new ParameterBag();
-                string sql = "DELETE FROM " + UtilMethods.Quote(info.DbTableName) + " WHERE " + UtilMethods.Quote(key.DbColumnName) + " = " + bag.AddTyped(key.PropertyInfo.GetValue(e), key.PropertyInfo.PropertyType);
+                string sql = "DELETE FROM " + UtilMethods.Quote(info.DbTableName) + " WHERE " + string.Join(" AND ", keys.Select(key => UtilMethods.Quote(key.DbColumnName) + " = " + bag.AddTyped(key.PropertyInfo.GetValue(e), key.PropertyInfo.PropertyType)));
                 return client.Ado.Run(sql, bag.List, c => c.ExecuteNonQuery());
             });
         }
@@ -219,8 +219,8 @@ namespace SqlSugar
         public StorageableResult<T> ToStorage()
         {
             var info = client.EntityMaintenance.GetEntityInfo(typeof(T));
-            var key = info.PrimaryKey;
-            if (key == null)
+            var keys = info.PrimaryKeys;
+            if (keys.Count == 0)
             {
                 throw new SqlSugarException("Storageable: " + info.DbTableName + " has no primary key");
             }
@@ -229,7 +229,7 @@ namespace SqlSugar
             foreach (var entity in entities)
             {
                 var bag = new ParameterBag();
-                string sql = "SELECT COUNT(1) FROM " + UtilMethods.Quote(info.DbTableName) + " WHERE " + UtilMethods.Quote(key.DbColumnName) + " = " + bag.AddTyped(key.PropertyInfo.GetValue(entity), key.PropertyInfo.PropertyType);
+                string sql = "SELECT COUNT(1) FROM " + UtilMethods.Quote(info.DbTableName) + " WHERE " + string.Join(" AND ", keys.Select(key => UtilMethods.Quote(key.DbColumnName) + " = " + bag.AddTyped(key.PropertyInfo.GetValue(entity), key.PropertyInfo.PropertyType)));
                 var item = new StorageableInfo<T> { Item = entity, Exists = Convert.ToInt32(client.Ado.Run(sql, bag.List, c => c.ExecuteScalar())) > 0 };
                 if (splits.Count == 0)
                 {

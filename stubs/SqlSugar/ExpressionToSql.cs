@@ -164,8 +164,10 @@ namespace SqlSugar
             throw new NotSupportedException("SqlSugar replacement cannot translate the expression: " + e);
         }
 
-        /// <summary>The select list of a projection: (SQL, column alias) pairs; the alias is null for a single value.</summary>
-        internal List<KeyValuePair<string, string>> Projection(Expression body)
+        /// <summary>The select list of a projection: (SQL, column alias) pairs; the alias is null for a single value.
+        /// A member that reads no row and is no SQL value (a captured list) is selected as NULL and its value goes in
+        /// clientValues, for the rows to carry.</summary>
+        internal List<KeyValuePair<string, string>> Projection(Expression body, Dictionary<string, object> clientValues = null)
         {
             body = StripConvert(body);
             var list = new List<KeyValuePair<string, string>>();
@@ -175,6 +177,12 @@ namespace SqlSugar
             {
                 for (int i = 0; i < newExpression.Arguments.Count; i++)
                 {
+                    if (clientValues != null && !DependsOnRow(newExpression.Arguments[i]) && !UtilMethods.IsSimpleType(newExpression.Arguments[i].Type))
+                    {
+                        clientValues[MemberName(newExpression.Members[i])] = Evaluate(newExpression.Arguments[i]);
+                        list.Add(new KeyValuePair<string, string>("NULL", MemberName(newExpression.Members[i])));
+                        continue;
+                    }
                     list.Add(new KeyValuePair<string, string>(Value(newExpression.Arguments[i]), MemberName(newExpression.Members[i])));
                 }
             }

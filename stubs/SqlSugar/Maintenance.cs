@@ -23,6 +23,12 @@ namespace SqlSugar
             get { return Columns.FirstOrDefault(c => c.IsPrimarykey && !c.IsIgnore); }
         }
 
+        /// <summary>Every key column (a key of several columns is matched on all of them).</summary>
+        internal List<EntityColumnInfo> PrimaryKeys
+        {
+            get { return Columns.Where(c => c.IsPrimarykey && !c.IsIgnore).ToList(); }
+        }
+
         internal EntityColumnInfo Find(string propertyName)
         {
             return Columns.FirstOrDefault(c => c.PropertyName == propertyName)

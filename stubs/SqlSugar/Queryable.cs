@@ -24,6 +24,7 @@ namespace SqlSugar
         private readonly List<string> orderBys = new List<string>();
         private string hint = "";
         private string selectList;
+        private readonly Dictionary<string, object> clientValues = new Dictionary<string, object>();
         private string mergedFrom;
 
         internal QueryBuilder(SqlSugarClient client, Type[] types, LambdaExpression joinExpression)
@@ -77,7 +78,7 @@ namespace SqlSugar
 
         internal void Select(LambdaExpression selector)
         {
-            selectList = string.Join(", ", Translator(selector).Projection(selector.Body)
+            selectList = string.Join(", ", Translator(selector).Projection(selector.Body, clientValues)
                 .Select(p => p.Value == null || p.Key == UtilMethods.Quote(p.Value) || p.Key.EndsWith("]." + UtilMethods.Quote(p.Value))
                     ? p.Key : p.Key + " AS " + UtilMethods.Quote(p.Value)));
         }
@@ -98,12 +99,25 @@ namespace SqlSugar
 
         internal List<T> ToList<T>()
         {
-            return client.Ado.Query<T>(ToSql(null, true), bag.List);
+            return Fill(client.Ado.Query<T>(ToSql(null, true), bag.List));
         }
 
         internal T First<T>()
         {
-            return client.Ado.Query<T>(ToSql("TOP 1 ", true), bag.List).FirstOrDefault();
+            return Fill(client.Ado.Query<T>(ToSql("TOP 1 ", true), bag.List)).FirstOrDefault();
+        }
+
+        /// <summary>Rows of a dynamic projection carry the projection's client values (see ExpressionToSql.Projection).</summary>
+        private List<T> Fill<T>(List<T> rows)
+        {
+            foreach (var row in rows.OfType<IDictionary<string, object>>())
+            {
+                foreach (var value in clientValues)
+                {
+                    row[value.Key] = value.Value;
+                }
+            }
+            return rows;
         }
 
         internal T Single<T>()
@@ -137,7 +151,7 @@ namespace SqlSugar
             }
             string sql = ToSql(null, false) + " ORDER BY " + (orderBys.Count > 0 ? string.Join(", ", orderBys) : DefaultOrder())
                 + " OFFSET " + ((pageIndex - 1) * pageSize) + " ROWS FETCH NEXT " + pageSize + " ROWS ONLY";
-            return client.Ado.Query<T>(sql, bag.List);
+            return Fill(client.Ado.Query<T>(sql, bag.List));
         }
 
         internal string ToSql(string top, bool withOrder)

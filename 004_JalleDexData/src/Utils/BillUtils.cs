@@ -194,7 +194,7 @@ namespace JalleDex.Data.Utils
 
             // The method returns true only when the query yields 0, meaning no qualifying open
             // bill was found.
-            return Convert.ToInt32(sqlContext.db.Ado.GetScalar(str))==0;
+            return Convert.ToInt32(sqlContext.db.Ado.GetScalar(str, new { BTypeID, BillEndDate = endDate }))==0;
         }
 
 

@@ -224,10 +224,10 @@ namespace JalleDex.Controllers.Bill
                             }
                             else
                             {
-                                // A GoodsNo with no match yields the default 0, which is treated
-                                // as "goods not found".
+                                // A GoodsNo with no match yields null (GoodsID is nullable), which
+                                // is treated as "goods not found", as 0 is.
                                 var goodsId = sqlContext.db.Queryable<GoodsModel>().With("WITH(NOLOCK) ").Where(a => a.GoodsNo == item.GoodsNo).Select(a => a.GoodsID).First();
-                                if (goodsId == 0)
+                                if (goodsId == null || goodsId == 0)
                                 {
                                     nullListDetail.Append("商品不存在;");
                                     item.GoodsID = 0;

@@ -63,7 +63,6 @@ namespace JalleDex.Controllers.Good
                 string deleteGoodsSql = @"
                      DELETE FROM PD_GoodsStock WHERE GoodsID=@GoodsID AND Qty=0;
                      DELETE FROM PD_GoodsStock_Detail WHERE GoodsID=@GoodsID AND Qty=0; 
-                     DELETE FROM BD_Goods where GoodsID=@GoodsID 
                      DELETE FROM BD_Goods_Price where GoodsID = @GoodsID 
                      DELETE FROM BD_Goods_DftWhs where GoodsID = @GoodsID  
                      DELETE FROM BD_Goods_NO  where GoodsID = @GoodsID 
@@ -82,7 +81,8 @@ namespace JalleDex.Controllers.Good
                      UNION ALL
                      SELECT GoodsID,Graph5 AS GraphID FROM BD_Goods WHERE GoodsID = @GoodsID) AS g
                      LEFT JOIN BD_Goods_Graph AS gg ON g.GraphID = gg.GraphID 
-                     WHERE gg.GraphID IS NOT NULL);";
+                     WHERE gg.GraphID IS NOT NULL);
+                     DELETE FROM BD_Goods where GoodsID=@GoodsID ;";
 
                 // Stock rows are removed only where Qty is 0. Stock rows with a nonzero quantity
                 // are left in place while the product row itself is still deleted.

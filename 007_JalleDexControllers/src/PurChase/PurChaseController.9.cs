@@ -112,7 +112,7 @@ namespace JalleDex.Controllers.PurChase
 
 
                     LogHelper.Default.WriteInfo("验证经手人");
-                    EmployeeModel employees = sqlContext.db.Queryable<EmployeeModel>().With(SqlWith.NoLock).First(a => a.ElyCode == pchBillModel.ElyCode.Trim());
+                    EmployeeModel employees = string.IsNullOrEmpty(pchBillModel.ElyCode) ? null : sqlContext.db.Queryable<EmployeeModel>().With(SqlWith.NoLock).First(a => a.ElyCode == pchBillModel.ElyCode.Trim());
                     if (string.IsNullOrEmpty(pchBillModel.ElyCode))
                     {
                         mason.Append("经手人不能为空;");

@@ -103,7 +103,7 @@ namespace JalleDex.Controllers.Whs
                       JoinType.Left, a.DeptID == dm.DeptID,
                       JoinType.Left, a.ElyID == em1.ElyID,
                       JoinType.Left, a.Creator == em2.ElyID,
-                      JoinType.Inner, a.PosElyID == em3.ElyID,
+                      JoinType.Left, a.PosElyID == em3.ElyID,
                       JoinType.Left, a.OutWhsID == wh1.WhsID,
                       JoinType.Left, a.InWhsID == wh2.WhsID
                    ))

@@ -75,7 +75,7 @@ namespace JalleDex.Controllers.Whs
                 .WhereIF(BillStartDate != null && BillEndDate == null, a => a.BillDate >= BillStartDate)
                 .WhereIF(BillStartDate == null && BillEndDate != null, a => a.BillDate <= BillEndDate)
                 .WhereIF(BillStartDate != null && BillEndDate != null, a => SqlFunc.Between(a.BillDate, BillStartDate, BillEndDate))
-                .WhereIF(!string.IsNullOrEmpty(WhsID), a => WhsID.Contains(a.WhsID.ToString()))
+                .WhereIF(!string.IsNullOrEmpty(WhsID), a => WhsIDs.Contains(a.WhsID.ToString()))
                 .WhereIF(!string.IsNullOrEmpty(Summary), a => a.Summary.Contains(Summary))
                 .WhereIF(!string.IsNullOrEmpty(Description), a => a.Description.Contains(Description))
                     .Select<object>((a, dm, em1, em2, wh1) => new

@@ -110,7 +110,7 @@ namespace JalleDex.Controllers.Whs
                     }
 
                     LogHelper.Default.WriteInfo("验证经手人");
-                    EmployeeModel ElyID = sqlContext.db.Queryable<EmployeeModel>().With("WITH(NOLOCK) ").First(a => a.ElyCode == StockBill.ElyCode.Trim());
+                    EmployeeModel ElyID = string.IsNullOrEmpty(StockBill.ElyCode) ? null : sqlContext.db.Queryable<EmployeeModel>().With("WITH(NOLOCK) ").First(a => a.ElyCode == StockBill.ElyCode.Trim());
                     if (string.IsNullOrEmpty(StockBill.ElyCode))
                     {
                         memo.Append("经手人不能为空;");

@@ -97,7 +97,7 @@ namespace JalleDex.Controllers.Whs
                     }
                     LogHelper.Default.WriteInfo("验证经手人");
                     //验证经手人
-                    EmployeeModel employeeModel = sqlContext.db.Queryable<EmployeeModel>().With("WITH(NOLOCK) ").First(a => a.ElyCode == InWhsBill.ElyCode.Trim());
+                    EmployeeModel employeeModel = string.IsNullOrEmpty(InWhsBill.ElyCode) ? null : sqlContext.db.Queryable<EmployeeModel>().With("WITH(NOLOCK) ").First(a => a.ElyCode == InWhsBill.ElyCode.Trim());
                     if (string.IsNullOrEmpty(InWhsBill.ElyCode))
                     {
                         strValue.Append("经手人不能为空;");

@@ -36,7 +36,7 @@ namespace JalleDex.Model.BD.BD_BasicData
         public string TaxNo { get; set; }
         public string Remark { get; set; }
         public bool Stt { get; set; }
-        public decimal? PriceTrack { get; set; }
+        public int? PriceTrack { get; set; }
         public DateTime CreateDate { get; set; }
         public DateTime? UpdateDate { get; set; }
         [SugarColumn(IsIgnore = true)]

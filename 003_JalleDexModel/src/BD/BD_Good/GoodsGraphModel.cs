@@ -19,5 +19,17 @@ namespace JalleDex.Model.BD.BD_Good
 
         [SugarColumn(IsIgnore = true)]
         public string GraphOrder { get; set; }
+
+        /// <summary>
+        /// 图片上传后的访问地址
+        /// </summary>
+        [SugarColumn(IsIgnore = true)]
+        public string UrlHttp { get; set; }
+
+        /// <summary>
+        /// 图片文件名
+        /// </summary>
+        [SugarColumn(IsIgnore = true)]
+        public string FileName { get; set; }
     }
 }

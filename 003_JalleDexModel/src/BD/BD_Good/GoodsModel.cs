@@ -55,5 +55,17 @@ namespace JalleDex.Model.BD.BD_Good
         public string Model { get; set; }
         public string Place { get; set; }
         public string Remark { get; set; }
+        /// <summary>
+        /// 备用字段1
+        /// </summary>
+        public string Bakd1 { get; set; }
+        /// <summary>
+        /// 是否计算体积（条码须有长宽高）
+        /// </summary>
+        public bool? IsCalculateCube { get; set; }
+        /// <summary>
+        /// 是否允许修改价格
+        /// </summary>
+        public bool? AllowChangePrice { get; set; }
     }
 }

@@ -8,10 +8,12 @@ namespace JalleDex.Model.BD.BD_Good
     [SugarTable("BD_Goods_Price")]
     public class GoodsPriceModel
     {
+        [SugarColumn(IsPrimaryKey = true)]
         public long? GoodsID { get; set; }
+        [SugarColumn(IsPrimaryKey = true)]
         public int? UnitID { get; set; }
         public string Unit { get; set; }
-        public decimal Convfactor { get; set; }
+        public decimal? Convfactor { get; set; }
         public string BarCode { get; set; }
         public decimal? Price1 { get; set; }
         public decimal? Price2 { get; set; }
@@ -33,13 +35,13 @@ namespace JalleDex.Model.BD.BD_Good
         public decimal? Price18 { get; set; }
         public decimal? Price19 { get; set; }
         public decimal? Price20 { get; set; }
-        public bool Stt { get; set; }
+        public bool? Stt { get; set; }
         public int? IsBuyDefaultUnit { get; set; }
         public int? IsSaleDefaultUnit { get; set; }
         public int? IsStockDefaultUnit { get; set; }
         public decimal? Price_Rtl { get; set; }
         public int? IsCapital { get; set; }
-        [SugarColumn(IsPrimaryKey = true, IsIdentity = true)]
+        [SugarColumn(IsIdentity = true)]
         public int GoodsPriceID { get; set; }
     }
 }

@@ -41,5 +41,10 @@ namespace JalleDex.Log
         {
             log.Error(message);
         }
+
+        public static void Debug(string message)
+        {
+            Default.log.Debug(message);
+        }
     }
 }
