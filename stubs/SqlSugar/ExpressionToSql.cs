@@ -177,7 +177,8 @@ namespace SqlSugar
             {
                 for (int i = 0; i < newExpression.Arguments.Count; i++)
                 {
-                    if (clientValues != null && !DependsOnRow(newExpression.Arguments[i]) && !UtilMethods.IsSimpleType(newExpression.Arguments[i].Type))
+                    if (clientValues != null && !DependsOnRow(newExpression.Arguments[i])
+                        && newExpression.Arguments[i].Type != typeof(object) && !UtilMethods.IsSimpleType(newExpression.Arguments[i].Type))
                     {
                         clientValues[MemberName(newExpression.Members[i])] = Evaluate(newExpression.Arguments[i]);
                         list.Add(new KeyValuePair<string, string>("NULL", MemberName(newExpression.Members[i])));

@@ -46,9 +46,9 @@ namespace JalleDex.Data.Utils
             if(DealPeriod == 2)
             {
                 if(nowDay<=15)
-                    endDate.AddDays(-nowDay);
+                    endDate = endDate.AddDays(-nowDay);
                 else
-                    endDate.AddDays(-nowDay + 15);
+                    endDate = endDate.AddDays(-nowDay + 15);
 
             }
             else
