@@ -227,8 +227,9 @@ static partial class StandIns
     {
         // UP_PD_BatchPassBill: posts the saved bill @BillNo of type @BillType for the operator @OperatorId (see the top of
         // this file). RETURN 0 posted; else the PostingEnum code: -10 no such bill or already posted, -13 stock would go
-        // below zero, -4 a serial number is in stock already, 9 a bill type the stand-in does not post.
-        Procedure("UP_PD_BatchPassBill", "@OperatorId, @BillNo, @BillType", call =>
+        // below zero, -4 a serial number is in stock already, 9 a bill type the stand-in does not post; @Msg (when
+        // asked for) says why stock or a serial number refused it.
+        Procedure("UP_PD_BatchPassBill", "@OperatorId, @BillNo, @BillType, @Msg", call =>
         {
             long type = call.Long("@BillType");
             if (!BillKinds.TryGetValue(type, out var kind)) return 9;
@@ -245,7 +246,7 @@ static partial class StandIns
                     return 0;
                 });
             }
-            catch (Refusal r) { return r.Code; }
+            catch (Refusal r) { call.Output("@Msg", r.Message); return r.Code; }
         });
 
         // UP_PD_BillRed: reverses (红冲) the posted bill @BillNo of type @BillTypeID: stock, serial numbers and the

@@ -6,16 +6,13 @@ namespace SqlServerStandIn;
 
 static partial class StandIns
 {
-    /// <summary>The phone's bill types that become bills of the account set: header and line tables, the bill type
-    /// number (PD_MulAccounts.BillTypeID) and what posting does to stock (+1 in, -1 out, 0 nothing: orders).</summary>
-    static readonly Dictionary<string, (string Bill, string Detail, int TypeID, int Stock)> PhoneBills = new(StringComparer.OrdinalIgnoreCase)
+    /// <summary>The phone's bill types and the numbers of the bill types of the account set they become (their
+    /// tables and what posting does: BillKinds of StandIns.Bills.cs).</summary>
+    static readonly Dictionary<string, long> PhoneBillTypes = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["BuyOrder"] = ("PD_PchOrdBill", "PD_PchOrdDetail", 100, 0),
-        ["Buy"] = ("PD_PchBill", "PD_PchDetail", 101, 1),
-        ["BuyBack"] = ("PD_PchRetBill", "PD_PchRetDetail", 102, -1),
-        ["SaleOrder"] = ("PD_SellOrdBill", "PD_SellOrdDetail", 200, 0),
-        ["Sale"] = ("PD_SellBill", "PD_SellDetail", 201, -1),
-        ["SaleBack"] = ("PD_SellRetBill", "PD_SellRetDetail", 202, 1),
+        ["BuyOrder"] = 100, ["Buy"] = 101, ["BuyBack"] = 102, ["SaleOrder"] = 200, ["Sale"] = 201, ["SaleBack"] = 202,
+        ["SameMove"] = 301, ["OtherInBill"] = 303, ["OtherOutBill"] = 304, ["LoseBill"] = 305, ["OverFlowBill"] = 306, ["StockCheck"] = 307,
+        ["PayBill"] = 401, ["CollectionBill"] = 402, ["CashBill"] = 403, ["MoneyBill"] = 404, ["OtherIncomeBill"] = 405,
     };
 
     /// <summary>An id sent as text ("" or not a number: none).</summary>
@@ -23,6 +20,15 @@ static partial class StandIns
 
     /// <summary>An amount sent as text ("" or none: 0).</summary>
     static decimal AmountOf(object v) => v == null || v is string s && s.Trim() == "" ? 0 : Values.ToDecimal(v);
+
+    /// <summary>Inserts a row with those of the values whose column the table has; returns the new identity.</summary>
+    static long InsertInto(ProcCall call, string table, params (string Column, object Value)[] values)
+    {
+        var cols = ColumnsOf(call, table);
+        var kept = values.Where(v => cols.Contains(v.Column)).ToList();
+        return Values.ToLong(call.Query($"INSERT INTO {table}({string.Join(",", kept.Select(v => v.Column))}) VALUES({string.Join(",", kept.Select((v, i) => "@v" + i))}) SELECT SCOPE_IDENTITY()",
+            kept.Select((v, i) => ("@v" + i, v.Value)).ToArray()).Rows[0][0]);
+    }
 
     /// <summary>Runs work inside a savepoint: all of it or none of it stays.</summary>
     static int Atomically(ProcCall call, Func<int> work)
@@ -124,95 +130,94 @@ static partial class StandIns
             return 0;
         });
 
-        // PR_MdD9BillIndex: turns the bill the phone uploaded (MdD9_BillIndex, its lines MdD9_Billindex_List and its
-        // accounts MdD9_BillPayData) into a draft bill of its type: lines with quantity, base quantity (quantity x unit
-        // rate), price, discount and amounts; the header's totals summed from the lines (BillQty, BTDTotal before
-        // discount, Total after); the accounts paid into as PD_MulAccounts rows. The phone's bill then has State 3 and
-        // Vchcode = the new BillNo. Bill types other than those of PhoneBills are refused.
-        Procedure("PR_MdD9BillIndex", "@BillNumberID", call => Atomically(call, () =>
+        // PR_MdD9BillIndex (and PR_MdD9StockCheck for stock counts): turns the bill the phone uploaded (MdD9_BillIndex,
+        // its lines MdD9_Billindex_List and its accounts MdD9_BillPayData) into a draft bill of the account set of its
+        // type (PhoneBillTypes). Goods lines get quantity, base quantity (quantity x unit rate), price and amounts: on
+        // purchases and sales the discount and the amount after it (DistTotal); on warehouse bills the amount as the
+        // goods' cost (GoodsCostTotal), a transfer from the warehouse KTypeID_ into KTypeID2_; on a stock count the
+        // counted base quantity against the stock the phone knew (StockQty) and the difference. Their serial numbers
+        // (comma-separated) go to the type's serial table. On payments, receipts, fees and incomes each line is an
+        // account (given by its path or id) with its amount. The header's totals are summed from the lines (BillQty,
+        // BTDTotal before discount, Total; on payments and receipts with the discount PreferenceMoney); the accounts
+        // paid into (purchases, sales, fees, incomes) go to PD_MulAccounts. The phone's bill then has State 3 and
+        // Vchcode = the new BillNo.
+        ProcHandler upload = call => Atomically(call, () =>
         {
             var head = call.Query("SELECT * FROM MdD9_BillIndex WHERE BillNumberID=@id", ("@id", call.Str("@BillNumberID")));
             if (head.Rows.Count == 0) throw new SqlError(50000, "单据不存在：" + call.Str("@BillNumberID"));
             object H(string column) => head.Rows[0][head.Columns.FindIndex(c => c.Name.Equals(column, StringComparison.OrdinalIgnoreCase))];
             string billType = Values.ToText(H("BillType"));
-            if (!PhoneBills.TryGetValue(billType ?? "", out var kind))
+            if (!PhoneBillTypes.TryGetValue(billType ?? "", out long type))
                 throw new SqlError(50000, $"The stand-in does not turn phone bills of type '{billType}' into bills of the account set.");
-            bool settles = kind.Stock != 0;
+            var kind = BillKinds[type];
+            bool money = type > 400, stock = type / 100 == 3, settles = type is 101 or 102 or 201 or 202 || type > 402;
             object billDate = Values.TryDate(H("BillDate"), out var bd) ? bd : DateTime.Now;
             object dlvDate = Values.TryDate(H("ArriveDate"), out var ad) ? ad : null;
             var creator = IdOf(call.Query("SELECT TypeID_ FROM MdD9_User WHERE LoginID=@l", ("@l", H("LoginID"))).Rows.FirstOrDefault()?[0]) ?? 0L;
             var dept = IdOf(call.Query("SELECT DeptID FROM BD_Dept WHERE Path=@d", ("@d", H("DTypeID_"))).Rows.FirstOrDefault()?[0] ?? H("DTypeID_")) ?? 0L;
             var lines = call.Query("SELECT * FROM MdD9_Billindex_List WHERE BillNumberID=@id ORDER BY TRY_CONVERT(INT, DetailRowID), ID", ("@id", call.Str("@BillNumberID")));
             var pays = settles ? call.Query("SELECT PayID, PayTotal FROM MdD9_BillPayData WHERE BillID=@id ORDER BY ID", ("@id", call.Str("@BillNumberID"))) : new ResultSet();
+            decimal privilege = AmountOf(H("PreferenceMoney"));
 
             object L(object[] row, string column) => row[lines.Columns.FindIndex(c => c.Name.Equals(column, StringComparison.OrdinalIgnoreCase))];
             var rows = lines.Rows.Select(r =>
             {
                 decimal qty = AmountOf(L(r, "PDAQty")), rate = AmountOf(L(r, "UnitRate")) is var u && u == 0 ? 1 : u, price = AmountOf(L(r, "PDAPrice"));
                 return (Row: r, Qty: qty, Rate: rate, Price: price, Total: Math.Round(qty * price, 2), DiscTotal: AmountOf(L(r, "DistTotal")),
-                    Whs: IdOf(L(r, "KTypeID_")) ?? IdOf(H("KTypeID_")) ?? 0L);
+                    Whs: IdOf(L(r, "KTypeID_")) ?? IdOf(H("KTypeID_")) ?? 0L, InWhs: IdOf(L(r, "KTypeID2_")) ?? IdOf(H("KTypeID2_")) ?? 0L);
             }).ToList();
 
-            var billNo = call.Query($@"INSERT INTO {kind.Bill}(BillCode,BillDate,DlvDate,BTypeID,DeptID,ElyID,WhsID,BillQty,BTDTotal,Total,Creator,CreateTime,Summary,Description,Stt,IsDraft,AuditStatus)
-                VALUES(@code,@date,@dlv,@btype,@dept,@ely,@whs,@qty,@btd,@total,@creator,GETDATE(),@summary,'',0,1,0) SELECT SCOPE_IDENTITY()",
-                ("@code", H("BillCode")), ("@date", billDate), ("@dlv", dlvDate), ("@btype", IdOf(H("BTypeID_"))), ("@dept", dept), ("@ely", IdOf(H("ETypeID_")) ?? 0L),
-                ("@whs", IdOf(H("KTypeID_")) ?? 0L), ("@qty", rows.Sum(x => x.Qty)), ("@btd", rows.Sum(x => x.Total)), ("@total", rows.Sum(x => x.DiscTotal)),
-                ("@creator", creator), ("@summary", H("Comment"))).Rows[0][0];
-            long no = Values.ToLong(billNo);
-            if (settles)
-                call.Execute($"UPDATE {kind.Bill} SET Privilege=@pre,PayRecTotal=@pay,FinanceID=@fin,IsAccounts=@acc,PaidTotal=0,Red=0,StlTag=0,PosElyID=0 WHERE BillNo=@no",
-                    ("@pre", AmountOf(H("PreferenceMoney"))), ("@pay", AmountOf(H("PayMoney"))), ("@fin", IdOf(H("PayATypeID_"))), ("@acc", pays.Rows.Count > 0 ? 1L : 0L), ("@no", no));
+            long no = InsertInto(call, kind.Bill, new (string, object)[] { ("BillTypeID", type), ("BillCode", H("BillCode")), ("BillDate", billDate), ("DlvDate", dlvDate),
+                ("BTypeID", IdOf(H("BTypeID_"))), ("DeptID", dept), ("ElyID", IdOf(H("ETypeID_")) ?? 0L), ("WhsID", IdOf(H("KTypeID_")) ?? 0L), ("OutWhsID", IdOf(H("KTypeID_")) ?? 0L),
+                ("InWhsID", IdOf(H("KTypeID2_")) ?? 0L), ("InspectTag", 1L), ("BillQty", rows.Sum(x => x.Qty)), ("BTDTotal", rows.Sum(x => x.Total)),
+                ("Total", rows.Sum(x => x.DiscTotal) + (type is 401 or 402 ? privilege : 0)), ("Creator", creator), ("CreateTime", DateTime.Now), ("Summary", H("Comment")),
+                ("Description", ""), ("Stt", 0L), ("IsDraft", 1L), ("AuditStatus", 0L) }
+                .Concat(type is 401 or 402 ? new (string, object)[] { ("Privilege", privilege), ("BPTotal", 0m), ("Red", 0L), ("StlTag", 0L), ("PosElyID", 0L) }
+                    : settles ? new (string, object)[] { ("Privilege", privilege), ("PayRecTotal", AmountOf(H("PayMoney"))), ("FinanceID", IdOf(H("PayATypeID_"))),
+                        ("IsAccounts", pays.Rows.Count > 0 ? 1L : 0L), ("PaidTotal", 0m), ("Red", 0L), ("StlTag", 0L), ("PosElyID", 0L) }
+                    : new (string, object)[] { ("Red", 0L), ("PosElyID", 0L) }).ToArray());
             foreach (var x in rows)
-                call.Execute($@"INSERT INTO {kind.Detail}(BillNo,BillDate,GoodsID,Ppt1ID,Ppt2ID,WhsID,WhsPtID,UnitID,Convfactor,Price,Discount,DiscPrice,TaxPrice,Qty,BSQty,Total,DiscTotal,TaxRate,Tax,TaxTotal,Gift,Remark)
-                    VALUES(@no,@date,@goods,0,0,@whs,0,@unit,@rate,@price,@disc,@dprice,@dprice,@qty,@base,@total,@dtotal,0,0,@dtotal,0,@remark)",
-                    ("@no", no), ("@date", billDate), ("@goods", IdOf(L(x.Row, "PTypeID_"))), ("@whs", x.Whs), ("@unit", IdOf(L(x.Row, "UnitNum")) ?? 1L), ("@rate", x.Rate),
-                    ("@price", x.Price), ("@disc", AmountOf(L(x.Row, "PDADiscount"))), ("@dprice", AmountOf(L(x.Row, "PDADistPrice"))), ("@qty", x.Qty), ("@base", x.Qty * x.Rate),
-                    ("@total", x.Total), ("@dtotal", x.DiscTotal), ("@remark", L(x.Row, "Comment")));
+            {
+                object remark = L(x.Row, "Comment");
+                if (money)
+                {
+                    var account = call.Query("SELECT FinanceID FROM BD_Finance WHERE Path=@p", ("@p", Values.ToText(L(x.Row, "PTypeID_")))).Rows.FirstOrDefault()?[0];
+                    InsertInto(call, kind.Detail, ("BillNo", no), ("FinanceID", IdOf(account ?? L(x.Row, "PTypeID_"))), ("Total", x.DiscTotal), ("Remark", remark));
+                    continue;
+                }
+                decimal baseQty = x.Qty * x.Rate, counted = AmountOf(L(x.Row, "StockQty")), cost = baseQty == 0 ? 0 : Math.Round(x.DiscTotal / baseQty, 4);
+                var common = new (string, object)[] { ("BillNo", no), ("BillDate", billDate), ("GoodsID", IdOf(L(x.Row, "PTypeID_"))), ("Ppt1ID", 0L), ("Ppt2ID", 0L), ("WhsID", x.Whs),
+                    ("WhsPtID", 0L), ("UnitID", IdOf(L(x.Row, "UnitNum")) ?? 1L), ("Convfactor", x.Rate), ("Qty", x.Qty), ("BSQty", baseQty), ("Remark", remark) };
+                var more = type == 307 ? new (string, object)[] { ("StockQty", counted), ("CheckQty", baseQty), ("PLQty", baseQty - counted), ("CostPrice", Math.Round(x.Price / x.Rate, 4)) }
+                    : stock ? new (string, object)[] { ("OutWhsID", x.Whs), ("OutWhsPtID", 0L), ("InWhsID", x.InWhs), ("InWhsPtID", 0L), ("Price", x.Price), ("CostPrice", cost),
+                        ("GoodsCostTotal", x.DiscTotal), ("AllotPrice", cost), ("AllotTotal", x.DiscTotal), ("InspectQty", baseQty) }
+                    : new (string, object)[] { ("Price", x.Price), ("Discount", AmountOf(L(x.Row, "PDADiscount"))), ("DiscPrice", AmountOf(L(x.Row, "PDADistPrice"))),
+                        ("TaxPrice", AmountOf(L(x.Row, "PDADistPrice"))), ("Total", x.Total), ("DiscTotal", x.DiscTotal), ("TaxRate", 0L), ("Tax", 0L), ("TaxTotal", x.DiscTotal), ("Gift", 0L) };
+                long did = InsertInto(call, kind.Detail, common.Concat(more).ToArray());
+                if (kind.Serial != null && type != 307)
+                    foreach (var serial in (Values.ToText(L(x.Row, "Serial")) ?? "").Split(new[] { ',', '，' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                        InsertInto(call, kind.Serial, ("BillTypeID", type), ("Serial", serial), ("BillDID", did), ("CostPrice", cost), ("Remark", ""));
+            }
             foreach (var p in pays.Rows)
-                call.Execute("INSERT INTO PD_MulAccounts(BillTypeID,BillNo,FinanceID,Total) VALUES(@t,@no,@fin,@total)",
-                    ("@t", (long)kind.TypeID), ("@no", no), ("@fin", IdOf(p[0])), ("@total", AmountOf(p[1])));
+                call.Execute("INSERT INTO PD_MulAccounts(BillTypeID,BillNo,FinanceID,Total) VALUES(@t,@no,@fin,@total)", ("@t", type), ("@no", no), ("@fin", IdOf(p[0])), ("@total", AmountOf(p[1])));
             call.Execute("UPDATE MdD9_BillIndex SET State=3,Vchcode=@no WHERE BillNumberID=@id", ("@no", no), ("@id", call.Str("@BillNumberID")));
             return 0;
-        }));
+        });
+        Procedure("PR_MdD9BillIndex", "@BillNumberID", upload);
+        Procedure("PR_MdD9StockCheck", "@BillNumberID", upload);
 
         // PR_MdD9_DlyAccount: posts the draft bill @GraspBillID of the phone's bill type @BillType for the phone user
-        // @OperatorId. Goods go into or out of stock by their base quantity (PD_GoodsStock and its line of no position
-        // and no batch in PD_GoodsStock_Detail; in at the bill's amount for purchases, else at the stock's average
-        // price); no stock may go below zero. Returns 1 posted, 0 refused with the reason in @ErrorStr.
-        Procedure("PR_MdD9_DlyAccount", "@OperatorId, @UserTypeID, @BillType, @GraspBillID, @ErrorStr", call => Atomically(call, () =>
+        // @OperatorId through the general poster UP_PD_BatchPassBill (stock, serial numbers, the business unit's
+        // balance; see StandIns.Bills.cs). Returns 1 posted, 0 refused with the reason in @ErrorStr.
+        Procedure("PR_MdD9_DlyAccount", "@OperatorId, @UserTypeID, @BillType, @GraspBillID, @ErrorStr", call =>
         {
-            if (!PhoneBills.TryGetValue(call.Str("@BillType") ?? "", out var kind)) { call.Output("@ErrorStr", "不支持的单据类型：" + call.Str("@BillType")); return 0; }
-            var bill = call.Query($"SELECT IsDraft FROM {kind.Bill} WHERE BillNo=@no", ("@no", IdOf(call["@GraspBillID"])));
-            if (bill.Rows.Count == 0) { call.Output("@ErrorStr", "单据不存在"); return 0; }
-            if (Values.ToLong(bill.Rows[0][0] ?? 0L) == 0) { call.Output("@ErrorStr", "单据已过账"); return 0; }
-            var lines = call.Query($"SELECT GoodsID, WhsID, BSQty, DiscTotal FROM {kind.Detail} WHERE BillNo=@no ORDER BY DID", ("@no", IdOf(call["@GraspBillID"])));
-            if (kind.Stock < 0)
-                foreach (var g in lines.Rows.GroupBy(r => (Goods: Values.ToLong(r[0] ?? 0L), Whs: Values.ToLong(r[1] ?? 0L))))
-                {
-                    var have = call.Query("SELECT ISNULL(SUM(s.Qty),0), MAX(g.GoodsNo) FROM BD_Goods g LEFT JOIN PD_GoodsStock s ON s.GoodsID=g.GoodsID AND s.WhsID=@w WHERE g.GoodsID=@g", ("@g", g.Key.Goods), ("@w", g.Key.Whs));
-                    if (AmountOf(have.Rows[0][0]) < g.Sum(r => AmountOf(r[2]))) { call.Output("@ErrorStr", $"库存数量不能为负：{Values.ToText(have.Rows[0][1])}"); return 0; }
-                }
-            if (kind.Stock != 0)
-                foreach (var r in lines.Rows)
-                {
-                    long goods = Values.ToLong(r[0] ?? 0L), whs = Values.ToLong(r[1] ?? 0L);
-                    decimal qty = AmountOf(r[2]);
-                    if (call.Query("SELECT 1 FROM PD_GoodsStock WHERE GoodsID=@g AND WhsID=@w", ("@g", goods), ("@w", whs)).Rows.Count == 0)
-                        call.Execute("INSERT INTO PD_GoodsStock(WhsID,GoodsID,Qty,Price,Total) VALUES(@w,@g,0,0,0)", ("@g", goods), ("@w", whs));
-                    var stock = call.Query("SELECT StockID, Qty, Price, Total FROM PD_GoodsStock WHERE GoodsID=@g AND WhsID=@w", ("@g", goods), ("@w", whs)).Rows[0];
-                    decimal oldQty = AmountOf(stock[1]), price = AmountOf(stock[2]), total = AmountOf(stock[3]);
-                    decimal newQty = oldQty + kind.Stock * qty;
-                    decimal newTotal = kind.Stock > 0 && kind.TypeID == 101 ? total + AmountOf(r[3]) : total + kind.Stock * qty * price;
-                    decimal newPrice = newQty != 0 ? Math.Round(newTotal / newQty, 4) : price;
-                    call.Execute("UPDATE PD_GoodsStock SET Qty=@q,Price=@p,Total=@t WHERE StockID=@s", ("@q", newQty), ("@p", newPrice), ("@t", newTotal), ("@s", stock[0]));
-                    const string plain = "StockID=@s AND WhsPtID=0 AND ISNULL(BatchNumber,'')='' AND ISNULL(ProductDate,'')='' AND ISNULL(EndDate,'')=''";
-                    if (call.Query("SELECT 1 FROM PD_GoodsStock_Detail WHERE " + plain, ("@s", stock[0])).Rows.Count == 0)
-                        call.Execute("INSERT INTO PD_GoodsStock_Detail(StockID,WhsPtID,GoodsID,Qty,CostPrice) VALUES(@s,0,@g,0,0)", ("@s", stock[0]), ("@g", goods));
-                    call.Execute("UPDATE PD_GoodsStock_Detail SET Qty=Qty+@d,CostPrice=@p WHERE " + plain, ("@d", kind.Stock * qty), ("@p", newPrice), ("@s", stock[0]));
-                }
+            if (!PhoneBillTypes.TryGetValue(call.Str("@BillType") ?? "", out long type)) { call.Output("@ErrorStr", "不支持的单据类型：" + call.Str("@BillType")); return 0; }
             var op = IdOf(call.Query("SELECT TypeID_ FROM MdD9_User WHERE LoginID=@l", ("@l", call.Str("@OperatorId"))).Rows.FirstOrDefault()?[0]) ?? 0L;
-            call.Execute($"UPDATE {kind.Bill} SET IsDraft=0{(kind.Stock != 0 ? ",PosElyID=@op,PosTime=GETDATE()" : "")} WHERE BillNo=@no", ("@op", op), ("@no", IdOf(call["@GraspBillID"])));
-            return 1;
-        }));
+            var result = call.Query("DECLARE @r INT, @m NVARCHAR(500); EXEC @r = UP_PD_BatchPassBill @op, @no, @t, @m OUTPUT; SELECT @r, @m",
+                ("@op", op), ("@no", IdOf(call["@GraspBillID"])), ("@t", type)).Rows[0];
+            if (Values.ToLong(result[0]) == 0) return 1;
+            call.Output("@ErrorStr", Values.ToText(result[1]) ?? "单据不存在或已过账");
+            return 0;
+        });
     }
 }

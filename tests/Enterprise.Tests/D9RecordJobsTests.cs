@@ -286,6 +286,114 @@ public class D9RecordJobsTests
         Assert.Equal(100m, Dec(db, "SELECT Qty FROM PD_GoodsStock WHERE GoodsID=1 AND WhsID=1"));
     }
 
+    /// <summary>A phone bill of the type from warehouse 1 (to warehouse2 on a transfer) for business unit btype, with its
+    /// lines and the accounts paid into.</summary>
+    private static object PhoneBill(string db, string number, string type, string dlyAccount, object[] lines, string btype = "", string whs2 = "",
+        string preference = "0", string paid = "0", object[] pays = null) => new
+    {
+        DbName = db, LoginID = "L1", BillNumberID = number,
+        BillIndex = new
+        {
+            BillNumberID = number, LoginId = "L1", LoginName = "admin", UserTypeID = "1", BTypeID_ = btype, BillDate = "2026-12-02", BillCode = "PH-" + number,
+            BillType = type, Comment = "手机", DTypeID_ = "", ETypeID_ = "", KTypeID2_ = whs2, KTypeID_ = "1", PriceTrack = "", UserFullName = "", ArriveDate = "",
+            PreferenceMoney = preference, PayATypeID_ = pays == null ? "" : "1", PayATypeName = "", PayMoney = paid, sumQty = "0", sumTotal = "0", OrderCode = "", VipCardID = "", DlyAccount = dlyAccount,
+        },
+        BillList = lines,
+        BillPayList = pays ?? Array.Empty<object>(),
+    };
+
+    /// <summary>A line of item (goods id, or account path) in 瓶, or in 箱 of 12 when box, with its amount, serials and the stock the phone knew.</summary>
+    private static object Row(string number, string item, string qty, string price, string amount, string serial = "", string stockQty = "0", bool box = false) => new
+    {
+        BillNumberID = number, DetailRowID = "1", PTypeID_ = item, KTypeID_ = "", KTypeID2_ = "", UnitID_ = "", UnitNum = box ? "2" : "1", UnitName = "", UnitRate = box ? "12" : "1",
+        PDAQty = qty, PDAPrice = price, PDADiscount = "1", PDADiscountPrice = price, Validdate = "", Serial = serial, StockQty = stockQty, DetailType = "1", UsedType = "1", Comment = "", DistTotal = amount,
+    };
+
+    private object[] Stock(string db, int whs) => host.Sql(db, "SELECT Qty,Total FROM PD_GoodsStock WHERE GoodsID=1 AND WhsID=@w", ("@w", whs)).Rows[0].ItemArray;
+
+    [Fact]
+    public async Task Phone_other_in_and_out_bills_move_goods_and_serials_at_their_amounts()
+    {
+        var (db, _) = NewAccountSet();
+        var inBill = await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "I-1", "OtherInBill", "1", new[] { Row("I-1", "1", "10", "2.5", "25", "S1,S2") }));
+        Assert.Equal(("1", "过账成功!"), (Code(inBill), Msg(inBill)));
+        var head = host.Sql(db, "SELECT BillTypeID,BillCode,WhsID,BillQty,Total,IsDraft,PosElyID FROM PD_InOutWhsBill").Rows[0];
+        Assert.Equal(new object[] { 303, "PH-I-1", 1, 10m, 25m, false, 7 }, head.ItemArray);
+        Assert.Equal(new object[] { 1L, 1, 10m, 10m, 2.5m, 2.5m, 25m }, host.Sql(db, "SELECT GoodsID,WhsID,Qty,BSQty,Price,CostPrice,GoodsCostTotal FROM PD_InOutWhsDetail").Rows[0].ItemArray);
+        Assert.Equal(new object[] { "S1", "S2" }, host.Sql(db, "SELECT Serial FROM PD_InOutWhsSerial WHERE BillTypeID=303 AND BillDID=1 ORDER BY ID").Rows.Cast<System.Data.DataRow>().Select(r => r[0]));
+        Assert.Equal(new object[] { 110m, 225m }, Stock(db, 1));
+
+        // Other out, saved as a draft and posted afterwards: 5 at 2 and serial S1 out.
+        var outBill = await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "O-1", "OtherOutBill", "0", new[] { Row("O-1", "1", "5", "2", "10", "S1") }));
+        Assert.Equal(("1", "单据提交成功!"), (Code(outBill), Msg(outBill)));
+        var posted = await Phone(host.D9, "GraspD9BillDlyAccount", new { DbName = db, LoginId = "L1", UserTypeID = "1", BillType = "OtherOutBill", GraspBillID = "2" });
+        Assert.Equal(("1", "过账成功！"), (Code(posted), Msg(posted)));
+        Assert.Equal(304, host.Sql(db, "SELECT BillTypeID FROM PD_InOutWhsBill WHERE BillNo=2").Rows[0][0]);
+        Assert.Equal(new object[] { 105m, 215m }, Stock(db, 1));
+        Assert.Equal(new object[] { "S1:0", "S2:1" }, host.Sql(db, "SELECT Serial+':'+CAST(Flag AS VARCHAR(2)) FROM BD_Goods_Serial ORDER BY Serial").Rows.Cast<System.Data.DataRow>().Select(r => r[0]));
+    }
+
+    [Fact]
+    public async Task Phone_transfer_moves_boxes_from_the_warehouse_into_the_second_one()
+    {
+        var (db, _) = NewAccountSet();
+        var result = await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "M-1", "SameMove", "1", new[] { Row("M-1", "1", "2", "24", "48", box: true) }, whs2: "2"));
+        Assert.Equal(("1", "过账成功!"), (Code(result), Msg(result)));
+        Assert.Equal(new object[] { 301, 1, 2, 2m, 48m, 1, false }, host.Sql(db, "SELECT BillTypeID,OutWhsID,InWhsID,BillQty,Total,InspectTag,IsDraft FROM PD_AllotBill").Rows[0].ItemArray);
+        Assert.Equal(new object[] { 1, 2, 2, 12m, 2m, 24m, 2m, 48m },
+            host.Sql(db, "SELECT OutWhsID,InWhsID,UnitID,Convfactor,Qty,BSQty,CostPrice,GoodsCostTotal FROM PD_AllotDetail").Rows[0].ItemArray);
+        Assert.Equal(new object[] { 76m, 152m }, Stock(db, 1));
+        Assert.Equal(new object[] { 24m, 48m }, Stock(db, 2));
+    }
+
+    [Fact]
+    public async Task Phone_loss_and_overflow_bills_take_out_and_bring_in_stock_and_a_loss_beyond_it_stays_a_draft()
+    {
+        var (db, _) = NewAccountSet();
+        Assert.Equal("过账成功!", Msg(await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "L-1", "LoseBill", "1", new[] { Row("L-1", "1", "3", "2", "6") }))));
+        Assert.Equal("过账成功!", Msg(await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "F-1", "OverFlowBill", "1", new[] { Row("F-1", "1", "5", "2", "10") }))));
+        var bills = host.Sql(db, "SELECT BillTypeID,BillQty,Total,IsDraft FROM PD_LossSpillBill ORDER BY BillNo").Rows;
+        Assert.Equal(new object[] { 305, 3m, 6m, false }, bills[0].ItemArray);
+        Assert.Equal(new object[] { 306, 5m, 10m, false }, bills[1].ItemArray);
+        Assert.Equal(new object[] { 102m, 204m }, Stock(db, 1));
+
+        var beyond = await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "L-2", "LoseBill", "1", new[] { Row("L-2", "1", "200", "2", "400") }));
+        Assert.Equal(("1", "过账失败！库存数量不能为负：G1"), (Code(beyond), Msg(beyond)));
+        Assert.True((bool)host.Sql(db, "SELECT IsDraft FROM PD_LossSpillBill WHERE BillNo=3").Rows[0][0]);
+        Assert.Equal(new object[] { 102m, 204m }, Stock(db, 1));
+    }
+
+    [Fact]
+    public async Task Phone_receipt_and_expense_bills_keep_their_accounts_and_move_the_customers_balance()
+    {
+        var (db, _) = NewAccountSet();
+        host.Sql(db, "INSERT INTO BD_Finance(FinanceNO,FinanceName,Path,Lvl,SonNum,Stt) VALUES('6601','办公费','000030000300001',3,0,1)");
+        // A receipt of 80 in cash (account path 00001) with 5 off: the customer owes 85 less.
+        var receipt = await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "R-1", "CollectionBill", "1", new[] { Row("R-1", "00001", "1", "80", "80") }, btype: "1", preference: "5"));
+        Assert.Equal(("1", "过账成功!"), (Code(receipt), Msg(receipt)));
+        Assert.Equal(new object[] { 402, 1, 85m, 5m, 0m, false }, host.Sql(db, "SELECT BillTypeID,BTypeID,Total,Privilege,BPTotal,IsDraft FROM MF_PayRecBill").Rows[0].ItemArray);
+        Assert.Equal(new object[] { 1, 80m }, host.Sql(db, "SELECT FinanceID,Total FROM MF_PayRecDetail").Rows[0].ItemArray);
+        // An expense of 30 for office costs (account 2), 20 of it paid in cash: 10 is left to pay the unit.
+        var expense = await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "E-1", "MoneyBill", "1", new[] { Row("E-1", "000030000300001", "1", "30", "30") }, btype: "1",
+            paid: "20", pays: new object[] { new { BillID = "E-1", PayID = "1", PayTotal = "20", Comment = "" } }));
+        Assert.Equal(("1", "过账成功!"), (Code(expense), Msg(expense)));
+        Assert.Equal(new object[] { 404, 1, 30m, 20m, 1, false }, host.Sql(db, "SELECT BillTypeID,BTypeID,Total,PayRecTotal,FinanceID,IsDraft FROM MF_FeeRecBill").Rows[0].ItemArray);
+        Assert.Equal(new object[] { 2, 30m }, host.Sql(db, "SELECT FinanceID,Total FROM MF_FeeRecDetail").Rows[0].ItemArray);
+        Assert.Equal(new object[] { 404, 1L, 1, 20m }, host.Sql(db, "SELECT BillTypeID,BillNo,FinanceID,Total FROM PD_MulAccounts").Rows[0].ItemArray);
+        Assert.Equal(new object[] { -85m, 10m }, host.Sql(db, "SELECT QmAR,QmAP FROM BD_ARAP WHERE BTypeID=1").Rows[0].ItemArray);
+    }
+
+    [Fact]
+    public async Task Phone_stock_count_records_the_difference_and_posting_sets_the_stock_to_the_count()
+    {
+        var (db, _) = NewAccountSet();
+        var result = await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "C-1", "StockCheck", "1", new[] { Row("C-1", "1", "95", "0", "0", stockQty: "100") }));
+        Assert.Equal(("1", "过账成功!"), (Code(result), Msg(result)));
+        Assert.Equal(new object[] { "PH-C-1", 1, false }, host.Sql(db, "SELECT BillCode,WhsID,IsDraft FROM PD_StockBill").Rows[0].ItemArray);
+        Assert.Equal(new object[] { 1L, 1, 100m, 95m, -5m }, host.Sql(db, "SELECT GoodsID,WhsID,StockQty,CheckQty,PLQty FROM PD_StockDetail").Rows[0].ItemArray);
+        Assert.Equal(new object[] { 95m, 190m }, Stock(db, 1));
+    }
+
     [Fact]
     public async Task Bill_head_finds_goods_by_serial_in_the_warehouse_and_out_bills_only_serials_in_stock()
     {
