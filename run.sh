@@ -16,11 +16,8 @@ PIDS=()
 stop() { trap - INT TERM EXIT; for p in "${PIDS[@]}"; do kill "$p" 2>/dev/null || true; done; wait 2>/dev/null || true; }
 trap stop INT TERM EXIT
 
-STANDIN=stubs/SqlServerStandIn/bin/Debug/SqlServerStandIn.dll
-if [ -f "$STANDIN" ]; then
-  dotnet "$STANDIN" --port "$SQL_PORT" --data "$RUN_DIR/sqldata" --sql "$ROOT/sql" --erp-port "${ERP_PORT:-8082}" > "$RUN_DIR/sqlserver.log" 2>&1 &
-  PIDS+=($!)
-fi
+dotnet stubs/SqlServerStandIn/bin/Debug/SqlServerStandIn.dll --port "$SQL_PORT" --data "$RUN_DIR/sqldata" --sql "$ROOT/sql" --erp-port "${ERP_PORT:-8082}" > "$RUN_DIR/sqlserver.log" 2>&1 &
+PIDS+=($!)
 
 export MONO_IOMAP=all
 fastcgi-mono-server4 /applications=/:"$ROOT/007_JalleDexControllers/src/JalleDex/" /socket=tcp:127.0.0.1:$API_FCGI /printlog=false > "$RUN_DIR/jalledex.log" 2>&1 &

@@ -1528,16 +1528,10 @@ CREATE TABLE [PD_AdjPriceBill] (
     [DeptID] INT NOT NULL DEFAULT 0,
     [ElyID] INT NOT NULL DEFAULT 0,
     [WhsID] INT NOT NULL DEFAULT 0,
-    [Total] DECIMAL(18,4) NULL,
-    [Creator] INT NOT NULL DEFAULT 0,
-    [CreateTime] DATETIME NULL,
-    [PosElyID] INT NOT NULL DEFAULT 0,
     [PosTime] DATETIME NULL,
     [Summary] NVARCHAR(MAX) NULL,
-    [Description] NVARCHAR(MAX) NULL,
     [Red] INT NOT NULL DEFAULT 0,
-    [IsDraft] BIT NOT NULL DEFAULT 0,
-    [AuditStatus] INT NOT NULL DEFAULT 0
+    [IsDraft] BIT NOT NULL DEFAULT 0
 )
 GO
 CREATE TABLE [PD_AdjPriceDetail] (
@@ -1546,8 +1540,6 @@ CREATE TABLE [PD_AdjPriceDetail] (
     [BillDate] DATETIME NULL,
     [GoodsID] BIGINT NULL,
     [WhsID] INT NOT NULL DEFAULT 0,
-    [WhsPtID] INT NOT NULL DEFAULT 0,
-    [UnitID] INT NULL,
     [Qty] DECIMAL(18,4) NULL,
     [BSQty] DECIMAL(18,4) NULL,
     [DeputyUnitQty] DECIMAL(18,4) NULL,
@@ -1564,14 +1556,11 @@ CREATE TABLE [PD_AssemblyBill] (
     [ElyID] INT NOT NULL DEFAULT 0,
     [Total] DECIMAL(18,4) NULL,
     [Creator] INT NOT NULL DEFAULT 0,
-    [CreateTime] DATETIME NULL,
-    [PosElyID] INT NOT NULL DEFAULT 0,
     [PosTime] DATETIME NULL,
     [Summary] NVARCHAR(MAX) NULL,
     [Description] NVARCHAR(MAX) NULL,
     [Red] INT NOT NULL DEFAULT 0,
-    [IsDraft] BIT NOT NULL DEFAULT 0,
-    [AuditStatus] INT NOT NULL DEFAULT 0
+    [IsDraft] BIT NOT NULL DEFAULT 0
 )
 GO
 CREATE TABLE [PD_AssemblyDetail] (
@@ -1581,8 +1570,6 @@ CREATE TABLE [PD_AssemblyDetail] (
     [DetailType] INT NOT NULL DEFAULT 0,
     [GoodsID] BIGINT NULL,
     [WhsID] INT NOT NULL DEFAULT 0,
-    [WhsPtID] INT NOT NULL DEFAULT 0,
-    [UnitID] INT NULL,
     [Qty] DECIMAL(18,4) NULL,
     [BSQty] DECIMAL(18,4) NULL,
     [DeputyUnitQty] DECIMAL(18,4) NULL,
@@ -1604,7 +1591,6 @@ CREATE TABLE [MF_ARAPBill] (
     [PaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [Creator] INT NOT NULL DEFAULT 0,
     [CreateTime] DATETIME NULL,
-    [PosElyID] INT NOT NULL DEFAULT 0,
     [PosTime] DATETIME NULL,
     [Summary] NVARCHAR(MAX) NULL,
     [Description] NVARCHAR(MAX) NULL,
@@ -1616,7 +1602,6 @@ CREATE TABLE [MF_ARAPBill] (
 GO
 CREATE TABLE [BD_Funds] (
     [FinanceID] INT NOT NULL PRIMARY KEY,
-    [QcBalances] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [QmBalances] DECIMAL(18,4) NOT NULL DEFAULT 0
 )
 GO
@@ -1871,16 +1856,12 @@ CREATE TABLE [PD_SellBill_His] (
     [BillDate] DATETIME NULL,
     [BTypeID] INT NULL,
     [ElyID] INT NOT NULL DEFAULT 0,
-    [BillQty] DECIMAL(18,4) NULL,
     [Total] DECIMAL(18,4) NULL,
     [Privilege] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [PayRecTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [PaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [Summary] NVARCHAR(MAX) NULL,
-    [Description] NVARCHAR(MAX) NULL,
-    [Red] INT NOT NULL DEFAULT 0,
-    [IsDraft] BIT NOT NULL DEFAULT 0,
-    [AuditStatus] INT NOT NULL DEFAULT 0
+    [Description] NVARCHAR(MAX) NULL
 )
 GO
 CREATE TABLE [PD_SellRetBill_His] (
@@ -1889,16 +1870,12 @@ CREATE TABLE [PD_SellRetBill_His] (
     [BillDate] DATETIME NULL,
     [BTypeID] INT NULL,
     [ElyID] INT NOT NULL DEFAULT 0,
-    [BillQty] DECIMAL(18,4) NULL,
     [Total] DECIMAL(18,4) NULL,
     [Privilege] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [PayRecTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [PaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [Summary] NVARCHAR(MAX) NULL,
-    [Description] NVARCHAR(MAX) NULL,
-    [Red] INT NOT NULL DEFAULT 0,
-    [IsDraft] BIT NOT NULL DEFAULT 0,
-    [AuditStatus] INT NOT NULL DEFAULT 0
+    [Description] NVARCHAR(MAX) NULL
 )
 GO
 CREATE TABLE [MF_FeeRecBill_His] (

@@ -67,7 +67,6 @@ static class Program
 {
     static int Main(string[] args)
     {
-        if (args.Length == 1 && args[0] == "--rewrite") return DryRun.Main(Console.In.ReadToEnd());
         int port = 1433, erpPort = 0; string data = "data", sql = "sql", erpCatalog = "ErpAccountSet";
         for (int i = 0; i + 1 < args.Length; i += 2)
             switch (args[i])
@@ -92,37 +91,6 @@ static class Program
             var session = new Session(client, cats, Interlocked.Increment(ref spid));
             new Thread(session.Run) { IsBackground = true, Name = "spid" + spid }.Start();
         }
-    }
-}
-
-/// <summary>--rewrite: prints the statements of a T-SQL batch (stdin) as the stand-in hands them to SQLite.</summary>
-sealed class DryRun : IRewriteContext
-{
-    public string SchemaFor(string catalog) => catalog;
-    public bool IsTableVar(string name) => false;
-    public string TableFunction(string name, List<List<Tok>> args) => StandIns.Tables.ContainsKey(name) ? "#tvf1" : null;
-    public string GlobalVar(string name) => name == "@@IDENTITY" ? "SCOPE_IDENTITY()" : "0";
-
-    public static int Main(string sql)
-    {
-        var ctx = new DryRun();
-        void Show(Stmt s, string ind)
-        {
-            switch (s)
-            {
-                case SqlStmt q: foreach (var x in TSql.ToSqlite(q.Toks, ctx)) Console.WriteLine(ind + x); break;
-                case BlockStmt b: Console.WriteLine(ind + "BEGIN"); foreach (var x in b.Body) Show(x, ind + "  "); Console.WriteLine(ind + "END"); break;
-                case IfStmt i: Console.WriteLine(ind + "IF " + TSql.Render(TSql.Rewrite(i.Cond, ctx))); Show(i.Then, ind + "  "); if (i.Else != null) { Console.WriteLine(ind + "ELSE"); Show(i.Else, ind + "  "); } break;
-                case WhileStmt w: Console.WriteLine(ind + "WHILE " + TSql.Render(TSql.Rewrite(w.Cond, ctx))); Show(w.Body, ind + "  "); break;
-                case TryStmt t: Console.WriteLine(ind + "TRY"); Show(t.Try, ind + "  "); Console.WriteLine(ind + "CATCH"); Show(t.Catch, ind + "  "); break;
-                case DeclareStmt d: foreach (var v in d.Vars) Console.WriteLine($"{ind}DECLARE {v.Name} {v.Type}" + (v.Init != null ? " = " + TSql.Render(TSql.Rewrite(v.Init, ctx)) : "")); break;
-                case SetVarStmt sv: Console.WriteLine($"{ind}SET {sv.Name} {sv.Op} {TSql.Render(TSql.Rewrite(sv.Expr, ctx))}"); break;
-                case ExecStmt e: Console.WriteLine($"{ind}EXEC {(e.RetVar != null ? e.RetVar + " = " : "")}{e.Proc ?? "(dynamic)"} " + string.Join(", ", e.Args.Select(a => (a.Name != null ? a.Name + " = " : "") + TSql.Render(a.Value) + (a.Output ? " OUTPUT" : "")))); break;
-                default: Console.WriteLine(ind + s.GetType().Name.Replace("Stmt", "").ToUpperInvariant() + " " + string.Join(" ", s.GetType().GetFields().Select(f => f.GetValue(s)).Where(v => v is string or bool))); break;
-            }
-        }
-        try { foreach (var s in TSql.ParseBatch(sql)) Show(s, ""); return 0; }
-        catch (SqlError e) { Console.WriteLine("error " + e.Number + ": " + e.Message); return 1; }
     }
 }
 

@@ -30,7 +30,7 @@ static partial class StandIns
         Scalar("UF_PD_GetBillStt", (e, a) =>
         {
             bool sale = Values.ToLong(a[1]) == 2;
-            foreach (var lines in sale ? new[] { "PD_SellOrdDetail", "PD_SellDetail" } : new[] { "PD_PchOrdDetail", "PD_PchDetail" })
+            foreach (var lines in (sale ? new[] { 200L, 201L } : new[] { 100L, 101L }).Select(t => BillKinds[t].Detail))
             {
                 var rs = e.Query($"SELECT COUNT(*), SUM(CASE WHEN ABS(IFNULL(ComQty,0)) >= ABS(IFNULL(BSQty,0)) THEN 1 ELSE 0 END), SUM(CASE WHEN IFNULL(ComQty,0) <> 0 THEN 1 ELSE 0 END) FROM {lines} WHERE BillNo = @b",
                     out _, new() { ["@b"] = a[0] });
@@ -42,20 +42,12 @@ static partial class StandIns
         });
 
         // dbo.FN_MdD9_BillSerial(detailID, billType): the serial numbers of one bill line, comma-separated in the order
-        // they were entered; billType is the bill's type number (201...) or its phone name (Sale...).
+        // they were entered; billType is the bill's type number (201...) or its phone name (Sale...), its serial table
+        // that of BillKinds (StandIns.Bills.cs).
         Scalar("FN_MdD9_BillSerial", (e, a) =>
         {
-            string table = Values.ToText(a[1]) switch
-            {
-                "101" or "Buy" => "PD_PchSerial",
-                "102" or "BuyBack" => "PD_PchRetSerial",
-                "201" or "Sale" => "PD_SellSerial",
-                "202" or "SaleBack" => "PD_SellRetSerial",
-                "301" or "SameMove" => "PD_AllotSerial",
-                "303" or "304" or "OtherInBill" or "OtherOutBill" => "PD_InOutWhsSerial",
-                "305" or "306" or "LoseBill" or "OverFlowBill" => "PD_LossSpillSerial",
-                _ => null,
-            };
+            string billType = Values.ToText(a[1]) ?? "";
+            string table = (PhoneBillTypes.TryGetValue(billType, out long type) || long.TryParse(billType, out type)) && BillKinds.TryGetValue(type, out var kind) ? kind.Serial : null;
             if (table == null || a[0] == null) return null;
             var rs = e.Query($"SELECT group_concat(Serial, ',') FROM (SELECT Serial FROM {table} WHERE BillDID = @d ORDER BY rowid)", out _, new() { ["@d"] = a[0] });
             return rs.Rows[0][0];

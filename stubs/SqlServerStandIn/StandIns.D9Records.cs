@@ -18,6 +18,9 @@ static partial class StandIns
     /// <summary>An id sent as text ("" or not a number: none).</summary>
     static object IdOf(object v) => long.TryParse(Values.ToText(v)?.Trim(), out var l) ? l : null;
 
+    /// <summary>The operator (MdD9_User.TypeID_) of the phone user with the LoginID; 0 when there is none.</summary>
+    static long PhoneOperator(ProcCall call, object loginID) => Id(call.Query("SELECT TypeID_ FROM MdD9_User WHERE LoginID=@l", ("@l", loginID)).Rows.FirstOrDefault()?[0]);
+
     /// <summary>An amount sent as text ("" or none: 0).</summary>
     static decimal AmountOf(object v) => v == null || v is string s && s.Trim() == "" ? 0 : Values.ToDecimal(v);
 
@@ -153,7 +156,7 @@ static partial class StandIns
             bool money = type > 400, stock = type / 100 == 3, settles = type is 101 or 102 or 201 or 202 || type > 402;
             object billDate = Values.TryDate(H("BillDate"), out var bd) ? bd : DateTime.Now;
             object dlvDate = Values.TryDate(H("ArriveDate"), out var ad) ? ad : null;
-            var creator = IdOf(call.Query("SELECT TypeID_ FROM MdD9_User WHERE LoginID=@l", ("@l", H("LoginID"))).Rows.FirstOrDefault()?[0]) ?? 0L;
+            var creator = PhoneOperator(call, H("LoginID"));
             var dept = IdOf(call.Query("SELECT DeptID FROM BD_Dept WHERE Path=@d", ("@d", H("DTypeID_"))).Rows.FirstOrDefault()?[0] ?? H("DTypeID_")) ?? 0L;
             var lines = call.Query("SELECT * FROM MdD9_Billindex_List WHERE BillNumberID=@id ORDER BY TRY_CONVERT(INT, DetailRowID), ID", ("@id", call.Str("@BillNumberID")));
             var pays = settles ? call.Query("SELECT PayID, PayTotal FROM MdD9_BillPayData WHERE BillID=@id ORDER BY ID", ("@id", call.Str("@BillNumberID"))) : new ResultSet();
@@ -212,7 +215,7 @@ static partial class StandIns
         Procedure("PR_MdD9_DlyAccount", "@OperatorId, @UserTypeID, @BillType, @GraspBillID, @ErrorStr", call =>
         {
             if (!PhoneBillTypes.TryGetValue(call.Str("@BillType") ?? "", out long type)) { call.Output("@ErrorStr", "不支持的单据类型：" + call.Str("@BillType")); return 0; }
-            var op = IdOf(call.Query("SELECT TypeID_ FROM MdD9_User WHERE LoginID=@l", ("@l", call.Str("@OperatorId"))).Rows.FirstOrDefault()?[0]) ?? 0L;
+            var op = PhoneOperator(call, call.Str("@OperatorId"));
             var result = call.Query("DECLARE @r INT, @m NVARCHAR(500); EXEC @r = UP_PD_BatchPassBill @op, @no, @t, @m OUTPUT; SELECT @r, @m",
                 ("@op", op), ("@no", IdOf(call["@GraspBillID"])), ("@t", type)).Rows[0];
             if (Values.ToLong(result[0]) == 0) return 1;

@@ -21,19 +21,18 @@ static partial class StandIns
         // PR_MdD9_VirtualStock: the virtual stock of each goods, i.e. the stock in the warehouses plus what purchase
         // orders still have to bring in, less what sale orders still have to send out (orders neither draft nor stopped,
         // BSQty less the completed ComQty). @WhsID and @GoodsID ('' = all) narrow it, @OperatorID (the phone's
-        // LoginID) keeps to the warehouses of the user's role as D9PhoneSystemClass.GetUserLimit does, @NotZero '1'
+        // LoginID) keeps to the warehouses its operator may use (UF_BD_IsAllKtypeLimit / UF_BD_KtypeLimit), @NotZero '1'
         // leaves out goods whose virtual quantity is 0. Rows sorted by @OrderStr (goodsno / vqty / Total, asc or desc),
         // then page @PageNo (from 1) of @PageSize rows; a second result set holds the sums Qty and Total of all rows.
         // Total is the virtual quantity at the stock's cost price (stock total / stock quantity).
         Procedure("PR_MdD9_VirtualStock", "@PageNo, @PageSize, @WhsID, @GoodsID, @OperatorID, @OrderStr, @NotZero", call =>
         {
             string whs = call.Str("@WhsID") ?? "", goods = call.Str("@GoodsID") ?? "";
-            var role = call.Query(@"SELECT r.RoleID, r.WhsLimitTag FROM MdD9_User u
-                JOIN (SELECT OperID, MIN(RoleID) RoleID FROM SS_Oper_Role GROUP BY OperID) o ON o.OperID = u.TypeID_
-                JOIN SS_Role r ON r.RoleID = o.RoleID WHERE u.LoginID = @LoginID", ("@LoginID", call.Str("@OperatorID")));
+            long op = PhoneOperator(call, call.Str("@OperatorID"));
+            bool limited = Values.ToLong(call.Query("SELECT dbo.UF_BD_IsAllKtypeLimit(@Op)", ("@Op", op)).Rows[0][0]) == 1;
             string where(string column) =>
                 (whs.Length > 0 ? $" AND {column} = @WhsID" : "")
-                + (role.Rows.Count > 0 && Values.ToText(role.Rows[0][1]) != "2" ? $" AND {column} IN (SELECT WhsID FROM SS_Whs_Jur WHERE RoleID = @RoleID AND Flag = 0)" : "");
+                + (limited ? $" AND {column} IN (SELECT WhsID FROM dbo.UF_BD_KtypeLimit(@Op))" : "");
             var rows = call.Query($@"SELECT g.GoodsID, g.GoodsNo, g.GoodsName,
                 (SELECT TOP 1 Unit FROM BD_Goods_Price WHERE GoodsID = g.GoodsID ORDER BY Convfactor) AS Unit,
                 (SELECT SUM(Qty) FROM PD_GoodsStock k WHERE k.GoodsID = g.GoodsID {where("k.WhsID")}) AS Qty,
@@ -43,13 +42,12 @@ static partial class StandIns
                 (SELECT SUM(d.BSQty - ISNULL(d.ComQty, 0)) FROM PD_PchOrdDetail d JOIN PD_PchOrdBill b ON b.BillNo = d.BillNo
                     WHERE d.GoodsID = g.GoodsID AND b.IsDraft = 0 AND b.StopTag = 0 AND d.StopTag = 0 {where("d.WhsID")}) AS BuyOrdQty
                 FROM BD_Goods g WHERE g.Del = 0" + (goods.Length > 0 ? " AND g.GoodsID = @GoodsID" : ""),
-                ("@WhsID", whs), ("@GoodsID", goods), ("@RoleID", role.Rows.Count > 0 ? role.Rows[0][0] : null));
+                ("@WhsID", whs), ("@GoodsID", goods), ("@Op", op));
 
             var list = new List<object[]>();
             foreach (var r in rows.Rows)
             {
-                decimal qty = r[4] == null ? 0 : Values.ToDecimal(r[4]), stockTotal = r[5] == null ? 0 : Values.ToDecimal(r[5]);
-                decimal sell = r[6] == null ? 0 : Values.ToDecimal(r[6]), buy = r[7] == null ? 0 : Values.ToDecimal(r[7]);
+                decimal qty = AmountOf(r[4]), stockTotal = AmountOf(r[5]), sell = AmountOf(r[6]), buy = AmountOf(r[7]);
                 decimal vqty = qty + buy - sell, price = qty != 0 ? Math.Round(stockTotal / qty, 4) : 0;
                 if (call.Str("@NotZero") == "1" && vqty == 0) continue;
                 list.Add(new object[] { r[0], r[1], r[2], r[3], qty, sell, buy, vqty, price, Math.Round(vqty * price, 2) });

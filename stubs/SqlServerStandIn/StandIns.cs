@@ -16,7 +16,7 @@
 //
 // Argument values arrive as SQLite keeps them: long, double, string (dates as 'yyyy-MM-dd HH:mm:ss.fff'), byte[] or
 // null; ProcCall's helpers convert them. Handlers can run T-SQL on the same connection and transaction:
-// call.Query(...) returns a ResultSet, call.Execute(...) returns rows changed, call.Run(...) sends its results on.
+// call.Query(...) returns a ResultSet, call.Execute(...) returns rows changed.
 namespace SqlServerStandIn;
 
 delegate int ProcHandler(ProcCall call);
@@ -40,23 +40,6 @@ static partial class StandIns
     {
         foreach (var m in typeof(StandIns).GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
             if (m.Name.StartsWith("Register") && m.GetParameters().Length == 0) m.Invoke(null, null);
-        // A trivial procedure that proves the mechanism: a result set, an output parameter and a return status.
-        Procedure("UP_StandIn_Echo", "@Value, @Text, @Doubled", call =>
-        {
-            long v = call.Long("@Value");
-            call.Output("@Doubled", v * 2);
-            call.Send(new ResultSet("Value int", "Text nvarchar(100)").Add(v, call.Str("@Text")));
-            return (int)v + 1;
-        });
-        // A trivial scalar function and table-valued function.
-        Scalar("UF_StandIn_Twice", (e, a) => a[0] == null ? null : Values.ToLong(a[0]) * 2);
-        Table("UF_StandIn_Split_Int", (e, a) =>
-        {
-            var rs = new ResultSet("Value int");
-            foreach (var s in (Values.ToText(a[0]) ?? "").Split(a.Length > 1 && a[1] != null ? Values.ToText(a[1]) : ",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                if (long.TryParse(s, out var l)) rs.Add(l);
-            return rs;
-        });
     }
 }
 
@@ -72,9 +55,7 @@ sealed class ProcCall
     public object this[string name] => Args.TryGetValue(name, out var v) ? v : null;
     public bool Has(string name) => Args.ContainsKey(name);
     public long Long(string name, long dflt = 0) => this[name] is { } v ? Values.ToLong(v) : dflt;
-    public decimal Dec(string name, decimal dflt = 0) => this[name] is { } v ? Values.ToDecimal(v) : dflt;
     public string Str(string name) => Values.ToText(this[name]);
-    public bool Bool(string name) => this[name] is { } v && Values.ToLong(v) != 0;
     public DateTime? Date(string name) => this[name] is { } v ? Values.ToDateTime(v) : null;
 
     public void Output(string name, object value) => Outputs[name] = value;
@@ -97,6 +78,4 @@ sealed class ProcCall
     }
     /// <summary>The rows of a table-valued argument (a table variable passed by name), in the order they went in.</summary>
     public ResultSet Rows(string name) => Query($"SELECT * FROM \"{Str(name)?.Replace("\"", "")}\" ORDER BY rowid");
-    /// <summary>Runs T-SQL whose results go to the client.</summary>
-    public void Run(string tsql, params (string Name, object Value)[] args) => Engine.RunBatch(tsql, ScopeOf(args));
 }

@@ -51,7 +51,7 @@ interface IRewriteContext
     /// <summary>The value of @@ROWCOUNT, @@TRANCOUNT and such, as SQL literal text.</summary>
     string GlobalVar(string name);
     /// <summary>The columns of a table other than its IDENTITY column, or null if it has none (INSERT without a column list skips it).</summary>
-    List<string> InsertColumns(string table) => null;
+    List<string> InsertColumns(string table);
 }
 
 static class TSql

@@ -67,8 +67,8 @@ sealed class TdsType
         DateTime = 0x3D, Flt8 = 0x3E, Money4 = 0x7A, Int8 = 0x7F, Guid = 0x24, IntN = 0x26, Decimal = 0x37, Numeric = 0x3F,
         BitN = 0x68, DecimalN = 0x6A, NumericN = 0x6C, FltN = 0x6D, MoneyN = 0x6E, DateTimN = 0x6F, DateN = 0x28, TimeN = 0x29,
         DateTime2N = 0x2A, DateTimeOffsetN = 0x2B, Char = 0x2F, VarChar = 0x27, Binary = 0x2D, VarBinary = 0x25,
-        BigVarBin = 0xA5, BigVarChr = 0xA7, BigBinary = 0xAD, BigChar = 0xAF, NVarChar = 0xE7, NChar = 0xEF, Xml = 0xF1,
-        Text = 0x23, Image = 0x22, NText = 0x63, SsVariant = 0x62, Udt = 0xF0, Tvp = 0xF3;
+        BigVarBin = 0xA5, BigVarChr = 0xA7, BigBinary = 0xAD, BigChar = 0xAF, NVarChar = 0xE7, NChar = 0xEF,
+        Text = 0x23, Image = 0x22, NText = 0x63;
 
     public byte Id; public int Len; public byte Prec, Scale; public byte[] Collation;
 
@@ -126,19 +126,6 @@ sealed class TdsType
         }
         return t;
     }
-
-    /// <summary>The T-SQL name of this type, as used in sp_executesql parameter lists.</summary>
-    public string SqlName => Id switch
-    {
-        Int1 => "tinyint", Bit or BitN => "bit", Int2 => "smallint", Int4 => "int", Int8 => "bigint",
-        IntN => Len switch { 1 => "tinyint", 2 => "smallint", 8 => "bigint", _ => "int" },
-        Flt4 => "real", Flt8 => "float", FltN => Len == 4 ? "real" : "float",
-        Money or Money4 or MoneyN => "money", Decimal or DecimalN or Numeric or NumericN => $"decimal({Prec},{Scale})",
-        DateTime or DateTim4 or DateTimN => "datetime", DateN => "date", TimeN => "time", DateTime2N => "datetime2",
-        DateTimeOffsetN => "datetimeoffset", Guid => "uniqueidentifier",
-        NVarChar or NChar or NText => "nvarchar", BigVarChr or BigChar or Text or Char or VarChar => "varchar",
-        _ => "varbinary",
-    };
 
     // ---- values ----
 
@@ -348,7 +335,6 @@ sealed class TdsReader
     public byte[] Bytes(int n) { var v = b.AsSpan(Pos, n).ToArray(); Pos += n; return v; }
     public string UStr(int chars) { var v = Encoding.Unicode.GetString(b, Pos, chars * 2); Pos += chars * 2; return v; }
     public string BVarChar() => UStr(U8());
-    public string UsVarChar() => UStr(U16());
     /// <summary>Skips the ALL_HEADERS block that starts batch, RPC and transaction-manager requests (TDS 7.2+).</summary>
     public void SkipAllHeaders() { int start = Pos, total = I32(); if (total >= 4 && start + total <= b.Length) Pos = start + total; else Pos = start; }
 }
@@ -374,7 +360,6 @@ sealed class TdsWriter
     public void BVarChar(string v) { v ??= ""; U8((byte)v.Length); UStr(v); }
     public void UsVarChar(string v) { v ??= ""; U16((ushort)v.Length); UStr(v); }
     public byte[] ToArray() => Ms.ToArray();
-    public long Length => Ms.Length;
 
     /// <summary>Writes a token whose body starts with a USHORT length filled in afterwards.</summary>
     void WithLength(byte token, Action body)

@@ -1,6 +1,5 @@
 // Part of the replacement of the SqlSugar ORM package, written from this project's callers (see SqlSugarClient.cs).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -199,7 +198,7 @@ namespace SqlSugar
         }
 
         /// <summary>
-        /// Parameters from a SugarParameter, a list or array of them, a dictionary of name and value,
+        /// Parameters from a list or array of SugarParameters, a dictionary of name and value,
         /// or an object whose public properties are the names and values.
         /// </summary>
         internal static List<SugarParameter> ToParameters(object parameters)
@@ -209,24 +208,13 @@ namespace SqlSugar
             {
                 return list;
             }
-            if (parameters is SugarParameter)
-            {
-                list.Add((SugarParameter)parameters);
-            }
-            else if (parameters is IEnumerable<SugarParameter>)
+            if (parameters is IEnumerable<SugarParameter>)
             {
                 list.AddRange((IEnumerable<SugarParameter>)parameters);
             }
             else if (parameters is IDictionary<string, object>)
             {
                 list.AddRange(((IDictionary<string, object>)parameters).Select(p => new SugarParameter(p.Key, p.Value)));
-            }
-            else if (parameters is IDictionary)
-            {
-                foreach (DictionaryEntry entry in (IDictionary)parameters)
-                {
-                    list.Add(new SugarParameter(Convert.ToString(entry.Key), entry.Value));
-                }
             }
             else
             {

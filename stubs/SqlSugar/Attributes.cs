@@ -63,7 +63,7 @@ namespace SqlSugar
             throw new NotSupportedException("SqlFunc.Between is only for query expressions");
         }
 
-        /// <summary>The value is not NULL (and, for text, not empty).</summary>
+        /// <summary>The value is not NULL.</summary>
         public static bool HasValue(object value)
         {
             throw new NotSupportedException("SqlFunc.HasValue is only for query expressions");

@@ -178,8 +178,6 @@ namespace SqlSugar
     {
         internal bool Exists;
 
-        public T Item { get; internal set; }
-
         /// <summary>A row with the entity's primary key is in the table.</summary>
         public bool Any()
         {
@@ -230,7 +228,7 @@ namespace SqlSugar
             {
                 var bag = new ParameterBag();
                 string sql = "SELECT COUNT(1) FROM " + UtilMethods.Quote(info.DbTableName) + " WHERE " + string.Join(" AND ", keys.Select(key => UtilMethods.Quote(key.DbColumnName) + " = " + bag.AddTyped(key.PropertyInfo.GetValue(entity), key.PropertyInfo.PropertyType)));
-                var item = new StorageableInfo<T> { Item = entity, Exists = Convert.ToInt32(client.Ado.Run(sql, bag.List, c => c.ExecuteScalar())) > 0 };
+                var item = new StorageableInfo<T> { Exists = Convert.ToInt32(client.Ado.Run(sql, bag.List, c => c.ExecuteScalar())) > 0 };
                 if (splits.Count == 0)
                 {
                     (item.Exists ? updates : inserts).Add(entity);

@@ -72,8 +72,6 @@ namespace SqlSugar
                     var operands = new List<Expression>();
                     Flatten(e, e.NodeType, operands);
                     return "(" + string.Join(e.NodeType == ExpressionType.AndAlso ? " AND " : " OR ", operands.Select(Predicate)) + ")";
-                case ExpressionType.Not:
-                    return "NOT (" + Predicate(((UnaryExpression)e).Operand) + ")";
                 case ExpressionType.Equal:
                 case ExpressionType.NotEqual:
                 case ExpressionType.LessThan:
@@ -86,13 +84,6 @@ namespace SqlSugar
                     if (sql != null)
                     {
                         return sql;
-                    }
-                    break;
-                case ExpressionType.MemberAccess:
-                    var member = (MemberExpression)e;
-                    if (member.Member.Name == "HasValue" && IsNullable(member.Expression.Type))
-                    {
-                        return "(" + Value(member.Expression) + " IS NOT NULL)";
                     }
                     break;
             }
@@ -125,27 +116,10 @@ namespace SqlSugar
                     {
                         return Column(member);
                     }
-                    if (member.Member.Name == "Value" && IsNullable(member.Expression.Type))
-                    {
-                        return Value(member.Expression);
-                    }
-                    if (member.Member.Name == "Length" && member.Expression.Type == typeof(string))
-                    {
-                        return "LEN(" + Value(member.Expression) + ")";
-                    }
                     break;
-                case ExpressionType.Add:
                 case ExpressionType.Subtract:
-                case ExpressionType.Multiply:
-                case ExpressionType.Divide:
-                case ExpressionType.Modulo:
-                    var arithmetic = (BinaryExpression)e;
-                    return "(" + Value(arithmetic.Left) + " " + Operator(e.NodeType) + " " + Value(arithmetic.Right) + ")";
-                case ExpressionType.Coalesce:
-                    var coalesce = (BinaryExpression)e;
-                    return "ISNULL(" + Value(coalesce.Left) + ", " + Value(coalesce.Right) + ")";
-                case ExpressionType.Negate:
-                    return "(-" + Value(((UnaryExpression)e).Operand) + ")";
+                    var subtract = (BinaryExpression)e;
+                    return "(" + Value(subtract.Left) + " - " + Value(subtract.Right) + ")";
                 case ExpressionType.Conditional:
                     var conditional = (ConditionalExpression)e;
                     return "(CASE WHEN " + Predicate(conditional.Test) + " THEN " + Value(conditional.IfTrue) + " ELSE " + Value(conditional.IfFalse) + " END)";
@@ -258,46 +232,34 @@ namespace SqlSugar
         private string Compare(BinaryExpression e)
         {
             bool equality = e.NodeType == ExpressionType.Equal || e.NodeType == ExpressionType.NotEqual;
-            object constant;
-            if (equality && IsNullConstant(e.Right, out constant))
+            if (equality && IsNullConstant(e.Right))
             {
                 return "(" + Value(e.Left) + (e.NodeType == ExpressionType.Equal ? " IS NULL)" : " IS NOT NULL)");
             }
-            if (equality && IsNullConstant(e.Left, out constant))
+            if (equality && IsNullConstant(e.Left))
             {
                 return "(" + Value(e.Right) + (e.NodeType == ExpressionType.Equal ? " IS NULL)" : " IS NOT NULL)");
             }
             return "(" + Value(e.Left) + " " + Operator(e.NodeType) + " " + Value(e.Right) + ")";
         }
 
-        private bool IsNullConstant(Expression e, out object value)
+        private bool IsNullConstant(Expression e)
         {
-            value = null;
-            if (DependsOnRow(e))
-            {
-                return false;
-            }
-            value = Evaluate(e);
-            return value == null;
+            return !DependsOnRow(e) && Evaluate(e) == null;
         }
 
         private string MethodPredicate(MethodCallExpression call)
         {
             var method = call.Method;
-            if (method.Name == "Contains" && method.DeclaringType != typeof(string))
+            if (method.Name == "Contains" && method.DeclaringType == typeof(Enumerable) && !DependsOnRow(call.Arguments[0]))
             {
-                // list.Contains(column) or Enumerable.Contains(list, column): IN (...)
-                Expression source = call.Object ?? call.Arguments[0];
-                Expression item = call.Object != null ? call.Arguments[0] : call.Arguments[1];
-                if (!DependsOnRow(source))
+                // Enumerable.Contains(list, column): IN (...)
+                var values = ((IEnumerable)Evaluate(call.Arguments[0]) ?? new object[0]).Cast<object>().ToList();
+                if (values.Count == 0)
                 {
-                    var values = ((IEnumerable)Evaluate(source) ?? new object[0]).Cast<object>().ToList();
-                    if (values.Count == 0)
-                    {
-                        return "(1=2)";
-                    }
-                    return "(" + Value(item) + " IN (" + string.Join(",", values.Select(Parameter)) + "))";
+                    return "(1=2)";
                 }
+                return "(" + Value(call.Arguments[1]) + " IN (" + string.Join(",", values.Select(Parameter)) + "))";
             }
             if (method.DeclaringType == typeof(string))
             {
@@ -307,15 +269,6 @@ namespace SqlSugar
                         return Like(call.Object, call.Arguments[0], "%", "%");
                     case "StartsWith":
                         return Like(call.Object, call.Arguments[0], "", "%");
-                    case "EndsWith":
-                        return Like(call.Object, call.Arguments[0], "%", "");
-                    case "IsNullOrEmpty":
-                        string text = Value(call.Arguments[0]);
-                        return "(" + text + " IS NULL OR " + text + " = '')";
-                    case "Equals":
-                        var left = call.Object ?? call.Arguments[0];
-                        var right = call.Object != null ? call.Arguments[0] : call.Arguments[1];
-                        return Compare(Expression.Equal(left, right));
                 }
             }
             if (method.DeclaringType == typeof(SqlFunc))
@@ -325,35 +278,16 @@ namespace SqlSugar
                     case "Between":
                         return "(" + Value(call.Arguments[0]) + " BETWEEN " + Value(call.Arguments[1]) + " AND " + Value(call.Arguments[2]) + ")";
                     case "HasValue":
-                        string value = Value(call.Arguments[0]);
-                        return StripConvert(call.Arguments[0]).Type == typeof(string)
-                            ? "(" + value + " IS NOT NULL AND " + value + " <> '')"
-                            : "(" + value + " IS NOT NULL)";
+                        return "(" + Value(call.Arguments[0]) + " IS NOT NULL)";
                 }
-            }
-            if (method.Name == "Equals" && call.Object != null && call.Arguments.Count == 1)
-            {
-                return Compare(Expression.Equal(StripConvert(call.Object), Expression.Convert(call.Arguments[0], StripConvert(call.Object).Type)));
             }
             return null;
         }
 
+        /// <summary>column LIKE @p with the (captured) pattern between before and after.</summary>
         private string Like(Expression text, Expression pattern, string before, string after)
         {
-            if (!DependsOnRow(pattern))
-            {
-                return "(" + Value(text) + " LIKE " + Parameter(before + Evaluate(pattern) + after) + ")";
-            }
-            string sql = Value(pattern);
-            if (before != "")
-            {
-                sql = "'" + before + "' + " + sql;
-            }
-            if (after != "")
-            {
-                sql = sql + " + '" + after + "'";
-            }
-            return "(" + Value(text) + " LIKE " + sql + ")";
+            return "(" + Value(text) + " LIKE " + Parameter(before + Evaluate(pattern) + after) + ")";
         }
 
         private string MethodValue(MethodCallExpression call)
@@ -363,39 +297,14 @@ namespace SqlSugar
             {
                 return call.Object.Type == typeof(string) ? Value(call.Object) : "CAST(" + Value(call.Object) + " AS NVARCHAR(4000))";
             }
-            if (method.DeclaringType == typeof(string) && call.Object != null && call.Arguments.Count == 0)
+            if (method.DeclaringType == typeof(string) && method.Name == "Trim" && call.Arguments.Count == 0)
             {
-                switch (method.Name)
-                {
-                    case "Trim":
-                        return "LTRIM(RTRIM(" + Value(call.Object) + "))";
-                    case "ToUpper":
-                        return "UPPER(" + Value(call.Object) + ")";
-                    case "ToLower":
-                        return "LOWER(" + Value(call.Object) + ")";
-                }
+                return "LTRIM(RTRIM(" + Value(call.Object) + "))";
             }
-            if (method.DeclaringType == typeof(Convert) && call.Arguments.Count == 1)
+            if (method.DeclaringType == typeof(Convert) && call.Arguments.Count == 1 && (method.Name == "ToInt32" || method.Name == "ToBoolean"))
             {
-                string type = SqlTypeName(method.ReturnType);
-                if (type != null)
-                {
-                    return "CAST(" + Value(call.Arguments[0]) + " AS " + type + ")";
-                }
+                return "CAST(" + Value(call.Arguments[0]) + (method.Name == "ToInt32" ? " AS INT)" : " AS BIT)");
             }
-            return null;
-        }
-
-        private static string SqlTypeName(Type type)
-        {
-            if (type == typeof(int)) return "INT";
-            if (type == typeof(long)) return "BIGINT";
-            if (type == typeof(short)) return "SMALLINT";
-            if (type == typeof(decimal)) return "DECIMAL(18,4)";
-            if (type == typeof(double)) return "FLOAT";
-            if (type == typeof(bool)) return "BIT";
-            if (type == typeof(DateTime)) return "DATETIME";
-            if (type == typeof(string)) return "NVARCHAR(4000)";
             return null;
         }
 
@@ -409,11 +318,6 @@ namespace SqlSugar
                 case ExpressionType.LessThanOrEqual: return "<=";
                 case ExpressionType.GreaterThan: return ">";
                 case ExpressionType.GreaterThanOrEqual: return ">=";
-                case ExpressionType.Add: return "+";
-                case ExpressionType.Subtract: return "-";
-                case ExpressionType.Multiply: return "*";
-                case ExpressionType.Divide: return "/";
-                case ExpressionType.Modulo: return "%";
             }
             throw new NotSupportedException("SqlSugar replacement cannot translate the operator " + type);
         }
@@ -446,11 +350,6 @@ namespace SqlSugar
         private static string MemberName(MemberInfo member)
         {
             return member is MethodInfo && member.Name.StartsWith("get_") ? member.Name.Substring(4) : member.Name;
-        }
-
-        private static bool IsNullable(Type type)
-        {
-            return Nullable.GetUnderlyingType(type) != null;
         }
 
         internal static Expression StripConvert(Expression e)

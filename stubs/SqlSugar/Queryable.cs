@@ -79,8 +79,7 @@ namespace SqlSugar
         internal void Select(LambdaExpression selector)
         {
             selectList = string.Join(", ", Translator(selector).Projection(selector.Body, clientValues)
-                .Select(p => p.Value == null || p.Key == UtilMethods.Quote(p.Value) || p.Key.EndsWith("]." + UtilMethods.Quote(p.Value))
-                    ? p.Key : p.Key + " AS " + UtilMethods.Quote(p.Value)));
+                .Select(p => p.Value == null ? p.Key : p.Key + " AS " + UtilMethods.Quote(p.Value)));
         }
 
         internal void OrderBy(string orderBy)

@@ -15,7 +15,7 @@ public sealed class AppHost : IDisposable
     public static readonly string Root = FindRoot();
     public readonly string RunDir = Path.Combine(Path.GetTempPath(), "enterprise-tests-" + Guid.NewGuid().ToString("N"));
     public readonly HttpClient Api = new() { BaseAddress = new Uri("http://127.0.0.1:8080/"), Timeout = TimeSpan.FromMinutes(3) };
-    public readonly HttpClient D9 = new(new HttpClientHandler { UseCookies = true }) { BaseAddress = new Uri("http://127.0.0.1:8081/"), Timeout = TimeSpan.FromMinutes(3) };
+    public readonly HttpClient D9 = NewD9Client();
     private readonly Process run;
 
     public AppHost()
@@ -36,6 +36,10 @@ public sealed class AppHost : IDisposable
                 Thread.Sleep(1000);
             }
     }
+
+    /// <summary>A D9App client with cookies of its own (its own login session).</summary>
+    public static HttpClient NewD9Client() =>
+        new(new HttpClientHandler { UseCookies = true }) { BaseAddress = new Uri("http://127.0.0.1:8081/"), Timeout = TimeSpan.FromMinutes(3) };
 
     /// <summary>Runs T-SQL in a catalog of the stand-in and returns the first result set.</summary>
     public DataTable Sql(string catalog, string sql, params (string Name, object Value)[] parameters)

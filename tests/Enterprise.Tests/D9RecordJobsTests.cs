@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Xunit;
@@ -50,17 +49,6 @@ public class D9RecordJobsTests
         return (db, "PHONE" + id);
     }
 
-    private static async Task<JsonElement> Phone(HttpClient client, string method, object body)
-    {
-        var response = await client.PostAsync("D9Phone/Call?method=" + method, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8));
-        string text = await response.Content.ReadAsStringAsync();
-        int error = text.IndexOf("exceptionMessage\">");
-        Assert.True(response.IsSuccessStatusCode, method + ": " + (int)response.StatusCode + " " + (error < 0 ? text : text[error..])[..Math.Min(text.Length - Math.Max(error, 0), 1500)]);
-        return JsonDocument.Parse(text).RootElement.Clone();
-    }
-
-    private static string Code(JsonElement r) => r.GetProperty("Code").GetString();
-    private static string Msg(JsonElement r) => r.GetProperty("Msg").GetString();
     private decimal Dec(string db, string sql) => Convert.ToDecimal(host.Sql(db, sql).Rows[0][0]);
     private long Count(string db, string sql) => Convert.ToInt64(host.Sql(db, sql).Rows[0][0]);
 
@@ -83,9 +71,9 @@ public class D9RecordJobsTests
     {
         var (db, _) = NewAccountSet();
         byte[] picture = { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
-        var result = await Phone(host.D9, "AddPTypeInfo", Goods(db, "00001", "P100", "橙汁", new object[] { new { ImageNum = "1", Image = Convert.ToBase64String(picture) } }));
-        Assert.Equal("1", Code(result));
-        Assert.Equal("SUC", Msg(result));
+        var result = await D9RepBills.Phone(host, "AddPTypeInfo", Goods(db, "00001", "P100", "橙汁", new object[] { new { ImageNum = "1", Image = Convert.ToBase64String(picture) } }));
+        Assert.Equal("1", result.Code());
+        Assert.Equal("SUC", result.Msg());
         string goodsID = result.GetProperty("Data").GetProperty("PTypeID").GetString();
 
         var goods = host.Sql(db, "SELECT GoodsNo,GoodsName,GoodsTypeID,Spec,Model,Place,Spell,KG,Brand,Remark,Stt,Del,Graph1 FROM BD_Goods WHERE GoodsID=@g", ("@g", goodsID)).Rows[0];
@@ -104,13 +92,13 @@ public class D9RecordJobsTests
     public async Task Adding_goods_refuses_a_taken_code_a_class_with_subclasses_and_goods_without_a_name()
     {
         var (db, _) = NewAccountSet();
-        var taken = await Phone(host.D9, "AddPTypeInfo", Goods(db, "00001", "G1", "另一种可乐"));
-        Assert.Equal(("0", "相同编号的商品已存在"), (Code(taken), Msg(taken)));
-        var parent = await Phone(host.D9, "AddPTypeInfo", Goods(db, "00002", "P200", "饼干"));
-        Assert.Equal(("0", "新增失败,请重新选择非父类节点的类别"), (Code(parent), Msg(parent)));
+        var taken = await D9RepBills.Phone(host, "AddPTypeInfo", Goods(db, "00001", "G1", "另一种可乐"));
+        Assert.Equal(("0", "相同编号的商品已存在"), (taken.Code(), taken.Msg()));
+        var parent = await D9RepBills.Phone(host, "AddPTypeInfo", Goods(db, "00002", "P200", "饼干"));
+        Assert.Equal(("0", "新增失败,请重新选择非父类节点的类别"), (parent.Code(), parent.Msg()));
         // Without a name the call adds a class (here T1, which exists) instead of goods.
-        var nameless = await Phone(host.D9, "AddPTypeInfo", Goods(db, "00001", "P300", ""));
-        Assert.Equal(("0", "大类信息已存在"), (Code(nameless), Msg(nameless)));
+        var nameless = await D9RepBills.Phone(host, "AddPTypeInfo", Goods(db, "00001", "P300", ""));
+        Assert.Equal(("0", "大类信息已存在"), (nameless.Code(), nameless.Msg()));
         Assert.Equal(1, Count(db, "SELECT COUNT(*) FROM BD_Goods"));
         Assert.Equal(2, Count(db, "SELECT COUNT(*) FROM BD_Goods_Price"));
         Assert.Equal(3, Count(db, "SELECT COUNT(*) FROM BD_Goods_Type"));
@@ -128,8 +116,8 @@ public class D9RecordJobsTests
     public async Task Phone_adds_a_customer_with_its_area_price_level_and_position()
     {
         var (db, _) = NewAccountSet();
-        var result = await Phone(host.D9, "AddBTypeInfo", Customer(db, "00001", "K002", "2"));
-        Assert.Equal(("1", "SUC"), (Code(result), Msg(result)));
+        var result = await D9RepBills.Phone(host, "AddBTypeInfo", Customer(db, "00001", "K002", "2"));
+        Assert.Equal(("1", "SUC"), (result.Code(), result.Msg()));
         string id = result.GetProperty("Data").GetProperty("BTypeID").GetString();
         var row = host.Sql(db, "SELECT BTypeCode,BTypeName,BtypeTypeID,AreaID,PriceLvl,LinkMan,MTel,Tel,Bank,BankAcntNo,TaxNo,Email,Adress,Remark,PaidCircle,PriceTrack,Stt FROM BD_Btype WHERE BTypeID=@b", ("@b", id)).Rows[0];
         Assert.Equal(new object[] { "K002", "张三商行", 2, 2, 2, "张三", "13800000000", "021-1234", "工行", "6222", "91310000", "z@example.com", "上海南京路1号", "【手机新增】新店", 30, 1m, true }, row.ItemArray);
@@ -141,12 +129,12 @@ public class D9RecordJobsTests
     public async Task Adding_a_customer_refuses_a_taken_code_an_unknown_area_and_a_class_with_subclasses()
     {
         var (db, _) = NewAccountSet();
-        var taken = await Phone(host.D9, "AddBTypeInfo", Customer(db, "00001", "K001", "0"));
-        Assert.Equal(("0", "相同编号的往来单位已存在"), (Code(taken), Msg(taken)));
-        var area = await Phone(host.D9, "AddBTypeInfo", Customer(db, "00001", "K003", "9"));
-        Assert.Equal(("0", "地区信息不存在"), (Code(area), Msg(area)));
-        var parent = await Phone(host.D9, "AddBTypeInfo", Customer(db, "00002", "K004", "0"));
-        Assert.Equal(("0", "新增失败,请重新选择非父类节点的类别"), (Code(parent), Msg(parent)));
+        var taken = await D9RepBills.Phone(host, "AddBTypeInfo", Customer(db, "00001", "K001", "0"));
+        Assert.Equal(("0", "相同编号的往来单位已存在"), (taken.Code(), taken.Msg()));
+        var area = await D9RepBills.Phone(host, "AddBTypeInfo", Customer(db, "00001", "K003", "9"));
+        Assert.Equal(("0", "地区信息不存在"), (area.Code(), area.Msg()));
+        var parent = await D9RepBills.Phone(host, "AddBTypeInfo", Customer(db, "00002", "K004", "0"));
+        Assert.Equal(("0", "新增失败,请重新选择非父类节点的类别"), (parent.Code(), parent.Msg()));
         Assert.Equal(1, Count(db, "SELECT COUNT(*) FROM BD_Btype"));
         Assert.Equal(0, Count(db, "SELECT COUNT(*) FROM MdD9_Latitude"));
     }
@@ -155,9 +143,9 @@ public class D9RecordJobsTests
     public async Task Phone_adds_a_unit_once_by_its_name()
     {
         var (db, _) = NewAccountSet();
-        var first = await Phone(host.D9, "SubmitAddUnit", new { DbName = db, LoginID = "L1", UnitName = "袋" });
-        var again = await Phone(host.D9, "SubmitAddUnit", new { DbName = db, LoginID = "L1", UnitName = "袋" });
-        Assert.Equal("1", Code(first));
+        var first = await D9RepBills.Phone(host, "SubmitAddUnit", new { DbName = db, LoginID = "L1", UnitName = "袋" });
+        var again = await D9RepBills.Phone(host, "SubmitAddUnit", new { DbName = db, LoginID = "L1", UnitName = "袋" });
+        Assert.Equal("1", first.Code());
         Assert.Equal("3", first.GetProperty("Data").GetProperty("UnitID").GetString());
         Assert.Equal("袋", first.GetProperty("Data").GetProperty("FullName").GetString());
         Assert.Equal("3", again.GetProperty("Data").GetProperty("UnitID").GetString());
@@ -195,8 +183,8 @@ public class D9RecordJobsTests
     public async Task Phone_bill_becomes_a_draft_sale_with_its_lines_totals_and_accounts()
     {
         var (db, _) = NewAccountSet();
-        var result = await Phone(host.D9, "UpLoadD9BillServer", Sale(db, "B-1", "0"));
-        Assert.Equal(("1", "单据提交成功!"), (Code(result), Msg(result)));
+        var result = await D9RepBills.Phone(host, "UpLoadD9BillServer", Sale(db, "B-1", "0"));
+        Assert.Equal(("1", "单据提交成功!"), (result.Code(), result.Msg()));
         Assert.Equal("Success", result.GetProperty("Data").GetString());
 
         var phoneBill = host.Sql(db, "SELECT State,Vchcode FROM MdD9_BillIndex WHERE BillNumberID='B-1'").Rows[0];
@@ -210,8 +198,8 @@ public class D9RecordJobsTests
         Assert.Equal(new object[] { 201, Convert.ToInt64(phoneBill["Vchcode"]), 1, 50m }, account.ItemArray);
         // A draft leaves the stock alone; the same bill sent again is known as sent.
         Assert.Equal(100m, Dec(db, "SELECT Qty FROM PD_GoodsStock WHERE GoodsID=1 AND WhsID=1"));
-        var again = await Phone(host.D9, "UpLoadD9BillServer", Sale(db, "B-1", "0"));
-        Assert.Equal(("1", "单据已存在已提交成功"), (Code(again), Msg(again)));
+        var again = await D9RepBills.Phone(host, "UpLoadD9BillServer", Sale(db, "B-1", "0"));
+        Assert.Equal(("1", "单据已存在已提交成功"), (again.Code(), again.Msg()));
         Assert.Equal(1, Count(db, "SELECT COUNT(*) FROM PD_SellBill"));
     }
 
@@ -219,8 +207,8 @@ public class D9RecordJobsTests
     public async Task Phone_bill_sent_for_posting_takes_its_goods_out_of_stock()
     {
         var (db, _) = NewAccountSet();
-        var result = await Phone(host.D9, "UpLoadD9BillServer", Sale(db, "B-2", "1"));
-        Assert.Equal(("1", "过账成功!"), (Code(result), Msg(result)));
+        var result = await D9RepBills.Phone(host, "UpLoadD9BillServer", Sale(db, "B-2", "1"));
+        Assert.Equal(("1", "过账成功!"), (result.Code(), result.Msg()));
         var bill = host.Sql(db, "SELECT IsDraft,PosElyID FROM PD_SellBill").Rows[0];
         Assert.Equal(new object[] { false, 7 }, bill.ItemArray);
         // 6 瓶 and 2 箱 of 12: 30 out of 100, at the average price of 2.
@@ -233,18 +221,18 @@ public class D9RecordJobsTests
     {
         var (db, _) = NewAccountSet();
         host.Sql(db, "INSERT INTO MdD9_BillIndex(BillNumberID,BillType,State) VALUES('B-OLD','Sale',1)");
-        var inUse = await Phone(host.D9, "UpLoadD9BillServer", Sale(db, "B-OLD", "0"));
-        Assert.Equal(("0", "本单据已存在"), (Code(inUse), Msg(inUse)));
+        var inUse = await D9RepBills.Phone(host, "UpLoadD9BillServer", Sale(db, "B-OLD", "0"));
+        Assert.Equal(("0", "本单据已存在"), (inUse.Code(), inUse.Msg()));
         // The head repeats the number of a bill already sent: the head, lines and accounts are all refused.
-        var clash = await Phone(host.D9, "UpLoadD9BillServer", Sale(db, "B-NEW", "0", head: "B-OLD"));
-        Assert.Equal(("0", "数据有误,数据保存失败!"), (Code(clash), Msg(clash)));
+        var clash = await D9RepBills.Phone(host, "UpLoadD9BillServer", Sale(db, "B-NEW", "0", head: "B-OLD"));
+        Assert.Equal(("0", "数据有误,数据保存失败!"), (clash.Code(), clash.Msg()));
         Assert.Equal(0, Count(db, "SELECT COUNT(*) FROM MdD9_Billindex_List") + Count(db, "SELECT COUNT(*) FROM MdD9_BillPayData"));
         // A bill head without its code is an error of the call.
         var body = JsonSerializer.SerializeToNode(Sale(db, "B-3", "0"));
         body["BillIndex"].AsObject().Remove("BillCode");
-        var missing = await Phone(host.D9, "UpLoadD9BillServer", body);
-        Assert.Equal("0", Code(missing));
-        Assert.StartsWith("接口有误：", Msg(missing));
+        var missing = await D9RepBills.Phone(host, "UpLoadD9BillServer", body);
+        Assert.Equal("0", missing.Code());
+        Assert.StartsWith("接口有误：", missing.Msg());
         Assert.Equal(0, Count(db, "SELECT COUNT(*) FROM MdD9_BillIndex WHERE BillNumberID='B-3'"));
         Assert.Equal(0, Count(db, "SELECT COUNT(*) FROM PD_SellBill"));
     }
@@ -262,8 +250,8 @@ public class D9RecordJobsTests
     {
         var (db, _) = NewAccountSet();
         DraftSale(db, 5);
-        var result = await Phone(host.D9, "GraspD9BillDlyAccount", Posting(db, "1"));
-        Assert.Equal(("1", "过账成功！"), (Code(result), Msg(result)));
+        var result = await D9RepBills.Phone(host, "GraspD9BillDlyAccount", Posting(db, "1"));
+        Assert.Equal(("1", "过账成功！"), (result.Code(), result.Msg()));
         Assert.False((bool)host.Sql(db, "SELECT IsDraft FROM PD_SellBill WHERE BillNo=1").Rows[0][0]);
         Assert.Equal(95m, Dec(db, "SELECT Qty FROM PD_GoodsStock WHERE GoodsID=1 AND WhsID=1"));
     }
@@ -276,12 +264,12 @@ public class D9RecordJobsTests
         DraftSale(db, 5, audit: 3);
         DraftSale(db, 5, draft: 0);
         DraftSale(db, 101);
-        Assert.Equal("该单据已红冲，不允许过账", Msg(await Phone(host.D9, "GraspD9BillDlyAccount", Posting(db, "1"))));
-        Assert.Equal("该单据已进入审核流程，不允许过账", Msg(await Phone(host.D9, "GraspD9BillDlyAccount", Posting(db, "2"))));
-        Assert.Equal("该单据已过账，不允许过账", Msg(await Phone(host.D9, "GraspD9BillDlyAccount", Posting(db, "3"))));
-        Assert.Equal("该单据已删除，不允许过账", Msg(await Phone(host.D9, "GraspD9BillDlyAccount", Posting(db, "9"))));
-        var short_ = await Phone(host.D9, "GraspD9BillDlyAccount", Posting(db, "4"));
-        Assert.Equal(("0", "库存数量不能为负：G1"), (Code(short_), Msg(short_)));
+        Assert.Equal("该单据已红冲，不允许过账", (await D9RepBills.Phone(host, "GraspD9BillDlyAccount", Posting(db, "1"))).Msg());
+        Assert.Equal("该单据已进入审核流程，不允许过账", (await D9RepBills.Phone(host, "GraspD9BillDlyAccount", Posting(db, "2"))).Msg());
+        Assert.Equal("该单据已过账，不允许过账", (await D9RepBills.Phone(host, "GraspD9BillDlyAccount", Posting(db, "3"))).Msg());
+        Assert.Equal("该单据已删除，不允许过账", (await D9RepBills.Phone(host, "GraspD9BillDlyAccount", Posting(db, "9"))).Msg());
+        var short_ = await D9RepBills.Phone(host, "GraspD9BillDlyAccount", Posting(db, "4"));
+        Assert.Equal(("0", "库存数量不能为负：G1"), (short_.Code(), short_.Msg()));
         Assert.True((bool)host.Sql(db, "SELECT IsDraft FROM PD_SellBill WHERE BillNo=4").Rows[0][0]);
         Assert.Equal(100m, Dec(db, "SELECT Qty FROM PD_GoodsStock WHERE GoodsID=1 AND WhsID=1"));
     }
@@ -315,8 +303,8 @@ public class D9RecordJobsTests
     public async Task Phone_other_in_and_out_bills_move_goods_and_serials_at_their_amounts()
     {
         var (db, _) = NewAccountSet();
-        var inBill = await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "I-1", "OtherInBill", "1", new[] { Row("I-1", "1", "10", "2.5", "25", "S1,S2") }));
-        Assert.Equal(("1", "过账成功!"), (Code(inBill), Msg(inBill)));
+        var inBill = await D9RepBills.Phone(host, "UpLoadD9BillServer", PhoneBill(db, "I-1", "OtherInBill", "1", new[] { Row("I-1", "1", "10", "2.5", "25", "S1,S2") }));
+        Assert.Equal(("1", "过账成功!"), (inBill.Code(), inBill.Msg()));
         var head = host.Sql(db, "SELECT BillTypeID,BillCode,WhsID,BillQty,Total,IsDraft,PosElyID FROM PD_InOutWhsBill").Rows[0];
         Assert.Equal(new object[] { 303, "PH-I-1", 1, 10m, 25m, false, 7 }, head.ItemArray);
         Assert.Equal(new object[] { 1L, 1, 10m, 10m, 2.5m, 2.5m, 25m }, host.Sql(db, "SELECT GoodsID,WhsID,Qty,BSQty,Price,CostPrice,GoodsCostTotal FROM PD_InOutWhsDetail").Rows[0].ItemArray);
@@ -324,10 +312,10 @@ public class D9RecordJobsTests
         Assert.Equal(new object[] { 110m, 225m }, Stock(db, 1));
 
         // Other out, saved as a draft and posted afterwards: 5 at 2 and serial S1 out.
-        var outBill = await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "O-1", "OtherOutBill", "0", new[] { Row("O-1", "1", "5", "2", "10", "S1") }));
-        Assert.Equal(("1", "单据提交成功!"), (Code(outBill), Msg(outBill)));
-        var posted = await Phone(host.D9, "GraspD9BillDlyAccount", new { DbName = db, LoginId = "L1", UserTypeID = "1", BillType = "OtherOutBill", GraspBillID = "2" });
-        Assert.Equal(("1", "过账成功！"), (Code(posted), Msg(posted)));
+        var outBill = await D9RepBills.Phone(host, "UpLoadD9BillServer", PhoneBill(db, "O-1", "OtherOutBill", "0", new[] { Row("O-1", "1", "5", "2", "10", "S1") }));
+        Assert.Equal(("1", "单据提交成功!"), (outBill.Code(), outBill.Msg()));
+        var posted = await D9RepBills.Phone(host, "GraspD9BillDlyAccount", new { DbName = db, LoginId = "L1", UserTypeID = "1", BillType = "OtherOutBill", GraspBillID = "2" });
+        Assert.Equal(("1", "过账成功！"), (posted.Code(), posted.Msg()));
         Assert.Equal(304, host.Sql(db, "SELECT BillTypeID FROM PD_InOutWhsBill WHERE BillNo=2").Rows[0][0]);
         Assert.Equal(new object[] { 105m, 215m }, Stock(db, 1));
         Assert.Equal(new object[] { "S1:0", "S2:1" }, host.Sql(db, "SELECT Serial+':'+CAST(Flag AS VARCHAR(2)) FROM BD_Goods_Serial ORDER BY Serial").Rows.Cast<System.Data.DataRow>().Select(r => r[0]));
@@ -337,8 +325,8 @@ public class D9RecordJobsTests
     public async Task Phone_transfer_moves_boxes_from_the_warehouse_into_the_second_one()
     {
         var (db, _) = NewAccountSet();
-        var result = await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "M-1", "SameMove", "1", new[] { Row("M-1", "1", "2", "24", "48", box: true) }, whs2: "2"));
-        Assert.Equal(("1", "过账成功!"), (Code(result), Msg(result)));
+        var result = await D9RepBills.Phone(host, "UpLoadD9BillServer", PhoneBill(db, "M-1", "SameMove", "1", new[] { Row("M-1", "1", "2", "24", "48", box: true) }, whs2: "2"));
+        Assert.Equal(("1", "过账成功!"), (result.Code(), result.Msg()));
         Assert.Equal(new object[] { 301, 1, 2, 2m, 48m, 1, false }, host.Sql(db, "SELECT BillTypeID,OutWhsID,InWhsID,BillQty,Total,InspectTag,IsDraft FROM PD_AllotBill").Rows[0].ItemArray);
         Assert.Equal(new object[] { 1, 2, 2, 12m, 2m, 24m, 2m, 48m },
             host.Sql(db, "SELECT OutWhsID,InWhsID,UnitID,Convfactor,Qty,BSQty,CostPrice,GoodsCostTotal FROM PD_AllotDetail").Rows[0].ItemArray);
@@ -350,15 +338,15 @@ public class D9RecordJobsTests
     public async Task Phone_loss_and_overflow_bills_take_out_and_bring_in_stock_and_a_loss_beyond_it_stays_a_draft()
     {
         var (db, _) = NewAccountSet();
-        Assert.Equal("过账成功!", Msg(await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "L-1", "LoseBill", "1", new[] { Row("L-1", "1", "3", "2", "6") }))));
-        Assert.Equal("过账成功!", Msg(await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "F-1", "OverFlowBill", "1", new[] { Row("F-1", "1", "5", "2", "10") }))));
+        Assert.Equal("过账成功!", (await D9RepBills.Phone(host, "UpLoadD9BillServer", PhoneBill(db, "L-1", "LoseBill", "1", new[] { Row("L-1", "1", "3", "2", "6") }))).Msg());
+        Assert.Equal("过账成功!", (await D9RepBills.Phone(host, "UpLoadD9BillServer", PhoneBill(db, "F-1", "OverFlowBill", "1", new[] { Row("F-1", "1", "5", "2", "10") }))).Msg());
         var bills = host.Sql(db, "SELECT BillTypeID,BillQty,Total,IsDraft FROM PD_LossSpillBill ORDER BY BillNo").Rows;
         Assert.Equal(new object[] { 305, 3m, 6m, false }, bills[0].ItemArray);
         Assert.Equal(new object[] { 306, 5m, 10m, false }, bills[1].ItemArray);
         Assert.Equal(new object[] { 102m, 204m }, Stock(db, 1));
 
-        var beyond = await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "L-2", "LoseBill", "1", new[] { Row("L-2", "1", "200", "2", "400") }));
-        Assert.Equal(("1", "过账失败！库存数量不能为负：G1"), (Code(beyond), Msg(beyond)));
+        var beyond = await D9RepBills.Phone(host, "UpLoadD9BillServer", PhoneBill(db, "L-2", "LoseBill", "1", new[] { Row("L-2", "1", "200", "2", "400") }));
+        Assert.Equal(("1", "过账失败！库存数量不能为负：G1"), (beyond.Code(), beyond.Msg()));
         Assert.True((bool)host.Sql(db, "SELECT IsDraft FROM PD_LossSpillBill WHERE BillNo=3").Rows[0][0]);
         Assert.Equal(new object[] { 102m, 204m }, Stock(db, 1));
     }
@@ -369,14 +357,14 @@ public class D9RecordJobsTests
         var (db, _) = NewAccountSet();
         host.Sql(db, "INSERT INTO BD_Finance(FinanceNO,FinanceName,Path,Lvl,SonNum,Stt) VALUES('6601','办公费','000030000300001',3,0,1)");
         // A receipt of 80 in cash (account path 00001) with 5 off: the customer owes 85 less.
-        var receipt = await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "R-1", "CollectionBill", "1", new[] { Row("R-1", "00001", "1", "80", "80") }, btype: "1", preference: "5"));
-        Assert.Equal(("1", "过账成功!"), (Code(receipt), Msg(receipt)));
+        var receipt = await D9RepBills.Phone(host, "UpLoadD9BillServer", PhoneBill(db, "R-1", "CollectionBill", "1", new[] { Row("R-1", "00001", "1", "80", "80") }, btype: "1", preference: "5"));
+        Assert.Equal(("1", "过账成功!"), (receipt.Code(), receipt.Msg()));
         Assert.Equal(new object[] { 402, 1, 85m, 5m, 0m, false }, host.Sql(db, "SELECT BillTypeID,BTypeID,Total,Privilege,BPTotal,IsDraft FROM MF_PayRecBill").Rows[0].ItemArray);
         Assert.Equal(new object[] { 1, 80m }, host.Sql(db, "SELECT FinanceID,Total FROM MF_PayRecDetail").Rows[0].ItemArray);
         // An expense of 30 for office costs (account 2), 20 of it paid in cash: 10 is left to pay the unit.
-        var expense = await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "E-1", "MoneyBill", "1", new[] { Row("E-1", "000030000300001", "1", "30", "30") }, btype: "1",
+        var expense = await D9RepBills.Phone(host, "UpLoadD9BillServer", PhoneBill(db, "E-1", "MoneyBill", "1", new[] { Row("E-1", "000030000300001", "1", "30", "30") }, btype: "1",
             paid: "20", pays: new object[] { new { BillID = "E-1", PayID = "1", PayTotal = "20", Comment = "" } }));
-        Assert.Equal(("1", "过账成功!"), (Code(expense), Msg(expense)));
+        Assert.Equal(("1", "过账成功!"), (expense.Code(), expense.Msg()));
         Assert.Equal(new object[] { 404, 1, 30m, 20m, 1, false }, host.Sql(db, "SELECT BillTypeID,BTypeID,Total,PayRecTotal,FinanceID,IsDraft FROM MF_FeeRecBill").Rows[0].ItemArray);
         Assert.Equal(new object[] { 2, 30m }, host.Sql(db, "SELECT FinanceID,Total FROM MF_FeeRecDetail").Rows[0].ItemArray);
         Assert.Equal(new object[] { 404, 1L, 1, 20m }, host.Sql(db, "SELECT BillTypeID,BillNo,FinanceID,Total FROM PD_MulAccounts").Rows[0].ItemArray);
@@ -387,8 +375,8 @@ public class D9RecordJobsTests
     public async Task Phone_stock_count_records_the_difference_and_posting_sets_the_stock_to_the_count()
     {
         var (db, _) = NewAccountSet();
-        var result = await Phone(host.D9, "UpLoadD9BillServer", PhoneBill(db, "C-1", "StockCheck", "1", new[] { Row("C-1", "1", "95", "0", "0", stockQty: "100") }));
-        Assert.Equal(("1", "过账成功!"), (Code(result), Msg(result)));
+        var result = await D9RepBills.Phone(host, "UpLoadD9BillServer", PhoneBill(db, "C-1", "StockCheck", "1", new[] { Row("C-1", "1", "95", "0", "0", stockQty: "100") }));
+        Assert.Equal(("1", "过账成功!"), (result.Code(), result.Msg()));
         Assert.Equal(new object[] { "PH-C-1", 1, false }, host.Sql(db, "SELECT BillCode,WhsID,IsDraft FROM PD_StockBill").Rows[0].ItemArray);
         Assert.Equal(new object[] { 1L, 1, 100m, 95m, -5m }, host.Sql(db, "SELECT GoodsID,WhsID,StockQty,CheckQty,PLQty FROM PD_StockDetail").Rows[0].ItemArray);
         Assert.Equal(new object[] { 95m, 190m }, Stock(db, 1));
@@ -404,19 +392,19 @@ public class D9RecordJobsTests
             INSERT INTO PD_GoodsSerial(Serial,GoodsID,WhsID,WhsPtID,BatchNumber,ProductDate,EndDate,Flag) VALUES('SN2',1,2,0,'B1','2026-01-01','2027-01-01',0);");
         object Ask(string billType, string warehouse, string serial) => new { DbName = db, CodeWord = "", KTypeID = warehouse, BillType = billType, Serial = serial };
 
-        var found = await Phone(host.D9, "BillHeadGetPTypeBySerial", Ask("Sale", "2", "SN1"));
+        var found = await D9RepBills.Phone(host, "BillHeadGetPTypeBySerial", Ask("Sale", "2", "SN1"));
         var row = Assert.Single(found.GetProperty("Data").EnumerateArray());
         Assert.Equal(("G1", "B1", "2027-01-01", "SN1"), (row.GetProperty("PTypeCode").GetString(), row.GetProperty("GoodsNumber").GetString(), row.GetProperty("ValidDate").GetString(), row.GetProperty("Serial").GetString()));
         Assert.Equal(2.5m, decimal.Parse(row.GetProperty("CostPrice").GetString()));   // cost method 1: the stock's average price
         // A serial already out is found for bills that bring goods in, not for those that take them out.
-        Assert.Empty((await Phone(host.D9, "BillHeadGetPTypeBySerial", Ask("Sale", "2", "SN2"))).GetProperty("Data").EnumerateArray());
-        Assert.Single((await Phone(host.D9, "BillHeadGetPTypeBySerial", Ask("SaleBack", "2", "SN2"))).GetProperty("Data").EnumerateArray());
-        Assert.Empty((await Phone(host.D9, "BillHeadGetPTypeBySerial", Ask("Sale", "1", "SN1"))).GetProperty("Data").EnumerateArray());
+        Assert.Empty((await D9RepBills.Phone(host, "BillHeadGetPTypeBySerial", Ask("Sale", "2", "SN2"))).GetProperty("Data").EnumerateArray());
+        Assert.Single((await D9RepBills.Phone(host, "BillHeadGetPTypeBySerial", Ask("SaleBack", "2", "SN2"))).GetProperty("Data").EnumerateArray());
+        Assert.Empty((await D9RepBills.Phone(host, "BillHeadGetPTypeBySerial", Ask("Sale", "1", "SN1"))).GetProperty("Data").EnumerateArray());
         // Cost method 2: the batch's own cost.
         host.Sql(db, "UPDATE BD_Goods SET CostMethod=2 WHERE GoodsID=1");
-        row = (await Phone(host.D9, "BillHeadGetPTypeBySerial", Ask("Sale", "2", "SN1"))).GetProperty("Data")[0];
+        row = (await D9RepBills.Phone(host, "BillHeadGetPTypeBySerial", Ask("Sale", "2", "SN1"))).GetProperty("Data")[0];
         Assert.Equal(2.4m, decimal.Parse(row.GetProperty("CostPrice").GetString()));
-        Assert.Equal("请传入单据类型", Msg(await Phone(host.D9, "BillHeadGetPTypeBySerial", Ask("", "2", "SN1"))));
+        Assert.Equal("请传入单据类型", (await D9RepBills.Phone(host, "BillHeadGetPTypeBySerial", Ask("", "2", "SN1"))).Msg());
     }
 
     [Fact]
@@ -426,7 +414,7 @@ public class D9RecordJobsTests
         host.Sql(db, @"INSERT INTO PD_GoodsStock(WhsID,GoodsID,Qty,Price,Total) VALUES(2,1,7,2,14);
             INSERT INTO PD_GoodsStock_Detail(StockID,WhsPtID,GoodsID,Qty,CostPrice) VALUES(2,0,1,4,2);
             INSERT INTO PD_GoodsStock_Detail(StockID,WhsPtID,GoodsID,Qty,CostPrice) VALUES(2,3,1,3,2);");
-        var result = await Phone(host.D9, "GetPTypeStockQty", new
+        var result = await D9RepBills.Phone(host, "GetPTypeStockQty", new
         {
             DbName = db,
             PTypeList = new[] { new { PTypeID = "1", KTypeID = "", CargoID = "" }, new { PTypeID = "1", KTypeID = "2", CargoID = "3" } },
@@ -435,8 +423,8 @@ public class D9RecordJobsTests
             .Select(r => (r.GetProperty("KTypeID").GetInt32(), r.GetProperty("CargoID").GetInt32(), decimal.Parse(r.GetProperty("BaseQty").GetString()))).OrderBy(x => x).ToList();
         // Without a warehouse: one row a warehouse and position; with warehouse 2 and position 3: that one.
         Assert.Equal(new[] { (1, 0, 100m), (2, 0, 4m), (2, 3, 3m), (2, 3, 3m) }, rows);
-        var empty = await Phone(host.D9, "GetPTypeStockQty", new { DbName = db, PTypeList = Array.Empty<object>() });
-        Assert.Equal(("0", "APP请求PTypeList为空"), (Code(empty), Msg(empty)));
+        var empty = await D9RepBills.Phone(host, "GetPTypeStockQty", new { DbName = db, PTypeList = Array.Empty<object>() });
+        Assert.Equal(("0", "APP请求PTypeList为空"), (empty.Code(), empty.Msg()));
     }
 
     // ---------------- 11. data for the phone ----------------
@@ -479,8 +467,8 @@ public class D9RecordJobsTests
         var (db, phoneCode) = NewAccountSet();
         LimitsAndPrices(db);
         host.Sql(db, "INSERT INTO MdD9_Sysdata(TypeName,TypeValues) VALUES('UpdateDBTimer','')");
-        var result = await Phone(host.D9, "DownLoadD9DB", new { DbName = db, D9PhoneCode = phoneCode });
-        Assert.Equal("1", Code(result));
+        var result = await D9RepBills.Phone(host, "DownLoadD9DB", new { DbName = db, D9PhoneCode = phoneCode });
+        Assert.Equal("1", result.Code());
         string zipName = result.GetProperty("Data").GetString();
         Assert.Equal(db + phoneCode[^5..] + ".zip", zipName);
 
@@ -510,13 +498,13 @@ public class D9RecordJobsTests
     {
         var (db, phoneCode) = NewAccountSet();
         host.Sql(db, "INSERT INTO MdD9_Sysdata(TypeName,TypeValues) VALUES('DbDateTimer',CONVERT(VARCHAR(20),GETDATE(),120))");
-        var recent = await Phone(host.D9, "DownLoadD9DB", new { DbName = db, D9PhoneCode = phoneCode });
-        Assert.Equal(("1", db + phoneCode[^5..] + ".zip"), (Code(recent), recent.GetProperty("Data").GetString()));
+        var recent = await D9RepBills.Phone(host, "DownLoadD9DB", new { DbName = db, D9PhoneCode = phoneCode });
+        Assert.Equal(("1", db + phoneCode[^5..] + ".zip"), (recent.Code(), recent.GetProperty("Data").GetString()));
         Assert.Equal(404, (int)(await host.D9.GetAsync("D9DB/" + db + phoneCode[^5..] + ".zip")).StatusCode);
 
         host.Sql(db, "UPDATE MdD9_Sysdata SET TypeValues=CONVERT(VARCHAR(20),DATEADD(minute,-2,GETDATE()),120) WHERE TypeName='DbDateTimer'");
         var before = DateTime.Now.AddSeconds(-5);
-        var built = await Phone(host.D9, "DownLoadD9DB", new { DbName = db, D9PhoneCode = phoneCode });
+        var built = await D9RepBills.Phone(host, "DownLoadD9DB", new { DbName = db, D9PhoneCode = phoneCode });
         using var conn = await OpenPhoneFile(built.GetProperty("Data").GetString());
         Assert.Single(Rows(conn, "SELECT * FROM PType WHERE Sonnum='0'"));
         Assert.True(DateTime.Parse((string)host.Sql(db, "SELECT TypeValues FROM MdD9_Sysdata WHERE TypeName='DbDateTimer'").Rows[0][0]) >= before);
@@ -531,7 +519,7 @@ public class D9RecordJobsTests
         LimitsAndPrices(db);
         host.Sql(db, @"INSERT INTO BD_Goods(GoodsNo,GoodsName,GoodsTypeID,Del,Stt,UpdateDate) VALUES('G2','雪碧',2,0,1,'2026-06-01');
             INSERT INTO BD_Goods_Price(GoodsID,UnitID,Unit,Convfactor,BarCode,Stt) VALUES(2,1,'瓶',1,'6900002',1);");
-        var result = await Phone(host.D9, "SyncRenewalData", new
+        var result = await D9RepBills.Phone(host, "SyncRenewalData", new
         {
             DbName = db, D9PhoneCode = "PHONE", LoginID = "L1",
             SyncTeamList = new[]
@@ -541,7 +529,7 @@ public class D9RecordJobsTests
                 Team("UserTeam", new { User_MaxTime = "" }),
             },
         });
-        Assert.Equal("1", Code(result));
+        Assert.Equal("1", result.Code());
         var teams = result.GetProperty("Data").EnumerateArray().ToList();
         Assert.Equal(new[] { "PTypeTeam", "StockTeam", "UserTeam" }, teams.Select(t => t.GetProperty("TableTeam").GetString()));
         // Goods, their units and barcodes: only G2, changed after the tag; the classes always.

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text;
 using System.Text.Json;
 using Xunit;
 
@@ -72,14 +71,7 @@ static class D9RepBills
             INSERT INTO SS_Oper_Role(OperID,RoleID) VALUES(3,1); {rights}");
 
     /// <summary>Calls a phone method with its JSON body (sent as text, as the phone does) and returns the answer.</summary>
-    public static async Task<JsonElement> Phone(AppHost host, string method, object body)
-    {
-        var response = await host.D9.PostAsync("D9Phone/Call?method=" + method, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8));
-        string text = await response.Content.ReadAsStringAsync();
-        int error = text.IndexOf("exceptionMessage\">");
-        Assert.True(response.IsSuccessStatusCode, method + ": " + (int)response.StatusCode + " " + (error < 0 ? text : text[error..])[..Math.Min(text.Length - Math.Max(error, 0), 1500)]);
-        return JsonDocument.Parse(text).RootElement.Clone();
-    }
+    public static Task<JsonElement> Phone(AppHost host, string method, object body) => D9WebSession.Post(host.D9, "D9Phone/Call?method=" + method, body);
 
     /// <summary>The Data of a successful answer (Code "1").</summary>
     public static async Task<JsonElement> Data(AppHost host, string method, object body)
@@ -89,11 +81,11 @@ static class D9RepBills
         return result.GetProperty("Data");
     }
 
-    /// <summary>A number that the answer gives as a number or as text.</summary>
+    /// <summary>A number that the answer gives as a number or as text (a rate keeps its '%').</summary>
     public static decimal Num(this JsonElement e, string name)
     {
         var v = e.GetProperty(name);
-        return v.ValueKind == JsonValueKind.String ? decimal.Parse(v.GetString(), CultureInfo.InvariantCulture) : v.GetDecimal();
+        return v.ValueKind == JsonValueKind.String ? decimal.Parse(v.GetString().TrimEnd('%'), CultureInfo.InvariantCulture) : v.GetDecimal();
     }
 
     /// <summary>A value as text (numbers as written, null as null).</summary>

@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.Json;
 using Xunit;
 
@@ -97,28 +96,15 @@ public abstract class D9ReportTestBase
         INSERT INTO PD_PchOrdBill(BillCode,BillDate,BTypeID,ElyID,WhsID,Total,Creator,IsDraft,StopTag,AuditStatus) VALUES('JD-1','{Month}-09',2,1,2,12,7,0,0,0);
         INSERT INTO PD_PchOrdDetail(BillNo,BillDate,GoodsID,WhsID,UnitID,Qty,BSQty,ComQty,StopTag,DiscTotal,ComTotal) VALUES(1,'{Month}-09',2,2,1,6,6,0,0,12,0);");
 
-    /// <summary>Posts the body as text to the phone entry and returns the answer; a failure shows the server's message.</summary>
-    protected async Task<JsonElement> Phone(string method, object body)
-    {
-        var response = await host.D9.PostAsync("D9Phone/Call?method=" + method, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8));
-        string text = await response.Content.ReadAsStringAsync();
-        int error = text.IndexOf("exceptionMessage\">");
-        Assert.True(response.IsSuccessStatusCode, method + ": " + (int)response.StatusCode + " " + (error < 0 ? text : text[error..])[..Math.Min(text.Length - Math.Max(error, 0), 1500)]);
-        return JsonDocument.Parse(text).RootElement.Clone();
-    }
+    protected Task<JsonElement> Phone(string method, object body) => D9RepBills.Phone(host, method, body);
 
-    /// <summary>A report number, whether the report sends it as a number or as text (a rate keeps its '%').</summary>
-    protected static decimal Num(JsonElement e) =>
-        e.ValueKind == JsonValueKind.Number ? e.GetDecimal() : decimal.Parse(e.GetString().TrimEnd('%'), System.Globalization.CultureInfo.InvariantCulture);
-
-    protected static decimal Num(JsonElement row, string name) => Num(row.GetProperty(name));
+    protected static decimal Num(JsonElement row, string name) => row.Num(name);
 
     /// <summary>The rows of a list, keyed by one of their columns.</summary>
     protected static Dictionary<string, JsonElement> By(JsonElement list, string key) =>
         list.EnumerateArray().ToDictionary(r => r.GetProperty(key).ValueKind == JsonValueKind.Number ? r.GetProperty(key).GetRawText() : r.GetProperty(key).GetString());
 
-    protected static string[] Column(JsonElement list, string name) =>
-        list.EnumerateArray().Select(r => r.GetProperty(name).ValueKind == JsonValueKind.Number ? r.GetProperty(name).GetRawText() : r.GetProperty(name).GetString()).ToArray();
+    protected static string[] Column(JsonElement list, string name) => list.Column(name).ToArray();
 }
 
 /// <summary>D9App phone reports on stock (report group 1) over /D9Phone/Call.</summary>
@@ -145,8 +131,8 @@ public class D9ReportStockTests : D9ReportTestBase
         return db;
     }
 
-    private static object StockQuery(string db, string ptype, string sortParam = "", string sortType = "", int notZero = 0, string ktype = "") =>
-        new { DbName = db, LoginID = "L1", KTypeID_ = ktype, PTypeID_ = ptype, CountNub = "1", SortParam = sortParam, SortType = sortType, SortID = "", NotZero = notZero, classLinear = 0 };
+    private static object StockQuery(string db, string ptype, string sortParam = "", string sortType = "", int notZero = 0, string ktype = "", string login = "L1", string page = "1") =>
+        new { DbName = db, LoginID = login, KTypeID_ = ktype, PTypeID_ = ptype, CountNub = page, SortParam = sortParam, SortType = sortType, SortID = "", NotZero = notZero, classLinear = 0 };
 
     [Fact]
     public async Task Stock_report_drills_down_from_goods_types_to_goods()
@@ -173,7 +159,7 @@ public class D9ReportStockTests : D9ReportTestBase
     }
 
     [Fact]
-    public async Task Stock_report_hides_zero_stock_sorts_and_keeps_to_a_warehouse_or_warehouse_type()
+    public async Task Stock_report_hides_zero_stock_sorts_keeps_to_a_warehouse_or_the_users_warehouses_and_pages_by_twenty()
     {
         string db = StockAccountSet();
         async Task<JsonElement> Data(object query) => (await Phone("GetStockReport", query)).GetProperty("Data");
@@ -194,6 +180,16 @@ public class D9ReportStockTests : D9ReportTestBase
         Assert.Equal(5m, Num(k2Rows["G1"], "Qty"));
         Assert.Equal(4m, Num(k2Rows["G2"], "Qty"));
         Assert.Equal(39m, Num(await Data(StockQuery(db, "", ktype: "00001")), "SumQty"));
+
+        // L2's role may see K1 only: G1's 30 there.
+        var limited = await Data(StockQuery(db, "", login: "L2"));
+        Assert.Equal(30m, Num(limited, "SumQty"));
+        Assert.Equal(30m, Num(By(limited.GetProperty("BodyList"), "PTypeCode")["G1"], "Qty"));
+
+        // 23 goods in all: page 1 holds 20 of them, page 2 the other 3.
+        host.Sql(db, string.Concat(Enumerable.Range(4, 20).Select(i => $"INSERT INTO BD_Goods(GoodsNo,GoodsName,GoodsTypeID,Del,Stt) VALUES('G{i}','商品{i}',2,0,1);")));
+        Assert.Equal(20, (await Data(StockQuery(db, ""))).GetProperty("BodyList").GetArrayLength());
+        Assert.Equal(3, (await Data(StockQuery(db, "", page: "2"))).GetProperty("BodyList").GetArrayLength());
     }
 
     [Fact]

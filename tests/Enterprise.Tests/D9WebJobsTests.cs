@@ -14,7 +14,7 @@ internal sealed class D9WebSession : IDisposable
 {
     public readonly AppHost Host;
     public readonly string Id = Guid.NewGuid().ToString("N")[..8];
-    public readonly HttpClient Client = new(new HttpClientHandler { UseCookies = true }) { BaseAddress = new Uri("http://127.0.0.1:8081/"), Timeout = TimeSpan.FromMinutes(3) };
+    public readonly HttpClient Client = AppHost.NewD9Client();
     public string Db => "ZT_D9Web" + Id;
     public string Zt => "D9Web账套" + Id;
     public string PhoneCode => "D9WebPC" + Id;
@@ -37,9 +37,14 @@ internal sealed class D9WebSession : IDisposable
 
     public Task<HttpResponseMessage> Send(string path, string body) => Client.PostAsync(path, new StringContent(body, Encoding.UTF8));
 
-    public async Task<JsonElement> Post(string path, object body)
+    public Task<JsonElement> Post(string path, object body) => Post(Client, path, body);
+
+    /// <summary>Posts the body as text (the actions and the phone entry read the raw body themselves: an
+    /// application/json body would already have been read by MVC's JSON value provider) and returns the answer;
+    /// a failure shows the server's message.</summary>
+    public static async Task<JsonElement> Post(HttpClient client, string path, object body)
     {
-        var response = await Send(path, JsonSerializer.Serialize(body));
+        var response = await client.PostAsync(path, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8));
         string text = await response.Content.ReadAsStringAsync();
         int error = text.IndexOf("exceptionMessage\">");
         Assert.True(response.IsSuccessStatusCode, path + ": " + (int)response.StatusCode + " " + (error < 0 ? text : text[error..])[..Math.Min(text.Length - Math.Max(error, 0), 1500)]);

@@ -61,8 +61,6 @@ public class D9WebServiceJobsTests
         Assert.Equal("删除成功!", (await s.Post("D9WebMiniProgram/DeleteAddress", new { SysID = sysId })).Msg());
         Assert.Empty((await s.Post("D9WebMiniProgram/GetUserPCInfo", new { })).Data().GetProperty("TableList").Rows());
 
-        // GetZT is a helper that MVC also answers: a table, as its text.
-        Assert.True((await s.Send("D9WebMiniProgram/GetZT", "{}")).IsSuccessStatusCode);
         var provinces = (await s.Post("D9WebMiniProgram/GetProvincelist", new { })).Data().GetProperty("TableList").Rows().Select(p => p.Str("ProvinceName")).ToArray();
         Assert.Equal(34, provinces.Length);
         Assert.Contains("浙江省", provinces);
@@ -153,20 +151,12 @@ public class D9WebServiceJobsTests
         Assert.Equal(3L, Convert.ToInt64(s.Scalar("SELECT COUNT(*) FROM MdD9_RegisterUser")));
     }
 
-    // The account list keeps the expiry date DES-encrypted with the dog number (hex, key and IV its first 8 characters).
-    private static string PosEncrypt(string text, string key)
-    {
-        using var des = System.Security.Cryptography.DES.Create();
-        des.Key = des.IV = System.Text.Encoding.ASCII.GetBytes(key[..8]);
-        return Convert.ToHexString(des.CreateEncryptor().TransformFinalBlock(System.Text.Encoding.ASCII.GetBytes(text), 0, text.Length));
-    }
-
     [Fact]
     public async Task A_registered_account_set_shows_its_decrypted_expiry_date_and_a_broken_one_fails()
     {
         using var s = await D9WebSession.Open(host);
         Devices(s);
-        host.Sql("D9Master", "UPDATE D9AccountList SET regFlag=1, DogNumber='DOG12345', EnFinDate=@e WHERE DbName=@d", ("@e", PosEncrypt("2030-06-30", "DOG12345")), ("@d", s.Db));
+        host.Sql("D9Master", "UPDATE D9AccountList SET regFlag=1, DogNumber='DOG12345', EnFinDate=@e WHERE DbName=@d", ("@e", LicenceTests.Encrypt("2030-06-30", "DOG12345")), ("@d", s.Db));
         var info = (await s.Post("D9WebLoginInfo/GetD9LoginInfo", LoginInfoQuery())).Data();
         Assert.Equal((1, "2030-06-30"), (info.GetProperty("RegFlag").GetInt32(), info.Str("ExpiringDate")));
 

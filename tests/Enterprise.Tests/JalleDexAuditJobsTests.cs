@@ -24,7 +24,7 @@ public class JalleDexAuditJobsTests
         INSERT INTO SS_AuditStepReason (SetDID, ItemsID, Value) VALUES (1, 5, @b), (2, 0, '')", ("@d", depts), ("@b", bound));
 
     private static Task<JsonElement> Audit(JalleDexSession s, object step, object op, int result = 4, int isAudit = 1) =>
-        JdBills.Post(s, "api/Audit/AuditBill", new { data = new { BillStepID = step, AuditResult = result, IsAudit = isAudit, OperatorID = op, Explain = "seen" } });
+        s.PostExact("api/Audit/AuditBill", new { data = new { BillStepID = step, AuditResult = result, IsAudit = isAudit, OperatorID = op, Explain = "seen" } });
 
     private static async Task<JalleDexSession> OrderInAudit(AppHost app)
     {

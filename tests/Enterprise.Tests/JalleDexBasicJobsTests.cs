@@ -16,14 +16,6 @@ public class JalleDexBasicJobsTests
 
     public JalleDexBasicJobsTests(AppHost app) => this.app = app;
 
-    private static void Ok(JsonElement r) => Assert.True(r.GetProperty("Success").GetBoolean(), r.GetProperty("Message").GetString());
-
-    private static void Refused(JsonElement r, string message)
-    {
-        Assert.False(r.GetProperty("Success").GetBoolean());
-        Assert.Equal(message, r.GetProperty("Message").GetString());
-    }
-
     [Fact]
     public async Task GetEmployee_ReturnsEmployeesWithDepartmentDraftWarehouseAndOperatorFlag()
     {

@@ -19,14 +19,6 @@ public class JalleDexGoodsJobsTests
 
     public JalleDexGoodsJobsTests(AppHost app) => this.app = app;
 
-    private static void Ok(JsonElement r) => Assert.True(r.GetProperty("Success").GetBoolean(), r.GetProperty("Message").GetString());
-
-    private static void Refused(JsonElement r, string message)
-    {
-        Assert.False(r.GetProperty("Success").GetBoolean());
-        Assert.Equal(message, r.GetProperty("Message").GetString());
-    }
-
     private static string Row(JalleDexSession s, string sql, params (string, object)[] ps) =>
         string.Join("|", s.Sql(sql, ps).Rows[0].ItemArray.Select(v => v is DBNull ? "null" : v.ToString()));
 
@@ -269,13 +261,8 @@ public class JalleDexGoodsJobsTests
     public async Task SaveGoodsInfoInCfgPrice_SavesPricesOfGoodsTheErpAllowsToReprice()
     {
         // The ERP web-service stand-in reads its own account set, so this session's token names that catalog.
-        var company = "JGERP" + Guid.NewGuid().ToString("N")[..8];
-        app.Sql("D9ApiConfig", "INSERT INTO MasterApiConfig (CompanyId, CompanyName, StartDate, EndDate) VALUES (@c, @c, @s, @e)",
-            ("@c", company), ("@s", DateTime.Now.AddDays(-1)), ("@e", DateTime.Now.AddDays(1)));
-        var config = new { ServerName = "127.0.0.1,1433", DatabaseName = ErpCatalog, Account = "sa", PassWord = "pw" };
-        var encrypt = JsonDocument.Parse(await (await app.Api.PostAsJsonAsync("api/Token/GetConfig", config)).Content.ReadAsStringAsync()).RootElement.GetProperty("Data").GetString();
-        var token = JsonDocument.Parse(await (await app.Api.PostAsJsonAsync("api/Token/GetToken", new { CompanyIdent = company, Encrypt = encrypt })).Content.ReadAsStringAsync())
-            .RootElement.GetProperty("Data").GetString();
+        var s = await JalleDexSession.Open(app, "JGERP", ErpCatalog);
+        string company = s.Company, token = s.Token;
         long Goods(string no, bool allow)
         {
             var id = Convert.ToInt64(app.Sql(ErpCatalog, "INSERT INTO BD_Goods (GoodsNo, GoodsName, Stt, AllowChangePrice, CreateDate) VALUES (@no, @no, 1, @a, GETDATE()); SELECT SCOPE_IDENTITY()",

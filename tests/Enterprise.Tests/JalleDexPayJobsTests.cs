@@ -22,10 +22,10 @@ public class JalleDexPayJobsTests
     };
 
     private static Task<JsonElement> AddPay(JalleDexSession s, string action, Dictionary<string, object> bill, int posting = 0, object list = null) =>
-        JdBills.Post(s, "api/Pay/" + action, new { data = new { IsPosting = posting, payRecBill = bill, payRecList = list ?? Array.Empty<object>() } });
+        s.PostExact("api/Pay/" + action, new { data = new { IsPosting = posting, payRecBill = bill, payRecList = list ?? Array.Empty<object>() } });
 
     private static Task<JsonElement> AddFee(JalleDexSession s, string action, Dictionary<string, object> bill, int posting = 0, params (string Code, decimal Total)[] accounts) =>
-        JdBills.Post(s, "api/Pay/" + action, new { data = new { IsPosting = posting, feeRecBill = bill, mulAccounts = accounts.Select(a => new { FinanceCode = a.Code, a.Total }).ToArray() } });
+        s.PostExact("api/Pay/" + action, new { data = new { IsPosting = posting, feeRecBill = bill, mulAccounts = accounts.Select(a => new { FinanceCode = a.Code, a.Total }).ToArray() } });
 
     private static string Rows(DataTable t) => string.Join(";", t.Rows.Cast<DataRow>().Select(r => string.Join(",", r.ItemArray.Select(v => v is decimal d ? d.ToString("0.##") : v))));
 

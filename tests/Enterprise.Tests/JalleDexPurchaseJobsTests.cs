@@ -1,6 +1,7 @@
 using System.Data;
 using System.Text.Json;
 using Xunit;
+using static Enterprise.Tests.JalleDexJobs;
 
 namespace Enterprise.Tests;
 
@@ -28,46 +29,18 @@ internal static class JpBills
         return s;
     }
 
-    /// <summary>action?name=value&amp;... with every listed parameter, empty unless given.</summary>
-    public static string Url(string action, string names, params (string Name, object Value)[] values) => action + "?" + string.Join("&",
-        names.Split(',').Concat(values.Select(v => v.Name)).Distinct().Select(n => n + "=" + Uri.EscapeDataString(Convert.ToString(values.FirstOrDefault(v => v.Name == n).Value) ?? "")));
-
     public static Task<JsonElement> Post(JalleDexSession s, string url, string member, object bill, int isPosting = 0, object extra = null)
     {
         var data = new Dictionary<string, object> { ["IsPosting"] = isPosting, [member] = bill };
         if (extra != null) data["mulAccounts"] = extra;
-        return s.Post(url, JsonSerializer.SerializeToElement(new { data }));
-    }
-
-    public static async Task<JsonElement> Put(JalleDexSession s, string url)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Put, url);
-        request.Headers.Add("auth", s.Token);
-        request.Headers.Add("companyIdent", s.Company);
-        return JsonDocument.Parse(await (await s.App.Api.SendAsync(request)).Content.ReadAsStringAsync()).RootElement;
-    }
-
-    public static string Text(JsonElement r) => r.GetProperty("Message").GetString();
-
-    /// <summary>The rows of a successful result (Data itself, or the Data of a ResultMsg).</summary>
-    public static JsonElement[] Rows(JsonElement r)
-    {
-        if (r.ValueKind == JsonValueKind.Array) return r.EnumerateArray().ToArray();
-        Assert.True(r.GetProperty("Success").GetBoolean(), Text(r));
-        return r.GetProperty("Data").EnumerateArray().ToArray();
+        return s.PostExact(url, new { data });
     }
 
     public static void Saved(JsonElement r, string message = "保存成功")
     {
-        Assert.Equal(message, Text(r));
+        Assert.Equal(message, JdBills.Text(r));
         Assert.True(r.GetProperty("Success").GetBoolean());
         Assert.True(r.GetProperty("Data").GetInt32() > 0);
-    }
-
-    public static void Refused(JsonElement r, string message)
-    {
-        Assert.False(r.GetProperty("Success").GetBoolean());
-        Assert.Equal(message, Text(r));
     }
 
     public static string Str(JsonElement e, string name) => e.GetProperty(name).ToString();
@@ -136,13 +109,13 @@ public class JalleDexPurchaseJobsTests
         var account = JpBills.Row(s, "SELECT BillTypeID, FinanceID, Total FROM PD_MulAccounts WHERE BillNo = @n", ("@n", no));
         Assert.Equal((101, 1, 5m), ((int)account["BillTypeID"], (int)account["FinanceID"], JpBills.Dec(account["Total"])));
 
-        var bill = Assert.Single(JpBills.Rows(await s.Get(JpBills.Url("api/PurChase/GetPchBill", JpBills.PchList, ("BillCode", "PB-1")))));
+        var bill = Assert.Single(JdBills.Rows(await s.Get(JdBills.Url("api/PurChase/GetPchBill", JpBills.PchList, ("BillCode", "PB-1")))));
         Assert.Equal(("S1", "W1", "Ann"), (JpBills.Str(bill, "BTypeCode"), JpBills.Str(bill, "WhsNO"), JpBills.Str(bill, "Ely2Name")));
         Assert.Equal(new[] { "G1:P1:20", "G2:P1:15" }, bill.GetProperty("Detail").EnumerateArray()
             .Select(d => $"{JpBills.Str(d, "GoodsNo")}:{JpBills.Str(d, "WhsPtNO")}:{d.GetProperty("TaxTotal").GetDecimal():0}"));
-        var serials = JpBills.Rows(await s.Get($"api/PurChase/GetPurSellSerial?BillCode=&BillNo={no}&Serial="));
+        var serials = JdBills.Rows(await s.Get($"api/PurChase/GetPurSellSerial?BillCode=&BillNo={no}&Serial="));
         Assert.Equal("SN-1/G2/PB-1", string.Join(",", serials.Select(x => $"{JpBills.Str(x, "Serial")}/{JpBills.Str(x, "GoodsNo")}/{JpBills.Str(x, "BillCode")}")));
-        var accounts = JpBills.Rows(await s.Get("api/PurChase/GetPurMulAccounts?BillCode=PB-1&BillNo="));
+        var accounts = JdBills.Rows(await s.Get("api/PurChase/GetPurMulAccounts?BillCode=PB-1&BillNo="));
         Assert.Equal("F1:5", string.Join(",", accounts.Select(a => $"{JpBills.Str(a, "FinanceNO")}:{a.GetProperty("Total").GetDecimal():0}")));
     }
 
@@ -162,7 +135,7 @@ public class JalleDexPurchaseJobsTests
         Assert.Equal(35m, JpBills.Dec(s.Scalar("SELECT QmAP FROM BD_ARAP WHERE BTypeID = 1")));
 
         // The serial number is in stock now: another purchase of it is refused before anything is saved.
-        JpBills.Refused(await Add(s, Bill("PB-Q", Line("G2", 1, 15, "SN-P")), 1),
+        Refused(await Add(s, Bill("PB-Q", Line("G2", 1, 15, "SN-P")), 1),
             "主表:入库单序列号【SN-P】:当前所传入的序列号【SN-P】，序列号库里已经处于在库状态，不能再次入库，请确认仓库、货位、商品维度是否准确;");
         Assert.Equal(0L, Convert.ToInt64(s.Scalar("SELECT COUNT(*) FROM PD_PchBill WHERE BillCode = 'PB-Q'")));
     }
@@ -193,18 +166,18 @@ public class JalleDexPurchaseJobsTests
     public async Task PchBillAdd_RefusesMissingUnknownAndInconsistentData()
     {
         var s = await JpBills.Open(app, "JP");
-        JpBills.Refused(await Add(s, Bill("", Line("G1", 2, 10)).With(("BTypeCode", "NO"), ("WhsNO", "W9"), ("BillQty", 3), ("Total", 21))),
+        Refused(await Add(s, Bill("", Line("G1", 2, 10)).With(("BTypeCode", "NO"), ("WhsNO", "W9"), ("BillQty", 3), ("Total", 21))),
             "主表:单据编号不能为空;往来单位不存在;仓库不存在;数量合计与明细表的数量合计不一致;折后含税金额合计与明细表的折后含税金额合计不一致;");
-        JpBills.Refused(await Add(s, Bill("PB-E", Line("G1", 1, 10)).With(("ElyCode", null), ("DeptCode", "D1"), ("CreatorNo", "E2"))), "主表:经手人不能为空;制单人不存在;");
-        JpBills.Refused(await Add(s, Bill("PB-E", Line("GX", 1, 10))), "主表:明细表商品编号【GX】:商品不存在;单位不存在;");
-        JpBills.Refused(await Add(s, Bill("PB-E", Line("G1", 2, 10).With(("Total", 25)))),
+        Refused(await Add(s, Bill("PB-E", Line("G1", 1, 10)).With(("ElyCode", null), ("DeptCode", "D1"), ("CreatorNo", "E2"))), "主表:经手人不能为空;制单人不存在;");
+        Refused(await Add(s, Bill("PB-E", Line("GX", 1, 10))), "主表:明细表商品编号【GX】:商品不存在;单位不存在;");
+        Refused(await Add(s, Bill("PB-E", Line("G1", 2, 10).With(("Total", 25)))),
             "主表:明细表商品编号【G1】:数量*单价与金额的差值超过约定的±0.5;");
-        JpBills.Refused(await Add(s, Bill("PB-E", Line("G1", 1, 10).With(("UnitID", 2), ("BSQty", 3)))), "主表:明细表商品编号【G1】:单位换算关系≠1时，基本单位数量必须等于数量*单位换算关系;");
-        JpBills.Refused(await Add(s, Bill("PB-E", Line("G1", 1, 10, "X"), Line("G2", 1, 10, "A", "A"))),
+        Refused(await Add(s, Bill("PB-E", Line("G1", 1, 10).With(("UnitID", 2), ("BSQty", 3)))), "主表:明细表商品编号【G1】:单位换算关系≠1时，基本单位数量必须等于数量*单位换算关系;");
+        Refused(await Add(s, Bill("PB-E", Line("G1", 1, 10, "X"), Line("G2", 1, 10, "A", "A"))),
             "主表:序列号中存在重复序列号;商品编号为【G1】的商品不是序列号商品，不能有序列号;基本数量与序列号商品的序列号个数不等;");
-        JpBills.Refused(await Add(s, Bill("PB-E", Line("G1", 1, 10)).With(("PayRecTotal", 8)), 0, new[] { new { FinanceCode = "F1", Total = 5 } }),
+        Refused(await Add(s, Bill("PB-E", Line("G1", 1, 10)).With(("PayRecTotal", 8)), 0, new[] { new { FinanceCode = "F1", Total = 5 } }),
             "主表:当前账户为多账户收款，但多账户收款金额与主表收款金额不一致;");
-        JpBills.Refused(await Add(s, Bill("PB-E", Line("G1", 1, 10)), 0, new[] { new { FinanceCode = "F9", Total = 0 } }), "主表:当前填写了收付款账户，收付款金额不能为空;收款多账户ID:【0】:多账户收款账户ID在系统的项目项目表里不存在;");
+        Refused(await Add(s, Bill("PB-E", Line("G1", 1, 10)), 0, new[] { new { FinanceCode = "F9", Total = 0 } }), "主表:当前填写了收付款账户，收付款金额不能为空;收款多账户ID:【0】:多账户收款账户ID在系统的项目项目表里不存在;");
         Assert.Equal(0L, Convert.ToInt64(s.Scalar("SELECT COUNT(*) FROM PD_PchBill")));
     }
 
@@ -220,7 +193,7 @@ public class JalleDexPurchaseJobsTests
         Assert.Equal(new[] { "1|1.0000|0.0000|0|B1", "2|10.0000|0.0000|0|B10" }, s.Sql("SELECT UnitID, Convfactor, ComQty, StopTag, BarCode FROM PD_PchOrdDetail ORDER BY DID").Rows
             .Cast<DataRow>().Select(x => $"{x["UnitID"]}|{x["Convfactor"]}|{x["ComQty"]}|{x["StopTag"]}|{x["BarCode"]}"));
 
-        var listed = Assert.Single(JpBills.Rows(await s.Get(JpBills.Url("api/PurChase/GetPurOrdBill", "pageIndex,pageSize,BillCode,BillStartDate,BillEndDate,CreateStartTime,CreateEndTime,BTypeID,IsDraft,StopTag",
+        var listed = Assert.Single(JdBills.Rows(await s.Get(JdBills.Url("api/PurChase/GetPurOrdBill", "pageIndex,pageSize,BillCode,BillStartDate,BillEndDate,CreateStartTime,CreateEndTime,BTypeID,IsDraft,StopTag",
             ("BillStartDate", "2024-03-01"), ("BillEndDate", "2024-03-01"), ("StopTag", "0")))));
         Assert.Equal(("PO-1", 150m), (JpBills.Str(listed, "BillCode"), listed.GetProperty("Total").GetDecimal()));
         Assert.Equal(new[] { "pc", "box" }, listed.GetProperty("Detail").EnumerateArray().Select(d => JpBills.Str(d, "Unit1")));
@@ -228,15 +201,15 @@ public class JalleDexPurchaseJobsTests
         // A stopped order line cannot be drawn on; cancelling the stop opens the line and the order again.
         s.Sql("UPDATE PD_PchOrdDetail SET StopTag = 1 WHERE DID = 1; UPDATE PD_PchOrdBill SET StopTag = 1");
         var drawing = Bill("PB-1", Line("G1", 2, 10).With(("OrdDIDState", 1), ("OrdDID", 1)));
-        JpBills.Refused(await Add(s, drawing), "主表:明细表商品编号【G1】:销售订单明细不存在;");
-        var cancel = await JpBills.Put(s, $"api/PurChase/PchBillDetailStopCancel?BillNo={no}&id=1");
-        Assert.Equal("取消中止明细订单成功;", JpBills.Text(cancel));
+        Refused(await Add(s, drawing), "主表:明细表商品编号【G1】:销售订单明细不存在;");
+        var cancel = await s.Put($"api/PurChase/PchBillDetailStopCancel?BillNo={no}&id=1");
+        Assert.Equal("取消中止明细订单成功;", JdBills.Text(cancel));
         Assert.Equal("0,0", string.Join(",", s.Sql("SELECT StopTag FROM PD_PchOrdBill UNION ALL SELECT StopTag FROM PD_PchOrdDetail WHERE DID = 1").Rows.Cast<DataRow>().Select(x => x[0])));
         JpBills.Saved(await Add(s, drawing));
         Assert.Equal(1L, Convert.ToInt64(s.Scalar("SELECT OrdDID FROM PD_PchDetail")));
 
         // Orders need a department, a known warehouse and matching totals; one sent to audit gets its steps.
-        JpBills.Refused(await JpBills.Post(s, "api/PurChase/PchOrdBillAdd", "pchOrdBill", JpBills.Head("PO-2", "pchOrdDetail", new[] { Line("G1", 1, 10) }, ("BTDTotal", "Total"))
+        Refused(await JpBills.Post(s, "api/PurChase/PchOrdBillAdd", "pchOrdBill", JpBills.Head("PO-2", "pchOrdDetail", new[] { Line("G1", 1, 10) }, ("BTDTotal", "Total"))
             .With(("BTypeCode", "S1"), ("WhsNO", "W9"), ("Total", 11))), "主表错误:部门不能为空;系统不存在当前采购订单仓库;合计金额合计与明细表折后含税金额合计不一致;");
         s.Sql(@"INSERT INTO SS_AuditSet (BillTypeID, DeptID, IfUse) VALUES (100, '1', 1); INSERT INTO SS_AuditSetDetail (SetID, StepID, StepName, Level, ElyID) VALUES (1, 1, 'Boss', 1, '1');
             INSERT INTO SS_AuditStepReason (SetDID, ItemsID, Value) VALUES (1, 0, '')");
@@ -258,7 +231,7 @@ public class JalleDexPurchaseJobsTests
             INSERT INTO PD_MulAccounts (BillTypeID, BillNo, FinanceID, Total) VALUES (102, 1, 1, 4), (101, 1, 1, 9)",
             ("@d0", new DateTime(1900, 1, 1)), ("@d1", new DateTime(2024, 3, 5)), ("@d2", new DateTime(2024, 4, 1)), ("@p2", new DateTime(2024, 4, 2)));
 
-        async Task<string> Codes(params (string, object)[] filters) => string.Join(",", JpBills.Rows(await s.Get(JpBills.Url("api/PurChase/GetPchRetBill", JpBills.PchList,
+        async Task<string> Codes(params (string, object)[] filters) => string.Join(",", JdBills.Rows(await s.Get(JdBills.Url("api/PurChase/GetPchRetBill", JpBills.PchList,
             filters.Append(("SortingWay", "BillCode ASC")).ToArray()))).Select(b => JpBills.Str(b, "BillCode")));
         Assert.Equal("PR-1,PR-2", await Codes(("BillCode", "PR-1,PR-2")));
         Assert.Equal("PR-1", await Codes(("BillStartDate", "2024-03-05"), ("BillEndDate", "2024-03-05")));
@@ -266,12 +239,12 @@ public class JalleDexPurchaseJobsTests
         Assert.Equal("PR-1", await Codes(("Summary", "damaged")));
         Assert.Equal("PR-2", await Codes(("pageIndex", 2), ("pageSize", 1)));
 
-        var ret = JpBills.Rows(await s.Get(JpBills.Url("api/PurChase/GetPchRetBill", JpBills.PchList, ("BillCode", "PR-1"))))[0];
+        var ret = JdBills.Rows(await s.Get(JdBills.Url("api/PurChase/GetPchRetBill", JpBills.PchList, ("BillCode", "PR-1"))))[0];
         Assert.Equal(("Ann", "G2", "P1"), (JpBills.Str(ret, "ElyName1"), JpBills.Str(ret.GetProperty("Detail")[0], "GoodsNo"), JpBills.Str(ret.GetProperty("Detail")[0], "WhsPtNO")));
-        var serial = Assert.Single(JpBills.Rows(await s.Get("api/PurChase/GetPurRetSerial?BillCode=PR-1&BillNo=&Serial=SN-R1")));
+        var serial = Assert.Single(JdBills.Rows(await s.Get("api/PurChase/GetPurRetSerial?BillCode=PR-1&BillNo=&Serial=SN-R1")));
         Assert.Equal(("SN-R1", "Phone"), (JpBills.Str(serial, "Serial"), JpBills.Str(serial, "GoodsName")));
-        Assert.Empty(JpBills.Rows(await s.Get("api/PurChase/GetPurRetSerial?BillCode=PR-2&BillNo=&Serial=")));
-        var account = Assert.Single(JpBills.Rows(await s.Get("api/PurChase/GetPurRetMulAccounts?BillCode=&BillNo=1")));
+        Assert.Empty(JdBills.Rows(await s.Get("api/PurChase/GetPurRetSerial?BillCode=PR-2&BillNo=&Serial=")));
+        var account = Assert.Single(JdBills.Rows(await s.Get("api/PurChase/GetPurRetMulAccounts?BillCode=&BillNo=1")));
         Assert.Equal(("PR-1", "Cash", 4m), (JpBills.Str(account, "BillCode"), JpBills.Str(account, "FinanceName"), account.GetProperty("Total").GetDecimal()));
     }
 }

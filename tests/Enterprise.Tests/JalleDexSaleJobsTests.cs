@@ -35,27 +35,19 @@ internal static class JdBills
         return s;
     }
 
-    /// <summary>action?name=value&amp;... with every listed parameter, empty unless given.</summary>
-    public static string Url(string action, string names, params (string Name, object Value)[] values) => action + "?" + string.Join("&", names.Split(',').Select(n =>
-        n + "=" + Uri.EscapeDataString(Convert.ToString(values.FirstOrDefault(v => v.Name == n).Value, System.Globalization.CultureInfo.InvariantCulture) ?? "")));
-
-    public static async Task<JsonElement> Put(JalleDexSession s, string url)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Put, url);
-        request.Headers.Add("auth", s.Token);
-        request.Headers.Add("companyIdent", s.Company);
-        return JsonDocument.Parse(await (await s.App.Api.SendAsync(request)).Content.ReadAsStringAsync()).RootElement;
-    }
-
-    /// <summary>POST of a JSON body with the member names as written (the actions read them case-sensitively through dynamic).</summary>
-    public static Task<JsonElement> Post(JalleDexSession s, string url, object body) => s.Post(url, JsonSerializer.SerializeToElement(body));
+    /// <summary>action?name=value&amp;... with every listed parameter (empty unless given) and the other values given.</summary>
+    public static string Url(string action, string names, params (string Name, object Value)[] values) => action + "?" + string.Join("&",
+        names.Split(',').Concat(values.Select(v => v.Name)).Distinct().Select(n => n + "=" + Uri.EscapeDataString(Convert.ToString(values.FirstOrDefault(v => v.Name == n).Value, System.Globalization.CultureInfo.InvariantCulture) ?? "")));
 
     public static bool Ok(JsonElement r) => r.GetProperty("Success").GetBoolean();
     public static string Text(JsonElement r) => r.GetProperty("Message").GetString();
-    public static JsonElement[] Rows(JsonElement r, string property = "Data")
+
+    /// <summary>The rows of a successful result (Data itself, or the Data of a ResultMsg).</summary>
+    public static JsonElement[] Rows(JsonElement r)
     {
+        if (r.ValueKind == JsonValueKind.Array) return r.EnumerateArray().ToArray();
         Assert.True(Ok(r), Text(r));
-        return r.GetProperty(property).EnumerateArray().ToArray();
+        return r.GetProperty("Data").EnumerateArray().ToArray();
     }
 
     /// <summary>A sales order line: qty of unit 1 (pc) or 2 (box) at price, 13% tax.</summary>
@@ -79,7 +71,7 @@ internal static class JdBills
     }
 
     public static Task<JsonElement> AddOrder(JalleDexSession s, Dictionary<string, object> order, int posting = 0) =>
-        Post(s, "api/Bill/SellOrdBillAdd", new { data = new { IsPosting = posting, sellOrdBill = order } });
+        s.PostExact("api/Bill/SellOrdBillAdd", new { data = new { IsPosting = posting, sellOrdBill = order } });
 }
 
 /// <summary>
@@ -209,23 +201,23 @@ public class JalleDexSaleJobsTests
         s.Sql("UPDATE PD_SellOrdDetail SET ComQty = BSQty WHERE DID = 3");                                            // the third line is delivered
         string Stops() => string.Concat(s.Sql("SELECT StopTag, 0 AS DID FROM PD_SellOrdBill WHERE BillNo = 1 UNION ALL SELECT StopTag, DID FROM PD_SellOrdDetail WHERE BillNo = 1 ORDER BY DID").Rows.Cast<DataRow>().Select(r => r[0]));
 
-        Assert.Equal("订单中止成功;", JdBills.Text(await JdBills.Put(s, "api/Bill/UpdateBillStop?BillNo=1")));
+        Assert.Equal("订单中止成功;", JdBills.Text(await s.Put("api/Bill/UpdateBillStop?BillNo=1")));
         Assert.Equal("1110", Stops());                                                                                // a delivered line is not stopped
-        Assert.Equal("取消中止订单成功;", JdBills.Text(await JdBills.Put(s, "api/Bill/UpdateBillStopCancel?BillNo=1")));
+        Assert.Equal("取消中止订单成功;", JdBills.Text(await s.Put("api/Bill/UpdateBillStopCancel?BillNo=1")));
         Assert.Equal("0000", Stops());
 
-        Assert.Equal("订单明细中止成功;", JdBills.Text(await JdBills.Put(s, "api/Bill/BillDetailStop?BillNo=1&id=1")));
+        Assert.Equal("订单明细中止成功;", JdBills.Text(await s.Put("api/Bill/BillDetailStop?BillNo=1&id=1")));
         Assert.Equal("0100", Stops());
         s.Sql("UPDATE PD_SellOrdDetail SET StopTag = 1 WHERE DID = 3");
-        Assert.True(JdBills.Ok(await JdBills.Put(s, "api/Bill/BillDetailStop?BillNo=1&id=2")));
+        Assert.True(JdBills.Ok(await s.Put("api/Bill/BillDetailStop?BillNo=1&id=2")));
         Assert.Equal("1111", Stops());                                                                                // no open line left: the order stops
-        Assert.Equal("取消中止明细订单成功;", JdBills.Text(await JdBills.Put(s, "api/Bill/BillDetailStopCancel?BillNo=1&id=1")));
+        Assert.Equal("取消中止明细订单成功;", JdBills.Text(await s.Put("api/Bill/BillDetailStopCancel?BillNo=1&id=1")));
         Assert.Equal("0011", Stops());
 
         foreach (var (url, message) in new[] { ("UpdateBillStop?BillNo=2", "订单为未生效状态，不允许中止;"), ("BillDetailStop?BillNo=2&id=4", "订单为未生效状态，不允许中止;"),
             ("UpdateBillStop?BillNo=9", "未查询到当前订单;"), ("BillDetailStop?BillNo=1&id=99", "当前明细已全部发货完成，不允许中止;") })
         {
-            var refused = await JdBills.Put(s, "api/Bill/" + url);
+            var refused = await s.Put("api/Bill/" + url);
             Assert.False(JdBills.Ok(refused));
             Assert.Equal(message, JdBills.Text(refused));
         }
@@ -236,8 +228,8 @@ public class JalleDexSaleJobsTests
     public async Task BillLayoutSettings_SaveAddsThenUpdatesAndReadsBack()
     {
         var s = await JdBills.Open(app, "JS");
-        Task<JsonElement> SaveIndex(object row) => JdBills.Post(s, "api/Bill/SaveBillIndexDefined", new { data = new { billIndexDefined = row } });
-        Task<JsonElement> SaveDetail(params object[] rows) => JdBills.Post(s, "api/Bill/SaveBillDetailDefined", new { data = new { billDetailDefined = rows } });
+        Task<JsonElement> SaveIndex(object row) => s.PostExact("api/Bill/SaveBillIndexDefined", new { data = new { billIndexDefined = row } });
+        Task<JsonElement> SaveDetail(params object[] rows) => s.PostExact("api/Bill/SaveBillDetailDefined", new { data = new { billDetailDefined = rows } });
 
         Assert.Equal("保存成功", JdBills.Text(await SaveIndex(new { BillNo = 7, BillType = 200, TaxtDefined1 = "a", TaxtDefined2 = "b" })));
         Assert.True(JdBills.Ok(await SaveIndex(new { BillNo = 7, BillType = 200, TaxtDefined2 = "B", DateDefined1 = "2024-01-02" })));
@@ -264,7 +256,7 @@ public class JalleDexSaleJobsTests
         var s = await JdBills.Open(app, "JS");
         async Task<int> Receipt(string code, int posting, decimal total)
         {
-            var r = await JdBills.Post(s, "api/Pay/PayRecBillAdd", new { data = new { IsPosting = posting, payRecList = Array.Empty<object>(), payRecBill = new {
+            var r = await s.PostExact("api/Pay/PayRecBillAdd", new { data = new { IsPosting = posting, payRecList = Array.Empty<object>(), payRecBill = new {
                 BillCode = code, BillDate = "2024-05-02", BTypeCode = "C01", ElyCode = "E01", CreatorNo = "E02", Total = total, payRecDetail = new[] { new { FinanceCode = "1001", Total = total } } } } });
             Assert.True(JdBills.Ok(r), JdBills.Text(r));
             return r.GetProperty("Data").GetInt32();
@@ -280,13 +272,13 @@ public class JalleDexSaleJobsTests
         Assert.Empty(JdBills.Rows(await s.Get(JdBills.Url("api/Bill/GetQueryPostBill", JdBills.ListParams + ",OperatorID", ("UserID", 1), ("BeginDate", "2024-01-01"), ("BillCode", "SK"), ("BillCodeMatch", 1)))));
         Assert.Equal("查询参数必须传入操作员ID", JdBills.Text(await s.Get(JdBills.Url("api/Bill/GetQueryDraftBill", JdBills.ListParams + ",CreatorID,AuditStatus,OrderType1,OrderSeq1"))));
 
-        Assert.Equal("单据编号不能为空", JdBills.Text(await JdBills.Post(s, $"api/Bill/DeleteBusinessDraft?BillNo={draft}&BillCode=&BillTypeID=402&OperatorID=1", new { })));
-        var refused = await JdBills.Post(s, $"api/Bill/DeleteBusinessDraft?BillNo={posted}&BillCode=SK-P&BillTypeID=402&OperatorID=1", new { });
+        Assert.Equal("单据编号不能为空", JdBills.Text(await s.PostExact($"api/Bill/DeleteBusinessDraft?BillNo={draft}&BillCode=&BillTypeID=402&OperatorID=1", new { })));
+        var refused = await s.PostExact($"api/Bill/DeleteBusinessDraft?BillNo={posted}&BillCode=SK-P&BillTypeID=402&OperatorID=1", new { });
         Assert.StartsWith("草稿单据不存在：SK-P", JdBills.Text(refused));
-        Assert.Equal("删除成功", JdBills.Text(await JdBills.Post(s, $"api/Bill/DeleteBusinessDraft?BillNo={draft}&BillCode=SK-D&BillTypeID=402&OperatorID=1", new { })));
+        Assert.Equal("删除成功", JdBills.Text(await s.PostExact($"api/Bill/DeleteBusinessDraft?BillNo={draft}&BillCode=SK-D&BillTypeID=402&OperatorID=1", new { })));
         Assert.Equal(new object[] { 1, 1 }, s.Sql("SELECT COUNT(*), (SELECT COUNT(*) FROM MF_PayRecDetail) FROM MF_PayRecBill").Rows[0].ItemArray);
 
-        Task<JsonElement> Red(int billNo, int type) => JdBills.Post(s, "api/Bill/BillRed", new { data = new { billNo, billTypeID = type, operatorID = 1, remark = "wrong customer" } });
+        Task<JsonElement> Red(int billNo, int type) => s.PostExact("api/Bill/BillRed", new { data = new { billNo, billTypeID = type, operatorID = 1, remark = "wrong customer" } });
         Assert.Equal("单据红冲成功", JdBills.Text(await Red(posted, 402)));
         Assert.Equal(new object[] { 1, "wrong customer" }, s.Sql("SELECT Red, Description FROM MF_PayRecBill").Rows[0].ItemArray);
         Assert.Equal(0m, s.Scalar("SELECT QmAR FROM BD_ARAP WHERE BTypeID = 1"));
@@ -306,7 +298,7 @@ public class JalleDexSaleJobsTests
             INSERT INTO BD_ARAP (BTypeID, QmAR) VALUES (1, 40);
             INSERT INTO PD_SellRetBill (BillCode,BillDate,BTypeID,WhsID,Total,PayRecTotal,Red,IsDraft) VALUES ('XT-1','2024-05-06',1,2,30,0,0,0);
             INSERT INTO PD_SellRetDetail (BillNo,GoodsID,Ppt1ID,Ppt2ID,WhsID,WhsPtID,Qty,BSQty) VALUES (1,2,0,0,2,2,3,3)");
-        Task<JsonElement> Red(int billNo, int type) => JdBills.Post(s, "api/Bill/BillRed", new { data = new { billNo, billTypeID = type, operatorID = 1, remark = "" } });
+        Task<JsonElement> Red(int billNo, int type) => s.PostExact("api/Bill/BillRed", new { data = new { billNo, billTypeID = type, operatorID = 1, remark = "" } });
 
         Assert.Equal("单据红冲成功", JdBills.Text(await Red(1, 201)));
         Assert.Equal(new object[] { 15m, 60m }, s.Sql("SELECT Qty, Total FROM PD_GoodsStock WHERE GoodsID = 1").Rows[0].ItemArray);
@@ -320,6 +312,6 @@ public class JalleDexSaleJobsTests
         Assert.Equal(0m, s.Scalar("SELECT QmAR FROM BD_ARAP"));
         Assert.Equal("单据红冲失败:草稿单据不能红冲", JdBills.Text(await Red(2, 201)));
         Assert.Equal("单据红冲失败:该类型单据不能红冲", JdBills.Text(await Red(1, 200)));
-        Assert.Equal("单据ID不能为空", JdBills.Text(await JdBills.Post(s, "api/Bill/BillRed", new { data = new { billNo = "", billTypeID = 201, operatorID = 1 } })));
+        Assert.Equal("单据ID不能为空", JdBills.Text(await s.PostExact("api/Bill/BillRed", new { data = new { billNo = "", billTypeID = 201, operatorID = 1 } })));
     }
 }

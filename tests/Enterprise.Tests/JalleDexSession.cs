@@ -16,16 +16,18 @@ public sealed class JalleDexSession
 
     private JalleDexSession(AppHost app, string company, string catalog, string token) { App = app; Company = company; Catalog = catalog; Token = token; }
 
-    public static async Task<JalleDexSession> Open(AppHost app, string prefix)
+    /// <summary>A session of a new company of the prefix; its token names the catalog given, or one of the company's own.</summary>
+    public static async Task<JalleDexSession> Open(AppHost app, string prefix, string catalog = null)
     {
         var id = prefix + Guid.NewGuid().ToString("N")[..8];
+        catalog ??= id;
         app.Sql("D9ApiConfig", "INSERT INTO MasterApiConfig (CompanyId, CompanyName, StartDate, EndDate) VALUES (@c, @c, @s, @e)",
             ("@c", id), ("@s", DateTime.Now.AddDays(-1)), ("@e", DateTime.Now.AddDays(1)));
-        var config = new { ServerName = "127.0.0.1,1433", DatabaseName = id, Account = "sa", PassWord = "pw" };
+        var config = new { ServerName = "127.0.0.1,1433", DatabaseName = catalog, Account = "sa", PassWord = "pw" };
         var encrypt = (await Json(await app.Api.PostAsJsonAsync("api/Token/GetConfig", config))).GetProperty("Data").GetString();
         var result = await Json(await app.Api.PostAsJsonAsync("api/Token/GetToken", new { CompanyIdent = id, Encrypt = encrypt }));
         Assert.True(result.GetProperty("Success").GetBoolean(), result.GetProperty("Message").GetString());
-        return new JalleDexSession(app, id, id, result.GetProperty("Data").GetString());
+        return new JalleDexSession(app, id, catalog, result.GetProperty("Data").GetString());
     }
 
     public System.Data.DataTable Sql(string sql, params (string Name, object Value)[] parameters) => App.Sql(Catalog, sql, parameters);
@@ -37,6 +39,8 @@ public sealed class JalleDexSession
 
     /// <summary>POST of a JSON body; returns the ResultMsg (Success, Message, Data).</summary>
     public Task<JsonElement> Post(string url, object body) => Send(new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(body) });
+
+    public Task<JsonElement> Put(string url) => Send(new HttpRequestMessage(HttpMethod.Put, url));
 
     private async Task<JsonElement> Send(HttpRequestMessage request)
     {

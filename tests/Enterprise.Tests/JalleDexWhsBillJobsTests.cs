@@ -1,6 +1,7 @@
 using System.Data;
 using System.Text.Json;
 using Xunit;
+using static Enterprise.Tests.JalleDexJobs;
 
 namespace Enterprise.Tests;
 
@@ -42,12 +43,12 @@ public class JalleDexWhsBillJobsTests
     /// <summary>The bill listed by its query with its lines (goods:position:base quantity), its detail query and its serial query.</summary>
     private static async Task<string> ReadBack(JalleDexSession s, string list, string names, string details, string serials, string code)
     {
-        var bill = Assert.Single(JpBills.Rows(await s.Get(JpBills.Url(list, names, ("BillCode", code)))));
+        var bill = Assert.Single(JdBills.Rows(await s.Get(JdBills.Url(list, names, ("BillCode", code)))));
         long no = bill.GetProperty("BillNo").GetInt64();
         string Lines(IEnumerable<JsonElement> rows) => string.Join(",", rows.Select(d => $"{JpBills.Str(d, "GoodsNo")}:{JpBills.Str(d, "WhsPtNO")}:{d.GetProperty("BSQty").GetDecimal():0}"));
         string lines = Lines(bill.GetProperty("Detail").EnumerateArray());
-        Assert.Equal(lines, Lines(JpBills.Rows(await s.Get($"{details}?billNo={no}"))));
-        var numbers = JpBills.Rows(await s.Get($"{serials}?BillCode=&BillNo={no}&Serial="));
+        Assert.Equal(lines, Lines(JdBills.Rows(await s.Get($"{details}?billNo={no}"))));
+        var numbers = JdBills.Rows(await s.Get($"{serials}?BillCode=&BillNo={no}&Serial="));
         return $"{JpBills.Str(bill, "WhsNO")} {JpBills.Str(bill, "Ely1Name")} {lines} " + string.Join(",", numbers.Select(x => $"{JpBills.Str(x, "Serial")}@{x.GetProperty("CostPrice").GetDecimal():0}"));
     }
 
@@ -63,7 +64,7 @@ public class JalleDexWhsBillJobsTests
         Assert.Equal("W1G1:3,W1G2:1", Stocks(s));
         Assert.Equal("1:1:1", Serial(s, "SN-IN"));
         Assert.Equal("W1 Ann G1:P1:3,G2:P1:1 SN-IN@50", await ReadBack(s, "api/Whs/GetInWhsBill", InOutList, "api/Whs/GetInDetails", "api/Whs/GetInSerial", "IN-1"));
-        Assert.Empty(JpBills.Rows(await s.Get(JpBills.Url("api/Whs/GetOutWhsBill", InOutList))));
+        Assert.Empty(JdBills.Rows(await s.Get(JdBills.Url("api/Whs/GetOutWhsBill", InOutList))));
     }
 
     [Fact]
@@ -78,13 +79,13 @@ public class JalleDexWhsBillJobsTests
         Assert.Equal("0:1:1", Serial(s, "SN-9"));
         Assert.Equal("W1 Ann G1:P1:2,G2:P1:1 SN-9@40", await ReadBack(s, "api/Whs/GetOutWhsBill", InOutList, "api/Whs/GetOutDetails", "api/Whs/GetOutSerial", "OUT-1"));
 
-        JpBills.Refused(await JpBills.Post(s, "api/Whs/OutWhsBillAdd", "OutWhsBill", Bill("OUT-2", "InOutWhsDetail", Io("G2", 1, 40, "SN-9"))),
+        Refused(await JpBills.Post(s, "api/Whs/OutWhsBillAdd", "OutWhsBill", Bill("OUT-2", "InOutWhsDetail", Io("G2", 1, 40, "SN-9"))),
             "主表:其他出库单序列号【SN-9】:当前所传入的序列号【SN-9】，在序列号库里不存在，请确认仓库、货位、商品维度是否准确;");
-        JpBills.Refused(await JpBills.Post(s, "api/Whs/OutWhsBillAdd", "OutWhsBill", Bill("OUT-2", "InOutWhsDetail", Io("G1", 1, 10).With(("BatchNumber", "B9")))),
+        Refused(await JpBills.Post(s, "api/Whs/OutWhsBillAdd", "OutWhsBill", Bill("OUT-2", "InOutWhsDetail", Io("G1", 1, 10).With(("BatchNumber", "B9")))),
             "主表:明细表商品编号【G1】:所传入的批号、生产日期、有效期至在系统库存里未找到相关的记录;");
         // More than is in stock: the bill is saved, but posting it is refused and it stays a draft.
         var r = await JpBills.Post(s, "api/Whs/OutWhsBillAdd", "OutWhsBill", Bill("OUT-3", "InOutWhsDetail", Io("G1", 4, 10)), 1);
-        JpBills.Refused(r, "过账失败:库存数量不能为负");
+        Refused(r, "过账失败:库存数量不能为负");
         Assert.True((bool)JpBills.Row(s, "SELECT IsDraft FROM PD_InOutWhsBill WHERE BillNo = @n", ("@n", r.GetProperty("Data").GetInt64()))["IsDraft"]);
         Assert.Equal("W1G1:3", Stocks(s));
     }
@@ -100,8 +101,8 @@ public class JalleDexWhsBillJobsTests
         Assert.Equal("W1G1:4", Stocks(s));
         Assert.Equal("0:1:1", Serial(s, "SN-9"));
         Assert.Equal("W1 Ann G1:P1:1,G2:P1:1 SN-9@40", await ReadBack(s, "api/Whs/GetLossSpillBill", LossList, "api/Whs/GetLossSpillDetails", "api/Whs/GetLossSpillSerial", "LS-1"));
-        Assert.Empty(JpBills.Rows(await s.Get(JpBills.Url("api/Whs/GetOverFlowBill", LossList))));
-        JpBills.Refused(await JpBills.Post(s, "api/Whs/LossSpillBillAdd", "LossSpillBill", Bill("LS-2", "LossSpillDetail", Ls("G1", 1, 10)).With(("Total", 12), ("BillQty", 0))),
+        Assert.Empty(JdBills.Rows(await s.Get(JdBills.Url("api/Whs/GetOverFlowBill", LossList))));
+        Refused(await JpBills.Post(s, "api/Whs/LossSpillBillAdd", "LossSpillBill", Bill("LS-2", "LossSpillDetail", Ls("G1", 1, 10)).With(("Total", 12), ("BillQty", 0))),
             "主表:数量合计不能为空或为0;折前金额合计与明细表折前金额合计不一致;");
     }
 
@@ -116,8 +117,8 @@ public class JalleDexWhsBillJobsTests
         Assert.Equal("W1G1:7,W1G2:2", Stocks(s));
         Assert.Equal("1:1:1", Serial(s, "SN-NEW"));
         Assert.Equal("W1 Ann G1:P1:2,G2:P1:1 SN-NEW@30", await ReadBack(s, "api/Whs/GetOverFlowBill", LossList, "api/Whs/GetOverFlowDetails", "api/Whs/GetOverFlowSerial", "OF-1"));
-        Assert.Empty(JpBills.Rows(await s.Get(JpBills.Url("api/Whs/GetLossSpillBill", LossList))));
-        JpBills.Refused(await JpBills.Post(s, "api/Whs/OverFlowBillAdd", "OverFlowBill", Bill("OF-2", "LossSpillDetail", Ls("G2", 1, 30, "SN-9"))),
+        Assert.Empty(JdBills.Rows(await s.Get(JdBills.Url("api/Whs/GetLossSpillBill", LossList))));
+        Refused(await JpBills.Post(s, "api/Whs/OverFlowBillAdd", "OverFlowBill", Bill("OF-2", "LossSpillDetail", Ls("G2", 1, 30, "SN-9"))),
             "主表:报溢单序列号【SN-9】:当前所传入的序列号【SN-9】，在序列号库里已经是在库状态，不能再次入库，请确认仓库、货位、商品维度是否准确;");
     }
 
@@ -133,23 +134,23 @@ public class JalleDexWhsBillJobsTests
         const string names = "pageIndex,pageSize,BillType,BillCode,BillStartDate,BillEndDate,IsDraft,Red,PostStartTime,PostEndTime,CreateStartTime,CreateEndTime";
 
         JpBills.Saved(await JpBills.Post(s, "api/Whs/AllotBillAdd", "AllotBill", Allot("AL-1", Al("G1", 2))));
-        var draft = Assert.Single(JpBills.Rows(await s.Get(JpBills.Url("api/Whs/GetAllotBill", names, ("BillType", 0), ("IsDraft", "1")))));
+        var draft = Assert.Single(JdBills.Rows(await s.Get(JdBills.Url("api/Whs/GetAllotBill", names, ("BillType", 0), ("IsDraft", "1")))));
         var line = draft.GetProperty("Detail")[0];
         Assert.Equal("AL-1 W1>W2 Ann G1 W1>W2 20", $"{JpBills.Str(draft, "BillCode")} {JpBills.Str(draft, "WhsNO1")}>{JpBills.Str(draft, "WhsNO2")} {JpBills.Str(draft, "ElyName1")} "
             + $"{JpBills.Str(line, "GoodsNo")} {JpBills.Str(line, "OutWhsNO")}>{JpBills.Str(line, "InWhsNO")} {line.GetProperty("AllotTotal").GetDecimal():0}");
         Assert.Equal("W1G1:5,W1G2:1", Stocks(s));
-        JpBills.Refused(await s.Get(JpBills.Url("api/Whs/GetAllotBill", names)), "查询参数必须传入单据类型");
+        Refused(await s.Get(JdBills.Url("api/Whs/GetAllotBill", names)), "查询参数必须传入单据类型");
 
         JpBills.Saved(await JpBills.Post(s, "api/Whs/AllotBillAdd", "AllotBill", Allot("AL-2", Al("G1", 1), Al("G2", 1, "SN-9")), 1), "过账成功");
         Assert.Equal("W1G1:4,W2G1:1,W2G2:1", Stocks(s));
         Assert.Equal("1:2:2", Serial(s, "SN-9"));
         Assert.Equal("301|SN-9|40.0000|40.0000|boxed", string.Join("|", JpBills.Row(s, "SELECT BillTypeID, Serial, CostPrice, AllotPrice, Remark FROM PD_AllotSerial").ItemArray));
-        var posted = Assert.Single(JpBills.Rows(await s.Get(JpBills.Url("api/Whs/GetAllotBill", names, ("BillType", 0), ("IsDraft", "0")))));
+        var posted = Assert.Single(JdBills.Rows(await s.Get(JdBills.Url("api/Whs/GetAllotBill", names, ("BillType", 0), ("IsDraft", "0")))));
         Assert.Equal(("AL-2", "Ann"), (JpBills.Str(posted, "BillCode"), JpBills.Str(posted, "ElyName3")));
 
-        JpBills.Refused(await JpBills.Post(s, "api/Whs/AllotBillAdd", "AllotBill", Allot("AL-3", Al("G1", 0)).With(("InWhsCode", "W9"), ("BillQty", 1))),
+        Refused(await JpBills.Post(s, "api/Whs/AllotBillAdd", "AllotBill", Allot("AL-3", Al("G1", 0)).With(("InWhsCode", "W9"), ("BillQty", 1))),
             "主表:调入仓库不存在;数量合计与明细表的数量合计不一致;明细表商品编号【G1】:数量不能为空或小于等于0;基本数量不能为空或为0;");
-        JpBills.Refused(await JpBills.Post(s, "api/Whs/AllotBillAdd", "AllotBill", Allot("AL-3", Al("G2", 1, "SN-9"))),
+        Refused(await JpBills.Post(s, "api/Whs/AllotBillAdd", "AllotBill", Allot("AL-3", Al("G2", 1, "SN-9"))),
             "主表:调拨单序列号【SN-9】:在序列号库里不存在，请确认仓库、货位、商品维度是否准确;");
     }
 
@@ -173,15 +174,15 @@ public class JalleDexWhsBillJobsTests
             .Cast<DataRow>().Select(x => $"{x[0]}|{JpBills.Dec(x[1]):0}")));
         Assert.Equal("SN-A:0,SN-B:0", string.Join(",", s.Sql("SELECT Serial, CostPrice FROM PD_StockSerial WHERE BillDID = 2 ORDER BY ID").Rows.Cast<DataRow>().Select(x => $"{x[0]}:{JpBills.Dec(x[1]):0}")));
 
-        async Task<string> Codes(string whs) => string.Join(",", JpBills.Rows(await s.Get(JpBills.Url("api/Whs/GetStockBill",
+        async Task<string> Codes(string whs) => string.Join(",", JdBills.Rows(await s.Get(JdBills.Url("api/Whs/GetStockBill",
             "pageIndex,pageSize,BillCode,BillStartDate,BillEndDate,WhsID,CreateStartTime,CreateEndTime", ("WhsID", whs), ("SortingWay", "BillCode ASC")))).Select(b => JpBills.Str(b, "BillCode")));
         Assert.Equal(("ST-2", "ST-1,ST-2", ""), (await Codes("2"), await Codes("1,2"), await Codes("12")));
-        var bill = JpBills.Rows(await s.Get(JpBills.Url("api/Whs/GetStockBill", "pageIndex,pageSize,BillCode,BillStartDate,BillEndDate,WhsID,CreateStartTime,CreateEndTime", ("BillCode", "ST-1"))))[0];
+        var bill = JdBills.Rows(await s.Get(JdBills.Url("api/Whs/GetStockBill", "pageIndex,pageSize,BillCode,BillStartDate,BillEndDate,WhsID,CreateStartTime,CreateEndTime", ("BillCode", "ST-1"))))[0];
         string Lines(IEnumerable<JsonElement> rows) => string.Join(",", rows.Select(d => $"{JpBills.Str(d, "GoodsNo")}:{JpBills.Str(d, "WhsPtNO")}:{d.GetProperty("PLQty").GetDecimal():0}"));
         Assert.Equal("G1:P1:-2,G2:P1:1", Lines(bill.GetProperty("Detail").EnumerateArray()));
-        Assert.Equal("G1:P1:-2,G2:P1:1", Lines(JpBills.Rows(await s.Get($"api/Whs/GetStockBillDetails?billNo={r.GetProperty("Data").GetInt64()}"))));
+        Assert.Equal("G1:P1:-2,G2:P1:1", Lines(JdBills.Rows(await s.Get($"api/Whs/GetStockBillDetails?billNo={r.GetProperty("Data").GetInt64()}"))));
 
-        JpBills.Refused(await Add("ST-1", "W9", null, Count("G1", "W1", 1, 1)), "主表:单据编号已存在;盘点仓库不存在;未获取到部门;经手人不能为空;明细表商品编号【G1】:盘点单明细仓库必须与主表仓库一致;");
+        Refused(await Add("ST-1", "W9", null, Count("G1", "W1", 1, 1)), "主表:单据编号已存在;盘点仓库不存在;未获取到部门;经手人不能为空;明细表商品编号【G1】:盘点单明细仓库必须与主表仓库一致;");
     }
 
     [Fact]
@@ -189,15 +190,15 @@ public class JalleDexWhsBillJobsTests
     {
         var s = await JpBills.Open(app, "JW");
         Task<JsonElement> In(Dictionary<string, object> bill) => JpBills.Post(s, "api/Whs/InWhsBillAdd", "InWhsBill", bill);
-        JpBills.Refused(await In(Bill("IN-E", "InOutWhsDetail", Io("G1", 1, 10)).With(("ElyCode", null), ("WhsNO", null), ("CreatorNo", "E2"))),
+        Refused(await In(Bill("IN-E", "InOutWhsDetail", Io("G1", 1, 10)).With(("ElyCode", null), ("WhsNO", null), ("CreatorNo", "E2"))),
             "主表:经手人不能为空;未获取到部门;出库仓库不能为空;制单人不存在;");
-        JpBills.Refused(await In(Bill("IN-E", "InOutWhsDetail", Io("GX", 1, 10))), "主表:明细表商品编号【GX】:商品不存在;单位不存在;");
-        JpBills.Refused(await In(Bill("IN-E", "InOutWhsDetail", Io("G1", 2, 10).With(("GoodsCostTotal", 25)))),
+        Refused(await In(Bill("IN-E", "InOutWhsDetail", Io("GX", 1, 10))), "主表:明细表商品编号【GX】:商品不存在;单位不存在;");
+        Refused(await In(Bill("IN-E", "InOutWhsDetail", Io("G1", 2, 10).With(("GoodsCostTotal", 25)))),
             "主表:明细表商品编号【G1】:数量*成本单价与成本金额的差值超过约定的±0.5;数量*单价与金额的差值超过约定的±0.5;");
-        JpBills.Refused(await In(Bill("IN-E", "InOutWhsDetail", Io("G2", 2, 10, "SN-1"), Io("G1", 1, 10, "SN-2"))),
+        Refused(await In(Bill("IN-E", "InOutWhsDetail", Io("G2", 2, 10, "SN-1"), Io("G1", 1, 10, "SN-2"))),
             "主表:序列号商品的序列号个数与基本数量不等商品编号为【G1】的商品不是序列号商品，不能有序列号;");
         var other = Bill("IN-2", "InOutWhsDetail", Io("G1", 1, 10).With(("WhsNO", "W2")));
-        JpBills.Refused(await In(other), "主表:明细表商品编号【G1】:其他入库单未启用多仓库业务，明细仓库必须与主表仓库一致;");
+        Refused(await In(other), "主表:明细表商品编号【G1】:其他入库单未启用多仓库业务，明细仓库必须与主表仓库一致;");
         Assert.Equal(0L, Convert.ToInt64(s.Scalar("SELECT COUNT(*) FROM PD_InOutWhsBill")));
 
         // With several warehouses allowed on the bill, the line keeps its own warehouse and that warehouse's position.

@@ -16,6 +16,14 @@ internal static class JalleDexJobs
 
     /// <summary>POST with the body's member names exactly as written (the actions read them case-sensitively).</summary>
     internal static Task<JsonElement> PostExact(this JalleDexSession s, string url, object body) => s.Post(url, JsonSerializer.SerializeToElement(body));
+
+    internal static void Ok(JsonElement r) => Assert.True(r.GetProperty("Success").GetBoolean(), r.GetProperty("Message").GetString());
+
+    internal static void Refused(JsonElement r, string message)
+    {
+        Assert.False(r.GetProperty("Success").GetBoolean());
+        Assert.Equal(message, r.GetProperty("Message").GetString());
+    }
 }
 
 /// <summary>

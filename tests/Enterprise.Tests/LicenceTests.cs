@@ -71,8 +71,9 @@ public class LicenceTests
         return (process.ExitCode, output + error.Result);
     }
 
-    /// <summary>The library's DES form of a licence value: key and IV are the dog number's first 8 characters, hex upper case.</summary>
-    private static string Encrypt(string text, string dogNo)
+    /// <summary>The library's DES form of a licence value (D9App's account list keeps its expiry date so too): key and IV
+    /// are the dog number's first 8 characters, hex upper case.</summary>
+    internal static string Encrypt(string text, string dogNo)
     {
         using var des = DES.Create();
         des.Key = des.IV = Encoding.ASCII.GetBytes(dogNo.Substring(0, 8));
@@ -80,5 +81,5 @@ public class LicenceTests
         return Convert.ToHexString(des.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length));
     }
 
-    private static string Md5(string text) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+    internal static string Md5(string text) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
 }

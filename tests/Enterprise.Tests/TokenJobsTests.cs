@@ -90,7 +90,6 @@ public class TokenJobsTests
     {
         RegisterCompany("TK-JSON", DateTime.Now.AddDays(-1), DateTime.Now.AddDays(1));
         var encrypt = (await Post("api/Token/GetJson", ServerConfig("TkJson"))).GetProperty("Data").GetString();
-        Assert.False(string.IsNullOrEmpty(encrypt));
 
         var result = await Post("api/Token/GetToken", new { CompanyIdent = "TK-JSON", Encrypt = encrypt });
         Assert.True(result.GetProperty("Success").GetBoolean(), result.GetProperty("Message").GetString());

@@ -1,3 +1,4 @@
+using SqlSugar;
 using System;
 using System.Linq;
 

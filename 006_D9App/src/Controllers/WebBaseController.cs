@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 using System.Web.Mvc;
@@ -107,19 +106,11 @@ namespace D9App.Controllers
         }
 
         /// <summary>
-        /// 32 位小写 MD5
+        /// 32 位小写 MD5（GarveVio 的 AppUtils.GetMd5）
         /// </summary>
         public static string MD5Encrypt32(string text)
         {
-            using (var md5 = MD5.Create())
-            {
-                var sb = new StringBuilder();
-                foreach (byte b in md5.ComputeHash(Encoding.UTF8.GetBytes(text)))
-                {
-                    sb.Append(b.ToString("x2"));
-                }
-                return sb.ToString();
-            }
+            return GarveVio.AppUtils.GetMd5(text);
         }
 
         /// <summary>

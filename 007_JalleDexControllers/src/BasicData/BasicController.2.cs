@@ -1,6 +1,8 @@
+using Carpa.Web;
 using JalleDex.Log;
 using JalleDex.Model.BD.BD_BasicData;
 using JalleDex.Model.Token;
+using SqlSugar;
 using System;
 using System.Linq;
 using System.Web.Http;

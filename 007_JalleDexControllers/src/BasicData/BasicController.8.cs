@@ -3,6 +3,7 @@ using JalleDex.Log;
 using JalleDex.Model;
 using JalleDex.Model.BD.BD_BasicData;
 using JalleDex.Model.Token;
+using SqlSugar;
 using System;
 using System.Data;
 using System.Linq;

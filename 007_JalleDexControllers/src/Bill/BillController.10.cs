@@ -1,5 +1,6 @@
 using JalleDex.Data;
 using JalleDex.Model.Token;
+using SqlSugar;
 using System;
 using System.Web.Http;
 using System.Web.Http.Description;

@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Text;
 using System.Web;
 using System.Web.Http;
+using D9.Services.Service;
 using JalleDex.Log;
 using JalleDex.Model.BD.BD_Good;
 using Newtonsoft.Json;

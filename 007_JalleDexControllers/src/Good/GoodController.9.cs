@@ -3,6 +3,7 @@ using JalleDex.Log;
 using JalleDex.Model.BD.BD_Good;
 using JalleDex.Model.Token;
 using Newtonsoft.Json;
+using SqlSugar;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,5 @@
 using JalleDex.Data;
+using JalleDex.Log;
 using JalleDex.Model;
 using JalleDex.Model.PD;
 using JalleDex.Model.PD.PchBill;

@@ -1,3 +1,4 @@
+using SqlSugar;
 using JalleDex.Common;
 using JalleDex.Model.Token;
 using System;

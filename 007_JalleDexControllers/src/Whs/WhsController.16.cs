@@ -11,6 +11,7 @@ using SqlSugar;
 using Data = JalleDex.Data;
 using JalleDex.Model.Token;
 using JalleDex.Model.BD.BD_Good;
+using Carpa.Web;
 
 namespace JalleDex.Controllers.Whs
 {

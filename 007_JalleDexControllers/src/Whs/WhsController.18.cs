@@ -11,6 +11,7 @@ using JalleDex.Model.BD.BD_BasicData;
 using JalleDex.Model.BD.BD_Good;
 using JalleDex.Model.BD.BD_Whs;
 using JalleDex.Model.SS;
+using JalleDex.Model.AllotBill;
 using SqlSugar;
 using Newtonsoft.Json;
 using StockBill = JalleDex.Model.BD.BD_Whs.StockBillModel;

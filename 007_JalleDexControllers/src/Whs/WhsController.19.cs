@@ -1,7 +1,9 @@
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Web.Http;
+using JalleDex.Log;
 using JalleDex.Model.BD.BD_Whs;
+using JalleDex.Model.AllotBill;
 
 namespace JalleDex.Controllers.Whs
 {

@@ -1,3 +1,4 @@
+using Carpa.Web;
 using JalleDex.Common;
 using JalleDex.Data;
 using JalleDex.Log;

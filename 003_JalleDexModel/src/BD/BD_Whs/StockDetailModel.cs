@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using JalleDex.Model.AllotBill;
 using SqlSugar;
 
 namespace JalleDex.Model.BD.BD_Whs

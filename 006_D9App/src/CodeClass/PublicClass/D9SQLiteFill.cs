@@ -12,7 +12,7 @@ namespace D9App.CodeClass.PublicClass
     public static class D9SQLiteFill
     {
         /// <summary>
-        /// 把表的全部行插入 SQLite 库中同名的表（表不存在时按列名建表）。
+        /// 把表的全部行插入 SQLite 库中同名的表（表由模板 D9DB.sql 建好）。
         /// imageColumns 的每对 {源列, 目标列} 先由 UpdateImageData 处理。
         /// </summary>
         public static void SQLiteDataFill(DataTable dt, string tableName, string connectionString, string[,] imageColumns = null)
@@ -27,10 +27,6 @@ namespace D9App.CodeClass.PublicClass
                 conn.Open();
                 using (var trans = conn.BeginTransaction())
                 {
-                    using (var cmd = new SqliteCommand("CREATE TABLE IF NOT EXISTS [" + tableName + "] (" + string.Join(",", columns) + ")", conn, trans))
-                    {
-                        cmd.ExecuteNonQuery();
-                    }
                     string insert = "INSERT INTO [" + tableName + "] (" + string.Join(",", columns) + ") VALUES ("
                         + string.Join(",", Enumerable.Range(0, columns.Length).Select(i => "@p" + i)) + ")";
                     foreach (DataRow dr in dt.Rows)

@@ -1,6 +1,6 @@
 using SqlSugar;
 
-namespace JalleDex.Model.BD.BD_Whs
+namespace JalleDex.Model.AllotBill
 {
     /// <summary>
     /// 库存盘点序列号 (PD_StockSerial)
