@@ -12,14 +12,14 @@ using System.Runtime.CompilerServices;
 namespace SqlSugar
 {
     /// <summary>
-    /// Runs SQL and stored procedures on the client's connection. With IsAutoCloseConnection the
-    /// connection is closed after each command, except while a transaction is open: then every
+    /// Runs SQL and stored procedures. Outside a transaction each command runs on its own (pooled)
+    /// connection, so one client may serve concurrent requests; while a transaction is open every
     /// command runs on the transaction's connection until CommitTran or RollbackTran.
     /// </summary>
     public class AdoProvider
     {
         private readonly SqlSugarClient client;
-        private SqlConnection connection;
+        private SqlConnection connection; // the open transaction's
         private SqlTransaction transaction;
         private bool useStoredProcedure;
 
@@ -42,7 +42,8 @@ namespace SqlSugar
         {
             if (transaction == null)
             {
-                transaction = Open().BeginTransaction();
+                connection = Open();
+                transaction = connection.BeginTransaction();
             }
         }
 
@@ -57,7 +58,7 @@ namespace SqlSugar
                 finally
                 {
                     transaction = null;
-                    AutoClose();
+                    connection.Dispose();
                 }
             }
         }
@@ -76,7 +77,7 @@ namespace SqlSugar
                 finally
                 {
                     transaction = null;
-                    AutoClose();
+                    connection.Dispose();
                 }
             }
         }
@@ -154,9 +155,10 @@ namespace SqlSugar
         {
             bool storedProcedure = useStoredProcedure;
             useStoredProcedure = false;
+            SqlConnection own = transaction == null ? Open() : null;
             try
             {
-                using (var command = new SqlCommand(sql, Open(), transaction))
+                using (var command = new SqlCommand(sql, own ?? connection, transaction))
                 {
                     command.CommandType = storedProcedure ? CommandType.StoredProcedure : CommandType.Text;
                     command.CommandTimeout = CommandTimeOut;
@@ -172,29 +174,15 @@ namespace SqlSugar
             }
             finally
             {
-                AutoClose();
+                own?.Dispose();
             }
         }
 
         private SqlConnection Open()
         {
-            if (connection == null)
-            {
-                connection = new SqlConnection(client.CurrentConnectionConfig.ConnectionString);
-            }
-            if (connection.State != ConnectionState.Open)
-            {
-                connection.Open();
-            }
-            return connection;
-        }
-
-        private void AutoClose()
-        {
-            if (transaction == null && connection != null && client.CurrentConnectionConfig.IsAutoCloseConnection)
-            {
-                connection.Close();
-            }
+            var opened = new SqlConnection(client.CurrentConnectionConfig.ConnectionString);
+            opened.Open();
+            return opened;
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace SqlSugar
     {
         public string ConnectionString { get; set; }
         public DbType DbType { get; set; }
-        /// <summary>Close the connection after each command, except inside a transaction.</summary>
+        /// <summary>Set by every caller; each command outside a transaction closes its own connection anyway (Ado.cs).</summary>
         public bool IsAutoCloseConnection { get; set; }
         public ConfigureExternalServices ConfigureExternalServices { get; set; }
     }

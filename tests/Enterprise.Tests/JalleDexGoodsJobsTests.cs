@@ -160,6 +160,14 @@ public class JalleDexGoodsJobsTests
     }
 
     [Fact]
+    public async Task UpdateGoodsNeeded_WritesAFalseStatus()
+    {
+        var s = await GoodsSet();
+        Ok(await s.PostExact("api/Good/UpdateGoodsNeeded", new { data = new { goodsID = 1, needColumns = "stt=false" } }));
+        Assert.Equal("False|Bolt", Row(s, "SELECT Stt, GoodsName FROM BD_Goods WHERE GoodsID = 1"));
+    }
+
+    [Fact]
     public async Task DeleteGoods_RefusedWhileABillLineOrStockNamesIt_ElseDeletesItsRows()
     {
         var s = await GoodsSet();
@@ -282,5 +290,25 @@ public class JalleDexGoodsJobsTests
         var refused = await SignedPost(company, token, "api/Good/SaveGoodsInfoInCfgPrice", new { GoodsID = locked, cfgPrices = new[] { new { UnitID = 2, Unit = "box", Price1 = 1 } } });
         Assert.Equal("当前商品禁止修改价格！商品单位价格信息第:【2】条:未获取到商品单位价格信息", refused.GetProperty("msg").GetString());
         Assert.Equal(5L, Convert.ToInt64(app.Sql(ErpCatalog, "SELECT Price1 FROM BD_Goods_Price WHERE GoodsID = @g", ("@g", locked)).Rows[0][0]));
+    }
+
+    [Fact]
+    public async Task SaveGoodsInfoInCfgPriceForCS_SavesPricesForAnOpenIdOfTheCallingCompany_AndRefusesAnEmptyOpenId()
+    {
+        var s = await JalleDexSession.Open(app, "JGCS", ErpCatalog);
+        var id = Convert.ToInt64(app.Sql(ErpCatalog, "INSERT INTO BD_Goods (GoodsNo, GoodsName, Stt, AllowChangePrice, CreateDate) VALUES (@no, @no, 1, 1, GETDATE()); SELECT SCOPE_IDENTITY()",
+            ("@no", s.Company)).Rows[0][0]);
+        app.Sql(ErpCatalog, "INSERT INTO BD_Goods_Price (GoodsID, UnitID, Unit, Convfactor, BarCode, Price1, Stt) VALUES (@g, 1, 'pc', 1, '690', 5, 1)", ("@g", id));
+        object Prices(string openid) => new { GoodsID = id, openid, cfgPrices = new[] { new { UnitID = 1, Unit = "pc", Price1 = 7.5m } } };
+        string Price1() => app.Sql(ErpCatalog, "SELECT CAST(Price1 AS varchar(10)) FROM BD_Goods_Price WHERE GoodsID = @g", ("@g", id)).Rows[0][0].ToString();
+
+        var refused = await SignedPost(s.Company, s.Token, "api/Good/SaveGoodsInfoInCfgPriceForCS", Prices(""));
+        Assert.Equal((false, "无效的命令"), (refused.GetProperty("Success").GetBoolean(), refused.GetProperty("msg").GetString()));
+        Assert.Equal("5", Price1());
+
+        var saved = await SignedPost(s.Company, s.Token, "api/Good/SaveGoodsInfoInCfgPriceForCS", Prices("wx-" + s.Company));
+        Saved(saved);
+        Assert.Equal(id, saved.GetProperty("Model").GetProperty("goodid").GetInt64());
+        Assert.Equal("7.5", Price1());
     }
 }

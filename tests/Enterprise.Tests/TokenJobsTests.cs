@@ -127,4 +127,16 @@ public class TokenJobsTests
         Assert.False(noOperator.GetProperty("Success").GetBoolean());
         Assert.Equal("查询参数必须传入操作人ID", noOperator.GetProperty("Message").GetString());
     }
+
+    [Fact]
+    public async Task Guard_ManySimultaneousCallsWithOneToken_AllAnswerFromTheAccountSet()
+    {
+        RegisterCompany("TK-MANY", DateTime.Now.AddDays(-1), DateTime.Now.AddDays(1));
+        var token = await TakeToken("TK-MANY", "TkMany");
+        app.Sql("TkMany", "INSERT INTO BD_Whs (WhsNO, WhsName, Stt, IsDefaultWhs) VALUES ('K01', 'Main store', 1, 0)");
+
+        var answers = await Task.WhenAll(Enumerable.Range(0, 24).Select(_ =>
+            Get("api/Whs/GetWhs?whsNO=&whsName=&pageIndex=1&pageSize=50&operatorID=1", token, "TK-MANY")));
+        Assert.All(answers, a => Assert.Equal("K01", a.GetProperty("Data")[0].GetProperty("WhsNO").GetString()));
+    }
 }

@@ -35,7 +35,7 @@ namespace JalleDex.Model.BD.BD_BasicData
         public string BankAcntNo { get; set; }
         public string TaxNo { get; set; }
         public string Remark { get; set; }
-        public bool Stt { get; set; }
+        public bool? Stt { get; set; }
         public int? PriceTrack { get; set; }
         public DateTime CreateDate { get; set; }
         public DateTime? UpdateDate { get; set; }

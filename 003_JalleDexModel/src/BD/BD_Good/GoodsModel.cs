@@ -27,14 +27,14 @@ namespace JalleDex.Model.BD.BD_Good
         [SugarColumn(IsIgnore = true)]
         public List<GoodsGraphModel> GoodGraph { get; set; }
         public DateTime CreateDate { get; set; }
-        public bool Stt { get; set; }
-        public bool Del { get; set; }
+        public bool? Stt { get; set; }
+        public bool? Del { get; set; }
         public int? UpdateTag { get; set; }
         public int IsUpload { get; set; }
         public decimal? UPriceType { get; set; }
         public string PIC { get; set; }
         public string Brand { get; set; }
-        public bool IsOS { get; set; }
+        public bool? IsOS { get; set; }
         public decimal? KG { get; set; }
         public int ElyID { get; set; }
         public int? UpdateOprId { get; set; }
