@@ -85,7 +85,7 @@ public class D9RecordJobsTests
         var units = host.Sql(db, "SELECT UnitID,Unit,Convfactor,BarCode,Price1,Price3,IsSaleDefaultUnit FROM BD_Goods_Price WHERE GoodsID=@g ORDER BY UnitID", ("@g", goodsID)).Rows;
         Assert.Equal(2, units.Count);
         Assert.Equal(new object[] { 1, "瓶", 1m, "6911", 3.5m, 4m, 1 }, units[0].ItemArray);
-        Assert.Equal(new object[] { 2, "箱", 12m, "6912", 40m }, units[1].ItemArray[..5]);
+        Assert.Equal(new object[] { 2, "箱", 12m, "6912", 40m, 0m }, units[1].ItemArray[..6]);
     }
 
     [Fact]
@@ -417,11 +417,11 @@ public class D9RecordJobsTests
         var result = await D9RepBills.Phone(host, "GetPTypeStockQty", new
         {
             DbName = db,
-            PTypeList = new[] { new { PTypeID = "1", KTypeID = "", CargoID = "" }, new { PTypeID = "1", KTypeID = "2", CargoID = "3" } },
+            PTypeList = new[] { new { PTypeID = "1", KTypeID = "2", CargoID = "3" }, new { PTypeID = "1", KTypeID = "", CargoID = "" } },
         });
         var rows = result.GetProperty("Data").EnumerateArray()
             .Select(r => (r.GetProperty("KTypeID").GetInt32(), r.GetProperty("CargoID").GetInt32(), decimal.Parse(r.GetProperty("BaseQty").GetString()))).OrderBy(x => x).ToList();
-        // Without a warehouse: one row a warehouse and position; with warehouse 2 and position 3: that one.
+        // With warehouse 2 and position 3: that one; without a warehouse (after it): one row a warehouse and position.
         Assert.Equal(new[] { (1, 0, 100m), (2, 0, 4m), (2, 3, 3m), (2, 3, 3m) }, rows);
         var empty = await D9RepBills.Phone(host, "GetPTypeStockQty", new { DbName = db, PTypeList = Array.Empty<object>() });
         Assert.Equal(("0", "APP请求PTypeList为空"), (empty.Code(), empty.Msg()));

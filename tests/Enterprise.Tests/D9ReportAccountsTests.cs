@@ -80,6 +80,20 @@ public class D9ReportAccountsTests : D9ReportTestBase
         var limited = (await Phone("GetBTypeAPTotalReport", BalanceQuery(db, "0000100001", "StatisticsReport", login: "L2"))).GetProperty("Data");
         Assert.Equal(new[] { "C1" }, Column(limited.GetProperty("BodyList"), "BTypeCode"));
         Assert.Equal(90m, Num(limited, "SumTotal"));
+        // The root class "00000" lists every customer.
+        var root = (await Phone("GetBTypeAPTotalReport", BalanceQuery(db, "00000", "LinearReport"))).GetProperty("Data");
+        Assert.Equal(new[] { "C1", "C2", "C3" }, Column(root.GetProperty("BodyList"), "BTypeCode"));
+        Assert.Equal(55m, Num(root, "SumTotal"));
+    }
+
+    [Fact]
+    public async Task Customer_balance_linear_report_lists_the_customers_of_a_class_with_their_balances()
+    {
+        string db = BalanceAccountSet();
+        var rows = await D9RepBills.Data(host, "GetBTypeAPTotalLinerReport", new { DbName = db, LoginID = "L1", BTypeID_ = "0000100001", CountNub = "1" });
+        Assert.Equal(new[] { "甲公司", "乙公司", "丙公司" }, Column(rows, "BTypeName"));
+        Assert.Equal((100m, 10m, 100m), (Num(rows[0], "ARTotal"), Num(rows[0], "YRTotal"), Num(rows[0], "ARAPTotal")));
+        Assert.Equal((40m, -40m, -5m), (Num(rows[1], "APTotal"), Num(rows[1], "ARAPTotal"), Num(rows[1], "YRYPTotal")));
     }
 
     [Fact]

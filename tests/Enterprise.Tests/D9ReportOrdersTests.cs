@@ -141,6 +141,8 @@ public class D9ReportOrdersTests
         // L3 may use warehouse K2 only.
         D9RepBills.LimitL3(host, db, 1, 2, "INSERT INTO SS_Whs_Jur(RoleID,WhsID,Flag) VALUES(1,2,0);");
         Assert.Equal(new[] { "XD-2" }, await Codes(CallQuery(db, "L3", "SaleOrder")));
+        // L2 sees only the orders operator 2 made.
+        Assert.Equal(new[] { "XD-2" }, await Codes(CallQuery(db, "L2", "SaleOrder")));
 
         // Wholly delivered, draft or stopped orders cannot be called.
         host.Sql(db, "UPDATE PD_SellOrdDetail SET ComQty=BSQty WHERE BillNo=2");

@@ -131,8 +131,8 @@ public class D9ReportStockTests : D9ReportTestBase
         return db;
     }
 
-    private static object StockQuery(string db, string ptype, string sortParam = "", string sortType = "", int notZero = 0, string ktype = "", string login = "L1", string page = "1") =>
-        new { DbName = db, LoginID = login, KTypeID_ = ktype, PTypeID_ = ptype, CountNub = page, SortParam = sortParam, SortType = sortType, SortID = "", NotZero = notZero, classLinear = 0 };
+    private static object StockQuery(string db, string ptype, string sortParam = "", string sortType = "", int notZero = 0, string ktype = "", string login = "L1", string page = "1", int linear = 0) =>
+        new { DbName = db, LoginID = login, KTypeID_ = ktype, PTypeID_ = ptype, CountNub = page, SortParam = sortParam, SortType = sortType, SortID = "", NotZero = notZero, classLinear = linear };
 
     [Fact]
     public async Task Stock_report_drills_down_from_goods_types_to_goods()
@@ -156,6 +156,22 @@ public class D9ReportStockTests : D9ReportTestBase
         Assert.Equal("2箱11瓶", goods["G1"].GetProperty("AuxUnitQty").GetString());
         Assert.Equal(3m, Num(goods["G2"], "Price"));
         Assert.Equal("00001", goods["G1"].GetProperty("ParID_").GetString());
+    }
+
+    [Fact]
+    public async Task Stock_report_of_all_stock_sums_each_child_class_each_goods_of_a_class_or_one_goods()
+    {
+        string db = StockAccountSet();
+        async Task<Dictionary<string, JsonElement>> Rows(string ptype, string login = "L1") =>
+            By((await D9RepBills.Data(host, "GetStockReport", StockQuery(db, ptype, "Default", login: login, linear: 1))).GetProperty("BodyList"), "PTypeCode");
+        var classes = await Rows("00001");
+        Assert.Equal((39m, 0m), (Num(classes["T11"], "Qty"), Num(classes["T12"], "Qty")));
+        // A goods in two warehouses comes once, with its quantities summed.
+        var goods = await Rows("0000100001");
+        Assert.Equal(new[] { "G1", "G2", "G3" }, goods.Keys.Order());
+        Assert.Equal((35m, 70m, 2m, 4m), (Num(goods["G1"], "Qty"), Num(goods["G1"], "Total"), Num(goods["G1"], "Price"), Num(goods["G2"], "Qty")));
+        Assert.Equal(30m, Num((await Rows("0000100001", "L2"))["G1"], "Qty"));
+        Assert.Equal(35m, Num(Assert.Single(await Rows("1")).Value, "Qty"));
     }
 
     [Fact]
@@ -196,8 +212,7 @@ public class D9ReportStockTests : D9ReportTestBase
     public async Task Stock_area_report_splits_a_goods_by_warehouse_within_the_users_warehouses()
     {
         string db = StockAccountSet();
-        var all = await Phone("GetStockAreaReport", new { DbName = db, LoginID = "L1", PTypeID_ = "1", KTypeID_ = "", CountNub = "1" });
-        var data = all.GetProperty("Data");
+        var data = await D9RepBills.Data(host, "GetStockAreaReport", new { DbName = db, LoginID = "L1", PTypeID_ = "1", KTypeID_ = "", CountNub = "1" });
         Assert.Equal(35m, Num(data, "SumQty"));
         var rows = By(data.GetProperty("BodyList"), "KTypeName");
         Assert.Equal(30m, Num(rows["一号仓"], "Qty"));

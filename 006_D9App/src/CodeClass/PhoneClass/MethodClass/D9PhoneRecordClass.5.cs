@@ -107,10 +107,9 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                 strSql.Append(" SELECT @GoodsTypeID=GoodsTypeID FROM dbo.BD_Goods_Type WHERE Path = @Path ").Append("\r\n");
                 strSql.Append(" INSERT INTO @PriceDetails( Unit,Convfactor,BarCode,Price1 ,Price2 ,Price3 ,Price4 ,Price5) ").Append("\r\n");
 
-                string Price1 = "0", Price2 = "0", Price3 = "0", Price4 = "0", Price5 = "0";
-
                 for (int i = 0; i < info.UnitList.Count; i++)
                 {
+                    string Price1 = "0", Price2 = "0", Price3 = "0", Price4 = "0", Price5 = "0";
                     foreach (var item in info.UnitList[i].PriceData)
                     {
                         //进行赋值

@@ -285,14 +285,14 @@ AND pd.ProductDate=s.ProductDate AND pd.EndDate=s.EndDate
             {
                 return PublicParmBackClass.PhoneBackResult("0", "APP请求PTypeList为空", "");
             }
-            string wherePtID = "";
             string where = "";
-            string where2 = "";
             DynamicParameters parameters = new DynamicParameters();
 
             int COunt = jsonObject.PTypeList.Count;
             for (int i = 0; i < jsonObject.PTypeList.Count; i++)
             {
+                string wherePtID = "";
+                string where2 = "";
                 if (!string.IsNullOrEmpty(jsonObject.PTypeList[i].CargoID.ToString()))
                 {
                     wherePtID = " AND GD.WhsPtID=@CargoID" + i;

@@ -107,7 +107,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
 
 
             result.Add("BodyList", SQLDBManger.getDbHelper(request.DbName).QueryTable(sb.ToString(), pars, spArr));
-            return PublicParmBackClass.PhoneBackResult("0", string.Empty, result);
+            return PublicParmBackClass.PhoneBackResult("1", string.Empty, result);
         }
     }
 }

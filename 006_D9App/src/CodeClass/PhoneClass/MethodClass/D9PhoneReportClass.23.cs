@@ -191,7 +191,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             string strWhereRes = string.Format(@"SELECT * FROM dbo.MdD9_UserLimit WHERE LimitType='AllUserBillLimit' AND TypeID_='"+SqlText(objParameters.LoginID)+"' AND  LimitValue=1", objParameters.LoginID);
             if (SQLDBManger.getDbDapperHelper(objParameters.DbName).QueryToDataTable(strWhereRes).Rows.Count == 0 && !string.IsNullOrEmpty(objParameters.LoginID))
             {
-                strWhere += " AND bill.Creator='" + SqlText(objParameters.LoginID) + "'";
+                strWhere += " AND bill.Creator=(SELECT TypeID_ FROM dbo.MdD9_User WHERE LoginID='" + SqlText(objParameters.LoginID) + "')";
             }
             if (!string.IsNullOrEmpty(objParameters.BeginDate) && !string.IsNullOrEmpty(objParameters.EndDate))
             {

@@ -22,19 +22,16 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             GetBTypeAPTotalReportRootObject jsonInp = JsonConvert.DeserializeObject<GetBTypeAPTotalReportRootObject>(jsonData.ToString().Trim());
 
             string sqlAdd = "";
-            // Both parameter sets take the trimmed ID before the "00000" check below. So a request
-            // for the root still sends "00000" to SQL as @BTypeID_, while the cleared value is
-            // only used for the user-limit calls and NodeLength.
+            // "00000" stands for the root category. Clearing it means the SQL parameters, the
+            // user-limit filter and the depth calculation treat the root as having no path prefix.
+            if (jsonInp.BTypeID_ == "00000")
+                jsonInp.BTypeID_ = "";
             var dapperParam = new { BTypeID_ = jsonInp.BTypeID_.Trim() };
 
             // A null Condition is sent as an empty string, so @Condition is always bound even when
             // sqlAdd leaves it unused.
             SqlParameter[] parNames = new SqlParameter[] { new SqlParameter("@BTypeID_", jsonInp.BTypeID_.Trim()), new SqlParameter("@Condition", jsonInp.Condition ?? "") };
 
-            // "00000" stands for the root category. Clearing it means the user-limit filter and
-            // the depth calculation treat the root as having no path prefix.
-            if (jsonInp.BTypeID_ == "00000")
-                jsonInp.BTypeID_ = "";
             System.Text.StringBuilder sqlBuilder = new System.Text.StringBuilder();
 
             string having = "";
@@ -230,8 +227,8 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             else
             {
                 // The flat list covers the partner whose ID equals @BTypeID_ and every partner
-                // whose category path starts with it. With "00000" as the root value, the prefix
-                // match reaches every category whose path starts with it. The ledger is pre-summed
+                // whose category path starts with it. For the root ("00000", cleared to ""), the
+                // prefix match reaches every category. The ledger is pre-summed
                 // per partner before the join.
                 sqlBuilder.AppendFormat("Select  b.BTypeID as BTypeID_,( SELECT gt.Path FROM BD_Btype_Type gt,BD_Btype bd WHERE bd.BtypeTypeID=gt.BtypeTypeID  AND bd.BTypeID=b.btypeid ) ParID_,'0' Sonnum, B.BTypeName,b.BTypeCode,\r\n" +
                                    "ISNULL(Cast(Cast(SUM(bb.ARTotal-bb.APTotal) as decimal(18,2)) as varchar(20)),0) AS ARAPTotal,\r\n" +

@@ -20,11 +20,11 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                 new SqlParameter("@BTypeID_",requestOrder.BTypeID_.Trim()),
             };
             var sqlString = new StringBuilder();
-            sqlString.AppendFormat(@"Select distinct b.BTypeID as BTypeID_,'' ParID,'0' Sonnum, B.FullName as BTypeName,    
+            sqlString.AppendFormat(@"Select b.BTypeID as BTypeID_,'' ParID,'0' Sonnum, B.FullName as BTypeName,    
                                   ISNULL(Cast(Cast(BB.ARTotal as decimal(18,2)) as varchar(20)),'') as ARTotal ,    
                                   ISNULL(Cast(Cast(BB.APTotal as decimal(18,2)) as varchar(20)),'')  as APTotal ,   
                                   ISNULL(Cast(Cast(BB.YRTotal as decimal(18,2)) as varchar(20)),'') as YRTotal ,   
-                                  ISNULL(Cast(Cast(BB.YPTotal as decimal(18,2)) as varchar(20)),'') as YPTotal ，  
+                                  ISNULL(Cast(Cast(BB.YPTotal as decimal(18,2)) as varchar(20)),'') as YPTotal ,  
                                   SUM(bb.ARTotal-bb.APTotal) AS ARAPTotal,SUM(bb.YRTotal-bb.YPTotal) AS YRYPTotal 
                                   From 
                                   (SELECT b.BTypeID,b.BTypeName AS FullName,b.Stt,BTypeCode  FROM BD_Btype b WHERE 
@@ -55,7 +55,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                     sqlString.AppendFormat(@"and apar.BTypeID =@BTypeID_");
                 }
             }
-            sqlString.AppendFormat(@" GROUP BY BTypeID  ) BB On BB.TypeID=B.BTypeID  Where B.stt='1' GROUP BY  b.BTypeID,B.FullName order by b.BTypeCode ");
+            sqlString.AppendFormat(@" GROUP BY BTypeID  ) BB On BB.TypeID=B.BTypeID  Where B.stt='1' GROUP BY  b.BTypeID,B.FullName,BB.ARTotal,BB.APTotal,BB.YRTotal,BB.YPTotal,b.BTypeCode order by b.BTypeCode ");
             Dictionary<string, object> criteria = new Dictionary<string, object>();
             criteria["isNeedPaging"] = true;
             criteria["startIndex"] = (Int32.Parse(requestOrder.CountNub) - 1) * PageSize;

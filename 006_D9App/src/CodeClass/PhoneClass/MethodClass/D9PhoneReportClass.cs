@@ -285,7 +285,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                                             From (
                                             SELECT gt.GoodsTypeID AS GoodsID, gt.TypeCode as GoodsNo,gt.TypeName as GoodsName,'' Spec,'' Model,'' Place,'' Del,gt.Path FROM BD_Goods_Type gt 
                                             WHERE gt.ParID=(SELECT GoodsTypeID FROM BD_Goods_Type WHERE Path=@PTypeID_)) P 
-                                            left join  (   SELECT SubString(CAST(gt.Path AS VARCHAR(30)),1, 5+ CASE WHEN LEN(@PTypeID_)>5 THEN LEN(@PTypeID_) -5 ELSE 0 end)   
+                                            left join  (   SELECT SubString(CAST(gt.Path AS VARCHAR(30)),1, 5+ CASE WHEN LEN(@PTypeID_)>5 THEN LEN(@PTypeID_) ELSE 5 end)   
                                             AS path, GS.GoodsID as PTypeID,ISnull(Sum(GS.Qty),'0') as Qty,ISnull(Sum(Total),'0') as Total,SUM(ISNULL( gs.DeputyUnitQty,0)) as DeputyUnitQty  
                                             From PD_GoodsStock GS,BD_Goods g,BD_Goods_Type gt
                                             WHERE g.GoodsTypeID=gt.GoodsTypeID AND g.GoodsID=gs.GoodsID " + D9PhoneSystemClass.GetUserLimit(jsonResult.LoginID, "K", "0", "GS.WhsID", jsonResult.DbName, ""));
@@ -321,17 +321,16 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                                          CASE WHEN ISNULL(ISNULL(GS.Qty%nullif(ISNULL(Unit.UnitRate3,0),0),GS.Qty)%nullif(ISNULL(Unit.UnitRate2,0),0),ISNULL(GS.Qty%nullif(ISNULL(Unit.UnitRate3,0),0),GS.Qty))>0 THEN  
                                          Cast(CAST(ISNULL(ISNULL(GS.Qty%nullif(ISNULL(Unit.UnitRate3,0),0),GS.Qty)%nullif(ISNULL(Unit.UnitRate2,0),0),ISNULL(GS.Qty%nullif(ISNULL(Unit.UnitRate3,0),0),GS.Qty)) AS FLOAT) as VARCHAR(20))+UnitName1  
                                          ELSE '' END as AuxUnitQty,  GS.DeputyUnit AS SideUnit,DeputyUnitQty AS SideUnitQty,
-                                          CASE WHEN (IsNull(GS.Price,'0') as int)=IsNull(GS.Price,'0') THEN Cast(Cast(IsNull(GS.Price,'0')) as varchar(20))  
+                                          CASE WHEN Cast(IsNull(GS.Price,'0') as int)=IsNull(GS.Price,'0') THEN Cast(IsNull(GS.Price,'0') as varchar(20))  
                                          ELSE Cast((IsNull(GS.Price,'0')) as varchar(20)) END  as Price,      CASE WHEN Cast(IsNull(GS.Total,'0')  as int)=IsNull(GS.Total,'0')  
                                           THEN Cast((IsNull(GS.Total,'0') ) as varchar(20))      ELSE Cast((IsNull(GS.Total,'0')  ) as varchar(20)) END as Total  
                                           From (SELECT db.GoodsID,db.GoodsNo,db.GoodsName,db.Spec,db.Model,db.Place,db.Del,gt.Path FROM BD_Goods db,BD_Goods_Type gt 
                                          WHERE db.GoodsTypeID=gt.GoodsTypeID AND gt.Path=@PTypeID_
-                                         " + D9PhoneSystemClass.GetUserLimit(jsonResult.LoginID, "K", "0", "GS.WhsID", jsonResult.DbName, "") + @"+
                                           ) P   
                                           left join  ( 
-                                          Select GS.GoodsID as PTypeID,ISnull(GS.Qty,'0') as Qty,db.DeputyUnit,(ISNULL( GS.DeputyUnitQty,0)) AS DeputyUnitQty, 
-                                          Case When GS.Qty<>0 Then ISnull(Total/GS.Qty,'0') Else '0' End as Price,ISnull(Total,'0') as Total  From PD_GoodsStock GS ,BD_Goods db,BD_Goods_Type gt ");
-                            strSql.AppendLine(@"WHERE db.GoodsTypeID=gt.GoodsTypeID AND db.GoodsID=gs.goodsid AND gt.Path=@PTypeID_");
+                                          Select GS.GoodsID as PTypeID,SUM(ISnull(GS.Qty,'0')) as Qty,db.DeputyUnit,SUM(ISNULL( GS.DeputyUnitQty,0)) AS DeputyUnitQty, 
+                                          Case When SUM(GS.Qty)<>0 Then (Sum(Total)/Sum(GS.Qty)) Else '0' End as Price,ISnull(SUM(Total),'0') as Total  From PD_GoodsStock GS ,BD_Goods db,BD_Goods_Type gt ");
+                            strSql.AppendLine(@"WHERE db.GoodsTypeID=gt.GoodsTypeID AND db.GoodsID=gs.goodsid AND gt.Path=@PTypeID_" + D9PhoneSystemClass.GetUserLimit(jsonResult.LoginID, "K", "0", "GS.WhsID", jsonResult.DbName, ""));
                             if (jsonResult.KTypeID_.Length > 0)
                             {
                                 if (SQLDBManger.getDbDapperHelper(jsonResult.DbName).QueryToDataTable(string.Format(
@@ -346,6 +345,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                             }
                             #region 商品条件
                             strSql.AppendFormat(@"
+                                     GROUP BY gs.goodsID,db.DeputyUnit
                                        )GS on p.GoodsID=gs.PTypeID   
                                      LEFT JOIN  
                                      (SELECT  u1.GoodsID AS PTypeId,u1.Convfactor as UnitRate1,Unit1 as UnitName1,u2.Convfactor as UnitRate2,Unit2 as UnitName2,u3.Convfactor as UnitRate3,Unit3 as UnitName3  
@@ -377,13 +377,13 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                                      CASE WHEN ISNULL(ISNULL(GS.Qty%nullif(ISNULL(Unit.UnitRate3,0),0),GS.Qty)%nullif(ISNULL(Unit.UnitRate2,0),0),ISNULL(GS.Qty%nullif(ISNULL(Unit.UnitRate3,0),0),GS.Qty))>0 THEN  
                                      Cast(CAST(ISNULL(ISNULL(GS.Qty%nullif(ISNULL(Unit.UnitRate3,0),0),GS.Qty)%nullif(ISNULL(Unit.UnitRate2,0),0),ISNULL(GS.Qty%nullif(ISNULL(Unit.UnitRate3,0),0),GS.Qty)) AS FLOAT) as VARCHAR(20))+UnitName1  
                                      ELSE '' END as AuxUnitQty,  
-										GS.DeputyUnit AS SideUnit,DeputyUnitQty AS SideUnitQty,
+										P.DeputyUnit AS SideUnit,DeputyUnitQty AS SideUnitQty,
                                       CASE WHEN Cast(IsNull(GS.Price,'0') as int)=IsNull(GS.Price,'0') THEN Cast(IsNull(GS.Price,'0') as varchar(20))  
                                      ELSE Cast((IsNull(GS.Price,'0')) as varchar(20)) END  as Price,      CASE WHEN Cast(IsNull(GS.Total,'0')  as int)=IsNull(GS.Total,'0')  
                                       THEN Cast((IsNull(GS.Total,'0')) as varchar(20))      ELSE Cast((IsNull(GS.Total,'0')) as varchar(20)) END as Total  
                                       From BD_Goods P   
                                       left join  ( 
-                                      Select GS.GoodsID as PTypeID,ISnull(Sum(GS.Qty),'0') as Qty,   ,db.DeputyUnit, SUM(ISNULL( GS.DeputyUnitQty,0)) AS DeputyUnitQty  ,
+                                      Select GS.GoodsID as PTypeID,ISnull(Sum(GS.Qty),'0') as Qty, SUM(ISNULL( GS.DeputyUnitQty,0)) AS DeputyUnitQty  ,
                                       Case When Sum(GS.Qty)<>0 Then cast(Sum(Total)/Sum(GS.Qty) AS DECIMAL(18,2)) Else '0' End as Price,     ISnull(Sum(Total),'0') as Total  From PD_GoodsStock GS  where gs.GoodsID=@PTypeID_" + D9PhoneSystemClass.GetUserLimit(jsonResult.LoginID, "K", "0", "GS.WhsID", jsonResult.DbName, ""));
                         if (jsonResult.KTypeID_.Length > 0)
                         {
@@ -399,7 +399,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                         }
                         strSql.AppendFormat(@"   
                                  " + D9PhoneSystemClass.GetUserLimit(jsonResult.LoginID, "K", "0", "GS.WhsID", jsonResult.DbName, "") + @"
-                                  Group By GS.GoodsID ,GS.DeputyUnit 
+                                  Group By GS.GoodsID 
                                    )GS on p.GoodsID=gs.PTypeID   
                                  LEFT JOIN  
                                  (SELECT  u1.GoodsID AS PTypeId,u1.Convfactor as UnitRate1,Unit1 as UnitName1,u2.Convfactor as UnitRate2,Unit2 as UnitName2,u3.Convfactor as UnitRate3,Unit3 as UnitName3  
