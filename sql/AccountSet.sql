@@ -791,7 +791,8 @@ CREATE TABLE [PD_PchOrdBill] (
     [Stt] INT NOT NULL DEFAULT 0,
     [StopTag] INT NOT NULL DEFAULT 0,
     [AuditStatus] INT NULL,
-    [IsDraft] BIT NULL
+    [IsDraft] BIT NULL,
+    [Red] INT NOT NULL DEFAULT 0
 )
 GO
 CREATE TABLE [PD_PchOrdDetail] (
@@ -1028,7 +1029,8 @@ CREATE TABLE [PD_SellOrdBill] (
     [Stt] INT NOT NULL DEFAULT 0,
     [StopTag] INT NOT NULL DEFAULT 0,
     [IsDraft] BIT NULL,
-    [AuditStatus] INT NULL
+    [AuditStatus] INT NULL,
+    [Red] INT NOT NULL DEFAULT 0
 )
 GO
 CREATE TABLE [PD_SellOrdDetail] (
@@ -1631,7 +1633,8 @@ GO
 -- The web side of D9App (its D9Web* controllers): user limit types, price limits and user rights (MdD9_UserLimitType,
 -- MdD9_UserRight, MdD9_PriceType, MdD9_UserPriceLimit), image types and uploaded images
 -- (MdD9_ImageType, MdD9_UpLoadImage, MdD9_UpLoadImage_list), sign-in records (MdD9_UserSignData), mini-program
--- users (MdD9_UserSmallPro), Bluetooth print styles (MdD9_Print_*) and the devices the
+-- users (MdD9_UserSmallPro), Bluetooth print styles (MdD9_Print_*) and their bill-type difference sets
+-- (Belrator_BluetoothPrintBillTypeDifference), and the devices the
 -- registration service lists (MdD9_RegisterUser). Times are text 'yyyy-MM-dd HH:mm:ss', as the app writes them.
 CREATE TABLE [MdD9_UserLimitType] (
     [Sort] NVARCHAR(20) NULL,
@@ -1795,6 +1798,11 @@ CREATE TABLE [MdD9_Print_StyleModel] (
     [PrintTable] NVARCHAR(20) NULL,
     [PrintCombination] NVARCHAR(20) NULL,
     [StyleJson] NVARCHAR(MAX) NULL
+)
+GO
+CREATE TABLE [Belrator_BluetoothPrintBillTypeDifference] (
+    [DifferenceID] NVARCHAR(50) NULL,
+    [BillTypes] NVARCHAR(500) NULL
 )
 GO
 CREATE TABLE [MdD9_RegisterUser] (

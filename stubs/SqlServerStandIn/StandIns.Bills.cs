@@ -6,7 +6,8 @@
 //
 // Posting, in general for every type of BillKinds: the goods of the lines go into or out of stock by their base
 // quantity (PD_GoodsStock per goods and warehouse, at moving average cost; PD_GoodsStock_Detail per position,
-// properties and batch; serial numbers of the line in or out of BD_Goods_Serial, Flag 1 = in stock); a transfer takes
+// properties and batch; serial numbers of the line in or out of BD_Goods_Serial and PD_GoodsSerial, which D9App reads,
+// Flag 1 = in stock); a transfer takes
 // them out of the lines' OutWhsID/OutWhsPtID into InWhsID/InWhsPtID, a stock count moves them by PLQty; no goods may
 // go below zero in a warehouse. The business unit's balance in BD_ARAP moves by the header's amounts (what is left to
 // pay on sales and purchases, what a receipt or payment settles and its prepaid part, what a fee or income bill leaves
@@ -133,13 +134,21 @@ static partial class StandIns
         if (kind.Serial != null)
             foreach (var s in call.Query($"SELECT Serial, CostPrice FROM {kind.Serial} WHERE BillDID=@d ORDER BY ID", ("@d", m.Did)).Rows)
             {
-                var args = new[] { ("@s", s[0]), ("@g", (object)m.Goods), ("@w", m.Whs), ("@pt", m.Pt), ("@p1", m.P1), ("@p2", m.P2), ("@c", s[1]), ("@b", m.Batch) };
-                if (m.Qty < 0) { call.Execute("UPDATE BD_Goods_Serial SET Flag=0,OutTime=GETDATE() WHERE Serial=@s AND GoodsID=@g AND Flag=1", args); continue; }
+                var args = new[] { ("@s", s[0]), ("@g", (object)m.Goods), ("@w", m.Whs), ("@pt", m.Pt), ("@p1", m.P1), ("@p2", m.P2), ("@c", s[1]), ("@b", m.Batch), ("@pd", m.Made), ("@ed", m.Ends) };
+                if (m.Qty < 0)
+                {
+                    call.Execute("UPDATE BD_Goods_Serial SET Flag=0,OutTime=GETDATE() WHERE Serial=@s AND GoodsID=@g AND Flag=1", args);
+                    call.Execute("UPDATE PD_GoodsSerial SET Flag=0 WHERE Serial=@s AND GoodsID=@g AND Flag=1", args);
+                    continue;
+                }
                 if (call.Query("SELECT 1 FROM BD_Goods_Serial WHERE Serial=@s AND GoodsID=@g AND Flag=1", args).Rows.Count > 0)
                     throw new Refusal(-4, "商品的序列号已经在库：" + Values.ToText(s[0]));
                 if (call.Query("SELECT 1 FROM BD_Goods_Serial WHERE Serial=@s AND GoodsID=@g", args).Rows.Count == 0)
                     call.Execute("INSERT INTO BD_Goods_Serial(GoodsID,Serial,Flag) VALUES(@g,@s,0)", args);
                 call.Execute("UPDATE BD_Goods_Serial SET Flag=1,WhsID=@w,WhsPtID=@pt,Ppt1ID=@p1,Ppt2ID=@p2,CostPrice=@c,BatchNumber=NULLIF(@b,''),InTime=GETDATE(),OutTime=NULL WHERE Serial=@s AND GoodsID=@g", args);
+                if (call.Query("SELECT 1 FROM PD_GoodsSerial WHERE Serial=@s AND GoodsID=@g", args).Rows.Count == 0)
+                    call.Execute("INSERT INTO PD_GoodsSerial(GoodsID,Serial) VALUES(@g,@s)", args);
+                call.Execute("UPDATE PD_GoodsSerial SET Flag=1,WhsID=@w,WhsPtID=@pt,Ppt1ID=@p1,Ppt2ID=@p2,BatchNumber=NULLIF(@b,''),ProductDate=NULLIF(@pd,''),EndDate=NULLIF(@ed,''),InTime=GETDATE() WHERE Serial=@s AND GoodsID=@g", args);
             }
         return v;
     }

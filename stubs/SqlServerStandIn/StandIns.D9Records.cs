@@ -137,7 +137,8 @@ static partial class StandIns
         // its lines MdD9_Billindex_List and its accounts MdD9_BillPayData) into a draft bill of the account set of its
         // type (PhoneBillTypes). Goods lines get quantity, base quantity (quantity x unit rate), price and amounts: on
         // purchases and sales the discount and the amount after it (DistTotal); on warehouse bills the amount as the
-        // goods' cost (GoodsCostTotal), a transfer from the warehouse KTypeID_ into KTypeID2_; on a stock count the
+        // goods' cost (GoodsCostTotal), a transfer from the warehouse KTypeID2_ into KTypeID_ (as the bill reports read
+        // them: KTypeID_ the in-warehouse, KTypeID2_ the out-warehouse); on a stock count the
         // counted base quantity against the stock the phone knew (StockQty) and the difference. Their serial numbers
         // (comma-separated) go to the type's serial table. On payments, receipts, fees and incomes each line is an
         // account (given by its path or id) with its amount. The header's totals are summed from the lines (BillQty,
@@ -167,12 +168,12 @@ static partial class StandIns
             {
                 decimal qty = AmountOf(L(r, "PDAQty")), rate = AmountOf(L(r, "UnitRate")) is var u && u == 0 ? 1 : u, price = AmountOf(L(r, "PDAPrice"));
                 return (Row: r, Qty: qty, Rate: rate, Price: price, Total: Math.Round(qty * price, 2), DiscTotal: AmountOf(L(r, "DistTotal")),
-                    Whs: IdOf(L(r, "KTypeID_")) ?? IdOf(H("KTypeID_")) ?? 0L, InWhs: IdOf(L(r, "KTypeID2_")) ?? IdOf(H("KTypeID2_")) ?? 0L);
+                    Whs: IdOf(L(r, "KTypeID_")) ?? IdOf(H("KTypeID_")) ?? 0L, Whs2: IdOf(L(r, "KTypeID2_")) ?? IdOf(H("KTypeID2_")) ?? 0L);
             }).ToList();
 
             long no = InsertInto(call, kind.Bill, new (string, object)[] { ("BillTypeID", type), ("BillCode", H("BillCode")), ("BillDate", billDate), ("DlvDate", dlvDate),
-                ("BTypeID", IdOf(H("BTypeID_"))), ("DeptID", dept), ("ElyID", IdOf(H("ETypeID_")) ?? 0L), ("WhsID", IdOf(H("KTypeID_")) ?? 0L), ("OutWhsID", IdOf(H("KTypeID_")) ?? 0L),
-                ("InWhsID", IdOf(H("KTypeID2_")) ?? 0L), ("InspectTag", 1L), ("BillQty", rows.Sum(x => x.Qty)), ("BTDTotal", rows.Sum(x => x.Total)),
+                ("BTypeID", IdOf(H("BTypeID_"))), ("DeptID", dept), ("ElyID", IdOf(H("ETypeID_")) ?? 0L), ("WhsID", IdOf(H("KTypeID_")) ?? 0L), ("OutWhsID", IdOf(H("KTypeID2_")) ?? 0L),
+                ("InWhsID", IdOf(H("KTypeID_")) ?? 0L), ("InspectTag", 1L), ("BillQty", rows.Sum(x => x.Qty)), ("BTDTotal", rows.Sum(x => x.Total)),
                 ("Total", rows.Sum(x => x.DiscTotal) + (type is 401 or 402 ? privilege : 0)), ("Creator", creator), ("CreateTime", DateTime.Now), ("Summary", H("Comment")),
                 ("Description", ""), ("Stt", 0L), ("IsDraft", 1L), ("AuditStatus", 0L) }
                 .Concat(type is 401 or 402 ? new (string, object)[] { ("Privilege", privilege), ("BPTotal", 0m), ("Red", 0L), ("StlTag", 0L), ("PosElyID", 0L) }
@@ -192,7 +193,7 @@ static partial class StandIns
                 var common = new (string, object)[] { ("BillNo", no), ("BillDate", billDate), ("GoodsID", IdOf(L(x.Row, "PTypeID_"))), ("Ppt1ID", 0L), ("Ppt2ID", 0L), ("WhsID", x.Whs),
                     ("WhsPtID", 0L), ("UnitID", IdOf(L(x.Row, "UnitNum")) ?? 1L), ("Convfactor", x.Rate), ("Qty", x.Qty), ("BSQty", baseQty), ("Remark", remark) };
                 var more = type == 307 ? new (string, object)[] { ("StockQty", counted), ("CheckQty", baseQty), ("PLQty", baseQty - counted), ("CostPrice", Math.Round(x.Price / x.Rate, 4)) }
-                    : stock ? new (string, object)[] { ("OutWhsID", x.Whs), ("OutWhsPtID", 0L), ("InWhsID", x.InWhs), ("InWhsPtID", 0L), ("Price", x.Price), ("CostPrice", cost),
+                    : stock ? new (string, object)[] { ("OutWhsID", x.Whs2), ("OutWhsPtID", 0L), ("InWhsID", x.Whs), ("InWhsPtID", 0L), ("Price", x.Price), ("CostPrice", cost),
                         ("GoodsCostTotal", x.DiscTotal), ("AllotPrice", cost), ("AllotTotal", x.DiscTotal), ("InspectQty", baseQty) }
                     : new (string, object)[] { ("Price", x.Price), ("Discount", AmountOf(L(x.Row, "PDADiscount"))), ("DiscPrice", AmountOf(L(x.Row, "PDADistPrice"))),
                         ("TaxPrice", AmountOf(L(x.Row, "PDADistPrice"))), ("Total", x.Total), ("DiscTotal", x.DiscTotal), ("TaxRate", 0L), ("Tax", 0L), ("TaxTotal", x.DiscTotal), ("Gift", 0L) };

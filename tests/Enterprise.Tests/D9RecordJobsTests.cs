@@ -257,6 +257,17 @@ public class D9RecordJobsTests
     }
 
     [Fact]
+    public async Task Phone_posts_a_draft_sale_order()
+    {
+        var (db, _) = NewAccountSet();
+        var saved = await D9RepBills.Phone(host, "UpLoadD9BillServer", PhoneBill(db, "D-1", "SaleOrder", "0", new[] { Row("D-1", "1", "4", "3", "12") }, btype: "1"));
+        Assert.Equal(("1", "单据提交成功!"), (saved.Code(), saved.Msg()));
+        var posted = await D9RepBills.Phone(host, "GraspD9BillDlyAccount", new { DbName = db, LoginId = "L1", UserTypeID = "1", BillType = "SaleOrder", GraspBillID = "1" });
+        Assert.Equal(("1", "过账成功！"), (posted.Code(), posted.Msg()));
+        Assert.False((bool)host.Sql(db, "SELECT IsDraft FROM PD_SellOrdBill WHERE BillNo=1").Rows[0][0]);
+    }
+
+    [Fact]
     public async Task Posting_refuses_red_audited_posted_and_deleted_bills_and_stock_below_zero()
     {
         var (db, _) = NewAccountSet();
@@ -322,16 +333,31 @@ public class D9RecordJobsTests
     }
 
     [Fact]
-    public async Task Phone_transfer_moves_boxes_from_the_warehouse_into_the_second_one()
+    public async Task Phone_transfer_moves_boxes_out_of_the_second_warehouse_into_the_first_as_the_bill_reports_read_them()
     {
         var (db, _) = NewAccountSet();
+        host.Sql(db, @"INSERT INTO PD_GoodsStock(WhsID,GoodsID,Qty,Price,Total) VALUES(2,1,30,2,60);
+            INSERT INTO PD_GoodsStock_Detail(StockID,WhsPtID,GoodsID,Qty,CostPrice) VALUES(2,0,1,30,2);");
         var result = await D9RepBills.Phone(host, "UpLoadD9BillServer", PhoneBill(db, "M-1", "SameMove", "1", new[] { Row("M-1", "1", "2", "24", "48", box: true) }, whs2: "2"));
         Assert.Equal(("1", "过账成功!"), (result.Code(), result.Msg()));
-        Assert.Equal(new object[] { 301, 1, 2, 2m, 48m, 1, false }, host.Sql(db, "SELECT BillTypeID,OutWhsID,InWhsID,BillQty,Total,InspectTag,IsDraft FROM PD_AllotBill").Rows[0].ItemArray);
-        Assert.Equal(new object[] { 1, 2, 2, 12m, 2m, 24m, 2m, 48m },
+        Assert.Equal(new object[] { 301, 2, 1, 2m, 48m, 1, false }, host.Sql(db, "SELECT BillTypeID,OutWhsID,InWhsID,BillQty,Total,InspectTag,IsDraft FROM PD_AllotBill").Rows[0].ItemArray);
+        Assert.Equal(new object[] { 2, 1, 2, 12m, 2m, 24m, 2m, 48m },
             host.Sql(db, "SELECT OutWhsID,InWhsID,UnitID,Convfactor,Qty,BSQty,CostPrice,GoodsCostTotal FROM PD_AllotDetail").Rows[0].ItemArray);
-        Assert.Equal(new object[] { 76m, 152m }, Stock(db, 1));
-        Assert.Equal(new object[] { 24m, 48m }, Stock(db, 2));
+        var head = Assert.Single((await D9RepBills.Data(host, "GetBillReportOfBillHead", new { DbName = db, IsBusiness = "Woolprocess", BillType = "SameMove", BillNumberID = "1", CountNub = "1" })).EnumerateArray());
+        Assert.Equal(("2", "1"), (head.Text("KTypeID2_"), head.Text("KTypeID_")));
+        Assert.Equal(new object[] { 6m, 12m }, Stock(db, 2));
+        Assert.Equal(new object[] { 124m, 248m }, Stock(db, 1));
+    }
+
+    [Fact]
+    public async Task A_posted_phone_sale_takes_its_serial_out_of_the_serial_stock_report()
+    {
+        var (db, _) = NewAccountSet();
+        await D9RepBills.Phone(host, "UpLoadD9BillServer", PhoneBill(db, "I-1", "OtherInBill", "1", new[] { Row("I-1", "1", "2", "2", "4", "S1,S2") }));
+        var sale = await D9RepBills.Phone(host, "UpLoadD9BillServer", PhoneBill(db, "S-1", "Sale", "1", new[] { Row("S-1", "1", "1", "3", "3", "S1") }, btype: "1"));
+        Assert.Equal(("1", "过账成功!"), (sale.Code(), sale.Msg()));
+        var report = await D9RepBills.Data(host, "GetSerialStockReport", new { DbName = db, LoginID = "L1", KTypeID = "", PTypeID = "", CargoID = "", GoodsNumber = "", Serial = "", CountNub = "1" });
+        Assert.Equal(new[] { "S2" }, report.GetProperty("BodyList").Column("Serial"));
     }
 
     [Fact]

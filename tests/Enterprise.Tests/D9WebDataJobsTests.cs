@@ -309,6 +309,16 @@ public class D9WebDataJobsTests
     }
 
     [Fact]
+    public async Task Print_bill_type_difference_set_tells_whether_it_holds_a_bill_type()
+    {
+        using var s = await D9WebSession.Open(host);
+        s.Sql("INSERT INTO Belrator_BluetoothPrintBillTypeDifference(DifferenceID,BillTypes) VALUES('D1','Sale,SaleBack')");
+        async Task<string> Holds(string billType) =>
+            await (await s.Send($"D9WebCloudPrint/GetPrintBillTypeDifferenceSet?billType={billType}&differenceID=D1", "")).Content.ReadAsStringAsync();
+        Assert.Equal(("True", "False"), (await Holds("SaleBack"), await Holds("Buy")));
+    }
+
+    [Fact]
     public async Task Print_styles_keep_names_unique_and_refuse_what_has_no_paper_model_image_or_row()
     {
         using var s = await D9WebSession.Open(host);
