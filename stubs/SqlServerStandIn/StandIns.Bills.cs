@@ -6,9 +6,9 @@
 //
 // Posting, in general for every type of BillKinds: the goods of the lines go into or out of stock by their base
 // quantity (PD_GoodsStock per goods and warehouse, at moving average cost; PD_GoodsStock_Detail per position,
-// properties and batch; serial numbers of the line in or out of BD_Goods_Serial and PD_GoodsSerial, which D9App reads,
-// Flag 1 = in stock); a transfer takes
-// them out of the lines' OutWhsID/OutWhsPtID into InWhsID/InWhsPtID, a stock count moves them by PLQty; no goods may
+// properties and batch; serial numbers of the line in or out of BD_Goods_Serial and of PD_GoodsSerial, which D9App
+// reads, Flag 1 = in stock); a transfer takes them out of the lines' OutWhsID/OutWhsPtID into InWhsID/InWhsPtID, a
+// stock count moves them by PLQty; no goods may
 // go below zero in a warehouse. The business unit's balance in BD_ARAP moves by the header's amounts (what is left to
 // pay on sales and purchases, what a receipt or payment settles and its prepaid part, what a fee or income bill leaves
 // unpaid). The bill then has IsDraft 0, PosElyID and PosTime. Red reversal undoes the same and marks the bill Red 1.

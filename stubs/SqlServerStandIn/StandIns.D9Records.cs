@@ -138,9 +138,9 @@ static partial class StandIns
         // type (PhoneBillTypes). Goods lines get quantity, base quantity (quantity x unit rate), price and amounts: on
         // purchases and sales the discount and the amount after it (DistTotal); on warehouse bills the amount as the
         // goods' cost (GoodsCostTotal), a transfer from the warehouse KTypeID2_ into KTypeID_ (as the bill reports read
-        // them: KTypeID_ the in-warehouse, KTypeID2_ the out-warehouse); on a stock count the
-        // counted base quantity against the stock the phone knew (StockQty) and the difference. Their serial numbers
-        // (comma-separated) go to the type's serial table. On payments, receipts, fees and incomes each line is an
+        // them: KTypeID_ the in-warehouse, KTypeID2_ the out-warehouse); on a stock count the counted base quantity
+        // against the stock the phone knew (StockQty) and the difference. Their serial numbers (comma-separated) go to
+        // the type's serial table. On payments, receipts, fees and incomes each line is an
         // account (given by its path or id) with its amount. The header's totals are summed from the lines (BillQty,
         // BTDTotal before discount, Total; on payments and receipts with the discount PreferenceMoney); the accounts
         // paid into (purchases, sales, fees, incomes) go to PD_MulAccounts. The phone's bill then has State 3 and
