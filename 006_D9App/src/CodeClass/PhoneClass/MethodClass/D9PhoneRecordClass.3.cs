@@ -136,9 +136,9 @@ IF	(SELECT TOP 1 VersionCategory FROM dbo.D9ZTInfo)!= (SELECT TypeValues FROM Md
 BEGIN
 UPDATE MdD9_Sysdata SET XiwaMaxTime=CONVERT(NVARCHAR(120),GETDATE(),21),TypeValues=(SELECT TOP 1 VersionCategory FROM dbo.D9ZTInfo) WHERE TypeName='D9_VersionCategory';
 END                      
-IF	(SELECT TOP 1 CfgValue FROM dbo.SS_SysCfg)!= (SELECT TypeValues FROM MdD9_Sysdata WHERE  TypeName='GatherAccountType')
+IF	(SELECT TOP 1 CfgValue FROM dbo.SS_SysCfg WHERE CfgName='GatherAccountType')!= (SELECT TypeValues FROM MdD9_Sysdata WHERE  TypeName='GatherAccountType')
 BEGIN
-UPDATE MdD9_Sysdata SET XiwaMaxTime=CONVERT(NVARCHAR(120),GETDATE(),21),TypeValues=(SELECT TOP 1 CfgValue FROM dbo.SS_SysCfg) WHERE TypeName='GatherAccountType';
+UPDATE MdD9_Sysdata SET XiwaMaxTime=CONVERT(NVARCHAR(120),GETDATE(),21),TypeValues=(SELECT TOP 1 CfgValue FROM dbo.SS_SysCfg WHERE CfgName='GatherAccountType') WHERE TypeName='GatherAccountType';
 END
 IF	(SELECT TOP 1 CfgValue FROM dbo.SS_SysCfg WHERE CfgName='ElyDeptStrictMatch')!= (SELECT TypeValues FROM MdD9_Sysdata WHERE  TypeName='ElyDeptStrictMatch')
 BEGIN
