@@ -226,6 +226,10 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                                 {
                                     strBackMsg = se.Message.ToString();
                                 }
+                                else
+                                {
+                                    strBackMsg = "过账失败！" + se.Message.ToString();
+                                }
                             }
                         }
                     }
@@ -313,6 +317,10 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                     if (se.Procedure.Equals("PR_MdD9_DlyAccount") && se.State == 1)
                     {
                         strBackMsg = se.Message.ToString();
+                    }
+                    else
+                    {
+                        strBackMsg = "过账失败！" + se.Message.ToString();
                     }
                 }
             }
