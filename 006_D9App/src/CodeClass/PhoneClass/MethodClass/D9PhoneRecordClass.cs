@@ -211,10 +211,13 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                             info.MoveTo(DbPath);
                             // 压缩数据包
                             string err = string.Empty;
-                            // The returned error text and success flag are not checked, so a
-                            // failed zip still reaches the UpdateDBTimer write and returns
-                            // success.
-                            ZipFile(NewCopyDbFileName, CopyZipLocationFile, out err);
+                            // A failed zip returns code "0" with the error text, before the
+                            // UpdateDBTimer write.
+                            if (!ZipFile(NewCopyDbFileName, CopyZipLocationFile, out err))
+                            {
+                                logError.Error(err);
+                                return PublicParmBackClass.PhoneBackResult("0", err, err);
+                            }
 
                             // 更新时间插入记录
                             SQLDBManger.getDbDapperHelper(modelParm.DbName).ExecuteNonQuery("update MdD9_SysData set typevalues='" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "'      where typename='UpdateDBTimer'  ");
