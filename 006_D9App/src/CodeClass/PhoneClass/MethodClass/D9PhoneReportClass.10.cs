@@ -260,7 +260,7 @@ sbd.TaxtDefined13 AS BodyUserField13,sbd.TaxtDefined14 AS BodyUserField14,sbd.Ta
                     // For a move, KTypeID_/KTypeName are the receiving warehouse and
                     // KTypeID2_/KTypeName2 the sending one. CargoID/CargoName are the sending
                     // position (p2) and CargoIDIn/CargoNameIn the receiving position (p1). The
-                    // stock row g1 is matched on the receiving position ID against WhsID.
+                    // stock row g1 is matched on the receiving warehouse ID against WhsID.
                     strSql.AppendFormat(@"SELECT DISTINCT a.BillNo AS BillID,a.DID AS DetailID,0 AS DetailType,'0' AS UsedType,a.InWhsID AS KTypeID_,d.WhsName AS KTypeName,
                                         a.OutWhsID AS KTypeID2_, i.WhsName AS KTypeName2,a.GoodsID AS PTypeID,g.GoodsNo AS PTypeCode,g.GoodsName AS PTypeName, 
                                         p.Model AS PType,p.Spec AS PStandard,wu.BarCode, wu.UnitID_,wu.UnitID AS UnitNum,wu.Unit,a.Convfactor as UnitRate,
@@ -273,7 +273,7 @@ sbd.TaxtDefined7 AS BodyUserField7,sbd.TaxtDefined8 AS BodyUserField8,sbd.TaxtDe
 sbd.TaxtDefined13 AS BodyUserField13,sbd.TaxtDefined14 AS BodyUserField14,sbd.TaxtDefined15 AS BodyUserField15
                                         from   dbo.PD_AllotDetail a  
                                         LEFT JOIN dbo.BD_Whs i ON a.OutWhsID=i.WhsID   --出库
-                                        left join dbo.PD_GoodsStock g1 on a.GoodsID=g1.GoodsID and  (a.InWhsPtID=g1.WhsID)
+                                        left join dbo.PD_GoodsStock g1 on a.GoodsID=g1.GoodsID and  (a.InWhsID=g1.WhsID)
                                         LEFT JOIN dbo.BD_Whs d ON a.InWhsID=d.WhsID --入库
                                         left JOIN BD_Whs_Position p1 ON p1.WhsPtID = a.InWhsPtID and a.InWhsID=p1.WhsID
                                         left JOIN BD_Whs_Position p2 ON p2.WhsPtID = a.OutWhsPtID and a.OutWhsID=p2.WhsID
@@ -351,7 +351,7 @@ sbd.TaxtDefined13 AS BodyUserField13,sbd.TaxtDefined14 AS BodyUserField14,sbd.Ta
                                         p.Model AS PType,p.Spec AS PStandard,wu.BarCode, wu.UnitID_,wu.UnitID AS UnitNum,wu.Unit,a.Convfactor as UnitRate,
                                         a.Qty as UnitQty,a.Price AS Price,a.Discount AS Discount,a.DiscPrice AS DiscountPrice,a.Total,a.DiscTotal AS DiscountTotal,
                                         ISNULL(a.ComQty/a.Convfactor,0) AS PassQty,a.ComTotal AS PassTotal,'' AS GoodsNumber,'' AS ProduceDate,'' AS ValidDate,'' AS GoodsOrder,'' AS StockUniqueID,CAST(g.DateType AS NVARCHAR(1)) AS DateType,CAST(g.IsSerial AS NVARCHAR(1)) AS IsSerial,a.Remark AS Comment,
-                                        g.Place as Area,g.DeputyUnit as SideUnit, a.DeputyUnitQty as SideUnitQty   ,0 as CostPrice  ,p1.WhsID AS CargoID,p1.WhsPtName AS CargoName,'' AS CargoIDIn,''AS CargoNameIn,
+                                        g.Place as Area,g.DeputyUnit as SideUnit, a.DeputyUnitQty as SideUnitQty   ,0 as CostPrice  ,p1.WhsPtID AS CargoID,p1.WhsPtName AS CargoName,'' AS CargoIDIn,''AS CargoNameIn,
 sbd.TaxtDefined1 AS BodyUserField1,sbd.TaxtDefined2 AS BodyUserField2,sbd.TaxtDefined3 AS BodyUserField3,sbd.TaxtDefined4 AS BodyUserField4,sbd.TaxtDefined5 AS BodyUserField5,sbd.TaxtDefined6 AS BodyUserField6,
 sbd.TaxtDefined7 AS BodyUserField7,sbd.TaxtDefined8 AS BodyUserField8,sbd.TaxtDefined9 AS BodyUserField9,sbd.TaxtDefined10 AS BodyUserField10,sbd.TaxtDefined11 AS BodyUserField11,sbd.TaxtDefined12 AS BodyUserField12,
 sbd.TaxtDefined13 AS BodyUserField13,sbd.TaxtDefined14 AS BodyUserField14,sbd.TaxtDefined15 AS BodyUserField15
