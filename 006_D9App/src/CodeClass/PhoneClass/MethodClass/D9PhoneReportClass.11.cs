@@ -20,7 +20,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             StringBuilder DapperSeria = new StringBuilder();
 
             GetSerialBillRootObject Data = JsonConvert.DeserializeObject<GetSerialBillRootObject>(jsonData.ToString().Trim());
-            var parms = new { BillNumberID = Data.BillNumberID.Trim(), DetailID = Data.DetailID.Trim() };
+            var parms = new { BillNumberID = Data.BillNumberID.Trim(), DetailID = (Data.DetailID ?? "").Trim() };
             StringBuilder where = new StringBuilder();
             if (!string.IsNullOrEmpty(Data.DetailID))
             {
