@@ -32,7 +32,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             var dbhelper = D9App.DBManager.SQLDBManger.getDbDapperHelper(Root.DbName);
             // A LimitValue of "0" restricts every query in this method to bills created by the
             // logged-in user. Any other value adds no creator restriction.
-            if (dbhelper.ExecuteScalar(sqlSelectLimit, new { LoginID = Root.LoginID }).ToString() == "0")
+            if ((dbhelper.ExecuteScalar(sqlSelectLimit, new { LoginID = Root.LoginID }) ?? "0").ToString() == "0")
             {
                 sqlUserLimit = " and s.creator=(SELECT TypeID_ FROM dbo.MdD9_User WHERE LoginID=@LoginID) ";
             }
@@ -290,7 +290,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                                     Cast(Cast(IsNull(MTotal,'0')  as decimal(28,2)) as varchar(20)) as MTotal  
                                     From (
                                     SELECT db.GoodsID,db.GoodsNo,db.GoodsName,db.Spec,db.Model,db.Place,db.Del FROM BD_Goods db 
-                                    WHERE db.GoodsID=@PTypeID
+                                    WHERE (@PTypeID='' OR db.GoodsID=@PTypeID)
                                     ) P  ", orderSqlStr);
                 sqlStr.AppendLine("INNER join ");
                 sqlStr.AppendLine(string.Format(@"( SELECT s.GoodsID AS PTypeID,
