@@ -32,7 +32,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             string longSql =
                     @"SELECT LimitValue FROM dbo.MdD9_UserLimit WHERE TypeID_=@LoginID AND LimitType='LookAllUserSaleData'";
 
-            if (SQLDBManger.getDbDapperHelper(rootObject.DbName).ExecuteScalar(longSql, new { LoginID = rootObject.LoginID ?? "" }).ToString() == "0")
+            if ((SQLDBManger.getDbDapperHelper(rootObject.DbName).ExecuteScalar(longSql, new { LoginID = rootObject.LoginID ?? "" }) ?? "0").ToString() == "0")
             {
                 userAppend =
                     " and s.creator=(SELECT TypeID_ FROM dbo.MdD9_User WHERE LoginID=@LoginID) ";
