@@ -30,7 +30,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             string authoritysql = "";
             //判断是否能查看所有人业务员数据
             string showDataSql = "SELECT LimitValue FROM dbo.MdD9_UserLimit WHERE TypeID_=@LoginID AND LimitType='LookAllUserSaleData'";
-            if (SQLDBManger.getDbDapperHelper(dbname).ExecuteScalar(showDataSql, new { LoginID = loginid ?? "" }).ToString() == "0")
+            if ((SQLDBManger.getDbDapperHelper(dbname).ExecuteScalar(showDataSql, new { LoginID = loginid ?? "" }) ?? "0").ToString() == "0")
             {
                 authoritysql = " and s.creator=(SELECT TypeID_ FROM dbo.MdD9_User WHERE LoginID=@LoginID) ";
             }
@@ -96,7 +96,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             //whs条件
             if (rootObject.KTypeID.Length > 0)
             {
-                sbWhere.Append(" AND s.WhsID=@KTypeID ");
+                sbWhere.Append(@" AND s.WhsID IN (SELECT BW.WhsID FROM BD_Whs BW WHERE (CAST(BW.WhsID AS VARCHAR(50))=@KTypeID) OR WhsTypeID IN (SELECT WhsTypeID FROM dbo.BD_Whs_Type BWT WHERE [Path] LIKE @KTypeID+'%')) ");
             }
 
             //employee 条件
@@ -108,13 +108,13 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             //good 条件
             if (rootObject.PTypeID.Length > 0)
             {
-                sbWhere.Append(" AND s.GoodsID=@PTypeID ");
+                sbWhere.Append(@" AND s.GoodsID IN (SELECT BG.GoodsID FROM BD_Goods BG WHERE (CAST(BG.GoodsID AS VARCHAR(50))=@PTypeID) OR GoodsTypeID IN (SELECT GoodsTypeID FROM dbo.BD_Goods_Type BGT WHERE [Path] LIKE @PTypeID+'%')) ");
             }
 
             //Btype 条件
             if (rootObject.BTypeID.Length > 0)
             {
-                sbWhere.Append(" AND s.BtypeID=@BTypeID ");
+                sbWhere.Append(@" AND s.BtypeID IN (SELECT BG.BTypeID FROM dbo.BD_Btype BG WHERE (CAST(BG.BTypeID AS VARCHAR(50))=@BTypeID) OR BG.BtypeTypeID IN (SELECT BtypeTypeID FROM dbo.BD_Btype_Type BGT WHERE [Path] LIKE @BTypeID+'%')) ");
             }
             sbSql.AppendFormat(@"SELECT * FROM (
                                     Select ROW_NUMBER() OVER ({0}) AS Row,b.ETypeID,b.ETypeCode,'' as ParID,'0' as Sonnum,b.ETypeName,  
@@ -223,7 +223,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             string authoritysql = "";
             //判断是否能查看所有人业务员数据
             string showDataSql = "SELECT LimitValue FROM dbo.MdD9_UserLimit WHERE TypeID_=@LoginID AND LimitType='LookAllUserSaleData'";
-            if (SQLDBManger.getDbDapperHelper(dbname).ExecuteScalar(showDataSql, new { LoginID = loginid ?? "" }).ToString() == "0")
+            if ((SQLDBManger.getDbDapperHelper(dbname).ExecuteScalar(showDataSql, new { LoginID = loginid ?? "" }) ?? "0").ToString() == "0")
             {
                 authoritysql = " and a.creator=(SELECT TypeID_ FROM dbo.MdD9_User WHERE LoginID=@LoginID) ";
             }
@@ -298,7 +298,9 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             FROM PD_SellRetBill a 
             INNER JOIN PD_SellRetDetail b ON a.BillNo = b.BillNo
             INNER JOIN dbo.BD_Goods_Price p ON b.GoodsID=p.GoodsID AND b.UnitID=p.UnitID
-            WHERE a.IsDraft=0 AND a.Red=0  " + authoritysql + @" ";
+            WHERE a.IsDraft=0 AND a.Red=0  " + authoritysql + @"
+            " + D9PhoneSystemClass.GetUserLimit(loginid, "B", "0", "a.BtypeID", dbname, "") + @"
+            " + D9PhoneSystemClass.GetUserLimit(loginid, "K", "0", "a.WhsID", dbname, "") + @" ";
 
             sbSql.AppendFormat(@"SELECT * FROM (
             SELECT ROW_NUMBER() OVER (ORDER BY body.BillDate desc) AS Row,body.BillNumberID,CONVERT(varchar(10), body.BillDate, 20) AS BillDate,body.BillCode,body.BillType,body.BTypeID,ISNULL(b.BTypeCode,'') AS BTypeCode,ISNULL(b.BTypeName,'') AS BTypeName,
