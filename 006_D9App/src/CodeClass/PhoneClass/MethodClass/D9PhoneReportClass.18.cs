@@ -17,7 +17,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             {
                 string userFilter = "";
                 string limitSql = "SELECT LimitValue FROM dbo.MdD9_UserLimit WHERE TypeID_=@LoginID AND LimitType='LookAllUserSaleData'";
-                string limitValue = SQLDBManger.getDbDapperHelper(Get.DbName).ExecuteScalar(limitSql, new { LoginID = Get.LoginID }).ToString();
+                string limitValue = (SQLDBManger.getDbDapperHelper(Get.DbName).ExecuteScalar(limitSql, new { LoginID = Get.LoginID }) ?? "0").ToString();
                 if (limitValue == "0")
                 {
                     userFilter = " and creator=(SELECT TypeID_ FROM dbo.MdD9_User WHERE LoginID=@LoginID) ";
