@@ -25,7 +25,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             {
                 string WhereSQL = "";
                 string UserLimit = "SELECT LimitValue FROM dbo.MdD9_UserLimit WHERE TypeID_=@LoginID AND LimitType='LookAllUserSaleData'";//查看全部员工单据权限【0否 1有】
-                bool isLookAllUserSaleData = SQLDBManger.getDbDapperHelper(checkObject.DbName).ExecuteScalar(UserLimit, new { LoginID = checkObject.LoginID }).ToString() == "0" ? false : true; //单据
+                bool isLookAllUserSaleData = (SQLDBManger.getDbDapperHelper(checkObject.DbName).ExecuteScalar(UserLimit, new { LoginID = checkObject.LoginID }) ?? "0").ToString() == "0" ? false : true; //单据
                 if (isLookAllUserSaleData == false)
                 {
                     WhereSQL = @" and creator=(SELECT TypeID_ FROM dbo.MdD9_User WHERE LoginID=@LoginID) ";
@@ -76,6 +76,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                                    ) AS NUMERIC(20,2)) SumTaxTotal  FROM PD_SellBill sellB 
                                    INNER JOIN PD_SellDetail sd ON sellB.BillNo = sd.BillNo 
                                    WHERE  {1} sellB.BillDate BETWEEN @BeginDate AND @EndDate  AND  sellB.IsDraft = 0 AND sellB.Red = 0 
+                                  " + WhereSQL + @"
                                     " + D9PhoneSystemClass.GetUserLimit(checkObject.LoginID, "B", "0", "sellB.BtypeID", checkObject.DbName, "") + @"
                                   " + D9PhoneSystemClass.GetUserLimit(checkObject.LoginID, "K", "0", "sellB.WhsID", checkObject.DbName, ""), srbETypeID, sellBETypeID);
                 dt = SQLDBManger.getDbDapperHelper(checkObject.DbName).QueryToDataSet(sql, dy).Tables[0];
