@@ -68,7 +68,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                 //判断分类资料是否有子节点  只查询末级仓库
                 if (SQLDBManger.getDbDapperHelper(request.DbName).QueryToDataTable(string.Format(@"SELECT 1 FROM BD_Whs_Type WHERE Path=@KTypeID_"), parmMaster).Rows.Count > 0)
                 {
-                    sb.AppendFormat(@"and GS.WhsID IN  (SELECT BW.WhsID FROM dbo.BD_Whs BW,dbo.BD_Whs_Type BWT WHERE BW.WhsTypeID=BWT.WhsTypeID AND BWT.Path=@KTypeID_)");
+                    sb.AppendFormat(@"and GS.WhsID IN  (SELECT BW.WhsID FROM dbo.BD_Whs BW,dbo.BD_Whs_Type BWT WHERE BW.WhsTypeID=BWT.WhsTypeID AND BWT.Path LIKE @KTypeID_+'%')");
                 }
                 else
                 {
