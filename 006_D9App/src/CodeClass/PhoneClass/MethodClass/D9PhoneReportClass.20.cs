@@ -33,7 +33,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                 string where = "";
                 //是否是销售账号
                 string saleWhere = "SELECT LimitValue FROM dbo.MdD9_UserLimit WHERE TypeID_='" + EscapeSqlValue(jsonObject.LoginID) + "' AND LimitType='LookAllUserSaleData'";
-                if (SQLDBManger.getDbDapperHelper(jsonObject.DbName).ExecuteScalar(saleWhere).ToString() == "0")
+                if ((SQLDBManger.getDbDapperHelper(jsonObject.DbName).ExecuteScalar(saleWhere) ?? "0").ToString() == "0")
                 {
                     //若是则查询销售员本人
                     where = " and creator=(SELECT TypeID_ FROM dbo.MdD9_User WHERE LoginID='" + EscapeSqlValue(jsonObject.LoginID) + "') ";
@@ -49,6 +49,10 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                 if (!string.IsNullOrEmpty(jsonObject.BeginDate) && !string.IsNullOrEmpty(jsonObject.EndDate))
                 {
                     BetweenWhere = string.Format(@" BETWEEN '" + EscapeSqlValue(jsonObject.BeginDate) + @"' AND '" + EscapeSqlValue(jsonObject.EndDate) + @"'");
+                }
+                else
+                {
+                    BetweenWhere = " IS NOT NULL";
                 }
 
                 string sql = string.Format(@"--销售收入  成本  毛利 毛利率  销售发货量 
