@@ -79,7 +79,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
 									  '0' AS CostPrice,--批次成本价（默认值：0）
 									  '' AS GoodsOrder,--批次关联值（销售订单）
                                        pps.BatchNumber AS StockUniqueID,--批次仓库唯一值（销售订单）
-                                     dbo.FN_MdD9_BillSerial(billst.DID,200) as Serial,--序列号
+                                     dbo.FN_MdD9_BillSerial(billst.DID,{2}) as Serial,--序列号
                                       ISNULL(ppp.Price_Rtl,0) AS RetailPrice,--零售价（默认值：0）
 									  wu.UnitID_,--单位ID（tellevo）
 									  wu.UnitID AS UnitNum,--单位序号Num（zenvobex：1、2、3，分销为单位ID ）
@@ -97,7 +97,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                                       ISNULL(Tax,0) AS Tax,--税额（默认值：0）
                                       ISNULL(TaxTotal,0) AS TaxTotal,--折后含税金额（默认值：0）
                                       ISNULL(billst.ComQty,0) AS PassBaseQty,--订单：已完成基本单位数量（默认值：0）
-                                      ISNULL(billst.ComQty,0) AS PassQty,--订单：单位已完成数量（默认值：0）
+                                      ISNULL(billst.ComQty,0)/ISNULL(billst.Convfactor,1) AS PassQty,--订单：单位已完成数量（默认值：0）
                                       ISNULL(billst.ComTotal,0) AS PassTotal,--订单：单据完成金额（默认值：0）
                                       ISNULL(billst.BSQty-billst.ComQty,0) AS UnfinishedBaseQty,--订单：未完成基本单位数量（默认为0）
                                       ISNULL(billst.BSQty-billst.ComQty,0)/ISNULL(billst.Convfactor,1) AS UnfinishedQty,--订单：单位未完成数量（默认值：0）
