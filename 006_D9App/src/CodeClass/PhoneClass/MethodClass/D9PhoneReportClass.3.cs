@@ -71,10 +71,15 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                 sqlwhere = sqlwhere + "AND PDBill.BillDate BETWEEN '" + parms.BeginDate + "' AND '" + parms.EndDate + "' ";
                 sqlwhere2 = sqlwhere2 + "AND PDBill.BillDate BETWEEN '" + parms.BeginDate + "' AND '" + parms.EndDate + "' ";
                 // A strict less-than here, so a bill dated on BeginDate falls in the period list
-                // and never in the opening stock. When either date is empty, no date condition is
-                // added, and the opening sum then covers bills of every date.
+                // and never in the opening stock. When either date is empty, the list covers bills
+                // of every date, and the opening sum then covers only BD_OpeningStock.
                 sqlwhere3 = sqlwhere3 + "AND PDBill.BillDate < '" + parms.BeginDate + "' ";//期初库存
                 sqlwhere4 = sqlwhere4 + "AND PDBill.BillDate < '" + parms.BeginDate + "' ";//期初库存
+            }
+            else
+            {
+                sqlwhere3 = sqlwhere3 + "AND 1=0 ";
+                sqlwhere4 = sqlwhere4 + "AND 1=0 ";
             }
             //排序
             string sort = "";
