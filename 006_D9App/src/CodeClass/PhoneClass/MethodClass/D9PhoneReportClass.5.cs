@@ -54,7 +54,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                                                         SELECT Total-Privilege-PayRecTotal AS Total FROM dbo.PD_PchRetBill
                                                         {0}
                                                         UNION ALL
-                                                        SELECT CASE  WHEN BillTypeID='401' THEN CASE  WHEN BPTotal=0 THEN Total-Privilege ELSE 0 END  WHEN BillTypeID='402' THEN  CASE  WHEN BPTotal=0 THEN -(Total) ELSE 0 END end AS Total FROM dbo.MF_PayRecBill
+                                                        SELECT CASE  WHEN BillTypeID='401' THEN CASE  WHEN BPTotal=0 THEN Total ELSE 0 END  WHEN BillTypeID='402' THEN  CASE  WHEN BPTotal=0 THEN -(Total) ELSE 0 END end AS Total FROM dbo.MF_PayRecBill
                                                         {0} 
                                                         UNION ALL
                                                         SELECT CASE WHEN BillTypeID='404' THEN -(Total-PayRecTotal) WHEN BillTypeID='405' THEN Total-PayRecTotal end AS Total  FROM dbo.MF_FeeRecBill
