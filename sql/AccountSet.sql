@@ -1864,12 +1864,16 @@ CREATE TABLE [PD_SellBill_His] (
     [BillDate] DATETIME NULL,
     [BTypeID] INT NULL,
     [ElyID] INT NOT NULL DEFAULT 0,
+    [BillQty] DECIMAL(18,4) NULL,
     [Total] DECIMAL(18,4) NULL,
     [Privilege] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [PayRecTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [PaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [Summary] NVARCHAR(MAX) NULL,
-    [Description] NVARCHAR(MAX) NULL
+    [Description] NVARCHAR(MAX) NULL,
+    [Red] INT NOT NULL DEFAULT 0,
+    [IsDraft] BIT NOT NULL DEFAULT 0,
+    [AuditStatus] INT NOT NULL DEFAULT 0
 )
 GO
 CREATE TABLE [PD_SellRetBill_His] (
@@ -1878,12 +1882,16 @@ CREATE TABLE [PD_SellRetBill_His] (
     [BillDate] DATETIME NULL,
     [BTypeID] INT NULL,
     [ElyID] INT NOT NULL DEFAULT 0,
+    [BillQty] DECIMAL(18,4) NULL,
     [Total] DECIMAL(18,4) NULL,
     [Privilege] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [PayRecTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [PaidTotal] DECIMAL(18,4) NOT NULL DEFAULT 0,
     [Summary] NVARCHAR(MAX) NULL,
-    [Description] NVARCHAR(MAX) NULL
+    [Description] NVARCHAR(MAX) NULL,
+    [Red] INT NOT NULL DEFAULT 0,
+    [IsDraft] BIT NOT NULL DEFAULT 0,
+    [AuditStatus] INT NOT NULL DEFAULT 0
 )
 GO
 CREATE TABLE [MF_FeeRecBill_His] (

@@ -104,7 +104,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                                                         {0} {2}
                                                         UNION ALL
                                                         SELECT BillNo AS BillID,'Sale' AS BillType,'201' AS GraspBillTypeID,'销售出库单' AS BillName,BillCode AS BillCode,BillDate AS BillDate,'0' AS DlyOrder,ElyID AS ETypeID,BillQty AS BillQty,Total AS BillTotal
-                                                        ,(PaidTotal+PayRecTotal) AS GatherTotal,Total-Privilege-PaidTotal-PayRecTotal AS BalanceTotal,'' AS Explain,Summary AS Comment FROM PD_PchBill_His
+                                                        ,(PaidTotal+PayRecTotal) AS GatherTotal,Total-Privilege-PaidTotal-PayRecTotal AS BalanceTotal,'' AS Explain,Summary AS Comment FROM PD_SellBill_His
                                                         {0} {2}
                                                         UNION ALL
                                                         SELECT BillNo AS BillID,'SaleBack' AS BillType,'202' AS GraspBillTypeID,'销售退货单' AS BillName,BillCode AS BillCode,BillDate AS BillDate,'0' AS DlyOrder,ElyID AS ETypeID,BillQty AS BillQty,-Total AS BillTotal
@@ -112,7 +112,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                                                         {0} {2}
                                                         UNION ALL
                                                         SELECT BillNo AS BillID,'SaleBack' AS BillType,'202' AS GraspBillTypeID,'销售退货单' AS BillName,BillCode AS BillCode,BillDate AS BillDate,'0' AS DlyOrder,ElyID AS ETypeID,BillQty AS BillQty,-Total AS BillTotal
-                                                        ,(PaidTotal+PayRecTotal) AS GatherTotal,-(Total-Privilege-PaidTotal-PayRecTotal) AS BalanceTotal,'' AS Explain,Summary AS Comment FROM dbo.PD_PchRetBill_His
+                                                        ,(PaidTotal+PayRecTotal) AS GatherTotal,-(Total-Privilege-PaidTotal-PayRecTotal) AS BalanceTotal,'' AS Explain,Summary AS Comment FROM dbo.PD_SellRetBill_His
                                                         {0} {2}
                                                         UNION ALL
                                                         SELECT BillNo AS BillID,'OtherIncomeBill'  AS BillType,BillTypeID AS GraspBillTypeID, '其他收入单'   AS  BillName,
@@ -176,14 +176,14 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                                                     SELECT Total  AS SumBillTotal, PayRecTotal+PaidTotal+Privilege AS SumGatherTotal FROM PD_SellBill
                                                     {0} {2}
                                                     UNION ALL
-                                                    SELECT Total  AS SumBillTotal, PayRecTotal+PaidTotal+Privilege AS SumGatherTotal FROM PD_PchBill_His
+                                                    SELECT Total  AS SumBillTotal, PayRecTotal+PaidTotal+Privilege AS SumGatherTotal FROM PD_SellBill_His
                                                     {0} {2}
                                                     UNION ALL
                                                     SELECT -Total  AS SumBillTotal, -(PayRecTotal+PaidTotal+Privilege)  AS SumGatherTotal FROM dbo.PD_SellRetBill
                                                     {0} {2}
                                                     UNION ALL
-                                                    SELECT -Total AS SumBillTotal, -(PayRecTotal+PaidTotal+Privilege)  AS SumGatherTotal FROM dbo.PD_PchRetBill_His
-                                                    {0} and (Total-Privilege-PayRecTotal)-PaidTotal !=0
+                                                    SELECT -Total AS SumBillTotal, -(PayRecTotal+PaidTotal+Privilege)  AS SumGatherTotal FROM dbo.PD_SellRetBill_His
+                                                    {0} {2}
                                                     UNION ALL
                                                     SELECT Total AS SumBillTotal,PaidTotal+PayRecTotal AS SumGatherTotal FROM dbo.MF_FeeRecBill
                                                     {0} {3} and BillTypeID='405' 
@@ -221,7 +221,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                                                         {0}  {2}
                                                         UNION ALL
                                                         SELECT BillNo AS BillID,'Buy' AS BillType,'101' AS GraspBillTypeID,'采购入库单' AS BillName,BillCode AS BillCode,BillDate AS BillDate,'0' AS DlyOrder,ElyID AS ETypeID,BillQty AS BillQty,Total AS BillTotal
-                                                        ,(PaidTotal+Privilege) AS GatherTotal,Total-Privilege-PaidTotal-PayRecTotal AS BalanceTotal,'' AS Explain,Summary AS Comment FROM dbo.PD_PchBill_His
+                                                        ,(PaidTotal+PayRecTotal) AS GatherTotal,Total-Privilege-PaidTotal-PayRecTotal AS BalanceTotal,'' AS Explain,Summary AS Comment FROM dbo.PD_PchBill_His
                                                         {0} {2}
                                                         UNION ALL
                                                         SELECT BillNo AS BillID,'SaleBack' AS BillType,'102' AS GraspBillTypeID,'采购退货单' AS BillName,BillCode AS BillCode,BillDate AS BillDate,'0' AS DlyOrder,ElyID AS ETypeID,BillQty AS BillQty,-Total AS BillTotal
