@@ -292,6 +292,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                         + " GROUP BY o.BillNo "
                     + " ) s "
                     + " ON s.BillNo = o.BillNo " +
+                    " where 1=1 {4}" +
                     " ) BBB " +
                     " where 1=1 {1} {3}" +
                     "                                ", strWhereByMu, strWhereByPo, wherePD, strOrderBy, coBTypeCodeName);
