@@ -292,7 +292,8 @@ public class D9WebDataJobsTests
         Assert.Equal(new[] { "BillCode", "BillDate", "UserField1" }, fields.GetProperty("Header").Rows().Select(f => f.Str("FieldID")));
         Assert.Equal(new[] { "PName" }, fields.GetProperty("Body").Rows().Select(f => f.Str("FieldID")));
         Assert.Equal(32m, fields.GetProperty("Footer").Rows().Single().GetProperty("Length").GetDecimal());
-        Assert.Equal("1,2", (await s.Post("D9WebCloudPrint/GetSupportMultipleStyleConfig", new { })).Data().Str("SupportMultiple"));
+        Task<JsonElement> Multiple(string field) => s.Post("D9WebCloudPrint/GetSupportMultipleStyleConfig?BillType=Sale&FieldName=" + Uri.EscapeDataString(field), new { });
+        Assert.Equal(("1,2", "1"), ((await Multiple("录单日期")).Data().Str("SupportMultiple"), (await Multiple("单据编号")).Data().Str("SupportMultiple")));
 
         Assert.Equal("保存成功！", (await s.Post("D9WebCloudPrint/SubmitBluetoothPrintStyle", Style("add", "我的样式", json: "{\"a\":1}"))).Msg());
         var tab = (await s.Post("D9WebCloudPrint/GetBluetoothPrintStyleTab", new { billType = "Sale", paperID = "Paper58" })).Data().Rows().Single();

@@ -73,9 +73,13 @@ namespace D9App.Controllers
                 return WebBackResult("0", "数据不正确请重新上传！", "");
             }
 
-            // An empty URL comes back if writing the file failed for any reason. It is still
-            // stored below.
+            // An empty URL comes back if writing the file failed for any reason. Nothing is
+            // stored in that case.
             string imageUrl = Base64StringToFile(filePath, filePaths, imageName, base64String);
+            if (string.IsNullOrEmpty(imageUrl))
+            {
+                return WebBackResult("0", "保存失败", "");//保存失败
+            }
 
             string sqlstr = string.Empty;
             Dictionary<string, object> ReturnData = new Dictionary<string, object>();
@@ -438,12 +442,12 @@ namespace D9App.Controllers
         /// <returns></returns>
         public ActionResult GetSupportMultipleStyleConfig(string BillType, string FieldName)
         {
-            string sql = @"SELECT SupportPrintType FROM MdD9_Print_BillField WHERE  FieldName='录单日期' AND BillType='Sale'";
-            DataTable dt = DBManager.SQLDBManger.getDbDapperHelper(D9DbName).QueryToDataTable(sql);
+            string sql = @"SELECT SupportPrintType FROM MdD9_Print_BillField WHERE  FieldName=@FieldName AND BillType=@BillType";
+            DataTable dt = DBManager.SQLDBManger.getDbDapperHelper(D9DbName).QueryToDataTable(sql, new { FieldName, BillType });
 
             Dictionary<string, object> dic = new Dictionary<string, object>();
 
-            string supportPrintType = dt.Rows[0]["SupportPrintType"].ToString();
+            string supportPrintType = dt.Rows.Count > 0 ? dt.Rows[0]["SupportPrintType"].ToString() : string.Empty;
             dic.Add("SupportMultiple", supportPrintType);
 
             return WebBackResult("1", "", dic);
