@@ -337,11 +337,21 @@ namespace D9App.Controllers
                 if (regInfo["ResCode"].ToString().Trim() == "0")
                 {
                     List<GetDeviceListBackModel> devList = JsonConvert.DeserializeObject<List<GetDeviceListBackModel>>(regInfo["ReqData"].ToString().Trim());
-                    SQLDBManger.getDbDapperHelper(DbName).ExecuteNonQuery("delete from MdD9_RegisterUser;", null, null, 60, null);
+                    DataTable dtOld = SQLDBManger.getDbDapperHelper(DbName).QueryToDataTable("select Imie from MdD9_RegisterUser;", null, null, 60, null);
+                    HashSet<string> devIds = new HashSet<string>();
                     foreach (GetDeviceListBackModel dev in devList)
                     {
-                        SQLDBManger.getDbDapperHelper(DbName).ExecuteNonQuery(@"insert into MdD9_RegisterUser(Guid, Imie, logindate) VALUES
+                        devIds.Add(dev.DeviceID);
+                        SQLDBManger.getDbDapperHelper(DbName).ExecuteNonQuery(@"update MdD9_RegisterUser set logindate=@LastDate where Imie=@DeviceID;
+                                       IF @@ROWCOUNT=0 insert into MdD9_RegisterUser(Guid, Imie, logindate) VALUES
                                        (LOWER(REPLACE(LTRIM(NEWID()), '-', '')), @DeviceID, @LastDate);", new { DeviceID = dev.DeviceID, LastDate = dev.LastDate }, null, 60, null);
+                    }
+                    foreach (DataRow dr in dtOld.Rows)
+                    {
+                        if (!devIds.Contains(dr["Imie"].ToString()))
+                        {
+                            SQLDBManger.getDbDapperHelper(DbName).ExecuteNonQuery("delete from MdD9_RegisterUser where Imie=@DeviceID;", new { DeviceID = dr["Imie"].ToString() }, null, 60, null);
+                        }
                     }
                 }
                 else
