@@ -38,8 +38,8 @@ namespace D9App.Controllers
                 BTypeID=BTYPEID,
                 BeginDate,
                 EndDate,
-                Page = PageCurrent,
-                PageSize,
+                Page = Convert.ToInt32(PageCurrent),
+                PageSize = Convert.ToInt32(PageSize),
             };//参数
             // An empty value means no filter on that field.
             if (!string.IsNullOrEmpty(LoginID))
