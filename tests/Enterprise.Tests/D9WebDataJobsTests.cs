@@ -180,8 +180,9 @@ public class D9WebDataJobsTests
         var b1 = list.GetProperty("TableList").Rows()[0];
         Assert.Equal(("B1", "客户一", "admin", "3", door, shelf), (b1.Str("BILLID"), b1.Str("BTYPENAME"), b1.Str("LOGINNAME"), b1.Str("IMAGECOUNT"), b1.Str("门头"), b1.Str("货架")));
 
-        // A photo whose file is gone cannot be measured: the bill's photo list fails.
-        Assert.Equal(500, (int)(await s.Send("D9WebUploadImages/GetD9WebUploadImage_List", "{\"BillID\":\"B1\"}")).StatusCode);
+        // A photo whose file is gone is listed without its size.
+        var withLost = (await s.Post("D9WebUploadImages/GetD9WebUploadImage_List", new { BillID = "B1" })).Data();
+        Assert.Equal("", withLost.Rows().Single(r => r.Str("URL").EndsWith("lost.bmp")).Str("WIDTH"));
         s.Sql("DELETE FROM MdD9_UpLoadImage_list WHERE ImgIn LIKE '%lost.bmp' OR ImgIn LIKE '%gone.bmp'");
         var photos = (await s.Post("D9WebUploadImages/GetD9WebUploadImage_List", new { BillID = "B1" })).Data();
         Assert.Equal(new[] { (door, "门头", "3", "2"), (shelf, "货架", "5", "4"), (door, "停用", "3", "2") },

@@ -141,12 +141,23 @@ namespace D9App.Controllers
                 WHERE UL.BILLID=@BillID AND IT.DELETED=0 ORDER BY UL.IMAGETYPEID,UL.DETAILROWID", obj);
             foreach (DataRow row in dt.Rows)
             {
-                using (Bitmap bitmap = new Bitmap(HttpContext.Current.Server.MapPath("~/" + row["URL"].ToString())))
+                string imgPath = HttpContext.Current.Server.MapPath("~/" + row["URL"].ToString());
+                if (!System.IO.File.Exists(imgPath))
                 {
-                    int width = bitmap.Size.Width;
-                    int height = bitmap.Size.Height;
-                    row["WIDTH"] = width.ToString();
-                    row["HEIGHT"] = height.ToString();
+                    continue;
+                }
+                try
+                {
+                    using (Bitmap bitmap = new Bitmap(imgPath))
+                    {
+                        int width = bitmap.Size.Width;
+                        int height = bitmap.Size.Height;
+                        row["WIDTH"] = width.ToString();
+                        row["HEIGHT"] = height.ToString();
+                    }
+                }
+                catch (ArgumentException)
+                {
                 }
             }
             return WebBackResult("1", "", SerializeDataTable(dt));
