@@ -98,7 +98,7 @@ public class D9WebJobsTests
         Assert.Equal(2, list.GetProperty("Total").GetInt32());
         var clerk = list.GetProperty("TableList").Rows().Single(r => r.Str("LOGINNAME") == "clerk");
         Assert.Equal("张三", clerk.Str("ELYNAME"));
-        Assert.Equal("pw9", clerk.Str("PASSWORD"));
+        Assert.False(clerk.TryGetProperty("PASSWORD", out _));
         var stored = s.Sql("SELECT EFullName,DefKTypeName,DefKTypeNameIn,DefETypeName FROM MdD9_User WHERE LoginName='clerk'").Rows[0];
         Assert.Equal(new object[] { "张三", "一号仓", "一号仓", "李四" }, stored.ItemArray);
 

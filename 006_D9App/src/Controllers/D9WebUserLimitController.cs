@@ -35,7 +35,7 @@ namespace D9App.Controllers
 
             Dictionary<string, object> Result = new Dictionary<string, object>();
             Result.Add("Total", SQLDBManger.getDbDapperHelper(D9DbName).QueryToDataTable(@"SELECT U.NUM FROM dbo.MdD9_User U LEFT JOIN BD_Employee E ON E.ElyID=U.ETypeID_ WHERE U.DELETED=0 AND U.SYSTYPE<>8" + strSql, objParams).Rows.Count);
-            Result.Add("TableList", SerializeDataTable(SQLDBManger.getDbDapperHelper(D9DbName).QueryToDataTable(@"SELECT * FROM (SELECT ROW_NUMBER() OVER(ORDER BY U.SYSTYPE DESC,U.NUM ASC) SYSID,U.LOGINID,U.LOGINNAME,U.SYSTYPE,U.ISSTOP,E.ELYNAME,U.ETYPEID_,U.DEFKTYPEID,U.DEFKTYPEIDIN,U.DEFETYPEID,U.PASSWORD FROM dbo.MdD9_User U LEFT JOIN BD_Employee E ON E.ElyID=U.ETypeID_ WHERE U.DELETED=0 AND U.SYSTYPE<>8 " + strSql + ") TB WHERE TB.SYSID BETWEEN @Page + 1 AND @Page + @PageSize", objParams)));
+            Result.Add("TableList", SerializeDataTable(SQLDBManger.getDbDapperHelper(D9DbName).QueryToDataTable(@"SELECT * FROM (SELECT ROW_NUMBER() OVER(ORDER BY U.SYSTYPE DESC,U.NUM ASC) SYSID,U.LOGINID,U.LOGINNAME,U.SYSTYPE,U.ISSTOP,E.ELYNAME,U.ETYPEID_,U.DEFKTYPEID,U.DEFKTYPEIDIN,U.DEFETYPEID FROM dbo.MdD9_User U LEFT JOIN BD_Employee E ON E.ElyID=U.ETypeID_ WHERE U.DELETED=0 AND U.SYSTYPE<>8 " + strSql + ") TB WHERE TB.SYSID BETWEEN @Page + 1 AND @Page + @PageSize", objParams)));
 
             return WebBackResult("1", "", Result);
         }
