@@ -248,7 +248,7 @@ public class D9WebJobsTests
     }
 
     [Fact]
-    public async Task Granting_rights_adds_no_twice_an_empty_list_grants_everyone_and_deleted_users_drop_out()
+    public async Task Granting_rights_adds_no_twice_an_empty_list_grants_nobody_and_deleted_users_drop_out()
     {
         using var s = await D9WebSession.Open(host);
         await s.Post("D9WebUserLimit/UpdateD9User", NewUser("clerk"));
@@ -258,9 +258,10 @@ public class D9WebJobsTests
         await s.Post("D9WebUserRight/UpdateD9UserRight", new { LoginID = clerk, RightID = new[] { helper, clerk } });
         Assert.Equal(2L, Convert.ToInt64(s.Scalar("SELECT COUNT(*) FROM MdD9_UserRight WHERE LoginID=@id", ("@id", clerk))));
         await s.Post("D9WebUserRight/UpdateD9UserRight", new { LoginID = clerk, RightID = Array.Empty<string>() });
-        Assert.Equal(new[] { "admin", "clerk", "helper", "third" },
+        Assert.Equal(new[] { "clerk", "helper" },
             (await s.Post("D9WebUserRight/GetD9UserRight", new { LoginID = clerk })).Data().Rows().Select(r => r.Str("LOGINNAME")).OrderBy(n => n));
-        Assert.Equal(4L, Convert.ToInt64(s.Scalar("SELECT COUNT(DISTINCT RightID) FROM MdD9_UserRight WHERE LoginID=@id", ("@id", clerk))));
+        await s.Post("D9WebUserRight/UpdateD9UserRight", new { LoginID = clerk, RightID = new[] { helper } });
+        Assert.Equal(2L, Convert.ToInt64(s.Scalar("SELECT COUNT(*) FROM MdD9_UserRight WHERE LoginID=@id", ("@id", clerk))));
         await s.Post("D9WebUserLimit/DeleteD9User", new { LoginID = helper });
         Assert.DoesNotContain("helper", (await s.Post("D9WebUserRight/GetD9UserRight", new { LoginID = clerk })).Data().Rows().Select(r => r.Str("LOGINNAME")));
     }

@@ -41,7 +41,7 @@ namespace D9App.Controllers
             #region DBSQL
             Dictionary<string, Object> obj = new Dictionary<string, Object>();
             obj.Add("Total", SQLDBManger.getDbDapperHelper(D9DbName).QueryToDataTable(@"SELECT U.NUM FROM dbo.MdD9_User U LEFT JOIN BD_Employee E ON E.ElyID=U.ETypeID_ WHERE U.DELETED=0 AND U.SYSTYPE<>8" + connStr, objParams).Rows.Count);
-            obj.Add("TableList", SerializeDataTable(SQLDBManger.getDbDapperHelper(D9DbName).QueryToDataTable(@"SELECT * FROM (SELECT ROW_NUMBER() OVER(ORDER BY U.NUM) SYSID,U.LOGINID,U.LOGINNAME,U.SYSTYPE,U.ISSTOP,E.ELYNAME,U.ETYPEID_,U.DEFKTYPEID,U.DEFKTYPEIDIN,U.DEFETYPEID,U.PASSWORD FROM dbo.MdD9_User U LEFT JOIN BD_Employee E ON E.ElyID=U.ETypeID_ WHERE U.DELETED=0 AND U.SYSTYPE<>8 " + connStr + ") TB WHERE TB.SYSID BETWEEN @Page + 1 AND @Page + @PageSize", objParams)));
+            obj.Add("TableList", SerializeDataTable(SQLDBManger.getDbDapperHelper(D9DbName).QueryToDataTable(@"SELECT * FROM (SELECT ROW_NUMBER() OVER(ORDER BY U.NUM) SYSID,U.LOGINID,U.LOGINNAME,U.SYSTYPE,U.ISSTOP,E.ELYNAME,U.ETYPEID_,U.DEFKTYPEID,U.DEFKTYPEIDIN,U.DEFETYPEID FROM dbo.MdD9_User U LEFT JOIN BD_Employee E ON E.ElyID=U.ETypeID_ WHERE U.DELETED=0 AND U.SYSTYPE<>8 " + connStr + ") TB WHERE TB.SYSID BETWEEN @Page + 1 AND @Page + @PageSize", objParams)));
             return WebBackResult("1", "", obj);
             #endregion
         }
@@ -83,6 +83,10 @@ namespace D9App.Controllers
             if (Acc.Count > 0)
             {
                 connStr = connStr + " AND LOGINID IN @Acc";
+            }
+            else
+            {
+                connStr = connStr + " AND 1=0";
             }
 
             var objParams = new
