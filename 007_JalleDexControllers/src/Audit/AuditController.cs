@@ -242,7 +242,9 @@ namespace JalleDex.Controllers.Audit
 
                 //判断操作员是否在ERP存在
                 string opttorID = data.OperatorID.ToString();
-                if (sqlContext.db.Queryable<EmployeeModel, OperatorModel>((em, om) => new JoinQueryInfos(JoinType.Inner, em.ElyID == om.ElyID)).With(SqlWith.NoLock).Where((em) => em.ElyID == Convert.ToInt32(opttorID) || em.ElyCode == opttorID).ToList().Count <= 0)
+                int opttorNum;
+                var opttorQuery = sqlContext.db.Queryable<EmployeeModel, OperatorModel>((em, om) => new JoinQueryInfos(JoinType.Inner, em.ElyID == om.ElyID)).With(SqlWith.NoLock);
+                if ((int.TryParse(opttorID, out opttorNum) ? opttorQuery.Where((em) => em.ElyID == opttorNum || em.ElyCode == opttorID) : opttorQuery.Where((em) => em.ElyCode == opttorID)).ToList().Count <= 0)
                 {
                     resultMsg = ToolHelper.GetResultMsg("操作员不存在");
                     return resultMsg;
