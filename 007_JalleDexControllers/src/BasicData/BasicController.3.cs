@@ -49,16 +49,15 @@ namespace JalleDex.Controllers.BasicData
                 LogHelper.Default.WriteInfo("开始执行价格跟踪查询");
                 // Every join is inner, so a price record lacking a matching partner, product or
                 // unit price row is dropped from the result.
-                var data = sqlContext.db.Queryable<Model.BD.BD_BasicData.PriceTrailModel, Model.BD.BD_BasicData.BtypeModel, Model.BD.BD_Good.GoodsModel, Model.BD.BD_BasicData.PriceTrailModel, Model.BD.BD_Good.GoodsPriceModel>((pt1, bm, gm, pt2, gp) => new JoinQueryInfos(
+                var data = sqlContext.db.Queryable<Model.BD.BD_BasicData.PriceTrailModel, Model.BD.BD_BasicData.BtypeModel, Model.BD.BD_Good.GoodsModel, Model.BD.BD_Good.GoodsPriceModel>((pt1, bm, gm, gp) => new JoinQueryInfos(
                     JoinType.Inner,pt1.BtypeID==bm.BTypeID,
                     JoinType.Inner,pt1.GoodsID==gm.GoodsID,
-                    JoinType.Inner,pt2.GoodsID==pt1.GoodsID&&pt1.UnitID==pt2.UnitID,
                     JoinType.Inner,pt1.GoodsID==gp.GoodsID&&pt1.UnitID==gp.UnitID
                 ))
                     .With("WITH(NOLOCK) ")
                     .WhereIF(!string.IsNullOrEmpty(GoodsID), pt1 => GoodsIds.Contains(pt1.GoodsID.ToString()))
                     .WhereIF(!string.IsNullOrEmpty(BtypeID), pt1 => BtypeIds.Contains(pt1.BtypeID.ToString()))
-                    .Select((pt1, bm, gm, pt2, gp) => new
+                    .Select((pt1, bm, gm, gp) => new
                     {
                         gm.GoodsID,
                         gm.GoodsNo,
@@ -85,7 +84,7 @@ namespace JalleDex.Controllers.BasicData
             }
             catch(Exception ex)
             {
-                result.Success = true;
+                result.Success = false;
                 result.Data = "";
                 result.Message = ex.Message;
             }
