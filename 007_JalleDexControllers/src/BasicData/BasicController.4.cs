@@ -78,7 +78,7 @@ namespace JalleDex.Controllers.BasicData
             }
             catch (Exception ex)
             {
-                resultJson.Success = true;
+                resultJson.Success = false;
                 resultJson.Data = "";
                 resultJson.Message = ex.Message;
             }
