@@ -346,7 +346,8 @@ namespace JalleDex.Controllers.BasicData
             }
             catch (Exception ex)
             {
-                // This path only reports the error text and does not call RollbackTran.
+                // This path rolls back the open transaction and reports the error text.
+                sqlContext.db.RollbackTran();
                 result.Success = false;
                 result.Message = ex.Message;
             }
