@@ -165,13 +165,13 @@ namespace JalleDex.Controllers.BasicData
                 else
                 {
                   int v = Convert.ToInt32(fieldValue);
-                  // Only 3, 4 and 5 survive; any other value, including one of 28 or less, is
-                  // stored as 0. For example 4 stays 4, while 10 and 30 both become 0.
+                  // Values from 0 to 28 are kept; any other value is stored as 0. For example 4 and
+                  // 10 stay as they are, while 30 becomes 0.
                   if (Convert.ToInt32(v) > 28)
                   {
                     v = 0;
                   }
-                  else if (v != 3 && v != 4 && v != 5)
+                  else if (v < 0)
                   {
                     v = 0;
                   }
