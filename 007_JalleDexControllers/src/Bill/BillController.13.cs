@@ -107,11 +107,12 @@ namespace JalleDex.Controllers.Bill
                     }
                 }
 
+                sqlContext.db.BeginTran();
                 //更新
                 if (sqlList.Count > 0)
                 {
-                    // Updates run one by one, then the insert; there is no transaction here, so a
-                    // failure part-way leaves earlier statements applied.
+                    // Updates run one by one, then the insert, inside one transaction, so a
+                    // failure part-way rolls back earlier statements.
                     foreach (dynamic item in sqlList)
                     {
                         sqlContext.db.Ado.ExecuteCommand(item.Sql, item.Params);
@@ -119,11 +120,13 @@ namespace JalleDex.Controllers.Bill
                 }
                 //新增
                 sqlContext.db.Insertable(addItemList).ExecuteCommand();
+                sqlContext.db.CommitTran();
 
                 rm = ToolHelper.GetResultMsg("", saveSuccess);
             }
             catch (Exception ex)
             {
+                sqlContext.db.RollbackTran();
                 rm = ToolHelper.GetResultMsg(ex.Message, none);
             }
             return rm;
