@@ -273,10 +273,10 @@ namespace JalleDex.Controllers.Bill
                                         var day = sqlContext.db.Queryable<GoodsPptGroupModel, GoodsModel>((gp, gm) => new JoinQueryInfos(JoinType.Inner, gp.PptGroupID == gm.PptGroupID)).With("WITH(NOLOCK) ").Where((gp, gm) => gm.GoodsNo == item.GoodsNo).Select((gp, gm) => new { gp.Ppt1ID, gp.Ppt2ID }).First();
                                         if (day != null)
                                         {
-                                            // An error is raised only when both Ppt1ID and Ppt2ID
-                                            // differ from the group's values. A match on either
-                                            // one passes.
-                                            if (item.Ppt1ID != day.Ppt1ID && item.Ppt2ID != day.Ppt2ID)
+                                            // An error is raised when either Ppt1ID or Ppt2ID
+                                            // differs from the group's values. Both must match
+                                            // to pass.
+                                            if (item.Ppt1ID != day.Ppt1ID || item.Ppt2ID != day.Ppt2ID)
                                             {
                                                 nullListDetail.Append("属性值不存在;");
                                             }
