@@ -218,6 +218,7 @@ namespace JalleDex.Controllers.Good
                         goodsUnitJoins, goodsStorageSections, user);
                     if (goodResult.Success)
                     {
+                        retModel.msg = "保存成功";
                         //处理商品详情图
                         if (goodsGraphs != null && goodsGraphs.Count > 0)
                         {
@@ -253,7 +254,6 @@ namespace JalleDex.Controllers.Good
                             }
                         }
                         retModel.Success = true;
-                        retModel.msg = "保存成功";
                         //处理P9 微信商城商品数据 如果该公司开通商城那么P9微信商城对应的商品数据需要强制更新
                         new GoodService().UpdateP9WxGood(goodResult.Model.ID, user.CompanyId);
                     }
