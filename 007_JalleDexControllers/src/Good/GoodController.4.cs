@@ -341,9 +341,8 @@ namespace JalleDex.Controllers.Good
                     #region 商品价格
 
                     
-                    // A null price list is an error. An empty list passes these checks, but the
-                    // later insert then stores no price rows.
-                    if (goods.GoodsPrice != null)
+                    // A null or empty price list is an error.
+                    if (goods.GoodsPrice != null && goods.GoodsPrice.Count > 0)
                     {
                         if (goods.GoodsPrice.Count > 0)
                         {
