@@ -132,9 +132,9 @@ namespace JalleDex.Controllers.Good
                     // units stored, 2 + 1 = 3 passes; with 3 stored, 4 is refused.
                     if ((goodsPriceModels.Count + 1) > 3)
                         stringBuilder.Append("商品计量单位最多只能存在三条;");
-                    // A new unit is accepted only if the base unit, unitid 1, is already stored
-                    // for this goods.
-                    if (!add)
+                    // A new unit is accepted only if it is the base unit, unitid 1, or the base
+                    // unit is already stored for this goods.
+                    if (!add && UnitID != 1)
                         stringBuilder.Append("商品必须要有一个基本计量单位，即unitid=1的计量单位;");
                     // An insert writes every column, so any field not sent is filled with an empty
                     // string or 0 here. Stt becomes true when it is not sent.
