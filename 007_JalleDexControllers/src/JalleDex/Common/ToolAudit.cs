@@ -97,7 +97,7 @@ namespace JalleDex.Common
             int checkCount = 0;
             // CheckSttChanged either throws or returns true. It is in this condition only so that
             // its concurrency checks run before any rule is evaluated.
-            if (ConfirmAuditStt != (int)EnumBillState.Approved
+            if (bill.ConfirmAuditStt != (int)EnumBillState.Approved
                 && IsNeedCheckBillType(bill.BillType)
                 && CheckSttChanged(bill, bill.MainTable)
                 && bill.AuditStatus != (int)EnumBillState.Checked)
@@ -971,12 +971,19 @@ namespace JalleDex.Common
         /// <param name="isNeedAudit">是否需要审核</param>
         private bool SaveAuditInfo(bool isNeedAudit, ref string msg)
         {
-            if (isNeedAudit)
+            if (isNeedAudit && auditBill != null)
             {
                 auditBill.BillNo = bill.BillNo;
-                SaveAuditing(auditBill);
+                if (!SaveAuditing(auditBill))
+                {
+                    throw new Exception(string.Format("单据【{0}】审核信息保存失败", bill.BillCode));
+                }
                 msg = "\r\n单据已经提交审核";
                 return true;
+            }
+            if (AuditCheckMsg.Length > 0)
+            {
+                msg = AuditCheckMsg.ToString();
             }
             return false;
         }
