@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Http;
 
@@ -186,6 +187,14 @@ namespace JalleDex.Common
         public string GetOrderWay(string SortingWay)
         {
             string OrderWay = string.IsNullOrEmpty(SortingWay) ? "BillCode DESC" : SortingWay;
+            // 排序方式只能是列名和排序方向
+            foreach (string part in OrderWay.Split(','))
+            {
+                if (!Regex.IsMatch(part, @"^\s*[\w\.\[\]]+(\s+(asc|desc))?\s*$", RegexOptions.IgnoreCase))
+                {
+                    throw new ArgumentException("SortingWay");
+                }
+            }
             SortingWay = OrderWay;
             return OrderWay;
         }
