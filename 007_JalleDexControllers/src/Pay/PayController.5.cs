@@ -408,9 +408,12 @@ namespace JalleDex.Controllers.Pay
                             this.toolPublic.SaveDeteil(payRecBill.payRecDetail, billNo, 401);
                             // Each settlement line is linked to the new voucher before the batch
                             // insert.
-                            payRecList.ForEach(a => a.PayRecBillNo = billNo);
+                            if (payRecList != null)
+                            {
+                                payRecList.ForEach(a => a.PayRecBillNo = billNo);
 
-                            this.sqlContext.db.Insertable(payRecList).ExecuteCommand();
+                                this.sqlContext.db.Insertable(payRecList).ExecuteCommand();
+                            }
 
                             if (payRecBill.Attachments != null)
                             {
