@@ -45,9 +45,9 @@ namespace JalleDex.Controllers.Pay
                 // any other value, only saves the bill as a draft.
                 int IsPosting = data.data.IsPosting == null ? 0 : Convert.ToInt32(data.data.IsPosting); // 是否过账
                 FeeRecBillModel good = JsonConvert.DeserializeObject<FeeRecBillModel>(JsonConvert.SerializeObject(data.data.feeRecBill));
-                // If mulAccounts is absent this can come back null, and the later goods.Count
-                // checks would then throw into the outer catch.
-                List<MulAccountsModel> goods = JsonConvert.DeserializeObject<List<MulAccountsModel>>(JsonConvert.SerializeObject(data.data.mulAccounts));
+                // If mulAccounts is absent this can come back null, so an empty list is used
+                // instead.
+                List<MulAccountsModel> goods = JsonConvert.DeserializeObject<List<MulAccountsModel>>(JsonConvert.SerializeObject(data.data.mulAccounts)) ?? new List<MulAccountsModel>();
                 if (good != null)
                 {
                     LogHelper.Default.WriteInfo("验证单据编号");
@@ -156,10 +156,10 @@ namespace JalleDex.Controllers.Pay
                             {
                                 tips.Append("现金费用单不允许挂往来，付款金额必须等于单据合计金额;");
                             }
-                            if (good.FinanceID == null || good.FinanceID == 0)
-                            {
-                                tips.Append("现金费用单必须有付款账户及付款金额;");
-                            }
+                        }
+                        if (good.FinanceID == null || good.FinanceID == 0)
+                        {
+                            tips.Append("现金费用单必须有付款账户及付款金额;");
                         }
                         
                     }
