@@ -46,7 +46,7 @@ namespace JalleDex.Controllers.Pay
                 // typed models; a missing feeRecBill gives null and skips all validation and
                 // saving.
                 FeeRecBillModel feeRecBill = JsonConvert.DeserializeObject<FeeRecBillModel>(JsonConvert.SerializeObject(data.data.feeRecBill));
-                List<MulAccountsModel> mulAccounts = JsonConvert.DeserializeObject<List<MulAccountsModel>>(JsonConvert.SerializeObject(data.data.mulAccounts));
+                List<MulAccountsModel> mulAccounts = JsonConvert.DeserializeObject<List<MulAccountsModel>>(JsonConvert.SerializeObject(data.data.mulAccounts)) ?? new List<MulAccountsModel>();
 
                 if (feeRecBill != null)
                 {
