@@ -293,7 +293,7 @@ namespace JalleDex.Controllers.PurChase
                                      }).First();
                                     if (pptGroup != null)
                                     {
-                                        if (item.Ppt1ID != pptGroup.Ppt1ID && item.Ppt2ID != pptGroup.Ppt2ID)
+                                        if (item.Ppt1ID != pptGroup.Ppt1ID || item.Ppt2ID != pptGroup.Ppt2ID)
                                         {
                                             isErrMsg.Append("属性值不存在;");
                                         }
@@ -320,7 +320,7 @@ namespace JalleDex.Controllers.PurChase
 
                                 if (Convert.ToInt32(objMultiWhs) == 1)//启用多仓库业务
                                 {
-                                    if (item.WhsID == thisData.pchOrdBill.WhsID)
+                                    if (item.WhsID != thisData.pchOrdBill.WhsID)
                                     {
                                         if (sqlContext.db.Queryable<WhsModel>().With(SqlWith.NoLock).Where(a => a.WhsNO == item.WhsNO.Trim()).ToList().Count == 0)
                                         {
