@@ -148,6 +148,10 @@ namespace JalleDex.Controllers.PurChase
                     if (string.IsNullOrEmpty(pchBillModel.LogistBTypeCode))
                     {
                         pchBillModel.LogistBtypeID = 0;
+                        if (pchBillModel.FreightTotal < pchBillModel.Freight)
+                        {
+                            mason.Append("当运费存在未付款金额时，物流公司不能为空;");
+                        }
                     }
                     else
                     {
@@ -400,7 +404,7 @@ namespace JalleDex.Controllers.PurChase
                                         Select((gp, gm) => new { gp.Ppt1ID, gp.Ppt2ID }).First();
                                     if (pptGroup != null)
                                     {
-                                        if (item.Ppt1ID != pptGroup.Ppt1ID && item.Ppt2ID != pptGroup.Ppt2ID)
+                                        if (item.Ppt1ID != pptGroup.Ppt1ID || item.Ppt2ID != pptGroup.Ppt2ID)
                                         {
                                             errorMsgBuilder.Append("属性值不存在;");
                                         }
@@ -429,7 +433,7 @@ namespace JalleDex.Controllers.PurChase
                                 item.WhsID = Convert.ToInt32(WhsID);
                                 if (Convert.ToInt32(isUsMultiWhs) == 1)
                                 {
-                                    if (item.WhsID == pchBillModel.WhsID)
+                                    if (item.WhsID != pchBillModel.WhsID)
                                     {
                                         if (sqlContext.db.Queryable<WhsModel>().With(SqlWith.NoLock).Where(a => a.WhsNO == item.WhsNO).ToList().Count == 0)
                                         {
