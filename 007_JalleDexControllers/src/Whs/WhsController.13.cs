@@ -307,9 +307,9 @@ namespace JalleDex.Controllers.Whs
                                     }).First();
                                     if (ser2 != null)
                                     {
-                                        // A line fails only when both property IDs differ from the
-                                        // group; a match on either one passes.
-                                        if (item.Ppt1ID != ser2.Ppt1ID && item.Ppt2ID != ser2.Ppt2ID)
+                                        // A line fails when either property ID differs from the
+                                        // group; both must match to pass.
+                                        if (item.Ppt1ID != ser2.Ppt1ID || item.Ppt2ID != ser2.Ppt2ID)
                                         {
                                             sb.Append("属性值不存在;");
                                         }
@@ -340,7 +340,7 @@ namespace JalleDex.Controllers.Whs
                                 item.WhsID = Convert.ToInt32(whsid);
                                 if (Convert.ToInt32(isMultiWhs) == 1)
                                 {
-                                    if (item.WhsID == LossSpillBill.WhsID)
+                                    if (item.WhsID != LossSpillBill.WhsID)
                                     {
                                         if (sqlContext.db.Queryable<WhsModel>().With(SqlWith.NoLock).Where(a => a.WhsNO == item.WhsNO.Trim()).ToList().Count == 0)
                                         {
