@@ -269,9 +269,9 @@ namespace JalleDex.Controllers.Whs
                                                                     }).First();
                                     if (resultGoodsPptGroup != null)
                                     {
-                                        // Rejected only when both property ids differ from the
-                                        // group. A match on either one passes.
-                                        if (item.Ppt1ID != resultGoodsPptGroup.Ppt1ID && item.Ppt2ID != resultGoodsPptGroup.Ppt2ID)
+                                        // Rejected when either property id differs from the
+                                        // group; both must match to pass.
+                                        if (item.Ppt1ID != resultGoodsPptGroup.Ppt1ID || item.Ppt2ID != resultGoodsPptGroup.Ppt2ID)
                                         {
                                             Error_Msg_Detail_Item.Append($"属性值不存在;");
                                         }
@@ -300,7 +300,7 @@ namespace JalleDex.Controllers.Whs
                                 // here too.
                                 if (Convert.ToInt32(IsUseMultiWhs) == 1)
                                 {
-                                    if (item.WhsID == OverFlowBill.WhsID)
+                                    if (item.WhsID != OverFlowBill.WhsID)
                                     {
                                         if (sqlContext.db.Queryable<WhsModel>().With("WITH(NOLOCK) ").Where(a => a.WhsNO == item.WhsNO).ToList().Count == 0)
                                         {
