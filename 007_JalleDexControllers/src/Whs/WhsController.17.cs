@@ -248,9 +248,9 @@ namespace JalleDex.Controllers.Whs
                                     var valid = sqlContext.db.Queryable<GoodsPptGroupModel, GoodsModel>((gp, gm) => new JoinQueryInfos(JoinType.Inner, gp.PptGroupID == gm.PptGroupID)).With(SqlWith.NoLock).Where((gp, gm) => gm.GoodsID.ToString() == item.GoodsNo || gm.GoodsNo == item.GoodsNo).Select((gp, gm) => new { gp.Ppt1ID, gp.Ppt2ID }).First();
                                     if (valid != null)
                                     {
-                                        // The line is rejected only when both property IDs differ
-                                        // from the group's values. A match on either one passes.
-                                        if (item.Ppt1ID != valid.Ppt1ID && item.Ppt2ID != valid.Ppt2ID)
+                                        // The line is rejected when either property ID differs
+                                        // from the group's values.
+                                        if (item.Ppt1ID != valid.Ppt1ID || item.Ppt2ID != valid.Ppt2ID)
                                         {
                                             addmsg.Append("属性值不存在;");
                                         }
