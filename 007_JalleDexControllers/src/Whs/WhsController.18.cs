@@ -217,10 +217,9 @@ namespace JalleDex.Controllers.Whs
                                     var iSCheck = sqlContext.db.Queryable<GoodsPptGroupModel, GoodsModel>((gp, gm) => new JoinQueryInfos(JoinType.Inner, gp.PptGroupID == gm.PptGroupID)).With("WITH(NOLOCK) ").Where((gp, gm) => gm.GoodsID.ToString() == item.GoodsNo || gm.GoodsNo == item.GoodsNo).Select((gp, gm) => new { Ppt1ID = gp.Ppt1ID, Ppt2ID = gp.Ppt2ID }).First();
                                     if (iSCheck != null)
                                     {
-                                        // A line is rejected only when both property IDs differ
-                                        // from the group's pair. Matching either one is enough to
-                                        // pass.
-                                        if (item.Ppt1ID != iSCheck.Ppt1ID && item.Ppt2ID != iSCheck.Ppt2ID)
+                                        // A line is rejected when either property ID differs
+                                        // from the group's pair. Both must match to pass.
+                                        if (item.Ppt1ID != iSCheck.Ppt1ID || item.Ppt2ID != iSCheck.Ppt2ID)
                                         {
                                             StockDetailmemo.Append("属性值不存在;");
                                         }
