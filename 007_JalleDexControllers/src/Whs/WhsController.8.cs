@@ -313,10 +313,9 @@ namespace JalleDex.Controllers.Whs
 
                                     if (list != null)
                                     {
-                                        // The line is rejected only when both attribute IDs differ
-                                        // from the group's first row. If one of them matches, the
-                                        // line passes.
-                                        if (item.Ppt1ID != list.Ppt1ID && item.Ppt2ID != list.Ppt2ID)
+                                        // The line is rejected when either attribute ID differs
+                                        // from the group's first row.
+                                        if (item.Ppt1ID != list.Ppt1ID || item.Ppt2ID != list.Ppt2ID)
                                         {
                                             error.Append("属性值不存在;");
                                         }
@@ -337,14 +336,13 @@ namespace JalleDex.Controllers.Whs
                             else
                             {
                                 // An unknown line warehouse gives WhsID 0. With multi-warehouse
-                                // switched on, that passes, because the existence check below only
-                                // runs when the ID equals the header's.
+                                // switched on, the existence check below rejects it.
                                 var whsId = sqlContext.db.Queryable<WhsModel>().With(SqlWith.NoLock).Where(a => a.WhsNO == item.WhsNO.Trim()).Select(a => a.WhsID).First();
                                 object obj = sqlContext.db.Ado.GetScalar("select IsUseMultiWhs from SS_BillMultiWhsSet(NOLOCK) where billtypeid=304");//获取多仓库业务是否启用
                                 item.WhsID = Convert.ToInt32(whsId);
                                 if (Convert.ToInt32(obj) == 1)
                                 {
-                                    if (item.WhsID == OutWhsBill.WhsID)
+                                    if (item.WhsID != OutWhsBill.WhsID)
                                     {
                                         var l = sqlContext.db.Queryable<WhsModel>().With(SqlWith.NoLock).Where(a => a.WhsNO == item.WhsNO.Trim()).ToList();
                                         if (l.Count == 0)
