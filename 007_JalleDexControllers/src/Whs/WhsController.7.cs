@@ -307,7 +307,7 @@ namespace JalleDex.Controllers.Whs
                                     }
                                     else
                                     {
-                                        if (item.Ppt1ID != ppt.Ppt1ID && item.Ppt2ID != ppt.Ppt2ID)
+                                        if (item.Ppt1ID != ppt.Ppt1ID || item.Ppt2ID != ppt.Ppt2ID)
                                         {
                                             strDetailValues.Append("属性值不存在;");
                                         }
@@ -332,7 +332,7 @@ namespace JalleDex.Controllers.Whs
                                 item.WhsID = Convert.ToInt32(whsModel);
                                 if (Convert.ToInt32(isUseMultiWhs) == 1)//选择启用多仓库TRUE
                                 {
-                                    if (item.WhsID == InWhsBill.WhsID)
+                                    if (item.WhsID != InWhsBill.WhsID)
                                     {
                                         if (sqlContext.db.Queryable<WhsModel>().With("WITH(NOLOCK) ").Where(a => a.WhsNO == item.WhsNO.Trim()).ToList().Count == 0)
                                         {
