@@ -89,7 +89,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                 // row makes ExecuteScalar return null, and ToString then throws; this method has
                 // no catch.
                 string str4 = "SELECT LimitValue FROM dbo.MdD9_UserLimit WHERE TypeID_=@LoginID AND LimitType='LookAllUserSaleData'";
-                if (D9App.DBManager.SQLDBManger.getDbDapperHelper(model.DbName).ExecuteScalar(str4, new { LoginID = model.LoginID }, 60, null, null).ToString() == "0")
+                if ((D9App.DBManager.SQLDBManger.getDbDapperHelper(model.DbName).ExecuteScalar(str4, new { LoginID = model.LoginID }, 60, null, null) ?? "0").ToString() == "0")
                 {
                     str3 = " and bill.creator=(SELECT TypeID_ FROM dbo.MdD9_User WHERE LoginID=@LoginID) ";
                 }

@@ -50,7 +50,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             string Wherestr = "";
             string BillWhestr = "";
             string SqlStr_Team = "SELECT LimitValue FROM dbo.MdD9_UserLimit WHERE TypeID_=@LoginID AND LimitType='LookAllUserSaleData'";
-            if (SQLDBManger.getDbDapperHelper(datainfo.DbName).ExecuteScalar(SqlStr_Team, new { LoginID = datainfo.LoginID }).ToString() == "0")
+            if ((SQLDBManger.getDbDapperHelper(datainfo.DbName).ExecuteScalar(SqlStr_Team, new { LoginID = datainfo.LoginID }) ?? "0").ToString() == "0")
             {
                 //只能看自己的销售
                 BillWhestr = " and bill.creator=(SELECT TypeID_ FROM dbo.MdD9_User WHERE LoginID=@LoginID) ";
@@ -204,7 +204,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             string Wherestr = "";
             string BillWhestr = "";
             string SqlStr_Team = "SELECT LimitValue FROM dbo.MdD9_UserLimit WHERE TypeID_=@LoginID AND LimitType='LookAllUserSaleData'";
-            if (SQLDBManger.getDbDapperHelper(datainfo.DbName).ExecuteScalar(SqlStr_Team, new { LoginID = datainfo.LoginID }).ToString() == "0")
+            if ((SQLDBManger.getDbDapperHelper(datainfo.DbName).ExecuteScalar(SqlStr_Team, new { LoginID = datainfo.LoginID }) ?? "0").ToString() == "0")
             {
                 //只能看自己的销售
                 BillWhestr = " and bill.creator=(SELECT TypeID_ FROM dbo.MdD9_User WHERE LoginID=@LoginID) ";
