@@ -294,6 +294,13 @@ public class D9ReportBillsTests
         Assert.Equal((500m, 320m, 180m), (supplier.Num("SumBillTotal"), supplier.Num("SumGatherTotal"), supplier.Num("SumBalanceTotal")));
         var buy = Assert.Single(supplier.GetProperty("BodyList").EnumerateArray());
         Assert.Equal(("CG-1", 180m), (buy.Text("BillCode"), buy.Num("BalanceTotal")));
+
+        // Archived bills stay on their side: the sale in the customer list, the purchase out of it.
+        host.Sql(db, @"INSERT INTO PD_SellBill_His(BillNo,BillCode,BillDate,BTypeID,BillQty,Total) VALUES(9,'XS-H','2024-03-09',1,1,40);
+            INSERT INTO PD_PchBill_His(BillNo,BillCode,BillDate,BTypeID,BillQty,Total) VALUES(9,'CG-H','2024-03-09',1,1,60)");
+        var codes = (await D9RepBills.Data(host, "GetBTypeBillGatherList", GatherQuery(db, "1", ""))).GetProperty("BodyList").Column("BillCode");
+        Assert.Contains("XS-H", codes);
+        Assert.DoesNotContain("CG-H", codes);
     }
 
     private static object Permission(string db, string loginID, string billType, string billNo) =>

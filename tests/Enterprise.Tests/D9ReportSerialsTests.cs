@@ -116,6 +116,7 @@ public class D9ReportSerialsTests
         var rows = await D9RepBills.Data(host, "GetSerialBill", new { DbName = db, BillType = "Buy", BillNumberID = "1", DetailID = "" });
         Assert.Equal(new[] { "1:SN-001", "1:SN-002", "2:SN-201" }, rows.EnumerateArray().Select(r => r.Text("DetailID") + ":" + r.Text("Serial")).OrderBy(s => s));
         Assert.Equal(new[] { "SN-201" }, (await D9RepBills.Data(host, "GetSerialBill", new { DbName = db, BillType = "Buy", BillNumberID = "1", DetailID = "2" })).Column("Serial"));
+        Assert.Equal(3, (await D9RepBills.Data(host, "GetSerialBill", new { DbName = db, BillType = "Buy", BillNumberID = "1" })).GetArrayLength());
         var order = await D9RepBills.Phone(host, "GetSerialBill", new { DbName = db, BillType = "SaleOrder", BillNumberID = "1", DetailID = "" });
         Assert.Equal(("0", "当前单据不支持查看序列号"), (order.GetProperty("Code").GetString(), order.GetProperty("Msg").GetString()));
     }

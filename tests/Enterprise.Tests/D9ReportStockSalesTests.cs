@@ -519,6 +519,9 @@ public class D9ReportSalesTests : D9ReportTestBase
         Assert.Equal(30m, Num(own, "SumTaxTotal"));
         Assert.Equal(10m, Num(own, "SumGatherTotal"));
         Assert.Equal("1", own.GetProperty("SaleRanking").GetString());
+        // Without a stored limit row the user sees its own bills only.
+        host.Sql(db, "DELETE FROM MdD9_UserLimit WHERE TypeID_='L3'");
+        Assert.Equal(30m, Num((await Phone("GetMainBoardOfMySaleReport", new { DbName = db, LoginID = "L3", DateType = "Day" })).GetProperty("Data"), "SumTaxTotal"));
 
         var unknown = await Phone("GetMainBoardOfMySaleReport", new { DbName = db, LoginID = "nobody", DateType = "Day" });
         Assert.Equal("0", unknown.GetProperty("Code").GetString());

@@ -54,7 +54,7 @@ public class JalleDexAuditJobsTests
         var detail = JdBills.Rows(await s.Get("api/Audit/GetAuditBillDetail?PageNo=&PageSize=&BillNo=1&BillTypeID=200&OperatorID=2&IsAudited=2"));
         Assert.Equal(new[] { "Bob:1", "Ann:0", "Cid:0" }, detail.Select(d => d.GetProperty("Elys").GetString() + ":" + d.GetProperty("CanAudit").GetInt32()));
 
-        Assert.Equal(3, (await Audit(s, 1, 2)).GetProperty("Data").GetInt32());
+        Assert.Equal(3, (await Audit(s, 1, "E02")).GetProperty("Data").GetInt32());                 // Bob by his employee code
         Assert.Equal(2, Assert.Single(await Waiting(1)).GetProperty("BillStepID").GetInt32());
         Assert.Equal(3, (await Audit(s, 2, 1)).GetProperty("Data").GetInt32());
         var last = await Audit(s, 3, 3);

@@ -183,8 +183,8 @@ public class JalleDexBasicJobsTests
     public async Task UpdateBtypeNeeded_WritesOnlyTheNamedFields_OrNothingWhenOneIsWrong()
     {
         var s = await PartnerSet(app);
-        Ok(await s.PostExact("api/Basic/UpdateBtypeNeeded", new { btypeID = 1, needColumns = "btypename=Acme Group,tel=777,pricetrack=0,btypetypecode=T02,paidcircle=9" }));
-        Assert.Equal("B01|Acme Group|777|0|2|0|1|1", Partner(s, 1, "BTypeCode, BTypeName, Tel, PriceTrack, BtypeTypeID, PaidCircle, AreaID, ElyID"));
+        Ok(await s.PostExact("api/Basic/UpdateBtypeNeeded", new { btypeID = 1, needColumns = "btypename=Acme Group,tel=777,pricetrack=0,btypetypecode=T02,paidcircle=9,paiddeadline=10" }));
+        Assert.Equal("B01|Acme Group|777|0|2|0|10|1|1", Partner(s, 1, "BTypeCode, BTypeName, Tel, PriceTrack, BtypeTypeID, PaidCircle, PaidDeadline, AreaID, ElyID"));
 
         Refused(await s.PostExact("api/Basic/UpdateBtypeNeeded", new { btypeID = 1, needColumns = "tel=888,btypetypecode=T09,elycode=E09" }), "单位类型ID不存在;职员编号不存在;");
         Refused(await s.PostExact("api/Basic/UpdateBtypeNeeded", new { btypeID = 1, needColumns = "pricetrack=5" }), "是否启用价格跟踪只能传入0或1;");

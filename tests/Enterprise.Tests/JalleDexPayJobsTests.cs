@@ -81,6 +81,11 @@ public class JalleDexPayJobsTests
         var agency = JdBills.Rows(await s.Get("api/Pay/GetFeeMulAccounts?BillCode=&BillNo="));            // default order BillCode DESC
         Assert.Equal(new[] { "DF-2", "DF-1", "DF-1" }, agency.Select(a => a.GetProperty("BillCode").GetString()));
         Assert.Equal("代付费用单", Assert.Single(JdBills.Rows(await s.Get("api/Pay/GetFeeMulAccounts?BillCode=DF-2&BillNo="))).GetProperty("BillName").GetString());
+
+        // A single-account bill may leave the account list out.
+        var single = Bill("FY-2", 10, "feeRecDetail", ("6601", 10));
+        (single["FinanceCode"], single["PayRecTotal"]) = ("1001", 10m);
+        Assert.Equal("保存成功", JdBills.Text(await s.PostExact("api/Pay/GeneralBillAdd", new { data = new { IsPosting = 0, feeRecBill = single } })));
     }
 
     [Fact]

@@ -203,6 +203,7 @@ public class JalleDexWhsBillJobsTests
 
         // With several warehouses allowed on the bill, the line keeps its own warehouse and that warehouse's position.
         s.Sql("INSERT INTO SS_BillMultiWhsSet (BillTypeID, IsUseMultiWhs) VALUES (303, 1)");
+        Refused(await In(Bill("IN-3", "InOutWhsDetail", Io("G1", 1, 10).With(("WhsNO", "W9")))), "主表:明细表商品编号【G1】:仓库不存在;");
         JpBills.Saved(await In(other));
         Assert.Equal("1|2|2", string.Join("|", JpBills.Row(s, "SELECT b.WhsID, d.WhsID, d.WhsPtID FROM PD_InOutWhsBill b JOIN PD_InOutWhsDetail d ON d.BillNo = b.BillNo").ItemArray));
     }
