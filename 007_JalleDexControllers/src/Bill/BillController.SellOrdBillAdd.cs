@@ -270,13 +270,13 @@ namespace JalleDex.Controllers.Bill
                                     }
                                     else
                                     {
-                                        var day = sqlContext.db.Queryable<GoodsPptGroupModel, GoodsModel>((gp, gm) => new JoinQueryInfos(JoinType.Inner, gp.PptGroupID == gm.PptGroupID)).With("WITH(NOLOCK) ").Where((gp, gm) => gm.GoodsNo == item.GoodsNo).Select((gp, gm) => new { gp.Ppt1ID, gp.Ppt2ID }).First();
-                                        if (day != null)
+                                        var pptGroup = sqlContext.db.Queryable<GoodsPptGroupModel, GoodsModel>((gp, gm) => new JoinQueryInfos(JoinType.Inner, gp.PptGroupID == gm.PptGroupID)).With("WITH(NOLOCK) ").Where((gp, gm) => gm.GoodsNo == item.GoodsNo).Select((gp, gm) => new { gp.Ppt1ID, gp.Ppt2ID }).First();
+                                        if (pptGroup != null)
                                         {
                                             // An error is raised when either Ppt1ID or Ppt2ID
                                             // differs from the group's values. Both must match
                                             // to pass.
-                                            if (item.Ppt1ID != day.Ppt1ID || item.Ppt2ID != day.Ppt2ID)
+                                            if (item.Ppt1ID != pptGroup.Ppt1ID || item.Ppt2ID != pptGroup.Ppt2ID)
                                             {
                                                 nullListDetail.Append("属性值不存在;");
                                             }

@@ -44,18 +44,18 @@ namespace JalleDex.Controllers.Pay
                 // 1 posts the bill after saving and 2 submits it for approval. A missing value, or
                 // any other value, only saves the bill as a draft.
                 int IsPosting = data.data.IsPosting == null ? 0 : Convert.ToInt32(data.data.IsPosting); // 是否过账
-                FeeRecBillModel good = JsonConvert.DeserializeObject<FeeRecBillModel>(JsonConvert.SerializeObject(data.data.feeRecBill));
+                FeeRecBillModel feeRecBill = JsonConvert.DeserializeObject<FeeRecBillModel>(JsonConvert.SerializeObject(data.data.feeRecBill));
                 // If mulAccounts is absent this can come back null, so an empty list is used
                 // instead.
-                List<MulAccountsModel> goods = JsonConvert.DeserializeObject<List<MulAccountsModel>>(JsonConvert.SerializeObject(data.data.mulAccounts)) ?? new List<MulAccountsModel>();
-                if (good != null)
+                List<MulAccountsModel> mulAccounts = JsonConvert.DeserializeObject<List<MulAccountsModel>>(JsonConvert.SerializeObject(data.data.mulAccounts)) ?? new List<MulAccountsModel>();
+                if (feeRecBill != null)
                 {
                     LogHelper.Default.WriteInfo("验证单据编号");
-                    if (string.IsNullOrEmpty(good.BillCode))
+                    if (string.IsNullOrEmpty(feeRecBill.BillCode))
                     {
                         tips.Append("单据编号不能为空;");
                     }
-                    else if (sqlContext.db.Queryable<FeeRecBillModel>().With(SqlWith.NoLock).Where(a => a.BillCode == good.BillCode).Any())
+                    else if (sqlContext.db.Queryable<FeeRecBillModel>().With(SqlWith.NoLock).Where(a => a.BillCode == feeRecBill.BillCode).Any())
                     {
                         tips.Append("单据编号已存在;");
                     }
@@ -63,8 +63,8 @@ namespace JalleDex.Controllers.Pay
                     LogHelper.Default.WriteInfo("验证经手人");
                     // The handler code is trimmed for the lookup, but it is checked for emptiness
                     // before trimming, so an all-space code still reaches the query.
-                    var Ely = string.IsNullOrEmpty(good.ElyCode) ? null : sqlContext.db.Queryable<EmployeeModel>().With(SqlWith.NoLock).First(a => a.ElyCode == good.ElyCode.Trim());
-                    if (string.IsNullOrEmpty(good.ElyCode))
+                    var Ely = string.IsNullOrEmpty(feeRecBill.ElyCode) ? null : sqlContext.db.Queryable<EmployeeModel>().With(SqlWith.NoLock).First(a => a.ElyCode == feeRecBill.ElyCode.Trim());
+                    if (string.IsNullOrEmpty(feeRecBill.ElyCode))
                     {
                         tips.Append("经手人不能为空;");
                     }
@@ -74,69 +74,69 @@ namespace JalleDex.Controllers.Pay
                     }
                     else
                     {
-                        good.ElyID = Ely.ElyID;
+                        feeRecBill.ElyID = Ely.ElyID;
                     }
                     LogHelper.Default.WriteInfo("验证部门");
                     // When no department code is sent, the department comes from the handler's
                     // employee record. That lookup uses the untrimmed handler code, unlike the
                     // handler check above.
-                    if (string.IsNullOrEmpty(good.DeptCode))
+                    if (string.IsNullOrEmpty(feeRecBill.DeptCode))
                     {
-                        var Dept = sqlContext.db.Queryable<EmployeeModel>().With(SqlWith.NoLock).First(a => a.ElyCode == good.ElyCode);
+                        var Dept = sqlContext.db.Queryable<EmployeeModel>().With(SqlWith.NoLock).First(a => a.ElyCode == feeRecBill.ElyCode);
                         if (Dept == null)
                         {
                             tips.Append("未获取到部门;");
                         }
                         else
                         {
-                            good.DeptID = Dept.DeptId;
+                            feeRecBill.DeptID = Dept.DeptId;
                         }
                     }
                     else
                     {
-                        var Dept = sqlContext.db.Queryable<DeptModel>().With(SqlWith.NoLock).First(a => a.DeptCode == good.DeptCode.Trim());
+                        var Dept = sqlContext.db.Queryable<DeptModel>().With(SqlWith.NoLock).First(a => a.DeptCode == feeRecBill.DeptCode.Trim());
                         if (Dept == null)
                         {
                             tips.Append("部门不存在;");
                         }
                         else
                         {
-                            good.DeptID = Dept.DeptID;
+                            feeRecBill.DeptID = Dept.DeptID;
                         }
                     }
                     LogHelper.Default.WriteInfo("验证收付款账户");
                     // -100 marks the bill as paid through several accounts, and the per-account
-                    // rows in goods carry the real accounts. 0 means no account, and any other
+                    // rows in mulAccounts carry the real accounts. 0 means no account, and any other
                     // value is a single account ID.
-                    if (goods.Count > 0)
+                    if (mulAccounts.Count > 0)
                     {
-                        good.FinanceID = -100;
+                        feeRecBill.FinanceID = -100;
                     }
-                    else if (string.IsNullOrEmpty(good.FinanceCode))
+                    else if (string.IsNullOrEmpty(feeRecBill.FinanceCode))
                     {
-                        good.FinanceID = 0;
+                        feeRecBill.FinanceID = 0;
                     }
                     else
                     {
-                        var Finance = sqlContext.db.Queryable<FinanceModel>().With(SqlWith.NoLock).Where(a => a.FinanceNO == good.FinanceCode.Trim()).Select(a => a.FinanceID).ToList();
+                        var Finance = sqlContext.db.Queryable<FinanceModel>().With(SqlWith.NoLock).Where(a => a.FinanceNO == feeRecBill.FinanceCode.Trim()).Select(a => a.FinanceID).ToList();
                         if (Finance.Count == 0)
                         {
-                            good.FinanceID = 0;
+                            feeRecBill.FinanceID = 0;
                             tips.Append("收款账户不存在;");
                         }
                         else
                         {
-                            good.FinanceID = Finance[0];
+                            feeRecBill.FinanceID = Finance[0];
                         }
                     }
                     // Any nonzero FinanceID, including the -100 multi-account marker, requires a
                     // payment amount.
-                    if (good.FinanceID != 0 && (good.PayRecTotal == null || good.PayRecTotal == 0))
+                    if (feeRecBill.FinanceID != 0 && (feeRecBill.PayRecTotal == null || feeRecBill.PayRecTotal == 0))
                     {
                         tips.Append("当前填写了收付款账户，收付款金额不能为空;");
                     }
                     LogHelper.Default.WriteInfo("验证收付款金额");
-                    if (good.PayRecTotal == null || good.PayRecTotal == 0)
+                    if (feeRecBill.PayRecTotal == null || feeRecBill.PayRecTotal == 0)
                     {
                         tips.Append("收付款金额不能为空且必须大于0;");
                     }
@@ -145,26 +145,26 @@ namespace JalleDex.Controllers.Pay
                         // These cross-checks only run for multi-account payment. For example,
                         // accounts of 60 and 40 must sum to a PayRecTotal of 100, which must also
                         // equal Total, because this bill cannot leave an open balance.
-                        if (goods.Count > 0)
+                        if (mulAccounts.Count > 0)
                         {
-                            var SumTotal = goods.Sum(a => Convert.ToDecimal(a.Total));
-                            if (good.PayRecTotal != SumTotal)
+                            var SumTotal = mulAccounts.Sum(a => Convert.ToDecimal(a.Total));
+                            if (feeRecBill.PayRecTotal != SumTotal)
                             {
                                 tips.Append("当前账户为多账户收款，但多账户收款金额与主表收款金额不一致;");
                             }
-                            if (good.PayRecTotal != good.Total)
+                            if (feeRecBill.PayRecTotal != feeRecBill.Total)
                             {
                                 tips.Append("现金费用单不允许挂往来，付款金额必须等于单据合计金额;");
                             }
                         }
-                        if (good.FinanceID == null || good.FinanceID == 0)
+                        if (feeRecBill.FinanceID == null || feeRecBill.FinanceID == 0)
                         {
                             tips.Append("现金费用单必须有付款账户及付款金额;");
                         }
                         
                     }
                     LogHelper.Default.WriteInfo("验证合计金额");
-                    if (good.Total == null)
+                    if (feeRecBill.Total == null)
                     {
                         tips.Append("合计金额不能为空;");
                     }
@@ -174,15 +174,15 @@ namespace JalleDex.Controllers.Pay
                         // below, and the sum is rounded to two places. The N2 format inserts group
                         // separators, which decimal.Parse accepts under the current culture. For
                         // example, 1234.567 becomes "1,234.57" and then 1234.57.
-                        var ExpTotal = good.feeRecDetail.Sum(a => a.Total);
+                        var ExpTotal = feeRecBill.feeRecDetail.Sum(a => a.Total);
                         ExpTotal = decimal.Parse(string.Format("{0:N2}", ExpTotal));
-                        if (good.Total != ExpTotal)
+                        if (feeRecBill.Total != ExpTotal)
                         {
                             tips.Append("单据合计金额与明细表的合计金额合计不一致;");
                         }
                     }
                     LogHelper.Default.WriteInfo("验证制单人");
-                    if (string.IsNullOrEmpty(good.CreatorNo))
+                    if (string.IsNullOrEmpty(feeRecBill.CreatorNo))
                     {
                         tips.Append("制单人不能为空;");
                     }
@@ -191,40 +191,40 @@ namespace JalleDex.Controllers.Pay
                         LogHelper.Default.WriteInfo("验证制单人");
                         // The left join to operators does not filter, so any employee with this
                         // code is accepted as the creator. The first row's ElyID is used.
-                        var employee = sqlContext.db.Queryable<EmployeeModel, OperatorModel>((em, om) => new JoinQueryInfos(JoinType.Left, em.ElyID == om.ElyID)).With(SqlWith.NoLock).Where((em) => em.ElyCode == good.CreatorNo.Trim()).ToList();
+                        var employee = sqlContext.db.Queryable<EmployeeModel, OperatorModel>((em, om) => new JoinQueryInfos(JoinType.Left, em.ElyID == om.ElyID)).With(SqlWith.NoLock).Where((em) => em.ElyCode == feeRecBill.CreatorNo.Trim()).ToList();
                         if (employee.Count <= 0)
                         {
                             tips.Append("制单人不存在;");
                         }
                         else
                         {
-                            good.Creator = employee[0].ElyID;
+                            feeRecBill.Creator = employee[0].ElyID;
                         }
                     }
                     LogHelper.Default.WriteInfo("验证常规字段赋值");
                     // Fixed header values for a new draft. PosTime 1900-01-01 together with
                     // PosElyID 0 mark the bill as not yet posted.
-                    good.BillTypeID = 403;
-                    good.BTypeID = 0;
-                    good.PaidTotal = decimal.Parse(string.Format("{0:N2}", 0));
-                    good.CreateTime = DateTime.Now;
-                    good.PosElyID = 0;
-                    good.PosTime = DateTime.Parse("1900-01-01 00:00:00");
-                    good.Summary = string.IsNullOrEmpty(good.Summary) ? "" : good.Summary;
-                    good.Description = string.IsNullOrEmpty(good.Description) ? "" : good.Description;
-                    good.Red = 0;
-                    good.StlTag = 0;
-                    good.IsDraft = true;
-                    good.IsOS = 0;
-                    good.AuditStatus = 0;
+                    feeRecBill.BillTypeID = 403;
+                    feeRecBill.BTypeID = 0;
+                    feeRecBill.PaidTotal = decimal.Parse(string.Format("{0:N2}", 0));
+                    feeRecBill.CreateTime = DateTime.Now;
+                    feeRecBill.PosElyID = 0;
+                    feeRecBill.PosTime = DateTime.Parse("1900-01-01 00:00:00");
+                    feeRecBill.Summary = string.IsNullOrEmpty(feeRecBill.Summary) ? "" : feeRecBill.Summary;
+                    feeRecBill.Description = string.IsNullOrEmpty(feeRecBill.Description) ? "" : feeRecBill.Description;
+                    feeRecBill.Red = 0;
+                    feeRecBill.StlTag = 0;
+                    feeRecBill.IsDraft = true;
+                    feeRecBill.IsOS = 0;
+                    feeRecBill.AuditStatus = 0;
 
                     LogHelper.Default.WriteInfo("验证出货单明细");
                     // If feeRecDetail is null, both this check and the Total sum above throw into
                     // the outer catch.
-                    if (good.feeRecDetail.Count > 0)
+                    if (feeRecBill.feeRecDetail.Count > 0)
                     {
                         int i = 0;
-                        foreach (FeeRecDetailModel detail in good.feeRecDetail)
+                        foreach (FeeRecDetailModel detail in feeRecBill.feeRecDetail)
                         {
                             StringBuilder sb = new StringBuilder();
                             i++;
@@ -270,43 +270,43 @@ namespace JalleDex.Controllers.Pay
                         }
                     }
                    
-                    if (goods.Count > 0)
+                    if (mulAccounts.Count > 0)
                     {
                         LogHelper.Default.WriteInfo("验证付款多账户");
-                        foreach (MulAccountsModel mulAccounts in goods)
+                        foreach (MulAccountsModel mulAccount in mulAccounts)
                         {
                             StringBuilder sb = new StringBuilder();
-                            mulAccounts.BillTypeID = 403;
+                            mulAccount.BillTypeID = 403;
                             LogHelper.Default.WriteInfo("验证付款账户");
-                            if (string.IsNullOrEmpty(mulAccounts.FinanceCode))
+                            if (string.IsNullOrEmpty(mulAccount.FinanceCode))
                             {
                                 sb.Append("付款账户不能为空;");
                             }
                             else
                             {
-                                var Finance = sqlContext.db.Queryable<FinanceModel>().With(SqlWith.NoLock).Where(a => a.FinanceNO == mulAccounts.FinanceCode.Trim()).Select(a => a.FinanceID).ToList();
+                                var Finance = sqlContext.db.Queryable<FinanceModel>().With(SqlWith.NoLock).Where(a => a.FinanceNO == mulAccount.FinanceCode.Trim()).Select(a => a.FinanceID).ToList();
                                 if (Finance.Count == 0)
                                 {
-                                    mulAccounts.FinanceID = 0;
+                                    mulAccount.FinanceID = 0;
                                     sb.Append("多账户付款账户ID在系统的项目项目表里不存在;");
                                 }
                                 else
                                 {
-                                    mulAccounts.FinanceID = Finance[0];
+                                    mulAccount.FinanceID = Finance[0];
                                 }
                             }
                             LogHelper.Default.WriteInfo("验证各账户付款金额");
                             // A null Total is rejected here only when the account exists.
                             // Otherwise the N2 formatting below turns null into an empty string
                             // and decimal.Parse throws.
-                            if (mulAccounts.FinanceID!=null && mulAccounts.FinanceID > 0 && (mulAccounts.Total==null|| mulAccounts.Total == 0))
+                            if (mulAccount.FinanceID!=null && mulAccount.FinanceID > 0 && (mulAccount.Total==null|| mulAccount.Total == 0))
                             {
                                 sb.Append("付款账户存在，则必须存在付款金额;");
                             }
-                            mulAccounts.Total = decimal.Parse(string.Format("{0:N2}", mulAccounts.Total));
+                            mulAccount.Total = decimal.Parse(string.Format("{0:N2}", mulAccount.Total));
                             if (sb.ToString() != "")
                             {
-                                tips.Append("收款多账户ID:【" + mulAccounts.FinanceID + "】:" + sb);
+                                tips.Append("收款多账户ID:【" + mulAccount.FinanceID + "】:" + sb);
                                 // As with details, only the first failing account row is reported.
                                 break;
                             }
@@ -315,43 +315,43 @@ namespace JalleDex.Controllers.Pay
 
                     // This result object is replaced later on success. Its message is kept only
                     // when validation fails.
-                    result = toolPublic.IsAttachment(good.Attachments);
+                    result = toolPublic.IsAttachment(feeRecBill.Attachments);
                     if (!result.Success)
                         tips.Append(result.Message);
                     if (string.IsNullOrEmpty(tips.ToString()))
                     {
                         // Amounts are rounded to two places just before saving so the stored
                         // values match the rounded totals that were checked.
-                        good.Total = decimal.Parse(string.Format("{0:N2}", good.Total));
-                        good.PayRecTotal = decimal.Parse(string.Format("{0:N2}", good.PayRecTotal));
-                        good.PaidTotal = decimal.Parse(string.Format("{0:N2}", good.PaidTotal));
+                        feeRecBill.Total = decimal.Parse(string.Format("{0:N2}", feeRecBill.Total));
+                        feeRecBill.PayRecTotal = decimal.Parse(string.Format("{0:N2}", feeRecBill.PayRecTotal));
+                        feeRecBill.PaidTotal = decimal.Parse(string.Format("{0:N2}", feeRecBill.PaidTotal));
                         // The header, index, details, account rows and attachments are written in
                         // one transaction. Any exception from here on is caught by the outer
                         // catch, which rolls it back.
                         sqlContext.db.BeginTran();
-                        billNo = sqlContext.db.Insertable<FeeRecBillModel>(good).ExecuteReturnIdentity();
+                        billNo = sqlContext.db.Insertable<FeeRecBillModel>(feeRecBill).ExecuteReturnIdentity();
                         // If no identity comes back, nothing else is inserted, but the empty
                         // transaction is still committed and success is reported.
                         if (billNo > 0)
                         {
-                            good.BillNo = billNo;
-                            if (good.IndexDefined != null)
+                            feeRecBill.BillNo = billNo;
+                            if (feeRecBill.IndexDefined != null)
                             {
-                                good.IndexDefined.BillNo = billNo;
-                                good.IndexDefined.BillType = 403;
-                                sqlContext.db.Insertable<BillIndexDefinedModel>(good.IndexDefined).ExecuteCommand();
+                                feeRecBill.IndexDefined.BillNo = billNo;
+                                feeRecBill.IndexDefined.BillType = 403;
+                                sqlContext.db.Insertable<BillIndexDefinedModel>(feeRecBill.IndexDefined).ExecuteCommand();
                             }
-                            toolPublic.SaveDeteil(good.feeRecDetail, billNo, 403);
-                            goods.ForEach(a =>
+                            toolPublic.SaveDeteil(feeRecBill.feeRecDetail, billNo, 403);
+                            mulAccounts.ForEach(a =>
                             {
                                 a.BillNo = (long)billNo;
                             });
-                            // This runs even when goods is empty, for single-account or no-account
+                            // This runs even when mulAccounts is empty, for single-account or no-account
                             // bills.
-                            sqlContext.db.Insertable<MulAccountsModel>(goods).ExecuteCommand();
-                            if (good.Attachments != null)
+                            sqlContext.db.Insertable<MulAccountsModel>(mulAccounts).ExecuteCommand();
+                            if (feeRecBill.Attachments != null)
                             {
-                                good.Attachments.ForEach(a =>
+                                feeRecBill.Attachments.ForEach(a =>
                                 {
                                     a.BillNo = billNo;
                                     a.BillType = 403;
@@ -360,7 +360,7 @@ namespace JalleDex.Controllers.Pay
                                     // bill is rolled back through the outer catch.
                                     a.AttachmentData = Convert.FromBase64String(a.AttachmentBase);
                                 });
-                                sqlContext.db.Insertable<AttachmentModel>(good.Attachments).ExecuteCommand();
+                                sqlContext.db.Insertable<AttachmentModel>(feeRecBill.Attachments).ExecuteCommand();
                             }
                         }
                         // The commit happens before posting or audit. A failure in those later
@@ -383,7 +383,7 @@ namespace JalleDex.Controllers.Pay
                         LogHelper.Default.WriteInfo("执行过账");
                         try
                         {
-                            result = toolPublic.SavePostMsg(good.Creator, billNo, 403);
+                            result = toolPublic.SavePostMsg(feeRecBill.Creator, billNo, 403);
                         }
                         catch (Exception e)
                         {
@@ -405,7 +405,7 @@ namespace JalleDex.Controllers.Pay
                             var isShow = "";
                             // A false return still counts as a successful save. The bill stays
                             // saved and is simply not submitted.
-                            if (toolAudit.Post(good, good.PayRecTotal, 403, 1, "MF_FeeRecBill", "MF_FeeRecDetail", ref isShow))
+                            if (toolAudit.Post(feeRecBill, feeRecBill.PayRecTotal, 403, 1, "MF_FeeRecBill", "MF_FeeRecDetail", ref isShow))
                             {
                                 result = ToolHelper.GetResultMsg("", auditSuccess);
                             }

@@ -28,7 +28,7 @@ namespace JalleDex.Controllers.PurChase
         public ResultMsg PchBillAdd(dynamic data)
         {
             ResultMsg resultMsg = new ResultMsg();
-            StringBuilder mason = new StringBuilder();
+            StringBuilder headerMsg = new StringBuilder();
             StringBuilder errorMsg = new StringBuilder();
             List<PchSerialModel> allSerial = new List<PchSerialModel>();
             int billNo = 0;
@@ -48,11 +48,11 @@ namespace JalleDex.Controllers.PurChase
                     LogHelper.Default.WriteInfo("验证单据编号");
                     if (string.IsNullOrEmpty(pchBillModel.BillCode))
                     {
-                        mason.Append("单据编号不能为空;");
+                        headerMsg.Append("单据编号不能为空;");
                     }
                     else if (sqlContext.db.Queryable<PchBillModel>().With(SqlWith.NoLock).Any(a => a.BillCode == pchBillModel.BillCode))
                     {
-                        mason.Append("单据编号已存在;");
+                        headerMsg.Append("单据编号已存在;");
                     }
 
 
@@ -60,21 +60,21 @@ namespace JalleDex.Controllers.PurChase
                     LogHelper.Default.WriteInfo("验证单据日期");
                     if (pchBillModel.BillDate == null)
                     {
-                        mason.Append("单据日期不能为空;");
+                        headerMsg.Append("单据日期不能为空;");
                     }
 
 
                     LogHelper.Default.WriteInfo("验证往来单位ID");
                     if (string.IsNullOrEmpty(pchBillModel.BTypeCode))
                     {
-                        mason.Append("往来单位不能为空;");
+                        headerMsg.Append("往来单位不能为空;");
                     }
                     else
                     {
                         BtypeModel btypeModel = sqlContext.db.Queryable<BtypeModel>().With(SqlWith.NoLock).First(a => a.BTypeCode == pchBillModel.BTypeCode.Trim());
                         if (btypeModel == null)
                         {
-                            mason.Append("往来单位不存在;");
+                            headerMsg.Append("往来单位不存在;");
                         }
                         else
                         {
@@ -89,7 +89,7 @@ namespace JalleDex.Controllers.PurChase
                         EmployeeModel employee = sqlContext.db.Queryable<EmployeeModel>().With(SqlWith.NoLock).First(a => a.ElyCode == pchBillModel.ElyCode);
                         if (employee == null)
                         {
-                            mason.Append("未获取到部门;");
+                            headerMsg.Append("未获取到部门;");
                         }
                         else
                         {
@@ -101,7 +101,7 @@ namespace JalleDex.Controllers.PurChase
                         DeptModel department = sqlContext.db.Queryable<DeptModel>().With(SqlWith.NoLock).First(a => a.DeptCode == pchBillModel.DeptCode.Trim());
                         if (department == null)
                         {
-                            mason.Append("部门不存在;");
+                            headerMsg.Append("部门不存在;");
                         }
                         else
                         {
@@ -115,11 +115,11 @@ namespace JalleDex.Controllers.PurChase
                     EmployeeModel employees = string.IsNullOrEmpty(pchBillModel.ElyCode) ? null : sqlContext.db.Queryable<EmployeeModel>().With(SqlWith.NoLock).First(a => a.ElyCode == pchBillModel.ElyCode.Trim());
                     if (string.IsNullOrEmpty(pchBillModel.ElyCode))
                     {
-                        mason.Append("经手人不能为空;");
+                        headerMsg.Append("经手人不能为空;");
                     }
                     else if (employees == null)
                     {
-                        mason.Append("经手人不存在;");
+                        headerMsg.Append("经手人不存在;");
                     }
                     else
                     {
@@ -129,14 +129,14 @@ namespace JalleDex.Controllers.PurChase
                     LogHelper.Default.WriteInfo("验证出库仓库");
                     if (string.IsNullOrEmpty(pchBillModel.WhsNO))
                     {
-                        mason.Append("出库仓库不能为空;");
+                        headerMsg.Append("出库仓库不能为空;");
                     }
                     else
                     {
                         var outboundWarehouse = sqlContext.db.Queryable<WhsModel>().With(SqlWith.NoLock).First(a => a.WhsNO == pchBillModel.WhsNO);
                         if (outboundWarehouse == null)
                         {
-                            mason.Append("仓库不存在;");
+                            headerMsg.Append("仓库不存在;");
                         }
                         else
                         {
@@ -150,21 +150,21 @@ namespace JalleDex.Controllers.PurChase
                         pchBillModel.LogistBtypeID = 0;
                         if (pchBillModel.FreightTotal < pchBillModel.Freight)
                         {
-                            mason.Append("当运费存在未付款金额时，物流公司不能为空;");
+                            headerMsg.Append("当运费存在未付款金额时，物流公司不能为空;");
                         }
                     }
                     else
                     {
                         if (pchBillModel.FreightTotal < pchBillModel.Freight && string.IsNullOrEmpty(pchBillModel.LogistBTypeCode))
                         {
-                            mason.Append("当运费存在未付款金额时，物流公司不能为空;");
+                            headerMsg.Append("当运费存在未付款金额时，物流公司不能为空;");
                         }
                         else
                         {
                             BtypeModel logistics = sqlContext.db.Queryable<BtypeModel>().With(SqlWith.NoLock).First(a => a.BtypeTypeID == 4 && a.BTypeCode == pchBillModel.LogistBTypeCode);
                             if (logistics == null)
                             {
-                                mason.Append("物流公司不存在;");
+                                headerMsg.Append("物流公司不存在;");
                             }
                             else
                             {
@@ -183,7 +183,7 @@ namespace JalleDex.Controllers.PurChase
                         FinanceModel FreightFinance = sqlContext.db.Queryable<FinanceModel>().With(SqlWith.NoLock).First(a => a.FinanceNO == pchBillModel.FreightFinanceCode);
                         if (FreightFinance == null)
                         {
-                            mason.Append("运费付款账户不存在;");
+                            headerMsg.Append("运费付款账户不存在;");
                         }
                         else
                         {
@@ -196,14 +196,14 @@ namespace JalleDex.Controllers.PurChase
                     LogHelper.Default.WriteInfo("验证数量合计");
                     if (pchBillModel.BillQty == null || pchBillModel.BillQty == 0)
                     {
-                        mason.Append("数量合计不能为空或为0;");
+                        headerMsg.Append("数量合计不能为空或为0;");
                     }
                     else
                     {
                         decimal billQty = (decimal)pchBillModel.pchDetail.Sum(a => a.Qty);
                         if (pchBillModel.BillQty != billQty)
                         {
-                            mason.Append("数量合计与明细表的数量合计不一致;");
+                            headerMsg.Append("数量合计与明细表的数量合计不一致;");
                         }
                     }
 
@@ -227,7 +227,7 @@ namespace JalleDex.Controllers.PurChase
                             if (financeList.Count == 0)
                             {
                                 pchBillModel.FinanceID = 0;
-                                mason.Append("收款账户不存在;");
+                                headerMsg.Append("收款账户不存在;");
                             }
                             else
                             {
@@ -239,7 +239,7 @@ namespace JalleDex.Controllers.PurChase
                     {
                         if (pchBillModel.PayRecTotal == null || pchBillModel.PayRecTotal == 0)
                         {
-                            mason.Append("当前填写了收付款账户，收付款金额不能为空;");
+                            headerMsg.Append("当前填写了收付款账户，收付款金额不能为空;");
                         }
                     }
 
@@ -256,13 +256,13 @@ namespace JalleDex.Controllers.PurChase
                         var mulAccountTotal = mulAccount.Sum(a => Convert.ToDecimal(a.Total));
                         if (pchBillModel.PayRecTotal != mulAccountTotal)
                         {
-                            mason.Append("当前账户为多账户收款，但多账户收款金额与主表收款金额不一致;");
+                            headerMsg.Append("当前账户为多账户收款，但多账户收款金额与主表收款金额不一致;");
                         }
                         if (pchBillModel.PayRecTotal > 0)
                         {
                             if (pchBillModel.FinanceID == null || pchBillModel.FinanceID == 0)
                             {
-                                mason.Append("当前传入了收款金额，但未传入收款账户;");
+                                headerMsg.Append("当前传入了收款金额，但未传入收款账户;");
                             }
                         }
                     }
@@ -273,7 +273,7 @@ namespace JalleDex.Controllers.PurChase
                     LogHelper.Default.WriteInfo("验证制单人");
                     if (string.IsNullOrEmpty(pchBillModel.CreatorNo))
                     {
-                        mason.Append("制单人不能为空;");
+                        headerMsg.Append("制单人不能为空;");
                     }
                     else
                     {
@@ -281,7 +281,7 @@ namespace JalleDex.Controllers.PurChase
                         List<EmployeeModel> operatorModel = sqlContext.db.Queryable<EmployeeModel, OperatorModel>((em, om) => new JoinQueryInfos(JoinType.Inner, em.ElyID == om.ElyID)).With("WITH(NOLOCK) ").Where((em, om) => em.ElyCode == pchBillModel.CreatorNo || em.ElyID.ToString() == pchBillModel.CreatorNo).ToList();
                         if (operatorModel.Count <= 0)
                         {
-                            mason.Append("制单人不存在;");
+                            headerMsg.Append("制单人不存在;");
                         }
                         else
                         {
@@ -834,14 +834,14 @@ namespace JalleDex.Controllers.PurChase
                     LogHelper.Default.WriteInfo("验证折前金额");
                     if (pchBillModel.BTDTotal == null)
                     {
-                        mason.Append("折前金额不能为空;");
+                        headerMsg.Append("折前金额不能为空;");
                     }
                     else
                     {
                         decimal? btdTotal = (decimal?)pchBillModel.pchDetail.Sum(a => a.Total);
                         if (pchBillModel.BTDTotal != btdTotal)
                         {
-                            mason.Append("折前金额合计与明细表的折前金额合计不一致;");
+                            headerMsg.Append("折前金额合计与明细表的折前金额合计不一致;");
                         }
                     }
 
@@ -852,14 +852,14 @@ namespace JalleDex.Controllers.PurChase
                     LogHelper.Default.WriteInfo("验证合计金额");
                     if (pchBillModel.Total == null)
                     {
-                        mason.Append("合计金额不能为空;");
+                        headerMsg.Append("合计金额不能为空;");
                     }
                     else
                     {
                         decimal? totalQty = (decimal?)pchBillModel.pchDetail.Sum(a => a.TaxTotal);
                         if (pchBillModel.Total != totalQty)
                         {
-                            mason.Append("折后含税金额合计与明细表的折后含税金额合计不一致;");
+                            headerMsg.Append("折后含税金额合计与明细表的折后含税金额合计不一致;");
                         }
 
                     }
@@ -870,9 +870,9 @@ namespace JalleDex.Controllers.PurChase
                     LogHelper.Default.WriteInfo("验证序列号是否重复");
                     if (allSerial.GroupBy(g => g.Serial).Where(s => s.Count() > 1).ToList().Count > 0)
                     {
-                        mason.Append("序列号中存在重复序列号;");
+                        headerMsg.Append("序列号中存在重复序列号;");
                     }
-                    mason.Append(errorMsg);//切勿放置在开头。防止之后需要截取明细行与该行错误提示内容的字符串增加识别难度
+                    headerMsg.Append(errorMsg);//切勿放置在开头。防止之后需要截取明细行与该行错误提示内容的字符串增加识别难度
 
 
 
@@ -913,7 +913,7 @@ namespace JalleDex.Controllers.PurChase
                             }
                             if (errorMsgBuilder.ToString() != "")
                             {
-                                mason.Append($"收款多账户ID:【{item.FinanceID}】:{errorMsgBuilder}");
+                                headerMsg.Append($"收款多账户ID:【{item.FinanceID}】:{errorMsgBuilder}");
                                 break;
                             }
                         }
@@ -923,13 +923,13 @@ namespace JalleDex.Controllers.PurChase
                     resultMsg = toolPublic.IsAttachment(pchBillModel.Attachments);
                     if (!resultMsg.Success)
                     {
-                        mason.Append(resultMsg.Message);
+                        headerMsg.Append(resultMsg.Message);
                     }
 
 
 
 
-                    if (string.IsNullOrEmpty(mason.ToString()))
+                    if (string.IsNullOrEmpty(headerMsg.ToString()))
                     {
                         pchBillModel.BillQty = decimal.Parse(string.Format("{0:N4}", pchBillModel.BillQty));
                         pchBillModel.BTDTotal = decimal.Parse(string.Format("{0:N2}", pchBillModel.BTDTotal));
@@ -979,14 +979,14 @@ namespace JalleDex.Controllers.PurChase
                     }
                     else
                     {
-                        resultMsg = ToolHelper.GetResultMsg("主表:", mason);
+                        resultMsg = ToolHelper.GetResultMsg("主表:", headerMsg);
                     }
                 }
                 if (resultMsg.Success)
                 {
                     if (paymentAmounts == 1)
                     {
-                        mason.Append("执行过账;");
+                        headerMsg.Append("执行过账;");
                         try
                         {
                             resultMsg = toolPublic.SavePostMsg(pchBillModel.Creator, billNo, 101);

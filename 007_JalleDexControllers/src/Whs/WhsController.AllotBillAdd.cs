@@ -245,12 +245,12 @@ namespace JalleDex.Controllers.Whs
                                 }
                                 else
                                 {
-                                    var valid = sqlContext.db.Queryable<GoodsPptGroupModel, GoodsModel>((gp, gm) => new JoinQueryInfos(JoinType.Inner, gp.PptGroupID == gm.PptGroupID)).With(SqlWith.NoLock).Where((gp, gm) => gm.GoodsID.ToString() == item.GoodsNo || gm.GoodsNo == item.GoodsNo).Select((gp, gm) => new { gp.Ppt1ID, gp.Ppt2ID }).First();
-                                    if (valid != null)
+                                    var pptGroup = sqlContext.db.Queryable<GoodsPptGroupModel, GoodsModel>((gp, gm) => new JoinQueryInfos(JoinType.Inner, gp.PptGroupID == gm.PptGroupID)).With(SqlWith.NoLock).Where((gp, gm) => gm.GoodsID.ToString() == item.GoodsNo || gm.GoodsNo == item.GoodsNo).Select((gp, gm) => new { gp.Ppt1ID, gp.Ppt2ID }).First();
+                                    if (pptGroup != null)
                                     {
                                         // The line is rejected when either property ID differs
                                         // from the group's values.
-                                        if (item.Ppt1ID != valid.Ppt1ID || item.Ppt2ID != valid.Ppt2ID)
+                                        if (item.Ppt1ID != pptGroup.Ppt1ID || item.Ppt2ID != pptGroup.Ppt2ID)
                                         {
                                             addmsg.Append("属性值不存在;");
                                         }

@@ -300,16 +300,16 @@ namespace JalleDex.Controllers.Whs
                                 }
                                 else
                                 {
-                                    var ser2 = sqlContext.db.Queryable<GoodsPptGroupModel, GoodsModel>((gp, gm) => new JoinQueryInfos(JoinType.Inner, gp.PptGroupID == gm.PptGroupID)).With(SqlWith.NoLock).Where((gp, gm) => gm.GoodsNo == item.GoodsNo).Select((gp, gm) => new
+                                    var pptGroup = sqlContext.db.Queryable<GoodsPptGroupModel, GoodsModel>((gp, gm) => new JoinQueryInfos(JoinType.Inner, gp.PptGroupID == gm.PptGroupID)).With(SqlWith.NoLock).Where((gp, gm) => gm.GoodsNo == item.GoodsNo).Select((gp, gm) => new
                                     {
                                         Ppt1ID = gp.Ppt1ID,
                                         Ppt2ID = gp.Ppt2ID
                                     }).First();
-                                    if (ser2 != null)
+                                    if (pptGroup != null)
                                     {
                                         // A line fails when either property ID differs from the
                                         // group; both must match to pass.
-                                        if (item.Ppt1ID != ser2.Ppt1ID || item.Ppt2ID != ser2.Ppt2ID)
+                                        if (item.Ppt1ID != pptGroup.Ppt1ID || item.Ppt2ID != pptGroup.Ppt2ID)
                                         {
                                             sb.Append("属性值不存在;");
                                         }

@@ -303,7 +303,7 @@ namespace JalleDex.Controllers.Whs
                                 }
                                 else
                                 {
-                                    var list = sqlContext.db.Queryable<GoodsPptGroupModel, GoodsModel>((gp, gm) => new JoinQueryInfos(
+                                    var pptGroup = sqlContext.db.Queryable<GoodsPptGroupModel, GoodsModel>((gp, gm) => new JoinQueryInfos(
                                         JoinType.Inner, gp.PptGroupID == gm.PptGroupID
                                         )).With(SqlWith.NoLock).Where((gp, gm) => gm.GoodsNo == item.GoodsNo).Select((gp, gm) => new
                                         {
@@ -311,11 +311,11 @@ namespace JalleDex.Controllers.Whs
                                             Ppt2ID = gp.Ppt2ID  //属性值2ID
                                         }).First();
 
-                                    if (list != null)
+                                    if (pptGroup != null)
                                     {
                                         // The line is rejected when either attribute ID differs
                                         // from the group's first row.
-                                        if (item.Ppt1ID != list.Ppt1ID || item.Ppt2ID != list.Ppt2ID)
+                                        if (item.Ppt1ID != pptGroup.Ppt1ID || item.Ppt2ID != pptGroup.Ppt2ID)
                                         {
                                             error.Append("属性值不存在;");
                                         }

@@ -214,12 +214,12 @@ namespace JalleDex.Controllers.Whs
                                 }
                                 else
                                 {
-                                    var iSCheck = sqlContext.db.Queryable<GoodsPptGroupModel, GoodsModel>((gp, gm) => new JoinQueryInfos(JoinType.Inner, gp.PptGroupID == gm.PptGroupID)).With("WITH(NOLOCK) ").Where((gp, gm) => gm.GoodsID.ToString() == item.GoodsNo || gm.GoodsNo == item.GoodsNo).Select((gp, gm) => new { Ppt1ID = gp.Ppt1ID, Ppt2ID = gp.Ppt2ID }).First();
-                                    if (iSCheck != null)
+                                    var pptGroup = sqlContext.db.Queryable<GoodsPptGroupModel, GoodsModel>((gp, gm) => new JoinQueryInfos(JoinType.Inner, gp.PptGroupID == gm.PptGroupID)).With("WITH(NOLOCK) ").Where((gp, gm) => gm.GoodsID.ToString() == item.GoodsNo || gm.GoodsNo == item.GoodsNo).Select((gp, gm) => new { Ppt1ID = gp.Ppt1ID, Ppt2ID = gp.Ppt2ID }).First();
+                                    if (pptGroup != null)
                                     {
                                         // A line is rejected when either property ID differs
                                         // from the group's pair. Both must match to pass.
-                                        if (item.Ppt1ID != iSCheck.Ppt1ID || item.Ppt2ID != iSCheck.Ppt2ID)
+                                        if (item.Ppt1ID != pptGroup.Ppt1ID || item.Ppt2ID != pptGroup.Ppt2ID)
                                         {
                                             StockDetailmemo.Append("属性值不存在;");
                                         }
