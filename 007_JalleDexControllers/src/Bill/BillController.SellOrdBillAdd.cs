@@ -783,7 +783,7 @@ namespace JalleDex.Controllers.Bill
                         // Approval runs after the commit. If it fails or throws, the order stays
                         // saved. A false return still reports a plain save success, and an
                         // exception reports failure even though the bill exists.
-                        if (toolAudit.Post(dtos, 0, 200, 1, "PD_SellOrdBill", "PD_SellOrdDetail", ref msg))
+                        if (toolAudit.Post(dtos, 0, 200, (int)StockAuditStatus.NotAudit, "PD_SellOrdBill", "PD_SellOrdDetail", ref msg))
                         {
                             resultMsg = ToolHelper.GetResultMsg("", auditSuccess);
                         }

@@ -405,7 +405,7 @@ namespace JalleDex.Controllers.Pay
                             var isShow = "";
                             // A false return still counts as a successful save. The bill stays
                             // saved and is simply not submitted.
-                            if (toolAudit.Post(feeRecBill, feeRecBill.PayRecTotal, 403, 1, "MF_FeeRecBill", "MF_FeeRecDetail", ref isShow))
+                            if (toolAudit.Post(feeRecBill, feeRecBill.PayRecTotal, 403, (int)StockAuditStatus.NotAudit, "MF_FeeRecBill", "MF_FeeRecDetail", ref isShow))
                             {
                                 result = ToolHelper.GetResultMsg("", auditSuccess);
                             }

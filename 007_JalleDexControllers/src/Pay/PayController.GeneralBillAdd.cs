@@ -470,7 +470,7 @@ namespace JalleDex.Controllers.Pay
                             string AuditIDs = "";
                             // If Post returns false, the bill counts as saved but not submitted,
                             // and the plain save message is returned.
-                            if (toolAudit.Post(feeRecBill, feeRecBill.PayRecTotal, 404, 1, "MF_FeeRecBill", "MF_FeeRecDetail", ref AuditIDs))
+                            if (toolAudit.Post(feeRecBill, feeRecBill.PayRecTotal, 404, (int)StockAuditStatus.NotAudit, "MF_FeeRecBill", "MF_FeeRecDetail", ref AuditIDs))
                             {
                                 result = ToolHelper.GetResultMsg("", auditSuccess);
                             }

@@ -448,7 +448,7 @@ namespace JalleDex.Controllers.Pay
                             string errorStr = "";
                             // A false return is not treated as an error: the bill stays saved and
                             // the caller gets the plain save message instead of the audit one.
-                            if (toolAudit.Post(feeRecBill, feeRecBill.PayRecTotal, 401, 1, "MF_FeeRecBill", "MF_FeeRecDetail", ref errorStr))
+                            if (toolAudit.Post(feeRecBill, feeRecBill.PayRecTotal, 401, (int)StockAuditStatus.NotAudit, "MF_FeeRecBill", "MF_FeeRecDetail", ref errorStr))
                             {
                                 resultMsg = ToolHelper.GetResultMsg("", auditSuccess);
                             }

@@ -477,7 +477,7 @@ namespace JalleDex.Controllers.Pay
                             LogHelper.Default.WriteInfo("执行提交审核");string msgStr = "";
                             // If approval is not submitted, the result still reports a plain save
                             // success, because the voucher itself was stored.
-                            if (this.toolAudit.Post(payRecBill, 0, 401, 1, "MF_PayRecBill", "MF_PayRecDetail", ref msgStr))
+                            if (this.toolAudit.Post(payRecBill, 0, 401, (int)StockAuditStatus.NotAudit, "MF_PayRecBill", "MF_PayRecDetail", ref msgStr))
                             {
                                 result = ToolHelper.GetResultMsg("", auditSuccess);
                             }

@@ -397,7 +397,7 @@ namespace JalleDex.Controllers.Pay
                             // Submission for approval uses the receipt header and detail tables. A
                             // false return still counts as success, but it reports a save message
                             // instead of the approval message.
-                            if (this.toolAudit.Post(payRecBill, new decimal?(0M), 402, 1, "MF_PayRecBill", "MF_PayRecDetail", ref msg))
+                            if (this.toolAudit.Post(payRecBill, new decimal?(0M), 402, (int)StockAuditStatus.NotAudit, "MF_PayRecBill", "MF_PayRecDetail", ref msg))
                             {
                                 result = ToolHelper.GetResultMsg("", this.auditSuccess);
                             }

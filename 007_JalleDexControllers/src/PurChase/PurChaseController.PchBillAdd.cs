@@ -1003,7 +1003,7 @@ namespace JalleDex.Controllers.PurChase
                         {
                             LogHelper.Default.WriteInfo("执行提交审核");
                             string auditStatus = "";
-                            if (toolAudit.Post(pchBillModel, pchBillModel.PayRecTotal, 101, 1, "PD_PchBill", "PD_PchDetail", ref auditStatus))
+                            if (toolAudit.Post(pchBillModel, pchBillModel.PayRecTotal, 101, (int)StockAuditStatus.NotAudit, "PD_PchBill", "PD_PchDetail", ref auditStatus))
                             {
                                 resultMsg = ToolHelper.GetResultMsg("", auditSuccess);
                             }

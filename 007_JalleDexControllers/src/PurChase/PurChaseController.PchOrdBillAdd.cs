@@ -678,7 +678,7 @@ namespace JalleDex.Controllers.PurChase
                     try
                     {
                         string errInfo = "";
-                        if (tool.Post(thisData.pchOrdBill, 0, 100, 1, "PD_PchOrdBill", "PD_PchOrdDetail", ref errInfo))
+                        if (tool.Post(thisData.pchOrdBill, 0, 100, (int)StockAuditStatus.NotAudit, "PD_PchOrdBill", "PD_PchOrdDetail", ref errInfo))
                         {
                             result = ToolHelper.GetResultMsg("", auditSuccess);
                         }

@@ -633,7 +633,7 @@ namespace JalleDex.Controllers.Whs
                             string isPosting = "";
                             // If submission returns false, the result reports a plain save success
                             // and the bill stays saved.
-                            if (toolAudit.Post(AllotBill, 0, 301, 1, "PD_AllotBill", "PD_AllotDetail", ref isPosting))
+                            if (toolAudit.Post(AllotBill, 0, 301, (int)StockAuditStatus.NotAudit, "PD_AllotBill", "PD_AllotDetail", ref isPosting))
                             {
                                 result = ToolHelper.GetResultMsg("", auditSuccess);
                             }

@@ -684,7 +684,7 @@ namespace JalleDex.Controllers.Whs
                             string exInfo = "";
                             // When the approval call returns false, the bill is still saved as a
                             // draft, so the save-success message is returned instead.
-                            if (toolAudit.Post(InWhsBill, 0, 303, 1, "PD_InOutWhsBill", "PD_InOutWhsDetail",ref exInfo))
+                            if (toolAudit.Post(InWhsBill, 0, 303, (int)StockAuditStatus.NotAudit, "PD_InOutWhsBill", "PD_InOutWhsDetail",ref exInfo))
                             {
                                 data1 = ToolHelper.GetResultMsg("", auditSuccess);
                             }

@@ -698,7 +698,7 @@ namespace JalleDex.Controllers.Whs
                         {
                             LogHelper.Default.WriteInfo("执行提交审核");
                             string tabName = "";
-                            if (toolAudit.Post(OutWhsBill, 0M, 304, 1, "PD_InOutWhsBill", "PD_InOutWhsDetail", ref tabName))//修改其他出库单主表中的AuditStatus字段
+                            if (toolAudit.Post(OutWhsBill, 0M, 304, (int)StockAuditStatus.NotAudit, "PD_InOutWhsBill", "PD_InOutWhsDetail", ref tabName))//修改其他出库单主表中的AuditStatus字段
                             {
                                 result = ToolHelper.GetResultMsg("", auditSuccess);
                             }

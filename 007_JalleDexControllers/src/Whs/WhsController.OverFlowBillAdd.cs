@@ -661,7 +661,7 @@ namespace JalleDex.Controllers.Whs
                         {
                             LogHelper.Default.WriteInfo("执行提交审核");
                             string sReturnInfo = "";
-                            if (toolAudit.Post(OverFlowBill, 0, 306, 1, "PD_LossSpillBill", "PD_LossSpillDetail", ref sReturnInfo))
+                            if (toolAudit.Post(OverFlowBill, 0, 306, (int)StockAuditStatus.NotAudit, "PD_LossSpillBill", "PD_LossSpillDetail", ref sReturnInfo))
                             {
                                 result = ToolHelper.GetResultMsg("", auditSuccess);
                             }
