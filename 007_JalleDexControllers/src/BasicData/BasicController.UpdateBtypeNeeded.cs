@@ -167,7 +167,7 @@ namespace JalleDex.Controllers.BasicData
                   int v = Convert.ToInt32(fieldValue);
                   // Values from 0 to 28 are kept; any other value is stored as 0. For example 4 and
                   // 10 stay as they are, while 30 becomes 0.
-                  if (Convert.ToInt32(v) > 28)
+                  if (v > 28)
                   {
                     v = 0;
                   }

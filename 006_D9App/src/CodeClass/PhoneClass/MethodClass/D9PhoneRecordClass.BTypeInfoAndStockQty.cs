@@ -288,7 +288,6 @@ AND pd.ProductDate=s.ProductDate AND pd.EndDate=s.EndDate
             string where = "";
             DynamicParameters parameters = new DynamicParameters();
 
-            int COunt = jsonObject.PTypeList.Count;
             for (int i = 0; i < jsonObject.PTypeList.Count; i++)
             {
                 string wherePtID = "";
@@ -310,7 +309,7 @@ AND pd.ProductDate=s.ProductDate AND pd.EndDate=s.EndDate
                                           PD_GoodsStock GS  ON GS.StockID = GD.StockID 
                                           where  gs.GoodsID=@PTypeID" + i + where2 + wherePtID + " GROUP BY gs.GoodsID,GD.WhsPtID ,gs.WhsID"
                    );
-                if (jsonObject.PTypeList.Count > 1 && COunt != i + 1)
+                if (jsonObject.PTypeList.Count > 1 && jsonObject.PTypeList.Count != i + 1)
                 {
                     where += " UNION ALL ";
                 }

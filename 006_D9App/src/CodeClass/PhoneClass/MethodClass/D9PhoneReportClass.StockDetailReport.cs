@@ -41,7 +41,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             // list, which filter on InWhsID or OutWhsID against KTypeID instead of PPDetail.WhsID.
             string sqlwhere2 = " where  1=1 and PDBill.IsDraft='0' and red='0' ";
             // This is the opening-stock condition used by non-transfer branches. It gains the
-            // WhsID filter at line 53.
+            // WhsID filter below.
             string sqlwhere3 = "where 1=1 and PDBill.IsDraft='0' and red='0' ";
             // This is the opening-stock condition for transfer branches. Like sqlwhere2, it never
             // gets a WhsID filter.
@@ -66,8 +66,8 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             //单据日期
             if (!string.IsNullOrEmpty(parms.BeginDate) && !string.IsNullOrEmpty(parms.EndDate))
             {
-                // BETWEEN includes both BeginDate and EndDate. This and line 61 apply only when
-                // both dates are given.
+                // BETWEEN includes both BeginDate and EndDate. This and the next line apply only
+                // when both dates are given.
                 sqlwhere = sqlwhere + "AND PDBill.BillDate BETWEEN '" + parms.BeginDate + "' AND '" + parms.EndDate + "' ";
                 sqlwhere2 = sqlwhere2 + "AND PDBill.BillDate BETWEEN '" + parms.BeginDate + "' AND '" + parms.EndDate + "' ";
                 // A strict less-than here, so a bill dated on BeginDate falls in the period list
