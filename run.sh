@@ -20,9 +20,9 @@ dotnet stubs/SqlServerStandIn/bin/Debug/SqlServerStandIn.dll --port "$SQL_PORT" 
 PIDS+=($!)
 
 export MONO_IOMAP=all
-fastcgi-mono-server4 /applications=/:"$ROOT/007_JalleDexControllers/src/JalleDex/" /socket=tcp:127.0.0.1:$API_FCGI /printlog=false > "$RUN_DIR/jalledex.log" 2>&1 &
+fastcgi-mono-server4 /applications=/:"$ROOT/JalleDex/src/JalleDex/" /socket=tcp:127.0.0.1:$API_FCGI /printlog=false > "$RUN_DIR/jalledex.log" 2>&1 &
 PIDS+=($!)
-fastcgi-mono-server4 /applications=/:"$ROOT/006_D9App/src/" /socket=tcp:127.0.0.1:$D9_FCGI /printlog=false > "$RUN_DIR/d9app.log" 2>&1 &
+fastcgi-mono-server4 /applications=/:"$ROOT/D9App/src/" /socket=tcp:127.0.0.1:$D9_FCGI /printlog=false > "$RUN_DIR/d9app.log" 2>&1 &
 PIDS+=($!)
 
 site() { # port, fastcgi port, web root
@@ -53,8 +53,8 @@ http {
   scgi_temp_path $RUN_DIR/nginx/scgi;
   client_max_body_size 50m;
   fastcgi_read_timeout 300;
-$(site "$API_PORT" "$API_FCGI" "$ROOT/007_JalleDexControllers/src/JalleDex")
-$(site "$D9_PORT" "$D9_FCGI" "$ROOT/006_D9App/src")
+$(site "$API_PORT" "$API_FCGI" "$ROOT/JalleDex/src/JalleDex")
+$(site "$D9_PORT" "$D9_FCGI" "$ROOT/D9App/src")
   include $ROOT/stubs/*/nginx-site.conf;
 }
 CONF

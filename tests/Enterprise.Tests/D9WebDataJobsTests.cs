@@ -18,7 +18,7 @@ public class D9WebDataJobsTests
 
     public D9WebDataJobsTests(AppHost host) => this.host = host;
 
-    private static readonly string UserData = Path.Combine(AppHost.Root, "006_D9App", "src", "UserData");
+    private static readonly string UserData = Path.Combine(AppHost.Root, "D9App", "src", "UserData");
 
     /// <summary>A w x h 24-bit BMP file.</summary>
     private static byte[] Bmp(int w, int h)
@@ -190,7 +190,7 @@ public class D9WebDataJobsTests
 
         var zip = await s.Post("D9WebUploadImages/DownLoadD9WebUploadImage", ImageQuery(begin: "2024-03-03", end: "2024-03-03"));
         Assert.Equal("1", zip.Code());
-        string zipFile = Path.Combine(AppHost.Root, "006_D9App", "src") + zip.Msg();
+        string zipFile = Path.Combine(AppHost.Root, "D9App", "src") + zip.Msg();
         using (var archive = ZipFile.OpenRead(zipFile))
             Assert.Equal(Bmp(5, 4), ReadAll(archive.Entries.Single(e => e.Name == "shelf.bmp")));
         Assert.Equal("删除成功。", (await s.Post("D9WebUploadImages/RemoveD9WebUploadImageZip", new { Path = zip.Msg() })).Msg());
@@ -238,8 +238,8 @@ public class D9WebDataJobsTests
         Assert.Equal("参数错误。", (await s.Post("D9WebUploadImages/RemoveD9WebUploadImageZip", new { Path = "/Web.config" })).Msg());
         Assert.Equal("参数错误。", (await s.Post("D9WebUploadImages/RemoveD9WebUploadImageZip", new { Path = "/UserData/../Web.config" })).Msg());
         Assert.Equal("参数错误。", (await s.Post("D9WebUploadImages/RemoveD9WebUploadImageZip", new { Path = "/UserData/no-such.Zip" })).Msg());
-        Assert.True(File.Exists(Path.Combine(AppHost.Root, "006_D9App", "src", "Web.config")));
-        Assert.True(File.Exists(Path.Combine(AppHost.Root, "006_D9App", "src", door)));
+        Assert.True(File.Exists(Path.Combine(AppHost.Root, "D9App", "src", "Web.config")));
+        Assert.True(File.Exists(Path.Combine(AppHost.Root, "D9App", "src", door)));
     }
 
     private static void PrintRows(D9WebSession s) =>
@@ -276,12 +276,12 @@ public class D9WebDataJobsTests
         try
         {
             Assert.Matches(@"^UserData/CloudPrintImage/mylogopng\d{14}\.jpg$", url);
-            Assert.Equal(image, File.ReadAllBytes(Path.Combine(AppHost.Root, "006_D9App", "src", url)));
+            Assert.Equal(image, File.ReadAllBytes(Path.Combine(AppHost.Root, "D9App", "src", url)));
             Assert.Equal(image, (byte[])s.Scalar("SELECT TypeImage FROM MdD9_Sysdata WHERE TypeName='AppPrintImage'"));
             Assert.Equal("保存成功", (await s.Post("D9WebCloudPrint/DeleteClouldPrintImage", new { })).Msg());
             Assert.Equal("", (await s.Post("D9WebCloudPrint/GetCloudPrintImage", new { })).Data().Str("ImageUrl"));
         }
-        finally { File.Delete(Path.Combine(AppHost.Root, "006_D9App", "src", url)); }
+        finally { File.Delete(Path.Combine(AppHost.Root, "D9App", "src", url)); }
 
         var config = (await s.Post("D9WebCloudPrint/GetBluetoothPrintTypeConfig", new { })).Data();
         var teams = config.GetProperty("billList").Rows().Single().GetProperty("children").Rows();
