@@ -69,8 +69,8 @@ namespace JalleDex.Controllers.Audit
                 }
 
                 //判断操作员是否在ERP存在
-                string opttorID = OperatorID.ToString();
-                if (sqlContext.db.Queryable<EmployeeModel, OperatorModel>((em, om) => new JoinQueryInfos(JoinType.Inner, em.ElyID == om.ElyID)).With(SqlWith.NoLock).Where((em) => em.ElyID == Convert.ToInt32(opttorID) || em.ElyCode == opttorID).ToList().Count <= 0)
+                string operatorID = OperatorID.ToString();
+                if (sqlContext.db.Queryable<EmployeeModel, OperatorModel>((em, om) => new JoinQueryInfos(JoinType.Inner, em.ElyID == om.ElyID)).With(SqlWith.NoLock).Where((em) => em.ElyID == Convert.ToInt32(operatorID) || em.ElyCode == operatorID).ToList().Count <= 0)
                 {
                     resultMsg = ToolHelper.GetResultMsg("操作员不存在");
                     return resultMsg;
@@ -165,8 +165,8 @@ namespace JalleDex.Controllers.Audit
                 }
 
                 //判断操作员是否在ERP存在
-                string opttorID = OperatorID.ToString();
-                if (sqlContext.db.Queryable<EmployeeModel, OperatorModel>((em, om) => new JoinQueryInfos(JoinType.Inner, em.ElyID == om.ElyID)).With(SqlWith.NoLock).Where((em) => em.ElyID == Convert.ToInt32(opttorID) || em.ElyCode == opttorID).ToList().Count <= 0)
+                string operatorID = OperatorID.ToString();
+                if (sqlContext.db.Queryable<EmployeeModel, OperatorModel>((em, om) => new JoinQueryInfos(JoinType.Inner, em.ElyID == om.ElyID)).With(SqlWith.NoLock).Where((em) => em.ElyID == Convert.ToInt32(operatorID) || em.ElyCode == operatorID).ToList().Count <= 0)
                 {
                     resultMsg = ToolHelper.GetResultMsg("操作员不存在");
                     return resultMsg;
@@ -241,10 +241,10 @@ namespace JalleDex.Controllers.Audit
                 }
 
                 //判断操作员是否在ERP存在
-                string opttorID = data.OperatorID.ToString();
-                int opttorNum;
-                var opttorQuery = sqlContext.db.Queryable<EmployeeModel, OperatorModel>((em, om) => new JoinQueryInfos(JoinType.Inner, em.ElyID == om.ElyID)).With(SqlWith.NoLock);
-                if ((int.TryParse(opttorID, out opttorNum) ? opttorQuery.Where((em) => em.ElyID == opttorNum || em.ElyCode == opttorID) : opttorQuery.Where((em) => em.ElyCode == opttorID)).ToList().Count <= 0)
+                string operatorID = data.OperatorID.ToString();
+                int operatorNum;
+                var operatorQuery = sqlContext.db.Queryable<EmployeeModel, OperatorModel>((em, om) => new JoinQueryInfos(JoinType.Inner, em.ElyID == om.ElyID)).With(SqlWith.NoLock);
+                if ((int.TryParse(operatorID, out operatorNum) ? operatorQuery.Where((em) => em.ElyID == operatorNum || em.ElyCode == operatorID) : operatorQuery.Where((em) => em.ElyCode == operatorID)).ToList().Count <= 0)
                 {
                     resultMsg = ToolHelper.GetResultMsg("操作员不存在");
                     return resultMsg;
