@@ -342,7 +342,7 @@ namespace JalleDex.Controllers.Good
 
                     
                     // A null or empty price list is an error.
-                    if (goods.GoodsPrice != null && goods.GoodsPrice.Count > 0)
+                    if (goods.GoodsPrice != null)
                     {
                         if (goods.GoodsPrice.Count > 0)
                         {
@@ -478,6 +478,10 @@ namespace JalleDex.Controllers.Good
                                     msg.Append("商品价格第【" + priceCount + "】行:"+ detailMsg.ToString());
                                 }
                             });
+                        }
+                        else
+                        {
+                            msg.Append("商品价格信息不能为空;");
                         }
                     }
                     else
