@@ -42,6 +42,12 @@ public class D9WebServiceJobsTests
         Assert.Contains(sent, l => l.Contains("POST /manage/WebService.asmx/UserPCZTyBaseInfo"));
         Assert.Equal("1", (await s.Post("D9WebMiniProgram/SaveAddress", Address(sysId, "http://erp2.example.cn", "乙公司", "宁波市"))).Code());
         Assert.Equal("乙公司", (await s.Post("D9WebMiniProgram/GetUserPCInfo", new { })).Data().GetProperty("TableList").Rows().Single().Str("Compary"));
+        // Another account set's address is neither overwritten nor deleted by its SysID.
+        host.Sql("D9Master", "INSERT INTO MdD9_UserPCInfo(Compary,PCUrl,d9phonecode) VALUES('丙公司','erp3.example.cn',@p)", ("@p", "OTHER" + s.Id));
+        string otherId = host.Sql("D9Master", "SELECT SysID FROM MdD9_UserPCInfo WHERE d9phonecode=@p", ("@p", "OTHER" + s.Id)).Rows[0][0].ToString();
+        await s.Post("D9WebMiniProgram/SaveAddress", Address(otherId, "http://erp4.example.cn", "丁公司", "宁波市"));
+        Assert.Equal("删除失败!", (await s.Post("D9WebMiniProgram/DeleteAddress", new { SysID = otherId })).Msg());
+        Assert.Equal("丙公司", host.Sql("D9Master", "SELECT Compary FROM MdD9_UserPCInfo WHERE SysID=@id", ("@id", otherId)).Rows[0][0]);
 
         Assert.Equal(new[] { "admin", "clerk" }, (await s.Post("D9WebMiniProgram/GetD9SelectUser", new { })).Data().GetProperty("TableList").Rows().Select(r => r.Str("LoginName")));
         // The maker's server does not confirm the phone number: the new mini-program user is kept as given up (State 1).

@@ -83,7 +83,7 @@ namespace D9App.Controllers
                 {
                     strSql = string.Format(@"   UPDATE [D9Master].[dbo].[MdD9_UserPCInfo] 
                                                 SET Compary=@ComName,Area=@Area,Person=@People,Mobile=@Tel,PCUrl=@LinkAddress,PCPort=@Port 
-                                                WHERE SysID=@SysID ");
+                                                WHERE SysID=@SysID AND d9phonecode=@d9phonecode ");
                 }
                 else
                 {
@@ -340,9 +340,10 @@ namespace D9App.Controllers
             object parm = new
             {
                 SysID = SysID,
+                D9PhoneCode = WebBaseController.D9PhoneCode,
             };
 
-            var strSQL = "DELETE FROM [D9Master].[dbo].[MdD9_UserPCInfo] WHERE SysID=@SysID";
+            var strSQL = "DELETE FROM [D9Master].[dbo].[MdD9_UserPCInfo] WHERE SysID=@SysID AND d9phonecode=@d9phonecode";
 
             if (SQLDBManger.getDbDapperHelper(D9DbName).ExecuteNonQuery(strSQL, parm) > 0)
             {
