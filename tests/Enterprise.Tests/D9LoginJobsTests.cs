@@ -63,7 +63,7 @@ public class D9LoginJobsTests
     }
 
     [Fact]
-    public async Task Wrong_passwords_count_down_the_tries_then_every_login_waits_out_the_countdown()
+    public async Task Wrong_passwords_count_down_the_tries_then_the_sessions_logins_wait_out_the_countdown()
     {
         var (zt, _, _) = NewAccountSet();
         using var client = AppHost.NewD9Client();
@@ -73,9 +73,10 @@ public class D9LoginJobsTests
         Assert.Equal("0", third.GetProperty("Code").GetString());
         Assert.Equal("抱歉，请 60s 后再进行登录操作。", third.GetProperty("Msg").GetString());
 
-        // The right password is refused too, from any session, until the countdown has run out.
+        // The right password is refused too in this session until the countdown has run out; another session signs in.
         using var other = AppHost.NewD9Client();
-        var refused = await Login(other, zt, "admin", "pw1");
+        Assert.Equal("1", (await Login(other, zt, "admin", "pw1")).GetProperty("Code").GetString());
+        var refused = await Login(client, zt, "admin", "pw1");
         Assert.Equal("0", refused.GetProperty("Code").GetString());
         Assert.Matches(@"^抱歉，请 \d+s 后再进行登录操作。$", refused.GetProperty("Msg").GetString());
         var started = DateTime.UtcNow;
@@ -83,7 +84,7 @@ public class D9LoginJobsTests
         do
         {
             await Task.Delay(2000);
-            result = await Login(other, zt, "admin", "pw1");
+            result = await Login(client, zt, "admin", "pw1");
         }
         while (result.GetProperty("Code").GetString() == "0" && DateTime.UtcNow - started < TimeSpan.FromSeconds(90));
         Assert.Equal("1", result.GetProperty("Code").GetString());

@@ -16,9 +16,13 @@ namespace D9App.Controllers
     public class WebBaseController : Controller
     {
         /// <summary>
-        /// 登录失败次数过多后的等待秒数（全站共用）
+        /// 登录失败次数过多后的等待秒数（本会话，按到期时刻算）
         /// </summary>
-        public static int CountDown = 0;
+        public static int CountDown
+        {
+            get => Math.Max(0, (int)Math.Ceiling(((Session_?["LockedUntil"] as DateTime? ?? DateTime.MinValue) - DateTime.Now).TotalSeconds));
+            set => Set("LockedUntil", DateTime.Now.AddSeconds(value));
+        }
 
         /// <summary>
         /// 等待计时器
