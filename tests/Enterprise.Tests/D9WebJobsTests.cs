@@ -107,6 +107,10 @@ public class D9WebJobsTests
         Assert.Equal("修改成功", (await s.Post("D9WebUserLimit/UpdateD9UserState", new { LoginID = id, IsStop = "1" })).Msg());
         var edited = (await s.Post("D9WebUserLimit/GetD9User", new { Page = 0, PageSize = 10, LoginName = "clerk" })).Data().GetProperty("TableList").Rows().Single();
         Assert.Equal(("clerk2", "李四", 1), (edited.Str("LOGINNAME"), edited.Str("ELYNAME"), edited.GetProperty("ISSTOP").GetInt32()));
+        // A password given with the edit replaces the old one; an edit without one keeps it.
+        Assert.Equal("p", s.Scalar("SELECT PassWord FROM MdD9_User WHERE LoginID=@id", ("@id", id)));
+        await s.Post("D9WebUserLimit/UpdateD9User", NewUser("clerk2", "", ely: "2", loginId: id));
+        Assert.Equal("p", s.Scalar("SELECT PassWord FROM MdD9_User WHERE LoginID=@id", ("@id", id)));
 
         Assert.Equal("删除成功", (await s.Post("D9WebUserLimit/DeleteD9User", new { LoginID = id })).Msg());
         Assert.Equal(1, (await s.Post("D9WebUserLimit/GetD9User", new { Page = 0, PageSize = 10, LoginName = "" })).Data().GetProperty("Total").GetInt32());

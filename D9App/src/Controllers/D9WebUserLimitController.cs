@@ -67,7 +67,7 @@ namespace D9App.Controllers
                 {
                     return WebBackResult("0", "名称为" + loginName + "的用户已存在。", "");
                 }
-                if (SQLDBManger.getDbDapperHelper(D9DbName).ExecuteNonQuery(@"UPDATE dbo.MdD9_User SET LOGINNAME=@LoginName,IxverixMaxTime =@xiwamaxtime,ETYPEID_=@ETypeID_,EFULLNAME=(SELECT ELYNAME FROM dbo.BD_Employee WHERE ELYID=@ETypeID_),DEFETYPEID=@DefETypeID,DEFETYPENAME=(SELECT ELYNAME FROM dbo.BD_Employee WHERE ELYID=@DefETypeID),DEFKTYPEID=@DefKTypeID,DEFKTYPENAME=(SELECT WHSNAME FROM dbo.BD_Whs WHERE WHSID=@DefKTypeID),DEFKTYPEIDIN=@DefKTypeIDIn,DEFKTYPENAMEIN=(SELECT WHSNAME FROM dbo.BD_Whs WHERE WHSID=@DefKTypeIDIn) WHERE LOGINID=@LoginID", objParams) > 0)
+                if (SQLDBManger.getDbDapperHelper(D9DbName).ExecuteNonQuery(@"UPDATE dbo.MdD9_User SET LOGINNAME=@LoginName,PASSWORD=ISNULL(NULLIF(@LoginPassWord,''),PASSWORD),IxverixMaxTime =@xiwamaxtime,ETYPEID_=@ETypeID_,EFULLNAME=(SELECT ELYNAME FROM dbo.BD_Employee WHERE ELYID=@ETypeID_),DEFETYPEID=@DefETypeID,DEFETYPENAME=(SELECT ELYNAME FROM dbo.BD_Employee WHERE ELYID=@DefETypeID),DEFKTYPEID=@DefKTypeID,DEFKTYPENAME=(SELECT WHSNAME FROM dbo.BD_Whs WHERE WHSID=@DefKTypeID),DEFKTYPEIDIN=@DefKTypeIDIn,DEFKTYPENAMEIN=(SELECT WHSNAME FROM dbo.BD_Whs WHERE WHSID=@DefKTypeIDIn) WHERE LOGINID=@LoginID", objParams) > 0)
                 {
                     return WebBackResult("1", "修改成功", "");
                 }
