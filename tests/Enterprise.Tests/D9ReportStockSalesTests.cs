@@ -131,8 +131,8 @@ public class D9ReportStockTests : D9ReportTestBase
         return db;
     }
 
-    private static object StockQuery(string db, string ptype, string sortParam = "", string sortType = "", int notZero = 0, string ktype = "", string login = "L1", string page = "1", int linear = 0) =>
-        new { DbName = db, LoginID = login, KTypeID_ = ktype, PTypeID_ = ptype, CountNub = page, SortParam = sortParam, SortType = sortType, SortID = "", NotZero = notZero, classLinear = linear };
+    private static object StockQuery(string db, string ptype, string sortParam = "", string sortType = "", int notZero = 0, string ktype = "", string login = "L1", string page = "1", int linear = 0, string sortId = "") =>
+        new { DbName = db, LoginID = login, KTypeID_ = ktype, PTypeID_ = ptype, CountNub = page, SortParam = sortParam, SortType = sortType, SortID = sortId, NotZero = notZero, classLinear = linear };
 
     [Fact]
     public async Task Stock_report_drills_down_from_goods_types_to_goods()
@@ -187,6 +187,8 @@ public class D9ReportStockTests : D9ReportTestBase
         // A named sort column: SortType 1 ascending, 0 descending.
         Assert.Equal(new[] { "G3", "G2", "G1" }, Column((await Data(StockQuery(db, "", "Total", "1"))).GetProperty("BodyList"), "PTypeCode"));
         Assert.Equal(new[] { "G1", "G2", "G3" }, Column((await Data(StockQuery(db, "", "Qty", "0"))).GetProperty("BodyList"), "PTypeCode"));
+        // No sort column but a sort ID: 6 is the lowest price first.
+        Assert.Equal(new[] { "G3", "G1", "G2" }, Column((await Data(StockQuery(db, "", sortId: "6"))).GetProperty("BodyList"), "PTypeCode"));
 
         // One warehouse by its ID, or all warehouses of a warehouse type by its path.
         var k2 = await Data(StockQuery(db, "", ktype: "2"));
@@ -243,6 +245,11 @@ public class D9ReportStockTests : D9ReportTestBase
         Assert.Equal(2m, Num(rows["TH-1"], "BaseQty"));
         Assert.Equal(Month + "-07", rows["TH-1"].GetProperty("BillDate").GetString());
         Assert.Equal("张三", rows["TH-1"].GetProperty("ETypeName").GetString());
+
+        // A price adjustment takes its quantity out at the old cost and brings it back in at the new one.
+        host.Sql(db, $"INSERT INTO PD_AdjPriceBill(BillCode,BillDate,ElyID,WhsID,IsDraft,Red) VALUES('TJ-1','{Month}-10',1,1,0,0); INSERT INTO PD_AdjPriceDetail(BillNo,BillDate,GoodsID,WhsID,Qty,BSQty,CostPrice,GoodsCostTotal) VALUES(1,'{Month}-10',1,1,30,30,3,90)");
+        var adjusted = (await Phone("GetStockDetailReport", new { DbName = db, PTypeID = "1", KTypeID = "1", BeginDate = Month + "-10", EndDate = Month + "-31", SortParam = "BillDate", SortType = "1", CountNub = "1" })).GetProperty("Data").GetProperty("BodyList");
+        Assert.Equal(new[] { -30m, 30m }, adjusted.EnumerateArray().Where(r => r.GetProperty("BillCode").GetString() == "TJ-1").Select(r => Num(r, "BaseQty")).OrderBy(q => q));
     }
 
     [Fact]

@@ -285,7 +285,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                                                     GROUP BY PDBill.BillNo,BillCode,PDBill.BillDate,PDBill.ElyID,CostPrice,GoodsCostTotal,p.DeputyUnit 
                                                     UNION ALL
                                                     SELECT PDBill.BillNo AS BillID,'AdPriceBill' AS BillType,'302' AS GraspBillTypeID,'调价单' AS BillName,BillCode AS BillCode
-                                                    ,PDBill.BillDate AS BillDate,'0' AS DlyOrder,PDBill.ElyID AS ETypeID,'0' AS BTypeID,SUM(BSQty) AS BaseQty,CostPrice,GoodsCostTotal,p.DeputyUnit AS SideUnit,0 AS SideUnitQty 
+                                                    ,PDBill.BillDate AS BillDate,'0' AS DlyOrder,PDBill.ElyID AS ETypeID,'0' AS BTypeID,-SUM(BSQty) AS BaseQty,CostPrice,GoodsCostTotal,p.DeputyUnit AS SideUnit,0 AS SideUnitQty 
                                                     FROM PD_AdjPriceBill PDBill
                                                     INNER JOIN PD_AdjPriceDetail PPDetail ON PDBill.BillNo = PPDetail.BillNo
 													INNER JOIN dbo.BD_Goods p ON p.GoodsID=PPDetail.GoodsID

@@ -82,7 +82,8 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                     orderSql = @" order by GS." + sortColumn + "  asc ";
                 }
             }
-            orderSql = string.IsNullOrEmpty(jsonResult.SortParam) ? " order by cast(Qty as DECIMAL(10,2)) desc " : orderSql;
+            // With no SortParam the default order holds, unless a SortID chose one above.
+            orderSql = string.IsNullOrEmpty(jsonResult.SortParam) && (orderSql == "" || orderSql.Contains("GS.")) ? " order by cast(Qty as DECIMAL(10,2)) desc " : orderSql;
             string andSql = string.Empty;
             if (jsonResult.NotZero == 1)//不显示无数据
             {
