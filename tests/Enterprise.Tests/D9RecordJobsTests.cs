@@ -86,6 +86,11 @@ public class D9RecordJobsTests
         Assert.Equal(2, units.Count);
         Assert.Equal(new object[] { 1, "瓶", 1m, "6911", 3.5m, 4m, 1 }, units[0].ItemArray);
         Assert.Equal(new object[] { 2, "箱", 12m, "6912", 40m, 0m }, units[1].ItemArray[..6]);
+
+        // A code and name sent with spaces around them are kept trimmed, and the goods is found by them.
+        var spaced = await D9RepBills.Phone(host, "AddPTypeInfo", Goods(db, "00001", " P101 ", " 苹果汁 "));
+        Assert.Equal("1", spaced.Code());
+        Assert.Equal("P101", host.Sql(db, "SELECT GoodsNo FROM BD_Goods WHERE GoodsID=@g", ("@g", spaced.GetProperty("Data").GetProperty("PTypeID").GetString())).Rows[0][0]);
     }
 
     [Fact]

@@ -177,8 +177,8 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                         strSql.Clear();
                         dt = new DataTable();
                         SqlParameter[] sqlParm ={
-                                              new SqlParameter("@GoodsNo",info.PTypeCode.ToString()),
-                                              new SqlParameter("@GoodsName", info.PTypeName.ToString())
+                                              new SqlParameter("@GoodsNo",info.PTypeCode.Trim()),
+                                              new SqlParameter("@GoodsName", info.PTypeName.Trim())
                                            };
                         strSql.Append(" SELECT GoodsID FROM BD_Goods WHERE GoodsNo=@GoodsNo AND GoodsName=@GoodsName ").Append(" \r\n ");
                         dt = SQLDBManger.getDbHelper(info.DbName).Query(strSql.ToString(), sqlParm).Tables[0];
