@@ -180,8 +180,10 @@ public class D9ReportOrdersTests
     public async Task Call_body_list_gives_the_open_lines_of_an_order()
     {
         string db = OrderRows();
+        host.Sql(db, "UPDATE PD_SellOrdDetail SET TaxRate=13 WHERE BillNo=1 AND GoodsID=1");
         var rows = await D9RepBills.Data(host, "GetOrderCallBodyList", new { DbName = db, LoginID = "L1", BillType = "SaleOrder", BillID = "1" });
         Assert.Equal(new[] { "G1", "G2" }, rows.Column("PTypeCode"));
+        Assert.Equal(13m, rows[0].Num("TaxRate"));
         Assert.Equal(("U-GUAN", "罐", "一号仓"), (rows[0].Text("UnitID_"), rows[0].Text("UnitName"), rows[0].Text("KTypeName")));
         Assert.Equal((26m, 12m, 14m, 140m), (rows[0].Num("BaseQty"), rows[0].Num("PassBaseQty"), rows[0].Num("UnfinishedBaseQty"), rows[0].Num("UnfinishedTotal")));
         Assert.Equal((10m, 100m), (rows[1].Num("UnfinishedBaseQty"), rows[1].Num("UnfinishedTotal")));

@@ -90,7 +90,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                                       ISNULL(Price,0) AS Price,--单位单价（默认值：0）
                                       ISNULL(billst.Discount,1) AS Discount,--折扣（默认值：1）
                                       ISNULL(billst.DiscPrice,0) AS  DiscountPrice,--单位折扣单价（默认值：0）
-                                      ISNULL(billst.TaxTotal,0) AS TaxRate,--税率（默认值：0）
+                                      ISNULL(billst.TaxRate,0) AS TaxRate,--税率（默认值：0）
                                       ISNULL(TaxPrice,0) AS TaxPrice,--单位含税单价（默认值：0）
                                       ISNULL(billst.Total,0) AS Total,--折前金额（默认值：0）
                                       ISNULL(billst.DiscTotal,0) AS DiscountTotal,--折后金额（默认值：0）
