@@ -317,6 +317,9 @@ public class D9ReportBillsTests
         // L2 may see only the bills operator 2 made.
         Assert.Equal("CannotViewOfOtherBill", await Code("L2", "Sale", "1"));
         Assert.Equal("AllowToView", await Code("L2", "Sale", "2"));
+        // Without a row for the right to others' bills the user has it not.
+        host.Sql(db, "DELETE FROM MdD9_UserLimit WHERE TypeID_='L2' AND LimitType='AllUserBillLimit'");
+        Assert.Equal("CannotViewOfOtherBill", await Code("L2", "Sale", "1"));
         // L3 may see all users' bills but deal only with customer B1: the sale to B2 is refused.
         D9RepBills.LimitL3(host, db, 2, 1, "INSERT INTO SS_Btype_Jur(RoleID,BtypeID,Flag) VALUES(1,1,0);");
         Assert.Equal("AllowToView", await Code("L3", "Sale", "1"));

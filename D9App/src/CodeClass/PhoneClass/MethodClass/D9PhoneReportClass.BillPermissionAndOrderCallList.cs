@@ -46,7 +46,7 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
                 #endregion
                 string otherWhere = "";
                 //2016-05-11 如果使用了单据权限，则用户必须只能看到相应权限的单据
-                if (SQLDBManger.getDbDapperHelper(objParameters.DbName).ExecuteScalar("SELECT LimitValue FROM dbo.MdD9_UserLimit WHERE TypeID_='"+SqlText(objParameters.LoginID) + "' AND LimitType='AllUserBillLimit'").ToString()=="0")
+                if ((SQLDBManger.getDbDapperHelper(objParameters.DbName).ExecuteScalar("SELECT LimitValue FROM dbo.MdD9_UserLimit WHERE TypeID_='"+SqlText(objParameters.LoginID) + "' AND LimitType='AllUserBillLimit'") ?? "0").ToString()=="0")
                 {
                     otherWhere += " and bill.BillNo='" + SqlText(objParameters.BillNumberID) + "' and creator=(SELECT TypeID_ FROM dbo.MdD9_User WHERE LoginID='" + SqlText(objParameters.LoginID) + "') ";
                 }
