@@ -195,6 +195,8 @@ public class JalleDexWhsBillJobsTests
         Refused(await In(Bill("IN-E", "InOutWhsDetail", Io("GX", 1, 10))), "主表:明细表商品编号【GX】:商品不存在;单位不存在;");
         Refused(await In(Bill("IN-E", "InOutWhsDetail", Io("G1", 2, 10).With(("GoodsCostTotal", 25)))),
             "主表:明细表商品编号【G1】:数量*成本单价与成本金额的差值超过约定的±0.5;数量*单价与金额的差值超过约定的±0.5;");
+        var noQty = await In(Bill("IN-E", "InOutWhsDetail", Io("G1", 1, 10).With(("Qty", null), ("BSQty", null))));
+        Assert.Contains("数量不能为空或为0;基本数量不能为空或为0;", JpBills.Str(noQty, "Message"));
         Refused(await In(Bill("IN-E", "InOutWhsDetail", Io("G2", 2, 10, "SN-1"), Io("G1", 1, 10, "SN-2"))),
             "主表:序列号商品的序列号个数与基本数量不等商品编号为【G1】的商品不是序列号商品，不能有序列号;");
         var other = Bill("IN-2", "InOutWhsDetail", Io("G1", 1, 10).With(("WhsNO", "W2")));
@@ -206,5 +208,10 @@ public class JalleDexWhsBillJobsTests
         Refused(await In(Bill("IN-3", "InOutWhsDetail", Io("G1", 1, 10).With(("WhsNO", "W9")))), "主表:明细表商品编号【G1】:仓库不存在;");
         JpBills.Saved(await In(other));
         Assert.Equal("1|2|2", string.Join("|", JpBills.Row(s, "SELECT b.WhsID, d.WhsID, d.WhsPtID FROM PD_InOutWhsBill b JOIN PD_InOutWhsDetail d ON d.BillNo = b.BillNo").ItemArray));
+
+        // Goods kept by production date: a line without an end date expires its valid days after the production date.
+        s.Sql("UPDATE BD_Goods SET DateType = 2, ValidDays = 30 WHERE GoodsNo = 'G1'");
+        JpBills.Saved(await In(Bill("IN-4", "InOutWhsDetail", Io("G1", 1, 10).With(("ProductDate", "2026-01-01")))));
+        Assert.Equal("2026-01-31", s.Scalar("SELECT d.EndDate FROM PD_InOutWhsBill b JOIN PD_InOutWhsDetail d ON d.BillNo = b.BillNo WHERE b.BillCode = 'IN-4'"));
     }
 }

@@ -636,8 +636,8 @@ namespace JalleDex.Controllers.Bill
                             // Every line is tagged with price ID 21.
                             item.PriceID = 21;
                             item.Remark = string.IsNullOrEmpty(item.Remark) ? "" : item.Remark;
-                            item.Qty = Decimal.Parse(string.Format("{0:N4}", item.Qty));
-                            item.BSQty = Decimal.Parse(string.Format("{0:N4}", item.BSQty));
+                            item.Qty = Decimal.Parse(string.Format("{0:N4}", item.Qty ?? 0));
+                            item.BSQty = Decimal.Parse(string.Format("{0:N4}", item.BSQty ?? 0));
                             item.Price = Decimal.Parse(string.Format("{0:N8}", item.Price));
 
                             item.DiscPrice = Decimal.Parse(string.Format("{0:N8}", item.DiscPrice));

@@ -564,7 +564,7 @@ namespace JalleDex.Controllers.PurChase
                                 if (string.IsNullOrEmpty(item.EndDate))
                                 {
                                     int? validDate = sqlContext.db.Queryable<GoodsModel>().Where(a => a.GoodsID == item.GoodsID).Select(a => a.ValidDays).First();
-                                    item.EndDate = DateTime.Now.AddDays(Convert.ToInt32(validDate)).ToString("yyyy-MM-dd");
+                                    item.EndDate = DateTime.Parse(item.ProductDate).AddDays(Convert.ToInt32(validDate)).ToString("yyyy-MM-dd");
                                 }
                             }
 
@@ -773,8 +773,8 @@ namespace JalleDex.Controllers.PurChase
                             item.ComTotal = decimal.Parse(0.ToString("N2"));
                             item.CostPrice = Math.Round(Convert.ToDecimal(item.GoodsCostTotal / item.BSQty), 6);
                             item.GoodsNO = "";
-                            item.Qty = decimal.Parse(string.Format("{0:N4}", item.Qty));
-                            item.BSQty = decimal.Parse(string.Format("{0:N4}", item.BSQty));
+                            item.Qty = decimal.Parse(string.Format("{0:N4}", item.Qty ?? 0));
+                            item.BSQty = decimal.Parse(string.Format("{0:N4}", item.BSQty ?? 0));
                             item.DiscTotal = decimal.Parse(string.Format("{0:N2}", item.DiscTotal));
                             item.TaxTotal = decimal.Parse(string.Format("{0:N2}", item.TaxTotal));
 

@@ -606,8 +606,8 @@ namespace JalleDex.Controllers.PurChase
                             item.GoodsNO = "";
                             item.PriceID = 21;
                             item.Remark = string.IsNullOrEmpty(item.Remark) ? "" : item.Remark;
-                            item.Qty = decimal.Parse(string.Format("{0:N4}", item.Qty));
-                            item.BSQty = decimal.Parse(string.Format("{0:N4}", item.BSQty));
+                            item.Qty = decimal.Parse(string.Format("{0:N4}", item.Qty ?? 0));
+                            item.BSQty = decimal.Parse(string.Format("{0:N4}", item.BSQty ?? 0));
                             item.Price = decimal.Parse(string.Format("{0:N8}", item.Price));
                             item.DiscPrice = decimal.Parse(string.Format("{0:N8}", item.DiscPrice));
                             item.TaxPrice = decimal.Parse(string.Format("{0:N8}", item.TaxPrice));

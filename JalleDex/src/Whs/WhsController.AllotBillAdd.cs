@@ -464,8 +464,8 @@ namespace JalleDex.Controllers.Whs
                             item.InPutPrice = 1;
                             item.VerifyQty = 0;
                             item.IsSelectBatch = true;
-                            item.Qty = decimal.Parse(string.Format("{0:N4}", item.Qty));
-                            item.BSQty = decimal.Parse(string.Format("{0:N4}", item.BSQty));
+                            item.Qty = decimal.Parse(string.Format("{0:N4}", item.Qty ?? 0));
+                            item.BSQty = decimal.Parse(string.Format("{0:N4}", item.BSQty ?? 0));
                             item.InspectQty = decimal.Parse(string.Format("{0:N4}", item.InspectQty));
                             item.CostPrice = decimal.Parse(string.Format("{0:N8}", item.CostPrice));
                             // The first line with faults ends the loop, so later lines are neither

@@ -480,7 +480,7 @@ namespace JalleDex.Controllers.Whs
                             int? dateType = sqlContext.db.Queryable<GoodsModel>().Where(a => a.GoodsID == item.GoodsID).Select(a => a.DateType).First();//保质期管理0非保质期管理1效期管理2生产日期管理3到期日管理
                             // DateType 1 clears both dates. Types 2 and 3 default the production
                             // date to today and normalise it to yyyy-MM-dd. A missing end date is
-                            // today plus ValidDays, not the production date plus ValidDays.
+                            // the production date plus ValidDays.
                             if (dateType != 0)
                             {
                                 if (dateType == 1)
@@ -494,7 +494,7 @@ namespace JalleDex.Controllers.Whs
                                     if (string.IsNullOrEmpty(item.EndDate))
                                     {
                                         var validDays = sqlContext.db.Queryable<GoodsModel>().Where(a => a.GoodsID == item.GoodsID).Select(a => a.ValidDays).First();
-                                        item.EndDate = DateTime.Now.AddDays(Convert.ToInt32(validDays)).ToString("yyyy-MM-dd");
+                                        item.EndDate = DateTime.Parse(item.ProductDate).AddDays(Convert.ToInt32(validDays)).ToString("yyyy-MM-dd");
                                     }
                                 }
                             }
@@ -506,8 +506,8 @@ namespace JalleDex.Controllers.Whs
                             // The N4 format rounds to 4 places and inserts group separators.
                             // Decimal.Parse with the current culture reads them back, e.g.
                             // 1234.56789 becomes "1,234.5679" and then 1234.5679.
-                            item.Qty = Decimal.Parse(string.Format("{0:N4}", item.Qty));
-                            item.BSQty = Decimal.Parse(string.Format("{0:N4}", item.BSQty));
+                            item.Qty = Decimal.Parse(string.Format("{0:N4}", item.Qty ?? 0));
+                            item.BSQty = Decimal.Parse(string.Format("{0:N4}", item.BSQty ?? 0));
                             // Field errors on a line are reported with its goods code. The loop
                             // then ends before the serial checks run.
                             if (!string.IsNullOrEmpty(strDetailValues.ToString()))

@@ -521,8 +521,8 @@ namespace JalleDex.Controllers.Whs
                             item.IsSelectBatch = true;
                             // The N4 format adds group separators, so decimal.Parse on it depends
                             // on the thread's culture; it also rounds to four decimals.
-                            item.Qty = decimal.Parse(string.Format("{0:N4}", item.Qty));
-                            item.BSQty = decimal.Parse(string.Format("{0:N4}", item.BSQty));
+                            item.Qty = decimal.Parse(string.Format("{0:N4}", item.Qty ?? 0));
+                            item.BSQty = decimal.Parse(string.Format("{0:N4}", item.BSQty ?? 0));
                             #endregion
 
                             // Stops at the first invalid line, so later lines are neither checked

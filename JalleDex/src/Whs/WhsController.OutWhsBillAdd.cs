@@ -512,8 +512,8 @@ namespace JalleDex.Controllers.Whs
                             item.IsSelectBatch = true;
                             // N4 rounds to 4 places but adds group separators, for example
                             // "1,234.5000". decimal.Parse accepts these under the current culture.
-                            item.Qty = decimal.Parse(string.Format("{0:N4}", item.Qty));
-                            item.BSQty = decimal.Parse(string.Format("{0:N4}", item.BSQty));
+                            item.Qty = decimal.Parse(string.Format("{0:N4}", item.Qty ?? 0));
+                            item.BSQty = decimal.Parse(string.Format("{0:N4}", item.BSQty ?? 0));
                             #region 验证序列号，GoodsSerialModel.Flag == 1 表示已入库的序列号记录 0表示未入/或已出
                             // Stops at the first line that fails, so later lines are neither
                             // checked nor reported. The header totals are still checked against

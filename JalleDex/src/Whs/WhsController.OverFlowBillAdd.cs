@@ -457,10 +457,10 @@ namespace JalleDex.Controllers.Whs
                                     if (string.IsNullOrEmpty(item.EndDate))
                                     {
                                         int? ValidDays = sqlContext.db.Queryable<GoodsModel>().Where(a => a.GoodsID == item.GoodsID).Select(a => a.ValidDays).First();
-                                        // A missing expiry date is today plus ValidDays, not the
-                                        // production date plus ValidDays. For example, 30 days
-                                        // from today. A null ValidDays gives today.
-                                        item.EndDate = DateTime.Now.AddDays(Convert.ToInt32(ValidDays)).ToString("yyyy-MM-dd");
+                                        // A missing expiry date is the production date plus
+                                        // ValidDays. For example, 30 days after it. A null
+                                        // ValidDays gives the production date.
+                                        item.EndDate = DateTime.Parse(item.ProductDate).AddDays(Convert.ToInt32(ValidDays)).ToString("yyyy-MM-dd");
                                     }
                                 }
                             }
@@ -470,8 +470,8 @@ namespace JalleDex.Controllers.Whs
                             item.IsSelectBatch = false;
                             // Formatting with N4 and parsing back rounds to 4 decimals. The
                             // BillQty check at the header level compares against these values.
-                            item.Qty = decimal.Parse(string.Format("{0:N4}", item.Qty));
-                            item.BSQty = decimal.Parse(string.Format("{0:N4}", item.BSQty));
+                            item.Qty = decimal.Parse(string.Format("{0:N4}", item.Qty ?? 0));
+                            item.BSQty = decimal.Parse(string.Format("{0:N4}", item.BSQty ?? 0));
 
                             #region 序列号(商品有序列号属性且传入明细 将不会进行新建序列号) 减少插入序列号表操作 传入的序列号等到更改明细后更改序列号信息  处理java本身序列号多余的问题
                             // Serial checks run only for a line that passed every other check,

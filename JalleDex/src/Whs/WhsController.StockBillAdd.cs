@@ -304,8 +304,8 @@ namespace JalleDex.Controllers.Whs
                             int? dateType = sqlContext.db.Queryable<GoodsModel>().Where(a => a.GoodsID == item.GoodsID).Select(a => a.DateType).First();
                             // With date type 1, both dates are cleared. With types 2 and 3, a
                             // missing production date becomes today. A missing end date becomes
-                            // today plus the goods' valid days; for example, 30 valid days counted
-                            // from today gives a date 30 days ahead, as yyyy-MM-dd.
+                            // the production date plus the goods' valid days; for example, 30 valid
+                            // days counted from it give a date 30 days after it, as yyyy-MM-dd.
                             if (dateType != 0)
                             {
                                 if (dateType == 1)
@@ -319,7 +319,7 @@ namespace JalleDex.Controllers.Whs
                                     if (string.IsNullOrEmpty(item.EndDate))
                                     {
                                         int? ValidDays = sqlContext.db.Queryable<GoodsModel>().Where(a => a.GoodsID == item.GoodsID).Select(a => a.ValidDays).First();
-                                        item.EndDate = DateTime.Now.AddDays(Convert.ToInt32(ValidDays)).ToString("yyyy-MM-dd");
+                                        item.EndDate = DateTime.Parse(item.ProductDate).AddDays(Convert.ToInt32(ValidDays)).ToString("yyyy-MM-dd");
                                     }
                                 }
                             }
