@@ -100,20 +100,18 @@ namespace JalleDex.Data.Utils
                     switch (DealPeriod)
                     {
                         case 3:
-                            // The DateTime constructor throws ArgumentOutOfRangeException if
-                            // PaidDeadline is not a valid day of the target month, for example 31
-                            // in a 30-day month.
-                            date = new DateTime(DateTime.Today.Year, DateTime.Today.Month - (DealPeriod - 3), PaidDeadline);
+                            // A PaidDeadline past the end of the month, for example 31 in a 30-day
+                            // month, falls on the month's last day.
+                            date = new DateTime(DateTime.Today.Year, DateTime.Today.Month - (DealPeriod - 3), Math.Min(PaidDeadline, DateTime.DaysInMonth(DateTime.Today.Year, DateTime.Today.Month - (DealPeriod - 3))));
                             var preDate = date.AddDays(RecPeriod);
                             if (preDate >= DateTime.Today)
                             {
-                                // In January, Month minus 1 is 0, which the DateTime constructor
-                                // rejects with ArgumentOutOfRangeException.
-                                var newPreDate = new DateTime(DateTime.Today.Year, DateTime.Today.Month - (DealPeriod - 3) - 1, PaidDeadline);
+                                // The month before; in January that is December of the year before.
+                                var newPreDate = date.AddMonths(-1);
                             }
                             else
                             {
-                                var newPreDate = new DateTime(DateTime.Today.Year, DateTime.Today.Month - (DealPeriod - 3), PaidDeadline);
+                                var newPreDate = new DateTime(DateTime.Today.Year, DateTime.Today.Month - (DealPeriod - 3), Math.Min(PaidDeadline, DateTime.DaysInMonth(DateTime.Today.Year, DateTime.Today.Month - (DealPeriod - 3))));
                             }
 
                             break;
@@ -121,13 +119,13 @@ namespace JalleDex.Data.Utils
                             switch (singleMonth)
                             {
                                 case 0:
-                                    date = new DateTime(DateTime.Today.Year, DateTime.Today.Month, PaidDeadline);
+                                    date = new DateTime(DateTime.Today.Year, DateTime.Today.Month, Math.Min(PaidDeadline, DateTime.DaysInMonth(DateTime.Today.Year, DateTime.Today.Month)));
                                     preDateByMonth = date.AddDays(RecPeriod);
                                     break;
                                 case 1:
-                                    // In odd months the deadline falls in the following month. In
-                                    // December, Month + 1 is 13 and the constructor throws.
-                                    date = new DateTime(DateTime.Today.Year, DateTime.Today.Month + 1, PaidDeadline);
+                                    // In odd months the deadline falls in the following month
+                                    // (at most December, from November).
+                                    date = new DateTime(DateTime.Today.Year, DateTime.Today.Month + 1, Math.Min(PaidDeadline, DateTime.DaysInMonth(DateTime.Today.Year, DateTime.Today.Month + 1)));
                                     preDateByMonth = date.AddDays(RecPeriod);
                                     break;
 
@@ -149,14 +147,13 @@ namespace JalleDex.Data.Utils
                             switch (threeMonth)
                             {
                                 case 0:
-                                    date = new DateTime(DateTime.Today.Year, DateTime.Today.Month, PaidDeadline);
+                                    date = new DateTime(DateTime.Today.Year, DateTime.Today.Month, Math.Min(PaidDeadline, DateTime.DaysInMonth(DateTime.Today.Year, DateTime.Today.Month)));
                                     preDateByMonth = date.AddDays(RecPeriod);
                                     break;
                                 case 1:
                                     // For the first month of a quarter, the deadline is two months
-                                    // ahead. From November or later, the month exceeds 12 and the
-                                    // constructor throws.
-                                    date = new DateTime(DateTime.Today.Year, DateTime.Today.Month + 2, PaidDeadline);
+                                    // ahead (at most December, from October).
+                                    date = new DateTime(DateTime.Today.Year, DateTime.Today.Month + 2, Math.Min(PaidDeadline, DateTime.DaysInMonth(DateTime.Today.Year, DateTime.Today.Month + 2)));
                                     preDateByMonth = date.AddDays(RecPeriod);
                                     break;
                                 case 2:
@@ -164,7 +161,7 @@ namespace JalleDex.Data.Utils
                                     // ahead. In November this is month 12, but in December's
                                     // quarter position the offset is zero, so the month stays
                                     // valid.
-                                    date = new DateTime(DateTime.Today.Year, DateTime.Today.Month + 1, PaidDeadline);
+                                    date = new DateTime(DateTime.Today.Year, DateTime.Today.Month + 1, Math.Min(PaidDeadline, DateTime.DaysInMonth(DateTime.Today.Year, DateTime.Today.Month + 1)));
                                     preDateByMonth = date.AddDays(RecPeriod);
                                     break;
                             }
