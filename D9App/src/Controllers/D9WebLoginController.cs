@@ -159,24 +159,6 @@ namespace D9App.Controllers
             {
                 ErrorTimes = 0;
                 WebBaseController.CountDown = 60;
-                Timer.Interval = 1000;
-                Timer.Elapsed += new System.Timers.ElapsedEventHandler(CountDown);
-                Timer.Enabled = true;
-            }
-        }
-        /// <summary>
-        /// 登录等待计数
-        /// </summary>
-        private void CountDown(object sender, System.Timers.ElapsedEventArgs e)
-        {
-            if (WebBaseController.CountDown > 0)
-            {
-                WebBaseController.CountDown--;
-            }
-            else
-            {
-                Timer.Dispose();
-                Timer = new System.Timers.Timer();
             }
         }
         #endregion

@@ -25,11 +25,6 @@ namespace D9App.Controllers
         }
 
         /// <summary>
-        /// 等待计时器
-        /// </summary>
-        protected static System.Timers.Timer Timer = new System.Timers.Timer();
-
-        /// <summary>
         /// 当前请求的 System.Web.HttpContext（控制器中 HttpContext.Current 由此取到静态成员）
         /// </summary>
         protected new System.Web.HttpContext HttpContext => System.Web.HttpContext.Current;
