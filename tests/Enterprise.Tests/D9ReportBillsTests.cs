@@ -301,6 +301,12 @@ public class D9ReportBillsTests
         var codes = (await D9RepBills.Data(host, "GetBTypeBillGatherList", GatherQuery(db, "1", ""))).GetProperty("BodyList").Column("BillCode");
         Assert.Contains("XS-H", codes);
         Assert.DoesNotContain("CG-H", codes);
+
+        // An adjustment bill is found by its code as the other bills are, in the list and the totals.
+        host.Sql(db, "INSERT INTO MF_ARAPBill(BillTypeID,BillCode,BillDate,BTypeID,ElyID,Total) VALUES(501,'YS-1','2024-03-05',1,1,15)");
+        var byCode = await D9RepBills.Data(host, "GetBTypeBillGatherList", GatherQuery(db, "1", "", "YS"));
+        Assert.Equal(new[] { "InitialReceivableBill", "ReceivableAddBill" }, byCode.GetProperty("BodyList").Column("BillType"));
+        Assert.Equal(15m, byCode.Num("SumBillTotal"));
     }
 
     private static object Permission(string db, string loginID, string billType, string billNo) =>

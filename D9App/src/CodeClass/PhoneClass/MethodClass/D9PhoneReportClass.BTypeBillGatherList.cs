@@ -53,10 +53,6 @@ namespace D9App.CodeClass.PhoneClass.MethodClass
             // the % wildcards inside SQL.
             if (!string.IsNullOrEmpty(objParm.BillCode))
             {
-                // This clause is appended to the adjustment-bill filter ({4}), so a code search
-                // drops the 501-504 adjustment rows when GatherState is neither "1" nor "2". The
-                // state branches below assign that string outright and replace this clause.
-                strSqlRealityReceivableAmountRed += " and 1=2 ";
                 sqlWhere = sqlWhere + " and BillCode like '%' + @BillCode + '%' ";
             }
             if (objParm.GatherState == "1") //未收
